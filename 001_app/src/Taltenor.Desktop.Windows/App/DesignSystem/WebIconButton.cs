@@ -1,0 +1,13 @@
+using Microsoft.UI;
+using Microsoft.UI.Input;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Automation;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Shapes;
+using Taltenor.Core;
+using Taltenor.Core.DesignSystem.Tokens;
+using IconStroke = Taltenor.Core.DesignSystem.Tokens.Stroke;
+
+namespace Taltenor.App.DesignSystem;

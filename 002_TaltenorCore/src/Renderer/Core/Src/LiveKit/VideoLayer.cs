@@ -1,0 +1,3 @@
+namespace Taltenor.Core.CallKitCore.LiveKit;
+
+public sealed record VideoLayer(VideoDimensions Dimensions, VideoEncoding Encoding);

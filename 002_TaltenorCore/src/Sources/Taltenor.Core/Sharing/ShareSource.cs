@@ -1,0 +1,3 @@
+namespace Taltenor.Core.Sharing;
+
+public sealed record ShareSource(string Identity, string Name, IReadOnlyList<SharePublication> ScreenShareTracks);

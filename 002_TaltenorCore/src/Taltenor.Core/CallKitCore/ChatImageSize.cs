@@ -1,0 +1,6 @@
+namespace Taltenor.Core.CallKitCore
+{
+    public sealed record ChatImageSize(int Width, int Height)
+    {
+    }
+}

@@ -1,0 +1,2 @@
+namespace Taltenor.Core.DesignSystem;
+public sealed record DecodedPicture(int Width, int Height, byte[] Bgra);

@@ -1,0 +1,16 @@
+namespace Taltenor.Core.CallKitCore;
+
+/// <summary>
+/// The kind of a shared meeting file.
+/// </summary>
+public enum FileKind
+{
+    Pdf,
+    Image,
+    Video,
+    Audio,
+    Archive,
+    Document,
+    Code,
+    Other,
+}

@@ -1,0 +1,19 @@
+using Taltenor.Core.DesignSystem.Tokens;
+
+namespace Taltenor.Core.CallKitCore;
+
+/// <summary>
+/// The layout's view of a participant — its identity and fixed colors
+/// (Taltenor-IOS-022 §3-§4).
+/// </summary>
+public interface ILayoutParticipant
+{
+    /// <summary>The participant's stable identity.</summary>
+    string Id { get; }
+
+    /// <summary>The avatar hue in degrees.</summary>
+    double Hue { get; }
+
+    /// <summary>The bubble gradient pair.</summary>
+    BubbleGradients.Paint BubbleGradient { get; }
+}

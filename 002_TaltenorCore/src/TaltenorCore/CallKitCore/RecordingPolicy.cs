@@ -1,0 +1,14 @@
+namespace Taltenor.Core.CallKitCore;
+
+/// <summary>
+/// What happens when recording starts under the prompt preference
+/// (Taltenor-IOS-014 §9.2).
+/// </summary>
+public enum RecordingPrompt
+{
+    /// <summary>Ask on local activity.</summary>
+    Ask,
+
+    /// <summary>Record without asking when recording starts.</summary>
+    Auto,
+}

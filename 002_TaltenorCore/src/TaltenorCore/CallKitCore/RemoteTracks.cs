@@ -1,0 +1,37 @@
+using Taltenor.Core.App;
+
+namespace Taltenor.Core.CallKitCore;
+
+/// <summary>
+/// The local cache of received sound clips, keyed by <c>soundId</c>
+/// (Taltenor-IOS-014 §7). The container supplies it, serving cache hits
+/// synchronously and fetching misses asynchronously.
+/// </summary>
+public interface IRemoteTracks
+{
+    /// <summary>Whether a resource is cached. Synchronous because the
+    /// conference asks on the playback-request hot path.</summary>
+    bool IsCached(string name);
+
+    /// <summary>The cached clip. Serves a bare clip through the library and a
+    /// pack member through the pack it was cut from (§7.2).</summary>
+    ISoundClip? Load(string name);
+
+    /// <summary>Fetch a resource into the cache, resuming a half-written
+    /// download instead of starting over.</summary>
+    Task<bool> FetchAsync(string name);
+
+    /// <summary>Delete cached resources and pack members the live catalog no
+    /// longer names (§7.5). Also run once at launch for the offline case.</summary>
+    void Prune(IReadOnlyCollection<string> names);
+}
+
+/// <summary>
+/// The download marking of saved meeting files (Taltenor-IOS-016 §10).
+/// </summary>
+public interface IDownloadMark
+{
+    /// <summary>Marks a saved file as downloaded, recording its source when
+    /// known.</summary>
+    void Mark(string path, Uri? source = default);
+}

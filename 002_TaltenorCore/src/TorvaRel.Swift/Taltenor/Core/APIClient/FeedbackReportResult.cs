@@ -1,0 +1,5 @@
+using System;
+
+namespace Taltenor.Core.APIClient;
+
+public sealed record FeedbackReportResult(String Id);

@@ -1,0 +1,3 @@
+namespace Taltenor.Core.Windows;
+
+public sealed record RoomOccupant(string Id, string Name, string? AvatarKey);

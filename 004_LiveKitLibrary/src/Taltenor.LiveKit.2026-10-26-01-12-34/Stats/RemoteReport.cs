@@ -1,0 +1,3 @@
+namespace Taltenor.LiveKit;
+
+public sealed record RemoteReport(uint Ssrc, long PacketsLost, double FractionLost, double RoundTripTimeSeconds);
