@@ -120,6 +120,11 @@ public interface IAudioRenderer
     void Render(AudioRenderBuffer buffer);
 }
 
+/// <summary>A track that carries audio.</summary>
+public interface IAudioTrack : ITrack
+{
+}
+
 /// <summary>Loads branding images by key.</summary>
 public interface IBrandingImages
 {
@@ -213,11 +218,21 @@ public interface ILocalParticipant : IParticipant
     Task UnpublishAsync(ILocalTrackPublication publication);
 }
 
+/// <summary>A local microphone track.</summary>
+public interface ILocalAudioTrack : ILocalTrack, IAudioTrack
+{
+}
+
 public interface ILocalTrack : ITrack
 {
     Task StartAsync();
 
     Task StopAsync();
+}
+
+/// <summary>A publication of one of our own tracks.</summary>
+public interface ILocalTrackPublication : ITrackPublication
+{
 }
 
 public interface ILocalVideoTrack : ILocalTrack, ITrack, IVideoTrack, IShareVideoTrack
