@@ -4,4 +4,4 @@ namespace Taltenor.Core.Updates;
 public sealed record UpdateWindowButton(UpdateAction Action, string Title, bool IsDefault);
 
 /// <summary>One block of a release's notes: its text, and whether it is a list item.</summary>
-public sealed record ReleaseNotesBlock(string Text, bool IsItem);
+public sealed record ReleaseNotesBlock(string Text, bool IsListItem);
