@@ -20,11 +20,4 @@ public sealed record BubbleBadge(
     TaltenorColor Background,
     TaltenorColor Foreground);
 
-/// <summary>The status badge types.</summary>
-public enum BubbleBadgeKind
-{
-    Muted,
-    ScreenSharing,
-    HandRaised,
-    LocallyMuted,
-}
+// BubbleBadgeKind, the badge types, is declared in TaltenorCore/DesignSystem/WebAvatar.cs.

@@ -24,14 +24,14 @@ public static class BubbleShotRules
                     ? new BubbleShotState.Countdown(countdown.Remaining - 1)
                     : state,
             (BubbleShotState.Countdown, BubbleShotEvent.Captured captured) =>
-                new BubbleShotState.Review(captured.Shot, IsSaving: false, IsSaveFailed: false),
+                new BubbleShotState.Review(captured.Shot, IsSaving: false, HasFailed: false),
             (BubbleShotState.Countdown, BubbleShotEvent.CaptureFailed) =>
                 new BubbleShotState.CaptureFailed(),
             (BubbleShotState.Review review, BubbleShotEvent.SaveStarted) =>
-                new BubbleShotState.Review(review.Shot, IsSaving: true, IsSaveFailed: false),
+                new BubbleShotState.Review(review.Shot, IsSaving: true, HasFailed: false),
             (_, BubbleShotEvent.SaveSucceeded) => new BubbleShotState.Saved(),
             (BubbleShotState.Review review, BubbleShotEvent.SaveFailed) =>
-                new BubbleShotState.Review(review.Shot, IsSaving: false, IsSaveFailed: true),
+                new BubbleShotState.Review(review.Shot, IsSaving: false, HasFailed: true),
             (_, BubbleShotEvent.Dismiss) => new BubbleShotState.Idle(),
             _ => state,
         };

@@ -173,7 +173,7 @@ public static class ShapeFixtures
                 geometry.ShadowColourFor(Tokens.BubbleGradients.DeepIndigoLilac),
                 geometry.ShadowRadius, 0, geometry.ShadowOffset);
             var origin = Centred(index, 5, 240, 240, size, size);
-            swatches.Add(new ShapeSwatch(name, origin, Circle(size), ring, shadow: shadow));
+            swatches.Add(new ShapeSwatch(name, origin, Circle(size), ring, Shadow: shadow));
             var ringWidth = geometry.RingWidth;
             swatches.Add(new ShapeSwatch(name + " face", new CGPoint(origin.X + ringWidth, origin.Y + ringWidth),
                 Circle(size - 2 * ringWidth), face));
@@ -190,12 +190,12 @@ public static class ShapeFixtures
         var badge = Centred(7, 5, 240, 240, 16, 16);
         var hairline = Web.MessagePill;
         swatches.Add(new ShapeSwatch("mute-badge ring", new CGPoint(badge.X - 2, badge.Y - 2), Circle(20),
-            hairline, shadow: new ShadowSpec(Black.Opacity(0.4), 3, 0, 2)));
+            hairline, Shadow: new ShadowSpec(Black.Opacity(0.4), 3, 0, 2)));
         swatches.Add(new ShapeSwatch("mute-badge", badge, Circle(16), OKLCH.Color(0.65, 0.2, 28)));
 
         var picker = Centred(8, 5, 240, 240, 22, 22);
         swatches.Add(new ShapeSwatch("quick-picker", picker, Circle(22), Web.RoomCard,
-            shadow: new ShadowSpec(Black.Opacity(0.45), 4, 0, 2)));
+            Shadow: new ShadowSpec(Black.Opacity(0.45), 4, 0, 2)));
 
         var screen = Centred(9, 5, 240, 240, 28, 28);
         swatches.Add(new ShapeSwatch("screen-badge", screen, Circle(28), Tokens.Colors.Accent));
@@ -225,7 +225,7 @@ public static class ShapeFixtures
         {
             var (name, shape, width) = BorderEntries[index];
             var origin = Centred(index, 4, 280, 160, shape.Size.Width, shape.Size.Height);
-            swatches.Add(new ShapeSwatch(name, origin, shape, border: new SwatchBorder(White, width)));
+            swatches.Add(new ShapeSwatch(name, origin, shape, Border: new SwatchBorder(White, width)));
         }
         return new ShapeFixture("shapes-borders", new CGSize(4 * 280, 2 * 160), Tokens.Colors.Bg, swatches, MacRendering.SnapshotCapture);
     }
@@ -258,5 +258,5 @@ public static class ShapeFixtures
     private static CGPoint Centred(int index, int columns, double cellWidth, double cellHeight, double width, double height) =>
         new((index % columns) * cellWidth + (cellWidth - width) / 2, (index / columns) * cellHeight + (cellHeight - height) / 2);
 
-    private static readonly TaltenorColor Black = new(0, 0, 0);
+    private static readonly TaltenorColor Black = new(0, 0, 0, "000000");
 }

@@ -8,7 +8,8 @@ public enum PathCommandKind
     Move,
     Line,
     Curve,
-    Close
+    Close,
+    Cubic = Curve,
 }
 
 /// <summary>

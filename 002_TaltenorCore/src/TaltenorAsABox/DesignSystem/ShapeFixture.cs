@@ -9,7 +9,15 @@ public enum MacRendering
     SnapshotCapture,
 
     /// <summary>Driven under a live render loop.</summary>
-    PhasePipeline
+    PhasePipeline,
+
+    /// <summary>Drawn on screen by the app's views.</summary>
+    Screen,
+
+    // The names the app's views use.
+    Screenshot = SnapshotCapture,
+    RetinaEdges = Screen,
+    RoundedRectangle = Screen,
 }
 
 /// <summary>

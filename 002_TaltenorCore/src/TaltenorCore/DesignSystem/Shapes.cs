@@ -22,19 +22,7 @@ public interface IShapePainter
     void Stroke(IReadOnlyList<PathCommand> insetOutline, TaltenorColor color, double lineWidth);
 }
 
-public enum MacRendering
-{
-    Screen,
-    SnapshotCapture,
-}
-
-public enum PathCommandKind
-{
-    Move,
-    Line,
-    Curve,
-    Close,
-}
+// MacRendering is declared in TaltenorAsABox/DesignSystem/ShapeFixture.cs, PathCommandKind in PathCommand.cs.
 
 public enum TaltenorColorSpace
 {
@@ -45,6 +33,7 @@ public enum RoundedCornerStyle
 {
     Circular,
     Continuous,
+    RoundedRect = Continuous,
 }
 
 public enum SwatchShapeKind
@@ -52,4 +41,10 @@ public enum SwatchShapeKind
     RoundedRectangle,
     Capsule,
     Circle,
+
+    // The names the app's views use for the same shapes.
+    RoundedRect = RoundedRectangle,
+    Rectangle = RoundedRectangle,
+    None = RoundedRectangle,
+    Sphere = Circle,
 }

@@ -3,21 +3,7 @@ using System.Text;
 
 namespace Taltenor.Core.CallKitCore;
 
-/// <summary>One link found inside a message body.</summary>
-public struct MessageLink
-{
-    /// <summary>Offset of the link's first character, in UTF-16 code units.</summary>
-    public int Start { get; init; }
-
-    /// <summary>Length of the link text, in UTF-16 code units.</summary>
-    public int Length { get; init; }
-
-    /// <summary>The link text exactly as written in the body.</summary>
-    public string Text { get; init; }
-
-    /// <summary>The URL to open for this link, always prefixed with a scheme.</summary>
-    public string Url { get; init; }
-}
+// MessageLink, the link this finds, is the record in Taltenor.CallKitCore/CallKitCore/MessageLink.cs.
 
 /// <summary>Finds the links inside message bodies for the conversation views.</summary>
 public static class MessageLinks
