@@ -11,14 +11,6 @@ namespace Taltenor.Media.Audio;
 /// </summary>
 public sealed record AudioEndpoint(string Id, string Name, bool IsDefault, bool RawSupported);
 
-public enum AudioEndpointChange
-{
-    Added,
-    Removed,
-    StateChanged,
-    DefaultChanged
-}
-
 /// <summary>
 /// Shared endpoint roster and live device notifications. Device changes
 /// (attach, detach, state, default) arrive on an MMDevice notification

@@ -13,6 +13,7 @@ internal sealed class CaptureStream : AudioStream
 
     private readonly BlockHandler OnBlock;
     private readonly bool _communications;
+    private readonly bool _emitSilence;
     private float[] _scratch = [];
     private long _discontinuities;
     private long _frames;
@@ -21,12 +22,20 @@ internal sealed class CaptureStream : AudioStream
     public long Discontinuities => Interlocked.Read(in _discontinuities);
     public long Frames => Interlocked.Read(in _frames);
 
+    /// <param name="emitSilence">Whether packets the endpoint flags as silent still reach the handler, as zeros.</param>
+    public CaptureStream(string label, StreamRequest request, BlockHandler onBlock, Action<string> log, bool emitSilence)
+        : base(label, DataFlow.Capture, request, log)
+    {
+        OnBlock = onBlock;
+        _emitSilence = emitSilence;
+    }
+
     protected override Guid ServiceId => Wasapi.IidAudioCaptureClient;
     protected override uint ExtraFlags => _communications ? 0x00020000u : 0;
 
     protected override unsafe int Service(nint audioClient, nint capture)
     {
-        var format = Format!;
+        var format = Format!.Value;
         while (Running)
         {
             int hr = Wasapi.NextPacketSize(capture, out uint packet);
@@ -47,6 +56,13 @@ internal sealed class CaptureStream : AudioStream
             int samples = (int)frames * format.Channels;
             if (_scratch.Length < samples) _scratch = new float[samples];
             var block = _scratch.AsSpan(0, samples);
+            if ((flags & Wasapi.BufferSilent) != 0 && !_emitSilence)
+            {
+                Interlocked.Add(ref _frames, (long)frames);
+                hr = Wasapi.ReleaseCaptureBuffer(capture, frames);
+                if (hr < 0) return hr;
+                continue;
+            }
             if ((flags & Wasapi.BufferSilent) != 0) block.Clear();
             else Convert(data, block, format);
 

@@ -41,7 +41,7 @@ internal sealed class RenderStream : AudioStream
         _latency = Wasapi.StreamLatency(audioClient);
 
         // Preroll: 10 ms of silence before the device starts.
-        uint preroll = (uint)Math.Min(_bufferFrames, Format!.SampleRate * 10 / 1000);
+        uint preroll = (uint)Math.Min(_bufferFrames, Format!.Value.SampleRate * 10 / 1000);
         if (Wasapi.RenderBuffer(render, preroll, out var data) >= 0)
             Wasapi.ReleaseRenderBuffer(render, preroll, Wasapi.BufferSilent);
     }
@@ -53,14 +53,14 @@ internal sealed class RenderStream : AudioStream
         if (padding == 0 && Interlocked.Read(in _written) > 0) Interlocked.Increment(ref _starved);
 
         // Keep TargetMilliseconds of audio ahead of the DAC.
-        uint target = (uint)Math.Min(_bufferFrames, Format!.SampleRate * (long)TargetMilliseconds / 1000);
+        uint target = (uint)Math.Min(_bufferFrames, Format!.Value.SampleRate * (long)TargetMilliseconds / 1000);
         if (padding >= target) return 0;
 
         uint frames = target - padding;
         hr = Wasapi.RenderBuffer(render, frames, out var data);
         if (hr < 0) return hr;
 
-        var format = Format!;
+        var format = Format!.Value;
         var span = new Span<float>(data, (int)frames * format.Channels);
         try { OnFill(span, (int)frames, format, (int)padding, (long)(_latency * (Stopwatch.Frequency / 10_000_000d))); }
         catch (Exception error)

@@ -83,7 +83,7 @@ public sealed class WasapiTokenOutput : IRoomTokenOutput {
 
             var stream = new RenderStream("token-output", new StreamRequest(_deviceId, Raw: true,
                     SampleRate: (System.Int32)SampleRate,
-                    PeriodMs: 100),
+                    BufferMilliseconds: 100),
                 Fill, _log, 40);
 
             stream.Ended += (_, _) => {

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace Taltenor.Media.Rendering;
 
-internal static class ShaderCompiler
+internal static partial class ShaderCompiler
 {
     // D3DCOMPILE_OPTIMIZATION_LEVEL3; debug off
     private const uint OptimizationLevel3 = 1u << 15;

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Microsoft.UI.Composition;
 using Taltenor.Media.Interop;
 using WinRT;
-using WinRT.Taltenor_MediaVtableClasses;
 
 namespace Taltenor.Media.Rendering.Effects;
 
@@ -14,7 +13,7 @@ namespace Taltenor.Media.Rendering.Effects;
 /// <see cref="Sources"/>, and the named properties that can be animated
 /// (<see cref="Animatable"/>).
 /// </summary>
-public abstract class D2DEffect : Windows.Graphics.Effects.IGraphicsEffect, Windows.Graphics.Effects.IGraphicsEffectSource, ICustomQueryInterface
+public abstract partial class D2DEffect : Windows.Graphics.Effects.IGraphicsEffect, Windows.Graphics.Effects.IGraphicsEffectSource, ICustomQueryInterface
 {
     public string Name { get => _name; set => _name = value ?? ""; }
     private string _name = "";
@@ -41,8 +40,7 @@ public abstract class D2DEffect : Windows.Graphics.Effects.IGraphicsEffect, Wind
 
 /// <summary>Stock <c>GaussianBlur</c> (Effect.GaussianBlur, 1FEB6D69-…): StandardDeviation (float) + Optimization (0 speed /1 balanced /2 quality) + BorderMode (0 soft/1 hard); animatable BlurAmount = 0.</summary>
 [WinRTRuntimeClassName("Windows.Graphics.Effects.IGraphicsEffect")]
-[WinRTExposedType(typeof(Taltenor_Media_Rendering_Effects_ColorMatrixEffectWinRTTypeDetails))]
-public sealed class GaussianBlurEffect : D2DEffect
+public sealed partial class GaussianBlurEffect : D2DEffect
 {
     public required Windows.Graphics.Effects.IGraphicsEffectSource Source { get; set; }
     public float StandardDeviation { get; set; } = 3f;
@@ -60,8 +58,7 @@ public sealed class GaussianBlurEffect : D2DEffect
 
 /// <summary>Stock <c>ColorMatrix</c> (Effect.ColorMatrix, 921F03D6-…): a 5×4 row-major float matrix + AlphaMode (0 Premultiplied/1 Straight) + ClampOutput BOOL.</summary>
 [WinRTRuntimeClassName("Windows.Graphics.Effects.IGraphicsEffect")]
-[WinRTExposedType(typeof(Taltenor_Media_Rendering_Effects_ColorMatrixEffectWinRTTypeDetails))]
-public sealed class ColorMatrixEffect : D2DEffect
+public sealed partial class ColorMatrixEffect : D2DEffect
 {
     public required Windows.Graphics.Effects.IGraphicsEffectSource Source { get; set; }
     public float[] Matrix { get; set; } = // identity
@@ -82,8 +79,7 @@ public sealed class ColorMatrixEffect : D2DEffect
 
 /// <summary>Stock <c>Border</c> (Effect.Border, 2A2D49C0-…): EdgeModeX/EdgeModeY (0 Clamp/1 Wrap/2 Mirror).</summary>
 [WinRTRuntimeClassName("Windows.Graphics.Effects.IGraphicsEffect")]
-[WinRTExposedType(typeof(Taltenor_Media_Rendering_Effects_ColorMatrixEffectWinRTTypeDetails))]
-public sealed class BorderEffect : D2DEffect
+public sealed partial class BorderEffect : D2DEffect
 {
     public required Windows.Graphics.Effects.IGraphicsEffectSource Source { get; set; }
     public uint EdgeModeX { get; set; } = 0;

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Taltenor.Media.Interop;
 using WinRT;
-using WinRT.Taltenor_MediaVtableClasses;
 
 namespace Taltenor.Media.Rendering.Effects;
 
@@ -11,8 +10,7 @@ namespace Taltenor.Media.Rendering.Effects;
 /// <b>never cached or shared</b>.
 /// </summary>
 [WinRTRuntimeClassName("Windows.Graphics.IGeometrySource2D")]
-[WinRTExposedType(typeof(Taltenor_Media_Rendering_Effects_D2DGeometrySourceWinRTTypeDetails))]
-internal sealed class D2DGeometrySource : Windows.Graphics.IGeometrySource2D, ICustomQueryInterface
+internal sealed partial class D2DGeometrySource : Windows.Graphics.IGeometrySource2D, ICustomQueryInterface
 {
     /// <summary>The IID of <c>IGeometrySource2DInterop</c>: 0657AF73-53FD-47CF-84FF-C8492D2A80A3.</summary>
     internal static readonly Guid IidInterop = new("0657AF73-53FD-47CF-84FF-C8492D2A80A3");

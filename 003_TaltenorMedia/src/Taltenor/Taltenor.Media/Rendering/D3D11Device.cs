@@ -8,7 +8,7 @@ namespace Taltenor.Media.Rendering;
 /// A hardware D3D11 device on its immediate context, with BGRA support, as the compositor API
 /// consumes it.
 /// </summary>
-internal sealed unsafe class D3D11Device : IDisposable
+internal sealed unsafe partial class D3D11Device : IDisposable
 {
     const uint CreateBgraSupport = 0x20;
     const int DriverTypeHardware = 1;
