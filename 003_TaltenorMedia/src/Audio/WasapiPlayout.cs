@@ -279,7 +279,7 @@ public sealed class WasapiPlayout : IAudioPlayout, IDisposable
         {
             bool atHand = AudioEndpoints.Shared.Outputs().Any(endpoint =>
                 string.Equals(endpoint.Id, chosen, StringComparison.OrdinalIgnoreCase));
-            if (_recovery.Decide(atHand) == AudioStreamRecovery.Decision.Retry)
+            if (_recovery.Decide(atHand) == AudioStreamRecovery.Decision.ReopenChosen)
             {
                 Thread.Sleep(AudioStreamRecovery.SettleDelay);
                 lock (_lock)

@@ -20,7 +20,7 @@ public sealed class MediaDevices : ICaptureDevices, IDeviceQuery
 		_playout = new(() =>
 		{
 			var playout = new WasapiPlayout(_log);
-			playout.DeviceLost += id => DeviceLost?.Invoke(DeviceKind.Output, id);
+			playout.DeviceLost += id => DeviceLost?.Invoke(DeviceKind.Speaker, id);
 			return playout;
 		});
 	} // ctor
@@ -52,7 +52,7 @@ public sealed class MediaDevices : ICaptureDevices, IDeviceQuery
 	public IAudioCaptureSource OpenMicrophone (AudioDevice device)
 	{
 		var microphone = new WasapiMicrophone(device?.DeviceId, _log);
-		microphone.DeviceLost += id => DeviceLost?.Invoke(DeviceKind.Input, id);
+		microphone.DeviceLost += id => DeviceLost?.Invoke(DeviceKind.Microphone, id);
 		lock (OpenedMicrophones) OpenedMicrophones.Add(microphone);
 		return microphone;
 	} // OpenMicrophone
@@ -66,7 +66,7 @@ public sealed class MediaDevices : ICaptureDevices, IDeviceQuery
 	public IVideoCaptureSource OpenCamera (CameraCaptureOptions options)
 	{
 		var camera = new CameraCapture(options, _log);
-		camera.Lost += id => DeviceLost?.Invoke(DeviceKind.Cam, id ?? "");
+		camera.Lost += id => DeviceLost?.Invoke(DeviceKind.Camera, id ?? "");
 		lock (OpenedCameras) OpenedCameras.Add(camera);
 		return camera;
 	} // OpenCamera

@@ -10,7 +10,7 @@ namespace Taltenor.Media.Screen;
 /// be handed, on the GPU: the frame as it arrived copied on to a texture of screen size (the aspect kept, the margin black), read back
 /// as the three planes of a 4:2:0 picture.
 /// </summary>
-internal sealed class ScreenFramePipeline : IDisposable
+internal sealed partial class ScreenFramePipeline : IDisposable
 {
     private const uint FormatFloat4 = 2;   // R32G32B32A32_FLOAT
     private const int ComposeBytes = 64;

@@ -72,7 +72,7 @@ internal sealed class FaceFinder : IDisposable
     /// </summary>
     public void Offer(VideoFrame frame)
     {
-        if (frame.Format is not (VideoFrameFormat.Yuy2 or VideoFrameFormat.Uyvy)) return;
+        if (frame.Format is not (VideoFrameFormat.NV12 or VideoFrameFormat.I420)) return;
 
         bool start;
         lock (_lock)

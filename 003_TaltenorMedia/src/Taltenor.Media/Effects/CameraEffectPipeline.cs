@@ -4,7 +4,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.Effects;
-using Taltenor.Media.Capture;
 using Taltenor.Media.Interop;
 using Taltenor.Media.Rendering;
 using Taltenor.Media.Screen;
@@ -228,7 +227,7 @@ internal sealed partial class CameraEffectPipeline : IDisposable
     /// every other frame stays on the CPU path.
     /// </summary>
     public static bool Accepts(VideoFrame frame) => frame.Width is >= 2 && frame.Height is >= 2 && frame.Width % 2 == 0 && frame.Height % 2 == 0 &&
-        frame.Format is VideoFrameFormat.Abgr or VideoFrameFormat.I420 or VideoFrameFormat.Nv12;
+        frame.Format is VideoFrameFormat.BGRA or VideoFrameFormat.I420 or VideoFrameFormat.NV12;
 
     /// <summary>
     /// Uploads one frame and decodes it, cropped, into the linear texture, and (when given one) writes the person detector's
@@ -245,7 +244,7 @@ internal sealed partial class CameraEffectPipeline : IDisposable
         {
             parameters[0] = (float)(c.Width / w); parameters[1] = parameters[0];
             parameters[2] = (float)(c.X / w); parameters[3] = (float)(c.Y / h);
-            parameters[4] = frame.Format == VideoFrameFormat.Nv12 ? 0 : frame.Format == VideoFrameFormat.I420 ? 1 : 2;
+            parameters[4] = frame.Format == VideoFrameFormat.NV12 ? 0 : frame.Format == VideoFrameFormat.I420 ? 1 : 2;
         });
         Pass(_decode, _linear.Target, w, h, [_plane0.View, _plane1.View, _plane2.View]);
         if (modelInput is null) return;
@@ -322,7 +321,7 @@ internal sealed partial class CameraEffectPipeline : IDisposable
             ReleaseInput();
             switch (frame.Format)
             {
-                case VideoFrameFormat.Nv12:
+                case VideoFrameFormat.NV12:
                     _plane0 = Texture.Create(_d3d, (uint)w, (uint)h, Dxgi.R8Unorm, D3d11.BindShaderResource);
                     _plane1 = Texture.Create(_d3d, (uint)w / 2, (uint)h / 2, Dxgi.R8G8Unorm, D3d11.BindShaderResource);
                     break;
@@ -341,7 +340,7 @@ internal sealed partial class CameraEffectPipeline : IDisposable
         {
             switch (frame.Format)
             {
-                case VideoFrameFormat.Nv12:
+                case VideoFrameFormat.NV12:
                     UpdateSubresource(_plane0.Resource, data, (uint)w);
                     UpdateSubresource(_plane1.Resource, data + w * h, (uint)w);
                     break;

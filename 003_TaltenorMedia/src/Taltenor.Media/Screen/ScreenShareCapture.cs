@@ -7,6 +7,7 @@ using Taltenor.Core.Observation;
 using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
+using App = Taltenor.Core.App;
 
 namespace Taltenor.Media.Screen;
 
@@ -123,7 +124,7 @@ public sealed class ScreenShareCapture : IDisposable
             // A source that goes dark the instant it starts, as a window hidden beside a new
             // screen still does, never gives a frame; publishing it would leave a tile frozen on
             // its first refresh, so refuse it and let the asker try another surface.
-            if (outcome is not FirstFrameGate.Outcome.Arrived)
+            if (outcome is not FirstFrameGate.Outcome.Frame)
             {
                 capture.Stop();
                 _publisher.ReportFailure(ScreenSharePublisher.Words.CouldNotStart.Text(Localization));
@@ -143,7 +144,7 @@ public sealed class ScreenShareCapture : IDisposable
             _counter++;
             var name = ShareName.Make(_counter, new ShareSourceInfo(source.Surface, null));
             var buffer = await _liveKit.CreateBufferTrackAsync(
-                name, TrackSource.ScreenShare, new BufferCaptureOptions(new VideoDimensions(width, height), 30));
+                name, TrackSource.ScreenShareVideo, new BufferCaptureOptions(new VideoDimensions(width, height), 30));
             capture.Sink = buffer.Capture;
 
             var publication = await room.LocalParticipant.PublishAsync(

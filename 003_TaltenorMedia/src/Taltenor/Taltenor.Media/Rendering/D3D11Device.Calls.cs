@@ -179,8 +179,12 @@ internal sealed unsafe partial class D3D11Device
     public void SetVertexConstantBuffer(nint buffer) =>
         ((delegate* unmanaged[Stdcall]<nint, uint, uint, nint*, void>)ComCall.Slot(Context, 7))(Context, 0, 1, &buffer);
 
-    public void SetPixelSampler(nint sampler) =>
-        ((delegate* unmanaged[Stdcall]<nint, uint, uint, nint*, void>)ComCall.Slot(Context, 10))(Context, 0, 1, &sampler);
+    /// <summary>PSSetSamplers from slot 0: one sampler, or several for a shader that reads more.</summary>
+    public void SetPixelSampler(params ReadOnlySpan<nint> samplers)
+    {
+        fixed (nint* list = samplers)
+            ((delegate* unmanaged[Stdcall]<nint, uint, uint, nint*, void>)ComCall.Slot(Context, 10))(Context, 0, (uint)samplers.Length, list);
+    }
 
     public void SetPixelShaderResources(ReadOnlySpan<nint> views)
     {

@@ -6,7 +6,6 @@ using Microsoft.UI.Composition;
 using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Sharing;
-using Taltenor.Core.Telemetry;
 using Taltenor.Media.Interop;
 
 namespace Taltenor.Media.Rendering;

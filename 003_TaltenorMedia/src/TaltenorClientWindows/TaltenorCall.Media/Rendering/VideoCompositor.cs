@@ -67,7 +67,7 @@ public sealed partial class VideoCompositor : IDisposable
     // A bubble for a participant's face, circular, mirrored when the feed is the local camera.
     public VideoBubble CreateBubble(string name, bool mirrored, bool showsPlaceholder = true)
     {
-        var bubble = new VideoBubble(this, name, mirrored, showsPlaceholder, VideoShape.Circle, VideoLayoutMode.FitWithBars, false);
+        var bubble = new VideoBubble(this, name, mirrored, showsPlaceholder, VideoShape.Circle, VideoLayoutMode.Fit, false);
         lock (_bubblesLock)
             _bubbles = [.. _bubbles, bubble];
         return bubble;

@@ -289,7 +289,7 @@ public sealed partial class ScreenCapture : IDisposable
         Sink?.Invoke(frame);
         _sent++;
         Interlocked.Increment(ref _frameCount);
-        _firstFrame.Settle(FirstFrameGate.Outcome.Sent);
+        _firstFrame.Settle(FirstFrameGate.Outcome.Frame);
     }
 
     /// <summary>Moves the surface to fit the window once the size has stopped changing for the settle time.</summary>
@@ -326,7 +326,7 @@ public sealed partial class ScreenCapture : IDisposable
     {
         _log($"screen capture ended by Windows ({sender.DisplayName})");
         HasStopped = true;
-        _firstFrame.Settle(FirstFrameGate.Outcome.StoppedEarly);
+        _firstFrame.Settle(FirstFrameGate.Outcome.Stopped);
         Stopped?.Invoke();
     }
 
@@ -382,7 +382,7 @@ public sealed partial class ScreenCapture : IDisposable
             _d3d = null;
         }
 
-        _firstFrame.Settle(FirstFrameGate.Outcome.StoppedEarly);
+        _firstFrame.Settle(FirstFrameGate.Outcome.Stopped);
     }
 
     public void Dispose() => Stop();

@@ -409,7 +409,7 @@ public sealed partial class CameraCapture : IVideoCaptureSource {
             uint rawStride = 0;
             ComCall.Check(MediaFoundation.GetUInt64(type, MediaFoundation.FrameSize, &size), "MF_MT_FRAME_SIZE");
             var hr = MediaFoundation.GetUInt32(type, MediaFoundation.DefaultStride, &rawStride);
-            var stride = hr >= 0 ? (int)rawStride : format == VideoFrameFormat.Rgb32 ? (int)(size >> 32) * 4 : (int)(size >> 32);
+            var stride = hr >= 0 ? (int)rawStride : format == VideoFrameFormat.BGRA ? (int)(size >> 32) * 4 : (int)(size >> 32);
             return new(format, (int)(size >> 32), (int)(size & 0xFFFFFFFF), stride);
         } finally {
             ComCall.Release(type);
@@ -610,9 +610,9 @@ public sealed partial class CameraCapture : IVideoCaptureSource {
 
     /// The formats the reader is asked to produce, in this order; opening fails when it produces none of them.
     private static readonly (Guid Subtype, VideoFrameFormat Format, string Name)[] Outputs = [
-        (MediaFoundation.Nv12, VideoFrameFormat.Nv12, "NV12"),
+        (MediaFoundation.Nv12, VideoFrameFormat.NV12, "NV12"),
         (MediaFoundation.I420, VideoFrameFormat.I420, "I420"),
-        (MediaFoundation.Rgb32, VideoFrameFormat.Rgb32, "RGB32"),
+        (MediaFoundation.Rgb32, VideoFrameFormat.BGRA, "RGB32"),
     ];
 
     private readonly record struct Output(VideoFrameFormat Format, int Width, int Height, int DefaultStride);
