@@ -35,6 +35,13 @@ public sealed class KeychainFailure(int unexpectedStatus)
     /// </summary>
     public int UnexpectedStatus { get; } = unexpectedStatus;
 
+    /// <summary>What the platform said about the failure, where it said anything.</summary>
+    public string? Detail { get; }
+
+    public KeychainFailure(int unexpectedStatus, string detail) : this(unexpectedStatus) => Detail = detail;
+
+    public override string Message => Detail is null ? base.Message : base.Message + ": " + Detail;
+
     // Structural equality on the one field that defines this failure, so tests compare exceptions by value rather
     // than by whether two of them happen to be the same reference.
     public bool Equals(KeychainFailure? other) => other is not null && other.UnexpectedStatus == this.UnexpectedStatus;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Taltenor.Core.Bridge;
 using Taltenor.Core.Diagnostics;
 using Taltenor.Core.Devices;
 using Taltenor.Core.APIClient;
@@ -11,9 +10,7 @@ using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.Drawing;
 using Taltenor.Core.Observation;
 using Taltenor.Core.Presence;
-using Taltenor.Core.Signaling;
 using Taltenor.Core.Settings;
-using Taltenor.Core.Services;
 using System.Text.Json.Nodes;
 
 namespace Taltenor.Core.CallKitCore;

@@ -37,18 +37,19 @@ public sealed class APIClient
             UriKind.Absolute, out var url) ? url : null;
 
     public async Task<T> Send<T>(string method, string path, object? body = null, string? bearer = null,
-        IReadOnlyDictionary<string, string>? headers = null)
+        IReadOnlyDictionary<string, string>? headers = null, CancellationToken cancellationToken = default)
     {
-        var data = await SendReturningData(method, path, body, bearer, headers);
+        var data = await SendReturningData(method, path, body, bearer, headers, cancellationToken);
         if (data.Length == 0 && typeof(T) == typeof(EmptyResponse)) return (T)(object)new EmptyResponse();
         return WireJson.Decode<T>(data, JsonDecoder);
     }
 
+    /// <summary>A body already encoded as bytes is sent as it is; any other is encoded as JSON.</summary>
     public Task<byte[]> SendReturningData(string method, string path, object? body = null, string? bearer = null,
-        IReadOnlyDictionary<string, string>? headers = null)
+        IReadOnlyDictionary<string, string>? headers = null, CancellationToken cancellationToken = default)
     {
-        var json = body is null ? null : WireJson.Encode(body, JsonDecoder);
-        return ExchangeAsync(method, path, () => Content(json, "application/json", null), bearer, headers, default);
+        var json = body switch { null => null, byte[] raw => raw, _ => WireJson.Encode(body, JsonDecoder) };
+        return ExchangeAsync(method, path, () => Content(json, "application/json", null), bearer, headers, cancellationToken);
     }
 
     /// <summary>A POST whose body is already encoded (multipart), reporting bytes as they go out.</summary>

@@ -12,6 +12,12 @@ public sealed partial class RefreshFailure : Exception, IEquatable<RefreshFailur
     public FailureKind Kind { get; }
     public int? Status { get; }
 
+    private RefreshFailure(FailureKind kind, int? status) : base($"Token refresh failed: {kind}{(status is { } s ? $" ({s})" : "")}")
+    {
+        Kind = kind;
+        Status = status;
+    }
+
     public static RefreshFailure NoRefreshToken => new(FailureKind.NoRefreshToken, null);
     public static RefreshFailure Rejected(int status) => new(FailureKind.Rejected, status);
     public static RefreshFailure Transient => new(FailureKind.Transient, null);

@@ -1,0 +1,28 @@
+namespace Taltenor.Core.APIClient;
+
+/// <summary>What a call asks the server while it rejoins after a drop.</summary>
+public static class RejoinAPI
+{
+    /// <summary>
+    /// Whether the room the call was in still stands (GET /rooms/:id, the
+    /// LiveKit room being named by the room's ID). Only a definite refusal
+    /// says no: an answer that cannot be had leaves the reconnect to try.
+    /// </summary>
+    public static async Task<bool> ConfirmRoomAsync(this WorkspacesAPI api, string roomName)
+    {
+        try
+        {
+            await api.RoomAsync(roomName);
+            return true;
+        }
+        catch (APIError e) when (e.Status is 403 or 404) { return false; }
+        catch (Exception e) when (APIError.IsTransportFailure(e)) { return true; }
+    }
+
+    /// <summary>
+    /// The screen shares the server still lets this person publish after a
+    /// reconnect (GET /me/publishing-tickets, a plain array of share IDs).
+    /// </summary>
+    public static async Task<ValueList<string>> PublishingTicketsAsync(this WorkspacesAPI api) =>
+        await api.Api.Send<ValueList<string>>("GET", "/me/publishing-tickets", null, await api.AccessToken());
+}
