@@ -1,5 +1,5 @@
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using static Taltenor.Core.DesignSystem.Tokens.Colors;
 using static Taltenor.Core.DesignSystem.Web;
 
@@ -32,7 +32,7 @@ public static class RecordingIslandStyle
     /// CSS island background: /* Island on dark/Quiet: dark fill, ivory text */
     /// .island-surface { background: var(--color-surface-solid); color:
     /// var(--color-text); } — the floating panel's warm dark ground.
-    public static TaltenorColor IslandFill => Island.Fill.OnLight(Light.Bg);
+    public static TaltenorColor IslandFill => Tokens.Colors.Island.Fill.OnLight(Light.Bg);
 
     /// CSS island border: none at any theme (body.recording-island only). The
     /// retired ring is kept as the light-ground page colour for the recording
@@ -44,7 +44,7 @@ public static class RecordingIslandStyle
     /// the island or the dark surface, 14% over the light page.
     public static TaltenorColor ChipFill(RecordingSummaryVariant variant)
     {
-        var surface = variant == RecordingSummaryVariant.Floating ? Island.Fill : Surface.DarkValue;
+        var surface = variant == RecordingSummaryVariant.Floating ? Tokens.Colors.Island.Fill : Surface.DarkValue;
         return new TaltenorColor(Mix(Recording, 0.22, surface), Mix(Recording, 0.14, Light.Bg));
     }
 

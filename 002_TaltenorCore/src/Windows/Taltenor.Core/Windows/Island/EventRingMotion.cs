@@ -1,7 +1,7 @@
 namespace Taltenor.Core.Windows.Island;
 
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 
 /// <summary>徽章循环动效的进度和增长曲线。</summary>
 public static class EventRingMotion {

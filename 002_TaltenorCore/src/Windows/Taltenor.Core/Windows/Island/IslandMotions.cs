@@ -2,7 +2,7 @@ namespace Taltenor.Core.Windows.Island;
 
 using System.Linq;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 
 public static class IslandMotions {
     public static IslandMotion Classify(IReadOnlyList<string> previous, IReadOnlyList<string> next, bool wasOpen, bool isOpen) {
