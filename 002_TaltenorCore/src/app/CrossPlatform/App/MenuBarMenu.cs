@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Taltenor.Core.APIClient;
-using Taltenor.Core.APIClient.AuthSession;
+using static Taltenor.Core.APIClient.AuthSession;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Devices;
