@@ -1,5 +1,6 @@
 // Stands in for LiveKit's SDK and server: the FFI protocol messages (LiveKit.Proto) that our
 // wrapper reads, as plain classes. Only the members 004_LiveKitLibrary uses.
+#nullable disable
 using Google.Protobuf.Collections;
 
 namespace LiveKit.Proto;
@@ -68,12 +69,12 @@ public sealed class ParticipantInfo
 
 public sealed class OwnedParticipant
 {
-    public ParticipantInfo? Info { get; set; }
+    public ParticipantInfo Info { get; set; }
 }
 
 public sealed class ParticipantConnected
 {
-    public OwnedParticipant? Info { get; set; }
+    public OwnedParticipant Info { get; set; }
 }
 
 public sealed class ParticipantsUpdated
@@ -83,24 +84,24 @@ public sealed class ParticipantsUpdated
 
 public sealed class RoomEvent
 {
-    public ParticipantConnected? ParticipantConnected { get; set; }
-    public ParticipantsUpdated? ParticipantsUpdated { get; set; }
+    public ParticipantConnected ParticipantConnected { get; set; }
+    public ParticipantsUpdated ParticipantsUpdated { get; set; }
 }
 
 public sealed class ConnectCallback
 {
-    public Types.Result? Result { get; set; }
+    public Types.Result Result { get; set; }
 
     public static class Types
     {
         public sealed class ParticipantWithTracks
         {
-            public OwnedParticipant? Participant { get; set; }
+            public OwnedParticipant Participant { get; set; }
         }
 
         public sealed class Result
         {
-            public OwnedParticipant? LocalParticipant { get; set; }
+            public OwnedParticipant LocalParticipant { get; set; }
             public RepeatedField<ParticipantWithTracks> Participants { get; } = new();
         }
     }
@@ -109,17 +110,17 @@ public sealed class ConnectCallback
 /// <summary>An event of the native core; one message of the oneof is set.</summary>
 public sealed class FfiEvent
 {
-    private object? _message;
+    private object _message;
 
     public MessageOneofCase MessageCase { get; private set; }
 
-    public RoomEvent? RoomEvent
+    public RoomEvent RoomEvent
     {
         get => _message as RoomEvent;
         set { _message = value; MessageCase = value is null ? MessageOneofCase.None : MessageOneofCase.RoomEvent; }
     }
 
-    public ConnectCallback? Connect
+    public ConnectCallback Connect
     {
         get => _message as ConnectCallback;
         set { _message = value; MessageCase = value is null ? MessageOneofCase.None : MessageOneofCase.Connect; }
@@ -142,26 +143,26 @@ public sealed class VideoSourceResolution
 public sealed class NewVideoSourceRequest
 {
     public VideoSourceType Type { get; set; }
-    public VideoSourceResolution? Resolution { get; set; }
+    public VideoSourceResolution Resolution { get; set; }
     public bool IsScreencast { get; set; }
 }
 
 public sealed class OwnedVideoSource
 {
-    public FfiOwnedHandle? Handle { get; set; }
+    public FfiOwnedHandle Handle { get; set; }
 }
 
 public sealed class NewVideoSourceResponse
 {
-    public OwnedVideoSource? Source { get; set; }
+    public OwnedVideoSource Source { get; set; }
 }
 
 public sealed class FfiRequest
 {
-    public NewVideoSourceRequest? NewVideoSource { get; set; }
+    public NewVideoSourceRequest NewVideoSource { get; set; }
 }
 
 public sealed class FfiResponse
 {
-    public NewVideoSourceResponse? NewVideoSource { get; set; }
+    public NewVideoSourceResponse NewVideoSource { get; set; }
 }

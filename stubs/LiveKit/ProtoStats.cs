@@ -1,21 +1,22 @@
 // Stands in for LiveKit's SDK and server: the WebRTC statistics messages (LiveKit.Proto) that
 // Room.GetRtcStatsAsync returns. Only the members 004_LiveKitLibrary reads.
+#nullable disable
 namespace LiveKit.Proto;
 
 /// <summary>One statistics entry; one of the kinds is set.</summary>
 public sealed class RtcStats
 {
-    private object? _stats;
+    private object _stats;
 
     public StatsOneofCase StatsCase { get; private set; }
 
-    public Types.Codec? Codec { get => _stats as Types.Codec; set => Set(value, StatsOneofCase.Codec); }
-    public Types.InboundRtp? InboundRtp { get => _stats as Types.InboundRtp; set => Set(value, StatsOneofCase.InboundRtp); }
-    public Types.OutboundRtp? OutboundRtp { get => _stats as Types.OutboundRtp; set => Set(value, StatsOneofCase.OutboundRtp); }
-    public Types.RemoteInboundRtp? RemoteInboundRtp { get => _stats as Types.RemoteInboundRtp; set => Set(value, StatsOneofCase.RemoteInboundRtp); }
-    public Types.CandidatePair? CandidatePair { get => _stats as Types.CandidatePair; set => Set(value, StatsOneofCase.CandidatePair); }
+    public Types.Codec Codec { get => _stats as Types.Codec; set => Set(value, StatsOneofCase.Codec); }
+    public Types.InboundRtp InboundRtp { get => _stats as Types.InboundRtp; set => Set(value, StatsOneofCase.InboundRtp); }
+    public Types.OutboundRtp OutboundRtp { get => _stats as Types.OutboundRtp; set => Set(value, StatsOneofCase.OutboundRtp); }
+    public Types.RemoteInboundRtp RemoteInboundRtp { get => _stats as Types.RemoteInboundRtp; set => Set(value, StatsOneofCase.RemoteInboundRtp); }
+    public Types.CandidatePair CandidatePair { get => _stats as Types.CandidatePair; set => Set(value, StatsOneofCase.CandidatePair); }
 
-    private void Set(object? value, StatsOneofCase kind)
+    private void Set(object value, StatsOneofCase kind)
     {
         _stats = value;
         StatsCase = value is null ? StatsOneofCase.None : kind;
@@ -27,37 +28,37 @@ public sealed class RtcStats
     {
         public sealed class Codec
         {
-            public RtcStatsData? Rtc { get; set; }
-            public CodecStats? Codec_ { get; set; }
+            public RtcStatsData Rtc { get; set; }
+            public CodecStats Codec_ { get; set; }
         }
 
         public sealed class InboundRtp
         {
-            public RtcStatsData? Rtc { get; set; }
-            public RtpStreamStats? Stream { get; set; }
-            public InboundRtpStreamStats? Inbound { get; set; }
+            public RtcStatsData Rtc { get; set; }
+            public RtpStreamStats Stream { get; set; }
+            public InboundRtpStreamStats Inbound { get; set; }
         }
 
         public sealed class OutboundRtp
         {
-            public RtcStatsData? Rtc { get; set; }
-            public RtpStreamStats? Stream { get; set; }
-            public SentRtpStreamStats? Sent { get; set; }
-            public OutboundRtpStreamStats? Outbound { get; set; }
+            public RtcStatsData Rtc { get; set; }
+            public RtpStreamStats Stream { get; set; }
+            public SentRtpStreamStats Sent { get; set; }
+            public OutboundRtpStreamStats Outbound { get; set; }
         }
 
         public sealed class RemoteInboundRtp
         {
-            public RtcStatsData? Rtc { get; set; }
-            public RtpStreamStats? Stream { get; set; }
-            public ReceivedRtpStreamStats? Received { get; set; }
-            public RemoteInboundRtpStreamStats? RemoteInbound { get; set; }
+            public RtcStatsData Rtc { get; set; }
+            public RtpStreamStats Stream { get; set; }
+            public ReceivedRtpStreamStats Received { get; set; }
+            public RemoteInboundRtpStreamStats RemoteInbound { get; set; }
         }
 
         public sealed class CandidatePair
         {
-            public RtcStatsData? Rtc { get; set; }
-            public CandidatePairStats? CandidatePair_ { get; set; }
+            public RtcStatsData Rtc { get; set; }
+            public CandidatePairStats CandidatePair_ { get; set; }
         }
     }
 }

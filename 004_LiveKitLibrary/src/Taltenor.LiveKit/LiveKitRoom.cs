@@ -12,6 +12,8 @@ using ParticipantState = Taltenor.Core.CallKitCore.LiveKit.ParticipantState;
 using ProtoConnectionState = LiveKit.Proto.ConnectionState;
 using Participant = LiveKit.Rtc.Participant;
 using Track = LiveKit.Rtc.Track;
+using RoomOptions = Taltenor.Core.CallKitCore.LiveKit.RoomOptions;
+using App = Taltenor.Core.App;
 
 namespace Taltenor.LiveKit;
 
@@ -412,7 +414,7 @@ public sealed class LiveKitRoom : ILiveKitRoom
   private void OnParticipantActive(object? sender, global::LiveKit.Rtc.RemoteParticipant participant)
   {
     var wrapped = Wrap(participant);
-    Raise(roomDelegate => roomDelegate.ParticipantDidUpdateState(wrapped, ParticipantState.Connected));
+    Raise(roomDelegate => roomDelegate.ParticipantDidUpdateState(wrapped, ParticipantState.Active));
   }
 
   private void OnActiveSpeakersChanged(object? sender, ActiveSpeakersChangedEventArgs e)

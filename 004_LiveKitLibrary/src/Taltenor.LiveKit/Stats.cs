@@ -227,7 +227,7 @@ public static class VideoStats
 							p.Stream.Ssrc,
 							PacketsLost: p.Received?.PacketsLost ?? 0,
 							FractionLost: p.RemoteInbound?.FractionLost ?? 0,
-							RoundTripTime: p.RemoteInbound?.RoundTripTime ?? 0));
+							RoundTripTimeSeconds: p.RemoteInbound?.RoundTripTime ?? 0));
 
 						break;
 					}
@@ -239,9 +239,9 @@ public static class VideoStats
 			: new(
 				AvailableOutgoingBitrate:
 					pair?.AvailableOutgoingBitrate ?? 0,
-				RoundTripTime:
+				CurrentRoundTripTimeSeconds:
 					pair?.CurrentRoundTripTime ?? 0,
-				RemotesReceived: reports);
+				Remote: reports);
 	}
 
 	internal static IEnumerable<ReceivedVideoStream> Received(

@@ -36,7 +36,7 @@ public static class PublishSettings
 
     /// <summary>The options for either video source.</summary>
     public static global::LiveKit.Rtc.TrackPublishOptions Video(VideoPublishOptions options, TrackSource source) =>
-        source == TrackSource.ScreenShare ? ScreenShare(options) : Camera(options);
+        source == TrackSource.ScreenShareVideo ? ScreenShare(options) : Camera(options);
 
     public static global::LiveKit.Rtc.TrackPublishOptions Microphone(AudioPublishOptions options) => new()
     {
@@ -56,7 +56,7 @@ public static class PublishSettings
     public static IReadOnlyList<string> NotCarried(VideoPublishOptions options, TrackSource source)
     {
         var notCarried = new List<string>();
-        if (source == TrackSource.ScreenShare)
+        if (source == TrackSource.ScreenShareVideo)
         {
             if (options.ScreenShareSimulcastLayers is { Count: > 0 }) notCarried.Add("screenShareSimulcastLayers");
         }
@@ -90,7 +90,7 @@ public static class PublishSettings
         global::LiveKit.Proto.DisconnectReason.DuplicateIdentity => DisconnectReason.DuplicateIdentity,
         global::LiveKit.Proto.DisconnectReason.ParticipantRemoved => DisconnectReason.ParticipantRemoved,
         global::LiveKit.Proto.DisconnectReason.RoomDeleted => DisconnectReason.RoomDeleted,
-        _ => DisconnectReason.ServerShutdown,
+        _ => DisconnectReason.Other,
     };
 
     public static ConnectionState State(global::LiveKit.Proto.ConnectionState state) => state switch
@@ -113,7 +113,7 @@ public static class PublishSettings
     {
         global::LiveKit.Proto.TrackSource.SourceCamera => TrackSource.Camera,
         global::LiveKit.Proto.TrackSource.SourceMicrophone => TrackSource.Microphone,
-        global::LiveKit.Proto.TrackSource.SourceScreenshare => TrackSource.ScreenShare,
+        global::LiveKit.Proto.TrackSource.SourceScreenshare => TrackSource.ScreenShareVideo,
         global::LiveKit.Proto.TrackSource.SourceScreenshareAudio => TrackSource.ScreenShareAudio,
         _ => TrackSource.Unknown,
     };
@@ -121,9 +121,9 @@ public static class PublishSettings
     public static global::LiveKit.Proto.VideoBufferType Buffer(VideoFrameFormat format) => format switch
     {
         VideoFrameFormat.I420 => global::LiveKit.Proto.VideoBufferType.I420,
-        VideoFrameFormat.Nv12 => global::LiveKit.Proto.VideoBufferType.Nv12,
-        VideoFrameFormat.Argb => global::LiveKit.Proto.VideoBufferType.Bgra,
-        VideoFrameFormat.Rgba => global::LiveKit.Proto.VideoBufferType.Rgba,
+        VideoFrameFormat.NV12 => global::LiveKit.Proto.VideoBufferType.Nv12,
+        VideoFrameFormat.BGRA => global::LiveKit.Proto.VideoBufferType.Bgra,
+        VideoFrameFormat.RGBA => global::LiveKit.Proto.VideoBufferType.Rgba,
         _ => throw new ArgumentOutOfRangeException(nameof(format)),
     };
 
@@ -138,11 +138,11 @@ public static class PublishSettings
     private static global::LiveKit.Proto.VideoCodec? Codec(VideoCodec? codec) => codec switch
     {
         null => null,
-        VideoCodec.Vp8 => global::LiveKit.Proto.VideoCodec.Vp8,
+        VideoCodec.VP8 => global::LiveKit.Proto.VideoCodec.Vp8,
         VideoCodec.H264 => global::LiveKit.Proto.VideoCodec.H264,
-        VideoCodec.Av1 => global::LiveKit.Proto.VideoCodec.Av1,
+        VideoCodec.AV1 => global::LiveKit.Proto.VideoCodec.Av1,
         VideoCodec.H265 => global::LiveKit.Proto.VideoCodec.H265,
-        VideoCodec.Vp9 => global::LiveKit.Proto.VideoCodec.Vp9,
+        VideoCodec.VP9 => global::LiveKit.Proto.VideoCodec.Vp9,
         _ => throw new ArgumentOutOfRangeException(nameof(codec)),
     };
 
