@@ -6,8 +6,10 @@
 //   header: {"alg":"none","typ":"JWT"}
 //   claims: {"room":"<room name>","sub":"<identity>","name":"<display name>","metadata":"<string>",
 //            "attributes":{"<key>":"<value>",...}}
-// "room" and "sub" are required; the others default to "" and none. The URL given with the token
-// is not dialled: any non-empty URL reaches these rooms.
+// "room" and "sub" are required; the others default to "" and none. A signed token of LiveKit's own
+// shape (room in "video":{"room":...}, as the Taltenor server stand-in mints) is read the same way;
+// its signature is not checked (this stand-in holds no API secret), its "exp" (seconds) is. The URL
+// given with the token is not dialled: any non-empty URL reaches these rooms.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -96,9 +98,11 @@ public static class LiveKitServer
         try
         {
             var claims = JsonNode.Parse(Convert.FromBase64String(Base64(parts[1]))) as JsonObject;
-            var room = claims?["room"]?.GetValue<string>();
+            var room = (claims?["room"] ?? claims?["video"]?["room"])?.GetValue<string>();
             var identity = claims?["sub"]?.GetValue<string>();
-            if (string.IsNullOrEmpty(room) || string.IsNullOrEmpty(identity))
+            var expires = claims?["exp"]?.GetValue<long>();
+            if (string.IsNullOrEmpty(room) || string.IsNullOrEmpty(identity)
+                || expires < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                 return null;
             var attributes = (claims!["attributes"] as JsonObject)?
                 .ToDictionary(pair => pair.Key, pair => pair.Value?.GetValue<string>() ?? "") ?? new Dictionary<string, string>();
