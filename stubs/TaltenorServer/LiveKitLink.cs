@@ -1,60 +1,32 @@
 // Stands in for the Taltenor server: its side of LiveKit (join tokens, room metadata, participant attributes,
-// server data messages). Every write the real server makes into LiveKit goes through this one class.
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json.Nodes;
+// server data messages). Every write the real server makes into LiveKit goes through this one class, which hands
+// it to the LiveKit stand-in (stubs/LiveKit); its rooms live in this process.
+using LiveKit.Server;
 
 namespace Taltenor.StandIn.Server;
 
-public class LiveKitLink(string url = "ws://127.0.0.1:7880", string apiKey = "taltenor-standin", byte[]? apiSecret = null)
+public class LiveKitLink
 {
-    private readonly Jwt _signer = new(apiSecret ?? RandomNumberGenerator.GetBytes(32));
-    private readonly ConcurrentDictionary<string, string> _metadata = new();
-    private readonly ConcurrentDictionary<(string Room, string Identity), ConcurrentDictionary<string, string>> _attributes = new();
-    private readonly ConcurrentDictionary<string, ConcurrentDictionary<string, bool>> _participants = new();
+    /// <summary>The LiveKit URL a grant carries: the stand-in's rooms answer any URL, this one names this host.</summary>
+    public virtual string Url(HttpContext c) => $"ws://{c.Request.Host}/livekit";
 
-    public string Url { get; } = url;
+    public virtual string Token(string roomName, string identity, string name, string? participantMetadata,
+        IReadOnlyDictionary<string, string> attributes) =>
+        LiveKitServer.MintToken(roomName, identity, name, participantMetadata, attributes);
 
-    /// <summary>A LiveKit access token: the API key as issuer, the identity as subject, a join grant for the room.</summary>
-    public virtual string Token(string roomName, string identity, string name, string? participantMetadata, TimeSpan lifetime)
-    {
-        var now = DateTimeOffset.UtcNow;
-        return _signer.Sign(Wire.Obj(
-            ("iss", apiKey), ("sub", identity), ("name", name), ("metadata", participantMetadata),
-            ("nbf", now.ToUnixTimeSeconds()), ("exp", (now + lifetime).ToUnixTimeSeconds()),
-            ("video", new JsonObject
-            {
-                ["room"] = roomName, ["roomJoin"] = true, ["canPublish"] = true, ["canSubscribe"] = true, ["canPublishData"] = true,
-            })));
-    }
+    public virtual void SetRoomMetadata(string roomName, string metadata) => LiveKitServer.SetRoomMetadata(roomName, metadata);
 
-    public virtual void SetRoomMetadata(string roomName, string metadata) => _metadata[roomName] = metadata;
+    public virtual string? RoomMetadata(string roomName) => LiveKitServer.RoomMetadata(roomName);
 
-    public virtual string? RoomMetadata(string roomName) => _metadata.GetValueOrDefault(roomName);
-
-    public virtual void SetParticipantAttribute(string roomName, string identity, string key, string? value)
-    {
-        var attributes = _attributes.GetOrAdd((roomName, identity), _ => new());
-        if (value is null) attributes.TryRemove(key, out _);
-        else attributes[key] = value;
-    }
-
-    public virtual string? ParticipantAttribute(string roomName, string identity, string key) =>
-        _attributes.TryGetValue((roomName, identity), out var a) ? a.GetValueOrDefault(key) : null;
+    /// <summary>Sets or (with null) clears one attribute of a participant in the room.</summary>
+    public virtual void SetParticipantAttribute(string roomName, string identity, string key, string? value) =>
+        LiveKitServer.SetParticipantAttributes(roomName, identity, new Dictionary<string, string> { [key] = value ?? "" });
 
     /// <summary>Data the server publishes to the room, from no participant.</summary>
-    public virtual void SendData(string roomName, string topic, byte[] payload) =>
-        Sent.Enqueue((roomName, topic, Encoding.UTF8.GetString(payload)));
+    public virtual void SendData(string roomName, string topic, byte[] payload) => LiveKitServer.SendData(roomName, payload, topic);
 
-    public ConcurrentQueue<(string Room, string Topic, string Payload)> Sent { get; } = new();
+    /// <summary>Who is connected to the LiveKit room now.</summary>
+    public virtual IReadOnlyCollection<string> Participants(string roomName) => LiveKitServer.Participants(roomName);
 
-    /// <summary>Who is connected to the room (the LiveKit side's view; empty without a LiveKit server).</summary>
-    public virtual IReadOnlyCollection<string> Participants(string roomName) =>
-        _participants.TryGetValue(roomName, out var p) ? p.Keys.ToArray() : [];
-
-    public virtual void RemoveParticipant(string roomName, string identity)
-    {
-        if (_participants.TryGetValue(roomName, out var p)) p.TryRemove(identity, out _);
-    }
+    public virtual void RemoveParticipant(string roomName, string identity) => LiveKitServer.RemoveParticipant(roomName, identity);
 }

@@ -165,8 +165,9 @@ public sealed partial class StandInServer
                 ("creator", room.CreatedById == actor.User?.Id ? true : null)).ToJsonString();
             var ws = actor.Workspace;
             return Obj(
-                ("token", LiveKit.Token(room.Id, actor.Identity, actor.Name, participantMeta, GrantLifetime)),
-                ("url", LiveKit.Url), ("identity", actor.Identity), ("roomId", room.Id),
+                ("token", LiveKit.Token(room.Id, actor.Identity, actor.Name, participantMeta,
+                    room.MutedForAll.Contains(actor.Identity) ? new Dictionary<string, string> { ["mutedForAll"] = "1" } : [])),
+                ("url", LiveKit.Url(c)), ("identity", actor.Identity), ("roomId", room.Id),
                 ("canRecord", member), ("canLock", member),
                 ("recordingRequiresPlan", member ? Plans.RecordingRequires(ws.Plan) : null),
                 ("autoStartRecording", false), ("chatToken", chatToken), ("displayName", actor.Name),
