@@ -27,4 +27,4 @@ public abstract record FileRefusal
     public sealed record TooLarge(long Limit) : FileRefusal;
 }
 
-public sealed class FileRefusalException : Exception { public FileRefusal Refusal { get; } }
+public sealed class FileRefusalException(FileRefusal refusal) : Exception(refusal.GetType().Name) { public FileRefusal Refusal { get; } = refusal; }
