@@ -78,7 +78,7 @@ public sealed record ParticipantMenuModel
         if (ShowsMuteForAll)
             items.Add(TaltenorMenuItem.Command(l["room.participantMenu.muteForAll"], isEnabled: IsMicrophoneLive, action: actions.MuteForAll));
 
-        items.Add(new TaltenorMenuItem.Toggle(l["room.participantMenu.hideVideo"], IsVideoHidden, true, action: actions.ToggleHiddenVideo));
+        items.Add(new TaltenorMenuItem.Toggle(l["room.participantMenu.hideVideo"], IsVideoHidden, true, null, actions.ToggleHiddenVideo));
 
         if (ShowsRemove)
         {

@@ -67,6 +67,9 @@ namespace Taltenor.Core.CallKitCore
             [JsonStringEnumMemberName("notConnected")] NotConnected,
             [JsonStringEnumMemberName("noAccess")] NoAccess,
             [JsonStringEnumMemberName("seatLimit")] SeatLimit,
+
+            /// <summary>The app's name for <see cref="Ready"/>: nothing left to wait for, the image shows.</summary>
+            Idle = Ready,
         }
     }
 

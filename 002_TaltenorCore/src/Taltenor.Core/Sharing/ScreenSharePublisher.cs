@@ -62,14 +62,13 @@ public sealed class ScreenSharePublisher : ObservableObject
     {
         var encoding = new VideoEncoding(ShareMaxBitrate, ShareMaxFps);
         return new VideoPublishOptions(
-            backupCodec: null,
-            videoSimulcastLayers: null, // single layer: no simulcast
-            simulcast: false,
-            degradationPreference: DegradationPreference.MaintainResolution,
-            videoEncoding: null,
-            screenShareEncoding: encoding,
-            screenShareSimulcastLayers: null,
-            backupScreenShareCodec: null
+            BackupCodec: null,
+            SimulcastLayers: null, // single layer: no simulcast
+            Simulcast: false,
+            DegradationPreference: DegradationPreference.MaintainResolution,
+            Encoding: null,
+            ScreenShareEncoding: encoding,
+            ScreenShareSimulcastLayers: null
         );
     }
     /// <summary>True while the picker is presented.</summary>
@@ -106,7 +105,7 @@ public sealed class ScreenSharePublisher : ObservableObject
     /// Only a screen capture with a known display can be annotated.
     /// </summary>
     public static bool SupportsAnnotations(Capture capture)
-        => capture.Surface == ShareSurface.Screen && capture.DisplayId is not null;
+        => capture.Surface == ShareSurface.Monitor && capture.DisplayId is not null;
 
     /// <summary>
     /// Another share is allowed

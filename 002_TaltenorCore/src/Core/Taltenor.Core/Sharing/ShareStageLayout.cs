@@ -112,10 +112,10 @@ public static class ShareStageLayout
             for (int column = 0; column < rowCount; column++)
             {
                 rects.Add(new CGRect(
-                    x: GridPadding + column * (cellWidth + GridGap),
-                    y: GridPadding + rowIndex * (rowHeight + GridGap),
-                    width: cellWidth,
-                    height: rowHeight));
+                    X: GridPadding + column * (cellWidth + GridGap),
+                    Y: GridPadding + rowIndex * (rowHeight + GridGap),
+                    Width: cellWidth,
+                    Height: rowHeight));
             }
         }
         return rects;
@@ -154,10 +154,10 @@ public static class ShareStageLayout
                 continue;
             }
             rects.Add(new CGRect(
-                x: ThumbnailMargin + thumbnail * spacing,
-                y: thumbnailTop,
-                width: ThumbnailWidth,
-                height: ThumbnailHeight));
+                X: ThumbnailMargin + thumbnail * spacing,
+                Y: thumbnailTop,
+                Width: ThumbnailWidth,
+                Height: ThumbnailHeight));
             thumbnail++;
         }
         return rects;

@@ -53,8 +53,8 @@ public readonly record struct SwiftSpring(double Response, double DampingFractio
     // progress, and the size is kept from going negative under an overshoot.
     public static CGRect Interpolate(CGRect from, CGRect to, double progress) =>
         new(
-            x: from.X + (to.X - from.X) * progress,
-            y: from.Y + (to.Y - from.Y) * progress,
-            width: SwiftMath.Max(0, from.Width + (to.Width - from.Width) * progress),
-            height: SwiftMath.Max(0, from.Height + (to.Height - from.Height) * progress));
+            X: from.X + (to.X - from.X) * progress,
+            Y: from.Y + (to.Y - from.Y) * progress,
+            Width: SwiftMath.Max(0, from.Width + (to.Width - from.Width) * progress),
+            Height: SwiftMath.Max(0, from.Height + (to.Height - from.Height) * progress));
 }

@@ -36,7 +36,7 @@ public sealed class StrokeStore : ObservableObject
     /// even on a burned-in share and survive an overlay.
     /// </summary>
     public void Apply(
-        DrawingPayload payload, string identity, string localIdentity,
+        DrawingPayload payload, string identity, string? localIdentity = null,
         DateTimeOffset? at = null)
     {
         var now = at ?? _time.GetUtcNow();

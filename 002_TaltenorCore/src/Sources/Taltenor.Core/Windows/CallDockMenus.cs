@@ -64,11 +64,11 @@ public static class CallDockMenus
         items.Add(new TaltenorMenuItem.Heading(l["room.controls.shareMoreHeading"]));
         items.Add(TaltenorMenuItem.Command(
             l["room.controls.shareEntireScreen"],
-            enabled: canShareMore,
+            isEnabled: canShareMore,
             action: () => start(SharePickerStart.EntireScreen)));
         items.Add(TaltenorMenuItem.Command(
             l["room.controls.shareWindow"],
-            enabled: canShareMore,
+            isEnabled: canShareMore,
             action: () => start(SharePickerStart.Window)));
         items.Add(new TaltenorMenuItem.Separator());
         items.Add(TaltenorMenuItem.Destructive(l["room.controls.stopAllShares"], action: stopAll));

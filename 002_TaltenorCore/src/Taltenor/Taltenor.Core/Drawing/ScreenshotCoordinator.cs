@@ -53,8 +53,8 @@ public sealed class ScreenshotCoordinator(
         {
             var chat = await ScreenshotFlow.TakeAsync(new ScreenshotSteps(
                 // Our own share is not asked for a sharp copy; its own last frame is the backup.
-                Capture: target.IsOwn ? null : () => RequestSharpCopyAsync(target),
-                BackupCapture: target.IsOwn ? () => OwnFrame(target.ShareId) : target.Backup ?? (() => Task.FromResult<byte[]?>(null)),
+                Sharp: target.IsOwn ? null : () => RequestSharpCopyAsync(target),
+                OwnCopy: target.IsOwn ? () => OwnFrame(target.ShareId) : target.Backup ?? (() => Task.FromResult<byte[]?>(null)),
                 Stage: png => Require(Stage)(png, null),
                 Commit: fileId => Require(Commit)(fileId, target.Body)));
             if (Announce is not null)

@@ -25,6 +25,10 @@ public sealed record Room
 
     [JsonIgnore]
     public Boolean IsInstant => !IsPersistent;
+
+    /// <summary>Pinned to the top of the rooms grid: it has a pin time.</summary>
+    [JsonIgnore]
+    public bool IsPinned => PinnedAt != null;
 }
 
 public sealed record RoomSchedule

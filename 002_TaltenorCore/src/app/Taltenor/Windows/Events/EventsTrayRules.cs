@@ -7,7 +7,7 @@ namespace Taltenor.Core.Windows.Events;
 
 public static class EventsTrayRules
 {
-    public static bool IsAvailable(SharedEventKind kind) => kind is SharedEventKind.Bridge or SharedEventKind.Break;
+    public static bool IsAvailable(SharedEventKind kind) => kind is SharedEventKind.Timer or SharedEventKind.Poll;
 
     public static CGRect AccessibleFrame(CGSize panel, double shift, IEnumerable<Layer> layers)
     {
