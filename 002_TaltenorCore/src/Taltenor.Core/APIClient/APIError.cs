@@ -42,7 +42,7 @@ public sealed class APIError : Exception
     /// <summary>The room's events as the server holds them, sent with `eventBusy`.</summary>
     public LenientJSON? EventsSnapshot { get; init; }
 
-    public sealed record StorageQuota(long UsedBytes, long LimitBytes);
+    public sealed record StorageQuota(long? UsedBytes, long? LimitBytes);
 
     public sealed record RecordingWindow(string? RequiredPlan, DateTimeOffset? WindowEnd);
 
@@ -56,9 +56,7 @@ public sealed class APIError : Exception
             : AppleJsonSerialization.String(root, "error") is { Length: > 0 } error ? error
             : DefaultMessage(status);
         var quota = AppleJsonSerialization.Object(root, "quota") is { } q
-            && AppleJsonSerialization.Double(q, "usedBytes") is { } used
-            && AppleJsonSerialization.Double(q, "limitBytes") is { } limit
-            ? new StorageQuota((long)used, (long)limit)
+            ? new StorageQuota((long?)AppleJsonSerialization.Double(q, "usedBytes"), (long?)AppleJsonSerialization.Double(q, "limitBytes"))
             : null;
         var plan = AppleJsonSerialization.String(root, "requiredPlan");
         var windowEnd = IsoDate.Parse(AppleJsonSerialization.String(root, "windowEnd"));
