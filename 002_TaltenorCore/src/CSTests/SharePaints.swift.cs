@@ -1,7 +1,7 @@
 using Taltenor.Core.Sharing;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.CallKitCore;
-using Taltenor.Core.DesignSystem.Tokens.BubbleGradients;
+using static Taltenor.Core.DesignSystem.Tokens.BubbleGradients;
 namespace Taltenor.Core.Windows;
 
 public static class SharePaints {

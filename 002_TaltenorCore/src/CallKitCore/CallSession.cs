@@ -58,8 +58,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     private bool _isCameraEnabled;
 
     /// <summary>Which inputs the next connect starts with:
-    /// <c>(camera on?, microphone on?)</c>.</summary>
-    private (bool Camera, bool Microphone)? _inputsBeforeDrop;
+    /// <c>(microphone on?, camera on?)</c>.</summary>
+    private (bool Microphone, bool Camera)? _inputsBeforeDrop;
 
     private JoinInputWarmup _joinWarmup = null!;
 
@@ -128,10 +128,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 
     public State CurrentState
     {
-        get => atz;
+        get => _state;
         private set
         {
-            if (SetProperty(ref atz, value))
+            if (SetProperty(ref _state, value))
                 Derived(DependsOnState);
         }
     }
@@ -140,10 +140,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 
     public IReadOnlyList<CallParticipant> Participants
     {
-        get => aua;
+        get => _participants;
         private set
         {
-            aua = value;
+            _participants = value;
             OnPropertyChanged(nameof(Participants));
             Derived(DependsOnParticipants);
         }
@@ -151,10 +151,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 
     public IReadOnlyList<ScreenShare> ScreenShares
     {
-        get => aub;
+        get => _screenShares;
         private set
         {
-            aub = value;
+            _screenShares = value;
             OnPropertyChanged(nameof(ScreenShares));
             Derived(new[] { nameof(FloatingTiles), nameof(PinnedShareIndex), nameof(CallTiles), nameof(ShowsShareStage) });
         }
@@ -182,10 +182,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 
     public ShareViewChoice ShareViewChoice
     {
-        get => auf;
+        get => _shareViewChoice;
         private set
         {
-            if (SetProperty(ref auf, value))
+            if (SetProperty(ref _shareViewChoice, value))
                 Derived(new[] { nameof(ShowsShareStage) });
         }
     }
@@ -193,7 +193,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     public bool ShowsShareStage
         => ShareViewChoice.ShowsStage(ScreenShares.Select(share => share.Id).ToList());
 
-    public IReadOnlySet<string> SoundingShareIds { get => aug; private set => SetProperty(ref aug, value); }
+    public IReadOnlySet<string> SoundingShareIds { get => _soundingShareIds; private set => SetProperty(ref _soundingShareIds, value); }
 
     public LiveKitGrant? Grant
     {
@@ -225,10 +225,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 
     public RecordingConsentState RecordingConsent
     {
-        get => aun;
+        get => _recordingConsent;
         private set
         {
-            if (SetProperty(ref aun, value))
+            if (SetProperty(ref _recordingConsent, value))
                 Derived(new[] { nameof(IsRecordingConsentOpen) });
         }
     }

@@ -1,7 +1,7 @@
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.CallKitCore;
 using System;
 using System.Collections.Generic;

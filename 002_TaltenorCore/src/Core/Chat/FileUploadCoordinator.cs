@@ -193,6 +193,26 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     }
   }
 
+  /// Google files picked for import (spec 33 §6): one row each, with no local file behind it. A
+  /// pick whose size Drive did not report is shown without one until the import settles it.
+  public void EnqueueImport(IReadOnlyList<GooglePick> picks, GoogleImportSource source)
+  {
+    foreach (var pick in picks)
+    {
+      var id = LocalId();
+      Uploads = Uploads.Append(new PendingUpload
+      {
+        Id = id,
+        File = new PreparedFile { Path = NoFile, Name = pick.Name, MimeType = pick.MimeType, SizeBytes = pick.SizeBytes ?? 0 },
+        AuthorIdentity = LocalIdentity ?? "",
+        CreatedAt = _time.GetUtcNow(),
+        State = new PendingUpload.UploadState.Queued(),
+        GoogleImport = new PendingUpload.GoogleImportInfo(pick.Id, source, pick.SizeBytes is not null),
+      }).ToValueList();
+      Start(id);
+    }
+  }
+
   private PreparedFile? TryPrepareImage(string path)
   {
     try { return ChatImagePrep.Prepare(path, _images); }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Taltenor.Core.Bridge;
 using Taltenor.Core.Diagnostics;
 using Taltenor.Core.Devices;
 using Taltenor.Core.APIClient;
@@ -11,9 +10,7 @@ using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.Drawing;
 using Taltenor.Core.Observation;
 using Taltenor.Core.Presence;
-using Taltenor.Core.Signaling;
 using Taltenor.Core.Settings;
-using Taltenor.Core.Services;
 using System.Text.Json.Nodes;
 
 namespace Taltenor.Core.CallKitCore;
@@ -75,6 +72,9 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         private void Refresh() => _session.Hop(_session.Refresh);
     }
 
+    /// <summary>The capture layer's camera choice; the app hands in Taltenor.Media's devices.</summary>
+    public ICameraChoice MediaDevices { get; set; } = DefaultCameraChoice.Instance;
+
     private async Task EnableCameraWithEffectsAsync((bool MicrophoneEnabled, bool CameraEnabled) joinWith)
     {
         if (!joinWith.CameraEnabled)
@@ -87,7 +87,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         await SetCameraWithEffectsAsync(joinWith.CameraEnabled, cameraOptions);
     }
 
-    private async Task PrepareSettingsAsync()
+    private async Task CheckGooglePickerAvailabilityAsync()
     {
         GoogleStatus? status = null;
         try { status = await IntegrationsAPI.GoogleStatusAsync(Api); }

@@ -29,6 +29,11 @@ public static class KnockSchedule
     }
 
     /// <summary>
+    /// The wait after the given attempt before the next one.
+    /// </summary>
+    public static TimeSpan Delay(int afterAttempt) => TimeSpan.FromSeconds(RetryInterval);
+
+    /// <summary>
     /// The time passed before the given attempt.
     /// </summary>
     public static double Elapsed(int beforeAttempt)

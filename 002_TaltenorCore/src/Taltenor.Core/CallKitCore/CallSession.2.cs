@@ -98,7 +98,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
                 var devices = kind == DeviceKind.Microphone
                     ? _liveKit.AudioManager.InputDevices
                     : _liveKit.AudioManager.OutputDevices;
-                var device = devices.FirstOrDefault(candidate => candidate.DeviceId == selected.Id);
+                var device = devices.FirstOrDefault(candidate => candidate.DeviceId == selected.DeviceId);
                 if (device is not null)
                 {
                     set(device);
@@ -197,7 +197,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
             Log.Call($"{WireEnum.RawValue(kind)} failed to open: {firstFailure.Message}");
         }
         Devices.Refresh();
-        switch (DeviceRecovery.RecoveryFor(DeviceSettings.Selection(kind), Devices.Ids(kind), queueChanged: false))
+        switch (DeviceRecovery.RecoveryFor(DeviceSettings.Selection(kind), Devices.Ids(kind), hasRetried: false))
         {
             case DeviceRecovery.Recovery.RetrySameDevice:
                 break;
@@ -262,7 +262,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         var current = _room.ConnectionState == ConnectionState.Disconnected
             ? (IReadOnlyList<IParticipant>)System.Array.Empty<IParticipant>()
             : CallParticipant.Ordered(_room.LocalParticipant, _room.RemoteParticipants);
-        var roster = current.Select((participant, index) => new CallParticipant(participant, Metadata(participant), index == 0)).ToList();
+        var roster = current.Select((participant, index) => Participant(participant, Metadata(participant), index == 0)).ToList();
         if (!CallParticipant.SameRoster(roster, Participants))
         {
             Participants = roster;
@@ -426,7 +426,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         ReadPollVotes();
         var recording = RoomRecordingMetadata.Parse(metadata);
         RecordingStartedAt = recording.StartedAt;
-        IsRecordingAuto = recording.IsAuto;
+        IsRecordingAuto = recording.IsAutoRecording;
         ApplyIsRecording(recording.IsRecording);
         ReadRoster(metadata);
         if (RecordingConsent.Recording != RecordingConsentKey)
@@ -464,7 +464,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         RecordingAnnouncement = new RecordingAnnouncement(
             (RecordingAnnouncement?.Id ?? 0) + 1,
             kind);
-        Sounds.Play(isRecording ? CallSounds.Event.Recording : CallSounds.Event.NotRecording);
+        Sounds.Play(isRecording ? CallSounds.Event.RecordingStarted : CallSounds.Event.RecordingStopped);
     }
 
     /// <summary>
@@ -618,7 +618,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// <summary>
     /// Runs work whose result nothing is waiting on, logging a failure instead of losing it
     /// </summary>
-    private static void Run(Func<Task> body)
+    private static Task Run(Func<Task> body)
     {
         Task task;
         try
@@ -628,19 +628,20 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         catch (Exception failure)
         {
             Log.Call($"task failed: {failure.Message}");
-            return;
+            return Task.CompletedTask;
         }
         if (task.IsCompleted)
         {
             if (task.IsFaulted)
                 Log.Call($"task failed: {task.Exception!.GetBaseException().Message}");
-            return;
+            return task;
         }
         task.ContinueWith(finished => Log.Call($"task failed: {finished.Exception!.GetBaseException().Message}"),
             CancellationToken.None,
             TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled
             | TaskContinuationOptions.ExecuteSynchronously,
             TaskScheduler.Default);
+        return task;
     }
 
     /// <summary>

@@ -7,6 +7,15 @@ namespace Taltenor.Core.CallKitCore;
 
 public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 {
+    private bool avt;
+    private IReadOnlyDictionary<string, int> avu = new Dictionary<string, int>(StringComparer.Ordinal);
+    private bool avv, avw, avx;
+    private double avq;
+    private string? avs;
+    private IReadOnlyDictionary<string, IReadOnlyList<string>> avr = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
+    private RosterEvent? avy;
+    private DateTimeOffset? avz;
+    private double? awa;
     public bool HasReadRoomEvents
     {
         get => avt;
@@ -363,10 +372,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     }
     public IReadOnlyList<RoomEvent> SharedRoomEvents
     {
-        get => avp;
+        get => _roomEvents;
         private set
         {
-            avp = value;
+            _roomEvents = value;
             OnPropertyChanged();
             OnPropertyChanged(nameof(RoomEvents));
             OnPropertyChanged(nameof(IslandEvents));

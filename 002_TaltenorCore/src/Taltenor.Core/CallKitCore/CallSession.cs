@@ -106,14 +106,14 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
 
     public static RoomOptions RoomOptions => new(
         new VideoPublishOptions(
-            codec: VideoCodec.H264,
-            simulcast: true,
-            encoding: PublishDefaults.CameraEncoding,
-            layers: PublishDefaults.CameraSimulcastLayers,
-            degradationPreference: DegradationPreference.Auto),
+            PreferredCodec: VideoCodec.H264,
+            Simulcast: true,
+            Encoding: PublishDefaults.CameraEncoding,
+            SimulcastLayers: PublishDefaults.CameraSimulcastLayers,
+            DegradationPreference: DegradationPreference.Auto),
         new AudioPublishOptions(
-            encoding: AudioEncoding.PresetMusicHighQuality,
-            dtx: true, red: true),
+            Encoding: AudioEncoding.PresetMusicHighQuality,
+            Dtx: true, Red: true),
         true,
         true,
         true);
@@ -483,7 +483,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
 
     bool IsAwaitingAnAnswer(string roomId) {
         var knock = CurrentState as State.Knocking;
-        var awaiting = knock?.Answer is KnockAnswer.Undecided or KnockAnswer.Unanswered;
+        var awaiting = knock?.Answer is KnockAnswer.Asking or KnockAnswer.Unanswered;
         return awaiting && knock!.RoomId == roomId;
     }
 

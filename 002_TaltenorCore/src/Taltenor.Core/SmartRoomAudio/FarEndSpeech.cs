@@ -56,6 +56,23 @@ public sealed class FarEndSpeech
         LiveKitSpeaking = speaking;
     }
 
+    /// <summary>
+    /// Starts or stops wanting to hear the peer here. Measuring starts from <paramref name="at"/>
+    /// and keeps its start while it goes on; stopping forgets what was heard, so a later
+    /// measurement is verified afresh.
+    /// </summary>
+    public void SetMeasuring(bool measuring, DateTimeOffset at)
+    {
+        if (measuring)
+        {
+            MeasuringSince ??= at;
+            return;
+        }
+        MeasuringSince = null;
+        HeardAt = null;
+        Verified = false;
+    }
+
     /// <summary>A translation utterance arrived — it proves that the far end had something
     /// to say.</summary>
     public void NoteHeard(DateTimeOffset at)

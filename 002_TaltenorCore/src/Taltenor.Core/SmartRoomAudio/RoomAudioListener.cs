@@ -173,7 +173,7 @@ public sealed class RoomAudioListener:IRoomEars, IDisposable
         if(choice is not {} devices)return;
         var (microphoneId,speakerId)=devices;
 
-        var request =new RoomAudioInputRequest(microphoneId,SampleRate:48000);
+        var request =new RoomAudioInputRequest(microphoneId,PreferredSampleRate:48000);
         var format  =_input.Format(request);
         if(!(format.SampleRate >0) ||format.Channels <=0)
         {
@@ -181,7 +181,7 @@ public sealed class RoomAudioListener:IRoomEars, IDisposable
             return;
         }
 
-        var buffer  =new RollingAudio(format.SampleRate,keepSeconds:3);
+        var buffer  =new RollingAudio(format.SampleRate,seconds:3);
         bool? current =WithState(state=>
         {
             if(state.Generation !=generation)return (bool?)null;
@@ -458,7 +458,7 @@ public sealed class RoomAudioListener:IRoomEars, IDisposable
 
         //part of this is played by our own speaker, which sits straight under the mic
         var newest =window.AsSpan()[^DecodeWindow..];
-        int? found =UltrasonicToken.Decode(FFT.Shared(DecodeWindow).Decibels(newest,DecodeHann),sampleRate,frameLength:DecodeWindow);
+        int? found =UltrasonicToken.Decode(FFT.Shared(DecodeWindow).Decibels(newest,DecodeHann),sampleRate,fftSize:DecodeWindow);
         if(found ==null ||found ==ownToken)return;
 
         events.OnTokenHeard(found.Value);

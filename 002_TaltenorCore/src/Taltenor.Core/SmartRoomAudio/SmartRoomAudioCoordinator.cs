@@ -193,6 +193,22 @@ public sealed class SmartRoomAudioCoordinator : ObservableObject
         return ticker;
     }
 
+    /// <summary>
+    /// Starts for the meeting joined as <paramref name="localIdentity"/> in the network group
+    /// <paramref name="localGroupId"/>; called again with new preferences, the ears reopen with them.
+    /// </summary>
+    public void Start(string localIdentity, string? localGroupId, Preferences.SmartRoomAudioPreferences preferences)
+    {
+        if (_localIdentity is not null && _localIdentity != localIdentity) { Stop(); }
+        var reopen = _localIdentity == localIdentity && preferences != _preferences;
+        _preferences = preferences;
+        _localIdentity = localIdentity;
+        UpdateLocalGroupId(localGroupId);
+        _ticker ??= StartTicker();
+        if (reopen) { ReopenEarsForNewPreferences(localIdentity); }
+        Decide();
+    }
+
     public void Stop()
     {
         _reopenTimer?.Dispose();
@@ -836,8 +852,8 @@ public sealed class SmartRoomAudioCoordinator : ObservableObject
         var action = RoomAudioPolicy.DecideAction(
             _mode,
             isRoomDevice,
-            voterPresent: holder is not null,
-            voterIsUs: holder == localIdentity,
+            hasHolder: holder is not null,
+            weHold: holder == localIdentity,
             farEndTalking,
             heldThroughFarEnd);
 
@@ -945,16 +961,16 @@ public sealed class SmartRoomAudioCoordinator : ObservableObject
         }
 
         return new RoomEarsEvents(
-            voiceActivity: (speaking, level, recentLevel) =>
+            onVoiceActivity: (speaking, level, recentLevel) =>
                 On(self => self.NoteVoiceActivity(speaking, level, recentLevel)),
-            ultrasonicToken: token => On(self => self.NoteTokenHeard(token)),
-            fingerprintHeard: (fingerprint, level) =>
+            onTokenHeard: token => On(self => self.NoteTokenHeard(token)),
+            onFingerprint: (fingerprint, level) =>
                 On(self => self.OnPublish?.Invoke(
                     new SmartRoomAudioPayload.AudioFingerprint(fingerprint, level),
                     /*reliable*/ false)),
-            outputErrored: () => On(self => self.EarsLostTheirDevice()),
-            earsOpened: () => On(self => self.EarsOpened(attempt)),
-            earsFailed: reason => On(self => self.EarsFailedToOpen(attempt, reason)));
+            onDeviceChange: () => On(self => self.EarsLostTheirDevice()),
+            onOpened: () => On(self => self.EarsOpened(attempt)),
+            onOpenFailed: reason => On(self => self.EarsFailedToOpen(attempt, reason)));
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 
 namespace Taltenor.Core.CallKitCore;
 

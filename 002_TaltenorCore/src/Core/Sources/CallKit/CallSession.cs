@@ -30,7 +30,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
     private IReadOnlySet<string> _soundingShareIds = new HashSet<string>(StringComparer.Ordinal);
     private RecordingConsentState _recordingConsent = RecordingConsentState.Initial;
     private readonly HashSet<string> _recordingPromptHolders = new(StringComparer.Ordinal);
-    private (bool, bool) _pendingInputs = (true, true);
+    private (bool Microphone, bool Camera) _pendingInputs = (true, true);
 
     public ScreenSharePublisher Sharing { get; } = new();
     public DropTargetState DropTargets { get; } = new();

@@ -1,4 +1,4 @@
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Sharing;
 using Taltenor.Core.Windows;
 

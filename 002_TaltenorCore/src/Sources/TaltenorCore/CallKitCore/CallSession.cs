@@ -291,6 +291,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         Uploads.Enqueue(paths, true);
     }
 
+    private bool avo;
+
     public bool GooglePickerAvailable
     {
         get => avo;

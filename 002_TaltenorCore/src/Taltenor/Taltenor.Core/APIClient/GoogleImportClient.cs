@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using Taltenor.Core.CallKitCore.ChatMessage;
+using static Taltenor.Core.CallKitCore.ChatMessage;
 
 namespace Taltenor.Core.APIClient;
 

@@ -201,6 +201,18 @@ public interface ILiveKitRoom
     void Add(IRoomDelegate roomDelegate);
 
     void Remove(IRoomDelegate roomDelegate);
+
+    /// <summary>The LiveKit room's name; null before the room is known.</summary>
+    string? Name => null;
+
+    /// <summary>Forgets what was checked about the connection, before a reconnect checks it afresh.</summary>
+    void ResetVerification() { }
+
+    /// <summary>
+    /// Connects to the same room again and publishes the given inputs; false when it could not,
+    /// which leaves the rejoin to a fresh token. A room that keeps no connection says false.
+    /// </summary>
+    Task<bool> ReconnectAsync(bool microphone, bool camera) => Task.FromResult(false);
 }
 
 public interface ILocalParticipant : IParticipant

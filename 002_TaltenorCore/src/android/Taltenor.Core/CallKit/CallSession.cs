@@ -6,9 +6,7 @@ using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.App;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.Observation;
-using Taltenor.Core.I18N;
 using Taltenor.Core.DesignSystem;
-using static Taltenor.Core.Observation.PropertyChangeNotification;
 
 namespace Taltenor.Core.CallKitCore;
 

@@ -1,5 +1,4 @@
 using Taltenor.Core.APIClient;
-using Taltenor.Core.JSONTypes;
 
 namespace Taltenor.Core.CallKitCore;
 

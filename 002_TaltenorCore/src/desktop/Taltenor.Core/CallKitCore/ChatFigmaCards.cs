@@ -43,8 +43,8 @@ public abstract record FigmaMessagePart
         }
         if (preview.State is LinkPreview.PreviewState.Ready && preview.Image is { } image && !imageFailed(preview))
             return new Card(preview, image);
-        if (isLocal && preview.State is LinkPreview.PreviewState.WhileChecking
-            or LinkPreview.PreviewState.WhileCheckingApproved)
+        if (isLocal && preview.State is LinkPreview.PreviewState.NotConnected
+            or LinkPreview.PreviewState.NoAccess)
             return new OnlyYou(preview.State, null);
         // Waiting for a seat: only the sender gets the line saying when it frees up.
         if (isLocal && preview.State is LinkPreview.PreviewState.SeatLimit
