@@ -29,46 +29,9 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     }
 }
 
-/// <summary>The server's side of a rejoin.</summary>
-public static class RejoinAPI
+/// <summary>The screen shares a rejoin lets this member keep.</summary>
+public static class ShareTickets
 {
-    /// <summary>
-    /// Whether the room is still there to rejoin. Only the server saying it is gone (404, 410) is a
-    /// no: any other failure can't tell, and a meeting is not abandoned over it.
-    /// </summary>
-    public static async Task<bool> ConfirmRoomAsync(this WorkspacesAPI api, string roomId)
-    {
-        try
-        {
-            await api.RoomAsync(roomId);
-            return true;
-        }
-        catch (APIError error) when (error.Status is 404 or 410)
-        {
-            return false;
-        }
-        catch (Exception)
-        {
-            return true;
-        }
-    }
-
-    /// <summary>
-    /// The screen shares this member may go on publishing after a rejoin, by share id; null when the
-    /// server did not say, in which case the shares held are kept.
-    /// </summary>
-    public static async Task<IReadOnlyList<string>?> PublishingTicketsAsync(this WorkspacesAPI api)
-    {
-        try
-        {
-            return await api.Api.Send<ValueList<string>>("GET", "/me/publishing-tickets", null, await api.AccessToken());
-        }
-        catch (Exception)
-        {
-            return null;
-        }
-    }
-
     /// <summary>Forgets the shares the rejoin gave no ticket to; without tickets, every share is kept.</summary>
     public static void ReplaceTickets(this ScreenSharePublisher sharing, IReadOnlyList<string>? shareIds)
     {
