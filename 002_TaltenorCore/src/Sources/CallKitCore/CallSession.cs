@@ -72,6 +72,9 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         private void Refresh() => _session.Hop(_session.Refresh);
     }
 
+    /// <summary>The capture layer's camera choice; the app hands in Taltenor.Media's devices.</summary>
+    public ICameraChoice MediaDevices { get; set; } = DefaultCameraChoice.Instance;
+
     private async Task EnableCameraWithEffectsAsync((bool MicrophoneEnabled, bool CameraEnabled) joinWith)
     {
         if (!joinWith.CameraEnabled)
@@ -84,7 +87,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         await SetCameraWithEffectsAsync(joinWith.CameraEnabled, cameraOptions);
     }
 
-    private async Task PrepareSettingsAsync()
+    private async Task CheckGooglePickerAvailabilityAsync()
     {
         GoogleStatus? status = null;
         try { status = await IntegrationsAPI.GoogleStatusAsync(Api); }
