@@ -1,4 +1,5 @@
 using System;
+using Taltenor.Core.SmartRoomAudio;
 
 namespace Taltenor.Core.Windows;
 
