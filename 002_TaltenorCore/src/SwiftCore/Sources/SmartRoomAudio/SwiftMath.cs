@@ -47,6 +47,12 @@ internal static class SwiftMath {
         return y;
     }
 
+    /// <summary><c>Swift.min(x,y)</c> for a pair of <c>Int</c>.</summary>
+    public static int Min(int x, int y) => y < x ? y : x;
+
+    /// <summary><c>Swift.max(x,y)</c> for a pair of <c>Int</c>.</summary>
+    public static int Max(int x, int y) => y >= x ? y : x;
+
     /// <summary>
     /// <c>Double.rounded()</c>, to the nearest whole number and a tied value to the one away from zero.
     /// </summary>
