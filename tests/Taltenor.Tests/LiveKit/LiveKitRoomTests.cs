@@ -48,7 +48,7 @@ public class LiveKitRoomTests
     }
 
     [Fact]
-    public async Task Speech_captured_by_one_rooms_microphone_plays_in_the_other()
+    public async Task Speech_captured_by_one_rooms_microphone_plays_in_the_other_until_muted()
     {
         var room = "call-" + Guid.NewGuid();
         var speakerDevices = new Devices();
@@ -68,6 +68,10 @@ public class LiveKitRoomTests
         var (sid, rate, _) = listenerDevices.Played.First(played => played.Loudest > 0);
         Assert.Equal(48000, rate);
         Assert.Equal(speaker.LocalParticipant.AudioTracks.Single().Sid, sid);
+        await Until(() => listener.ActiveSpeakers.Any(participant => participant.Identity == "speaker"));
+
+        await speaker.LocalParticipant.SetMicrophoneAsync(false);
+        await Until(() => listener.RemoteParticipants.Single().AudioTracks.Single().IsMuted);
     }
 
     [Fact]
