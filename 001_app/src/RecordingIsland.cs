@@ -16,7 +16,7 @@ using Taltenor.App.Preferences;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Observation;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;

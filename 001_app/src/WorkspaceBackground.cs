@@ -48,14 +48,14 @@ sealed class WorkspaceBackground : Grid
         {
             Fill = new LinearGradientBrush
             {
-                StartPoint = new Windows.Foundation.Point(0.5, 0),
-                EndPoint   = new Windows.Foundation.Point(0.5, 1),
+                StartPoint = new global::Windows.Foundation.Point(0.5, 0),
+                EndPoint   = new global::Windows.Foundation.Point(0.5, 1),
                 GradientStops = { top, middle, bottom },
             },
         });
 
         AppTheme.Follow(this, Paint);
 
-        SizeChanged += (_, args) => Clip = new RectangleGeometry { Rect = new Windows.Foundation.Rect(0, 0, args.NewSize.Width, args.NewSize.Height) };
+        SizeChanged += (_, args) => Clip = new RectangleGeometry { Rect = new global::Windows.Foundation.Rect(0, 0, args.NewSize.Width, args.NewSize.Height) };
     }
 }

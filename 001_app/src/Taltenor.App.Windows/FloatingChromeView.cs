@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Taltenor.App.DesignSystem;
 using Taltenor.App.Preferences;
-using Taltenor.Core.Chat;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Devices;
 using Taltenor.Core.Windows;

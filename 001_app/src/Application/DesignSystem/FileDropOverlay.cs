@@ -8,6 +8,7 @@ using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using System.Collections.Generic;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.DesignSystem;
 

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System.Security;
-using Taltenor.Core.Logging;
 
 namespace Taltenor.App.DesignSystem;
 

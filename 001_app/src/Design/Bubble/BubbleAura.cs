@@ -7,7 +7,7 @@ using global::Microsoft.UI.Xaml.Media;
 using global::Microsoft.UI.Xaml.Shapes;
 using global::Windows.Foundation;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Media.Rendering.Effects;
 
 namespace Taltenor.App.DesignSystem;

@@ -4,7 +4,7 @@ using global::Microsoft.UI.Xaml.Controls;
 using global::Microsoft.UI.Xaml.Media;
 using global::Microsoft.UI.Xaml.Shapes;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 
 namespace Taltenor.App.DesignSystem;
 

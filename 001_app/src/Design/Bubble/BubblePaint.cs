@@ -1,7 +1,7 @@
 using global::Windows.Foundation;
 using global::Microsoft.UI.Xaml;
 using global::Microsoft.UI.Xaml.Media;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 
 namespace Taltenor.App.DesignSystem;
 

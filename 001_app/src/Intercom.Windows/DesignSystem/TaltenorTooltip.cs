@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.DesignSystem;
 using Windows.Foundation;
 
@@ -50,7 +50,7 @@ public sealed class TaltenorTooltip
         if (ivory)
         {
             // The ivory card: 16pt, not wrapping, with the badge beside the text.
-            _text = WebSurfaces.Text(text, MacFace.Ui, 16, Colors.Bg.OnLight(Light.Bg), weight: 600, wraps: false);
+            _text = WebSurfaces.Text(text, MacFace.Ui, 16, Colors.Bg.OnLight(Light.Bg), weight: 600, wrap: false);
             _text.TextTrimming = TextTrimming.None;
             _text.VerticalAlignment = VerticalAlignment.Center;
             var content = new StackPanel
@@ -75,7 +75,7 @@ public sealed class TaltenorTooltip
         }
         else
         {
-            _text = WebSurfaces.Text(text, MacFace.Ui, 12, Web.Ink, wraps: false);
+            _text = WebSurfaces.Text(text, MacFace.Ui, 12, Web.Ink, wrap: false);
             // A fixed line height keeps the card's height the same for every tip.
             _text.LineHeight = 16;
             _text.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;

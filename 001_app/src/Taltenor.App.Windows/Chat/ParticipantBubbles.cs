@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml.Input;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
 using Windows.Foundation;

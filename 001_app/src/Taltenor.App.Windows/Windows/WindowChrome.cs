@@ -10,7 +10,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Windows.System;
 using Taltenor.Core.DesignSystem;
 using Taltenor.App.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 
 namespace Taltenor.App.Windows;

@@ -5,7 +5,7 @@ using Taltenor.App.Preferences;
 using Taltenor.App.DesignSystem;
 using Taltenor.App.Settings;
 using Taltenor.App.Windows;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 
 namespace Taltenor.App.Shortcuts;

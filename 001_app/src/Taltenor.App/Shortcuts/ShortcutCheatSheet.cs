@@ -9,7 +9,7 @@ using Taltenor.App.DesignSystem;
 using Taltenor.App.Windows;
 using Taltenor.Core.App;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Shortcuts;
 

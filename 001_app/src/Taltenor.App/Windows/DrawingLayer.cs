@@ -12,7 +12,7 @@ using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Drawing;
 using Size = Taltenor.Core.DesignSystem.CGSize;
-using Stop = Taltenor.Core.Drawing.StrokeClock;
+using Stop = Taltenor.App.Windows.StrokeClock;
 using Tray = Taltenor.Core.Sharing.ScreenShare;
 
 namespace Taltenor.App.Windows;

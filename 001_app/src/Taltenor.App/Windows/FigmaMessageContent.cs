@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.DesignSystem;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.DesignSystem;
 

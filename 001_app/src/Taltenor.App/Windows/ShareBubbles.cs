@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
 using Taltenor.Core.Windows;

@@ -41,7 +41,7 @@ internal static class RecordingConsentModal
         var modal = new WebModal(
             l.Format("room.recording.consent.title", workspaceName),
             null,
-            size: WebModalSize.Medium,
+            size: WebModalSize.Md,
             description: Description(session, l, workspaceName),
             localization: l);
         modal.CloseRequested += session.DismissRecordingConsent;

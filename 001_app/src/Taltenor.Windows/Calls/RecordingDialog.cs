@@ -44,7 +44,7 @@ internal static class RecordingDialog
         var modal = new WebModal(
             l["room.recording.island.title"],
             null,
-            WebModalSize.Medium,
+            WebModalSize.Md,
             false,
             null,
             null,

@@ -5,12 +5,8 @@ using Taltenor.Core;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Settings;
-using Taltenor.Core.Windows.Chrome;
-using Taltenor.Core.Windows.Composer;
-using Taltenor.Core.Windows.Cue;
 using Taltenor.Core.Windows.Events;
 using Taltenor.Core.Windows.Island;
-using Taltenor.Core.Windows.ToolWindow;
 using Taltenor.Core.Windows;
 using Windows.Foundation;
 

@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 
 namespace Taltenor.App.DesignSystem;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Web;
+using static Taltenor.Core.DesignSystem.Web;
 
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
@@ -17,6 +17,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Point = Windows.Foundation.Point;
 using VirtualKey = Windows.System.VirtualKey;
 using CoreVirtualKeyStates = Windows.UI.Core.CoreVirtualKeyStates;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.DesignSystem;
 

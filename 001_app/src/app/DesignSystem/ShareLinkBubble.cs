@@ -9,9 +9,9 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
-using WinColor = Windows.UI.Color;
+using WinColor = global::Windows.UI.Color;
 using WinStack = Microsoft.UI.Xaml.Controls.StackPanel;
 using System;
 
@@ -85,8 +85,8 @@ public sealed class ShareLinkBubble : PlainButton
 		var inWash = new RadialGradientBrush
 		{
 			MappingMode = BrushMappingMode.Absolute,
-			Center = new Windows.Foundation.Point(innerD * 0.5, innerD * 0.4),
-			GradientOrigin = new Windows.Foundation.Point(innerD * 0.5, innerD * 0.4),
+			Center = new global::Windows.Foundation.Point(innerD * 0.5, innerD * 0.4),
+			GradientOrigin = new global::Windows.Foundation.Point(innerD * 0.5, innerD * 0.4),
 			RadiusX = size * 0.7,
 			RadiusY = size * 0.7,
 		};

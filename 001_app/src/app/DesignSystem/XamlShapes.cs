@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Taltenor.Core.DesignSystem;
 using WinPanel = Microsoft.UI.Xaml.Controls.Panel;
 using WindowsRect = Windows.Foundation.Rect;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.DesignSystem;
 

@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Taltenor.App.DesignSystem;
 using Taltenor.App.Preferences;
-using Taltenor.App.Shell;
 using Taltenor.App.Shortcuts;
 using Taltenor.App.Windows;
 using Taltenor.Core.DesignSystem;

@@ -7,7 +7,7 @@ using Taltenor.Core.Devices;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
 using Taltenor.App.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Windows;
 
 namespace Taltenor.App.Windows;

@@ -120,4 +120,17 @@ public enum TaltenorIcon
     Language,
     ViewCompact,
     ViewFull,
+    // The names the app's views read the same glyphs under.
+    AlignLeft = Sidebar, AttachmentMenuPaperclip = Paperclip, CameraFill = Camera, CameraSlash = CameraOff, ChatRegular = Chat,
+    Chevron = ChevronDown, ChevronUpDown = ChevronsUpDown, Clear = Close, CloseCallRegular = HangUp, Cross = Close,
+    DownloadTo = Download, Draw = Edit, EmojiRegular = React, EventsPoll = Poll, EventsTimer = Timer,
+    ExclamationTriangleFill = AlertTriangle, ExclamationmarkTriangle = AlertTriangle, Flash = Zap, Grid = SpeakerGrid, Hand = RaiseHand,
+    HandRaised = RaiseHand, ImageSource = Image, MaximizeRegular = Fullscreen, Megaphone = Bug, MessageSquareMore = Chat,
+    Microphone = Mic, MicrophoneOffRegular = MicOff, MicrophoneRegular = Mic, MicrophoneSlash = MicOff, NoMicrophone = MicOff,
+    Paperplane = Send, Person = People, PersonMinus = UserMinus, PersonPlus = UserPlus, Phone = HangUp,
+    PhoneDown = HangUp, PhoneOff = HangUp, ReactionAdd = React, RecordFilled = Record, Recording = Record,
+    SettingsCog = Settings, ShareScreenRegular = ShareScreen, SignOut = Door, Spinner = Loader, StarFilled = Star,
+    TimerDashboard = Timer, TrianglePath = AlertTriangle, TriangleWarning = AlertTriangle, UploadFromComputer = Upload, UserframeXmark = UserX,
+    Vibing = Waveform, Video = Camera, VideoOffRegular = CameraOff, VideoRegular = Camera, Více = More,
+    X = Close, Xmark = Close,
 }

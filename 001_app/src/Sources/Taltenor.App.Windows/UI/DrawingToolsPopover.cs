@@ -21,6 +21,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.Windows;
 

@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows.Island;
 using static Taltenor.Core.Windows.Island.IslandModel;

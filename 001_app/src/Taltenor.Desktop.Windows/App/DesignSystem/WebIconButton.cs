@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Taltenor.Core;
-using Taltenor.Core.DesignSystem.Tokens;
-using IconStroke = Taltenor.Core.DesignSystem.Tokens.Stroke;
+using static Taltenor.Core.DesignSystem.Tokens;
 
 namespace Taltenor.App.DesignSystem;

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Taltenor.App.Settings;
 using Taltenor.Core;
-using Taltenor.Core.AppState;
 using Taltenor.Core.DesignSystem;
 using Windows.UI;
 using Windows.UI.ViewManagement;

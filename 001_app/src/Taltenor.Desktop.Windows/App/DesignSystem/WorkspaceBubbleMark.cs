@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 using Taltenor.Core;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Windows;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
 

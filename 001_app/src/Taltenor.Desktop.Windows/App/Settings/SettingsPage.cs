@@ -16,10 +16,7 @@ using Taltenor.Core;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.WindowsCore;
-using Tokens = Taltenor.Core.DesignSystem.Tokens.Tokens;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
-using IconStroke = Taltenor.Core.DesignSystem.Tokens.Stroke;
 
 namespace Taltenor.App.Settings;
 

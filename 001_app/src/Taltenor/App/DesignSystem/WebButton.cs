@@ -1,10 +1,6 @@
-using Taltenor.Core.Accessibility;
 using Taltenor.Core.App;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Foundations;
-using Taltenor.Core.DesignSystem.Tokens;
-using Taltenor.Core.DesignSystem.Controls;
-using Taltenor.Core.DesignSystem.Layout;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Observation;
 using Microsoft.UI.Xaml;

@@ -1,5 +1,4 @@
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Foundations;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 

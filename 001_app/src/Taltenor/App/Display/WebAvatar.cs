@@ -1,14 +1,12 @@
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Foundations;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Taltenor.Core.Identity;
 
-using Color = Windows.UI.Color;
+using Color = global::Windows.UI.Color;
 
 namespace Taltenor.App.DesignSystem;
 
@@ -72,7 +70,7 @@ public sealed class WebAvatar : Grid
     {
         double limit = diameter - 4;
         TaltenorFont.Apply(_monogram, MacFace.Ui, _fontSize, 500);
-        _monogram.Measure(new Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
+        _monogram.Measure(new global::Windows.Foundation.Size(double.PositiveInfinity, double.PositiveInfinity));
         double shaped = _monogram.DesiredSize.Width;
         if (shaped <= limit || shaped <= 0) return;
         TaltenorFont.Apply(_monogram, MacFace.Ui, _fontSize * Math.Max(0.7, limit / shaped), 500);

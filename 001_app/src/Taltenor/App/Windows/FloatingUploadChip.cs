@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.CallKitCore;
-using Taltenor.Core.CallKitCore.FileUploadCoordinator;
+using static Taltenor.Core.CallKitCore.FileUploadCoordinator;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;

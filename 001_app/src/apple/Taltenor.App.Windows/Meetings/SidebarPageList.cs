@@ -124,7 +124,7 @@ internal sealed class SidebarPageRow : PlainButton
             _icon.VerticalAlignment = VerticalAlignment.Center;
             bar.Children.Add(_icon);
 
-            _title = WebSurfaces.Text(AppSidebar.Title(page, l), MacFace.Ui, adaptive: 16, Ink(), _isCurrent ? 600 : 500);
+            _title = WebSurfaces.Text(AppSidebar.Title(page, l), MacFace.Ui, size: 16, Ink(), _isCurrent ? 600 : 500);
             _title.VerticalAlignment = VerticalAlignment.Center;
             AutomationProperties.SetAccessibilityView(_title, AccessibilityView.Raw); // labelled by the row
             Grid.SetColumn(_title, 1);

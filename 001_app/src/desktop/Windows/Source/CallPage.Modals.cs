@@ -8,8 +8,7 @@ using Microsoft.UI.Xaml.Shapes;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
-using Taltenor.Core.Media;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Observation;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
@@ -31,7 +30,7 @@ internal static class RosterContinueDialog
         sentence.HorizontalAlignment = HorizontalAlignment.Left;
         sentence.LineStackingStrategy = LineStackingStrategy.BlockLineHeight;
         sentence.LineHeight = 24;
-        var modal = new DesignSystem.WebModal(l["room.recording.roster.confirmTitle"], null, DesignSystem.WebModalSize.Medium, localization: l, center: sentence);
+        var modal = new DesignSystem.WebModal(l["room.recording.roster.confirmTitle"], null, DesignSystem.WebModalSize.Md, localization: l, center: sentence);
 
         RosterChangePress? pressing = null;
         TextBlock? errorLine = null;

@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml.Media;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
 using System;

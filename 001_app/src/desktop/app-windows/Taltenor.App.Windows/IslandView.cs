@@ -19,6 +19,7 @@ using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows.Island;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 #pragma warning disable CA1422
 

@@ -10,7 +10,7 @@ using Taltenor.App.DesignSystem;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
 using Windows.ApplicationModel.DataTransfer;

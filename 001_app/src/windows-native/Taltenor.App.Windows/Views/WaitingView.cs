@@ -7,12 +7,11 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Hosting;
 using Microsoft.UI.Xaml.Media;
-using Taltenor.App.CallKit;
 using Taltenor.App.DesignSystem;
 using Taltenor.App.Preferences;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 namespace Taltenor.App.Windows;
 

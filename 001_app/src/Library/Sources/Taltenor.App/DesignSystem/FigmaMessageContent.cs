@@ -10,9 +10,9 @@ using Microsoft.UI.Xaml.Controls;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.App;
 using Taltenor.Core.CallKitCore;
-using Taltenor.Core.CallKitCore.LinkPreview;
+using static Taltenor.Core.CallKitCore.LinkPreview;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
 

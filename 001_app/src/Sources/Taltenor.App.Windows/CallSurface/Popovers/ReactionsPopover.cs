@@ -14,7 +14,7 @@ using Taltenor.App.DesignSystem;
 using Taltenor.App.Preferences;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Windows.System;
 

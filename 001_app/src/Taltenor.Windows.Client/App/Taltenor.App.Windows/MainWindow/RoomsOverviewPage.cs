@@ -81,7 +81,7 @@ internal sealed class RoomsHeader : Panel
                 inputs.IsStartingInstantRoom, instant));
         }
 
-        if (RoomsOverview.ShowsAddButton(inputs.Rooms.Count, inputs.CanCreate))
+        if (Taltenor.Core.Windows.RoomsOverview.ShowsAddButton(inputs.Rooms.Count, inputs.CanCreate))
         {
             row.Children.Add(HeaderButton(labelled, l["workspace.overview.addRoom"],
                 TaltenorIcon.Plus, isLoading: false, inputs.OnCreate));
@@ -186,17 +186,17 @@ internal sealed class RoomGridPanel : Panel
     protected override Size MeasureOverride(Size availableSize)
     {
         var width = GridWidth(availableSize.Width);
-        var frames = RoomsOverview.CellFrames(Children.Count, width);
+        var frames = Taltenor.Core.Windows.RoomsOverview.CellFrames(Children.Count, width);
         for (var index = 0; index < Children.Count; index++)
         {
             Children[index].Measure(new Size(frames[index].Width, frames[index].Height));
         }
-        return new Size(width, RoomsOverview.GridHeight(Children.Count, width));
+        return new Size(width, Taltenor.Core.Windows.RoomsOverview.GridHeight(Children.Count, width));
     }
 
     protected override Size ArrangeOverride(Size finalSize)
     {
-        var frames = RoomsOverview.CellFrames(Children.Count, finalSize.Width);
+        var frames = Taltenor.Core.Windows.RoomsOverview.CellFrames(Children.Count, finalSize.Width);
         for (var index = 0; index < Children.Count; index++)
         {
             var frame = frames[index];

@@ -5,7 +5,7 @@ using Microsoft.UI.Xaml.Media;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
 
 namespace Taltenor.App.Windows;

@@ -4,7 +4,7 @@ using Taltenor.App.DesignSystem;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using Windows.Foundation;
 using Geometry = Taltenor.Core.Windows.FigmaCardGeometry;

@@ -1,9 +1,8 @@
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Windows;
-using Taltenor.Core.Windows.Floating;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
 
 namespace Taltenor.App.Windows;

@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml.Media;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Observation;
 using Taltenor.Core.Windows;
 using Taltenor.Core.Windows.Events;

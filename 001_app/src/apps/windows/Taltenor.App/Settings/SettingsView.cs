@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Taltenor.App.DesignSystem;
 using Taltenor.App.Preferences;
-using Taltenor.App.Widgets;
 using Taltenor.App.Windows;
 using Taltenor.Core.App;
 using Taltenor.Core.Observation;
@@ -14,6 +13,7 @@ using Taltenor.Core.Preferences;
 using Taltenor.Core.Settings;
 using OpaqueColor = Taltenor.Core.DesignSystem.Tokens.Colors;
 using WebColor = Taltenor.Core.DesignSystem.Web;
+using Taltenor.Core.APIClient;
 
 namespace Taltenor.App.Settings;
 
@@ -68,7 +68,7 @@ internal sealed class SettingsView : Grid
         // The tab set depends on the account, so an account change redraws it.
         models.Session.PropertyChanged += delegate (object? _, PropertyChangedEventArgs args)
         {
-            if (args.PropertyName != nameof(MediaSession.State))
+            if (args.PropertyName != nameof(AuthSession.State))
                 return;
             DispatcherQueue.TryEnqueue(delegate
             {
@@ -83,7 +83,7 @@ internal sealed class SettingsView : Grid
         // A save that failed surfaces as an inline alert on the pane it belongs to.
         models.Preferences.PropertyChanged += delegate (object? _, PropertyChangedEventArgs args)
         {
-            if (args.PropertyName == nameof(Preferences.AppPreferences.LastError))
+            if (args.PropertyName == nameof(PreferencesStore.LastError))
                 DispatcherQueue.TryEnqueue(ShowPreferencesError);
         };
         Redraw();

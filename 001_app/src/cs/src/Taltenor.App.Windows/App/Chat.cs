@@ -25,28 +25,20 @@ using WinRT;
 using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Composition = Microsoft.UI.Composition;
-using MediaTransport = Taltenor.Media.MediaTransport;
-using Luminance = Taltenor.App.DesignSystem.Luminance;
-using WebColors = Taltenor.App.DesignSystem.WebColors;
 using WebSurfaces = Taltenor.App.DesignSystem.WebSurfaces;
-using PendingThumbnailCache = Taltenor.App.DesignSystem.PendingThumbnailCache;
-using PointerAction2 = Taltenor.Media.PointerAction;
 using Localization = Taltenor.Core.Preferences.Localization;
 using Microsoft.Win32;
 using Taltenor.Core;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using DesignColors = Taltenor.Core.DesignSystem.Tokens.Colors;
-using Taltenor.Core.Interop;
 using Taltenor.Core.Preferences;
 using Taltenor.Media;
 using Taltenor.LiveKit;
-using Taltenor.Core.Persistence;
 using CGColor = Taltenor.Core.DesignSystem.TaltenorColor;
 using CGPoint = Taltenor.Core.DesignSystem.CGPoint;
 using CGSize = Taltenor.Core.DesignSystem.CGSize;
 using CGRect = Taltenor.Core.DesignSystem.CGRect;
-using UIColor = Taltenor.App.DesignSystem.WinUIColorExtensions;
 using Taltenor.App.DesignSystem;
 
 namespace Taltenor.App.Windows

@@ -12,6 +12,7 @@ using winuiSolidColourBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Windows.Island;
+using Microsoft.UI.Xaml;
 
 namespace Taltenor.App.Windows;
 

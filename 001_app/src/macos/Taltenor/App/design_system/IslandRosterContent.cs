@@ -7,6 +7,7 @@ using Taltenor.App.DesignSystem;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Windows.Island;
+using Microsoft.UI.Xaml;
 
 namespace Taltenor.App.Windows;
 

@@ -5,6 +5,7 @@ using shapes = Microsoft.UI.Xaml.Shapes;
 
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.DesignSystem;
+using Microsoft.UI.Xaml;
 
 namespace Taltenor.App.Windows;
 

@@ -80,7 +80,7 @@ public sealed class MiniSpinner : Canvas
     /// White when apps are dark, black when they are light. Read each time a
     /// brush is made, so a theme change repaints a mark already open.
     /// </summary>
-    private static Windows.UI.Color SpokeColour
+    private static global::Windows.UI.Color SpokeColour
         => SystemAppearance.AppsAreDark ? Colors.White : Colors.Black;
 
     /// <summary>

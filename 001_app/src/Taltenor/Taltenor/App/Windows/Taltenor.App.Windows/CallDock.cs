@@ -22,6 +22,7 @@ using Taltenor.Core.Sharing;
 using Taltenor.Core.Windows.Events;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace Taltenor.App.Windows;
 

@@ -14,6 +14,7 @@ using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using static Taltenor.Core.DesignSystem.Tokens;
 using static Taltenor.Core.DesignSystem.Web;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.Windows;
 

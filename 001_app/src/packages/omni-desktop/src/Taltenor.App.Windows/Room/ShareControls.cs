@@ -10,6 +10,7 @@ using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
 using Windows.Foundation;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.Windows;
 

@@ -8,6 +8,7 @@ using Taltenor.Core.DesignSystem;
 using System.Collections.Generic;
 using System.Linq;
 using TaltenorColor = Taltenor.Core.DesignSystem.TaltenorColor;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.DesignSystem;
 
@@ -36,7 +37,7 @@ public sealed class IconView : Canvas
         Rebuild();
     }
 
-    public static IconView Create(TaltenorIcon icon, double size, Windows.UI.Color color) =>
+    public static IconView Create(TaltenorIcon icon, double size, global::Windows.UI.Color color) =>
         new(icon, size) { Color = color };
 
     /// A glyph holding its own token, so a theme change carries it along.
@@ -83,7 +84,7 @@ public sealed class IconView : Canvas
         }
     }
 
-    public Windows.UI.Color Color
+    public global::Windows.UI.Color Color
     {
         get => (_brush as SolidColorBrush)?.Color ?? Colors.Transparent;
         set
@@ -112,7 +113,7 @@ public sealed class IconView : Canvas
     }
 
     /// The fixed-colour form; drops any token.
-    public void AnimateColor(Windows.UI.Color to, double seconds)
+    public void AnimateColor(global::Windows.UI.Color to, double seconds)
     {
         _token = null;
         WebPaint.AnimateColor(Solid(), to, seconds);
@@ -191,7 +192,7 @@ public sealed class IconView : Canvas
 
     private static PathGeometry Geometry(IReadOnlyList<IconFigure> figures, double scale, FillRule rule, bool filled)
     {
-        Windows.Foundation.Point At(IconPoint p) => new(p.X * scale, p.Y * scale);
+        global::Windows.Foundation.Point At(IconPoint p) => new(p.X * scale, p.Y * scale);
 
         var geometry = new PathGeometry { FillRule = rule };
         foreach (var record in figures)

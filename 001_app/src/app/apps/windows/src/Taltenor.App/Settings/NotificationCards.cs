@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Taltenor.App.DesignSystem;
-using Taltenor.App.Shell;
 using Taltenor.Core.App;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Notifications;
@@ -78,7 +77,7 @@ internal static class NotificationCards
     public static TextBlock? ErrorLine(SettingsModels models)
     {
         if (models.Preferences.LastError is not { } message) return null;
-        var text = WebSurfaces.Text(message, MacFace.Ui, 12, Web.DangerText, fluid: true);
+        var text = WebSurfaces.Text(message, MacFace.Ui, 12, Web.DangerText, wrap: true);
         LiveRegion.Set(text, AutomationLiveSetting.Polite);
         return text;
     }
@@ -127,7 +126,7 @@ internal static class NotificationCards
         {
             stack.Children.Clear();
             var state = models.NotificationSetting();
-            var text = WebSurfaces.Text(SystemNotificationsCard.Text(state, l), MacFace.Ui, 12, Web.InkMuted, fluid: true);
+            var text = WebSurfaces.Text(SystemNotificationsCard.Text(state, l), MacFace.Ui, 12, Web.InkMuted, wrap: true);
             BoardLine(text, 12, 17);
             stack.Children.Add(text);
             if (SystemNotificationsCard.Button(state, l) is { } label)

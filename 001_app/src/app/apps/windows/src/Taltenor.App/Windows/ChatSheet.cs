@@ -202,7 +202,7 @@ public sealed partial class ChatSheetBehind : Grid
 
     void Apply(bool animate)
     {
-        var on = _isOn && _model.Mode != ChatSheetMode.Idle;
+        var on = _isOn && _model.Mode != ChatSheetModel.SheetMode.Idle;
         ChatMotion.Run(this, "Opacity", on ? 0.20 : 0, animate ? 0.13 : 0, 0, ChatMotion.EaseIn);
     }
 
@@ -244,7 +244,7 @@ public sealed partial class ChatTypingLine : Grid
     }
     void OnChanged(object sender, PropertyChangedEventArgs args)
     {
-        if (args.PropertyName is nameof(ChatState.Typing) or null) Redraw();
+        if (args.PropertyName is nameof(ChatLog.Typing) or null) Redraw();
     }
     void Redraw()
     {

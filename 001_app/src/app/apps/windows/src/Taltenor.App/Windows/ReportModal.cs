@@ -17,7 +17,7 @@ using Taltenor.App.Preferences;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
-using Taltenor.Core.DesignSystem.Tokens;
+using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
 using static Taltenor.Core.Windows.ReportForm;
 using static Taltenor.Core.Windows.ReportForm.Failure;
@@ -179,7 +179,7 @@ internal static partial class ReportModal
             }
             _descriptionErrorText = start is DescriptionMissing m ? m.Error : _descriptionErrorText;
 
-            Modal = new(id: l["feedback.report.title"], size: WebModalSize.Medium,
+            Modal = new(id: l["feedback.report.title"], size: WebModalSize.Md,
                 isSuccess: _isSent, localization: l);
             Modal.Body.Children.Add(_host);
 

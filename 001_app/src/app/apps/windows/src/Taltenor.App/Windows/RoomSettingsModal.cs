@@ -23,7 +23,7 @@ internal static class RoomSettingsModal
     // needs the workspace store.
     public static WebModal Make(Localization l, Room room, string workspaceSlug, WorkspaceStore workspaces, Action onClose)
     {
-        var modal = new WebModal(l["workspace.roomSettings.title"], size: WebModalSize.Compact, localization: l);
+        var modal = new WebModal(l["workspace.roomSettings.title"], size: WebModalSize.Sm, localization: l);
         modal.CloseRequested += onClose;
 
         // The draft is seeded once from the room; the user's in-progress edit after that is never

@@ -306,7 +306,7 @@ internal static partial class ScheduleMeetingModal
     /// the row) until there is one.</remarks>
     private static TextBlock ErrorLine(TaltenorColor colour, bool wraps)
     {
-        var line = WebSurfaces.Text("", MacFace.Ui, 12, colour, 400, wraps: wraps);
+        var line = WebSurfaces.Text("", MacFace.Ui, 12, colour, 400, wrap: wraps);
         line.HorizontalAlignment = HorizontalAlignment.Left;
         LiveRegion.Set(line, AutomationLiveSetting.Polite);
         line.Visibility = Visibility.Collapsed;

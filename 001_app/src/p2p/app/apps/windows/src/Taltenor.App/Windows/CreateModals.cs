@@ -30,7 +30,7 @@ internal static class CreateModals
     private static WebModal NameAndSlug(Localization l, string prefix, string namePlaceholderKey, bool isRoom,
         Func<string, string, Task<string?>> onCreate, Action close, bool later = false)
     {
-        var modal = new WebModal(title: l[prefix + ".title"], description: l[prefix + ".description"], WebModalSize.Medium, localization: l);
+        var modal = new WebModal(title: l[prefix + ".title"], description: l[prefix + ".description"], WebModalSize.Md, localization: l);
         modal.CloseRequested += close;
 
         var fields = new StackPanel { Spacing = 16 };
@@ -113,7 +113,7 @@ internal static class CreateModals
     /// </summary>
     public static WebModal ConfirmLeaveCall(Localization l, Action onCancel, Action onConfirm)
     {
-        var modal = new WebModal(title: l["workspace.sidebar.switchTitle"], description: l["workspace.sidebar.switchDescription"], WebModalSize.Small, localization: l);
+        var modal = new WebModal(title: l["workspace.sidebar.switchTitle"], description: l["workspace.sidebar.switchDescription"], WebModalSize.Sm, localization: l);
         modal.CloseRequested += onCancel;
 
         var cancel = new WebButton { Variant = WebButtonVariant.Secondary };

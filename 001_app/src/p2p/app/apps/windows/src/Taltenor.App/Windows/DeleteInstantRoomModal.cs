@@ -19,7 +19,7 @@ internal static class DeleteInstantRoomModal
     /// <param name="initialError">A failure to show as soon as the prompt opens, or null.</param>
     public static WebModal Make(Localization l, Room room, int occupantCount, string? initialError, WorkspaceStore workspaces, Action onClose)
     {
-        var modal = new WebModal(title: l["workspace.deleteRoom.title"], description: room.Name, WebModalSize.Small, localization: l);
+        var modal = new WebModal(title: l["workspace.deleteRoom.title"], description: room.Name, WebModalSize.Sm, localization: l);
         modal.CloseRequested += onClose;
 
         var isDeleting = false;
