@@ -38,9 +38,6 @@ internal static class SwiftMath {
         return y;
     }
 
-    /// <summary><c>Swift.min(x,y)</c> for a pair of <c>Int</c>.</summary>
-    public static int Min(int x, int y) => Math.Min(x, y);
-
     /// <summary><c>Swift.min(x,y)</c> for a pair of <c>Float</c>, the tie going to <c>x</c>.</summary>
     public static float Min(float x, float y) {
         if (!(y < x)) {
