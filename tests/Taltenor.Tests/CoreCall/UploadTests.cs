@@ -17,12 +17,13 @@ public class UploadTests
     {
         var imported = new List<string>();
         var sent = new List<ChatMessage>();
+        var gate = new TaskCompletionSource();
         var uploads = new FileUploadCoordinator { LocalIdentity = "me" };
         uploads.Importer = async (fileId, progress, _) =>
         {
             imported.Add(fileId);
             progress(10, null);
-            await Task.Yield();
+            await gate.Task;
             return new ChatMessage { Id = "m-" + fileId, AuthorIdentity = "me", Body = "", CreatedAt = DateTimeOffset.UnixEpoch };
         };
         uploads.OnSent = message => { sent.Add(message); return Task.CompletedTask; };
@@ -36,6 +37,7 @@ public class UploadTests
         Assert.Equal([false, true], rows.Select(row => row.GoogleImport!.SizeKnown));
         Assert.All(rows, row => Assert.Equal(GoogleImportSource.Drive, row.GoogleImport!.Source));
 
+        gate.SetResult();
         await Until(() => sent.Count == 2);
         Assert.Equal(["doc", "sheet"], imported);
         Assert.Empty(uploads.Rows);
