@@ -60,4 +60,27 @@ public class WireTests
         Assert.Equal(new JoinRequestCount(true, 2), answering);
         Assert.Equal(new JoinRequestCount(false, 0), watching);
     }
+
+    [Fact]
+    public void A_chat_message_sent_over_the_call_reads_back_as_the_same_message()
+    {
+        static ChatAttachment Picture(string id, int width) => new()
+        {
+            Id = id, Name = id + ".png", MimeType = "image/png", SizeBytes = 2048, Image = new ChatImageSize(width, 90),
+        };
+        var sent = new ChatMessage
+        {
+            Id = "m1",
+            AuthorIdentity = "user-ana",
+            Body = "Plans \u2014 \"v2\"",
+            CreatedAt = new DateTimeOffset(2026, 12, 10, 18, 30, 5, 250, TimeSpan.Zero),
+            Attachments = ValueList.Of(Picture("a", 160), Picture("b", 120)),
+            MeetingRef = new ChatMeetingRef("meet-1", "Weekly"),
+        };
+
+        var received = ChatMessage.Decode(sent.EncodedForChannel(), "user-ana");
+
+        Assert.Equal(sent, received);
+        Assert.Null(ChatMessage.Decode(Encoding.UTF8.GetBytes("""{"type":"hand","raised":true}"""), "user-ana"));
+    }
 }
