@@ -8,7 +8,7 @@ public readonly record struct RoomAudioFormat(double SampleRate, int Channels);
 
 /// <summary>What opening an input device needs; 'Raw' asks for unprocessed input.</summary>
 public readonly record struct RoomAudioInputRequest(
-    string DeviceId,
+    string? DeviceId,
     double PreferredSampleRate = 48_000,
     bool Raw = true);
 
