@@ -30,6 +30,6 @@ public static partial class AppleDates
         date.ToString(locale.DateTimeFormat.LongDatePattern, locale);
 
     /// <summary>The year of a long date pattern with the words tied to it ("'de' yyyy", "yyyy 'г.'").</summary>
-    [GeneratedRegex(@"[\s,]*('[^']*'\s*)?y+(\s*'[^']*')?")]
+    [GeneratedRegex(@"[\s,]*('[^']*'\s*)?y+(\s*'[^']*'\.?)?")]
     private static partial Regex YearPart();
 }
