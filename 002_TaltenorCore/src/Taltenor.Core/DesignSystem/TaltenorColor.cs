@@ -82,6 +82,12 @@ public readonly partial record struct TaltenorColor(
         : this;
 
     /// <summary>
+    /// Whether the colour reads differently in the Light scheme — it carries a twin — so what
+    /// is painted with it must follow the theme.
+    /// </summary>
+    public bool FollowsTheme => Light is not null;
+
+    /// <summary>
     /// The Dark reading: every component its own holding, with the twin dropped.
     /// </summary>
     public TaltenorColor DarkValue => Light is null ? this : this with { Light = null };
