@@ -15,6 +15,8 @@ public sealed class UserRecord
     public DateTimeOffset? VerifiedAt;
     public DateTimeOffset CreatedAt;
     public int TokenVersion = 1;
+    /// <summary>How long this user's access tokens live, where the seed sets it; else the server's default.</summary>
+    public TimeSpan? AccessTokenLifetime;
     public JsonObject Preferences = Plans.DefaultPreferences();
     public HashSet<string> Connected = [];
     public string? NotionTarget;
@@ -157,6 +159,7 @@ public sealed class ServerState
             {
                 Email = (string)u!["email"]!, Password = (string)u["password"]!, Name = (string?)u["name"],
                 VerifiedAt = (bool?)u["verified"] == false ? null : now, CreatedAt = now,
+                AccessTokenLifetime = (int?)u["accessTokenSeconds"] is { } seconds ? TimeSpan.FromSeconds(seconds) : null,
             };
             state.Users[user.Id] = user;
             byEmail[user.Email] = user;

@@ -102,7 +102,7 @@ public sealed partial class StandInServer : IAsyncDisposable
         var access = Tokens.Sign(new JsonObject
         {
             ["sub"] = user.Id, ["email"] = user.Email, ["tv"] = user.TokenVersion, ["sid"] = family, ["kind"] = "access",
-            ["iat"] = now.ToUnixTimeSeconds(), ["exp"] = (now + AccessTokenLifetime).ToUnixTimeSeconds(),
+            ["iat"] = now.ToUnixTimeSeconds(), ["exp"] = (now + (user.AccessTokenLifetime ?? AccessTokenLifetime)).ToUnixTimeSeconds(),
         });
         var refresh = Ids.Opaque();
         State.RefreshTokens[refresh] = new RefreshRecord { UserId = user.Id, Family = family };

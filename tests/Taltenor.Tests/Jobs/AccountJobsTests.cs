@@ -88,5 +88,39 @@ public class AccountJobsTests
         Assert.Equal(401, revoked.Status);
     }
 
+    // The session rules the jobs rest on.
+
+    [Fact]
+    public async Task A_token_too_short_lived_to_refresh_ahead_is_refreshed_after_its_401_and_the_request_retried()
+    {
+        await using var app = await AppParts.StartAsync();
+        await app.SignInAsync("fay@taltenor.test", "fay-password-1"); // her access tokens live 2 s
+        var spent = app.Vault.String(AuthSession.RefreshAccount);
+
+        await Task.Delay(TimeSpan.FromSeconds(2.5));
+        await app.Workspaces.LoadAsync();
+
+        Assert.Null(app.Workspaces.LoadError);
+        Assert.Equal("acme", app.Workspaces.Selected?.Slug);
+        Assert.NotEqual(spent, app.Vault.String(AuthSession.RefreshAccount));
+    }
+
+    [Fact]
+    public async Task A_session_the_server_ended_is_signed_out_at_the_next_launch()
+    {
+        await using var first = await AppParts.StartAsync();
+        await first.SignInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
+        // Signed out elsewhere: the web revokes the same session.
+        await first.Client.SendReturningData("POST", "/auth/logout",
+            new RefreshRequest(first.Vault.String(AuthSession.RefreshAccount)!), null, null);
+
+        await using var relaunch = await AppParts.StartAsync(first.Service, first.DefaultsPath);
+        await relaunch.Session.RestoreAsync();
+        await relaunch.Session.SettleAsync(TimeSpan.FromSeconds(5));
+
+        Assert.IsType<AuthSession.SessionState.SignedOutState>(relaunch.Session.State);
+        Assert.Null(relaunch.Vault.String(AuthSession.RefreshAccount));
+    }
+
     private sealed record HandoffTicket(string Ticket);
 }
