@@ -26,6 +26,9 @@ using Windows.ApplicationModel.Activation;
 using WinRT.Interop;
 using Application = Microsoft.UI.Xaml.Application;
 using CoreNotificationCentre = Taltenor.Core.Notifications.NotificationCentre;
+using Taltenor.Media.Screen;
+using MainWindowController = Taltenor.App.Windows.MainWindowController;
+using FloatingPanelController = Taltenor.App.Windows.FloatingPanelController;
 
 namespace Taltenor.App;
 
@@ -117,7 +120,7 @@ internal sealed class AppDelegate
             case ExtendedActivationKind.Protocol:
                 return AppLaunch.Kind.Protocol;
             case ExtendedActivationKind.AppNotification:
-                return AppLaunch.Kind.Notification;
+                return AppLaunch.Kind.AppNotification;
             default:
                 return AppLaunch.Kind.Other;
         }
@@ -289,7 +292,7 @@ internal sealed class AppDelegate
             var surface = AccessibilityAnnouncer.FrontSurface?.Invoke();
             if (surface != null)
             {
-                AccessibilityAnnouncer.Announce(surface, text, priority == CallSession.AnnouncementPriority.Assertive);
+                AccessibilityAnnouncer.Announce(surface, text, priority == CallSession.AnnouncementPriority.High);
             }
         };
 
@@ -530,13 +533,13 @@ internal sealed class AppDelegate
         }
         switch (kind)
         {
-            case DeviceKind.AudioInput:
+            case DeviceKind.Microphone:
                 call.SelectMicrophoneAsync(id);
                 return;
-            case DeviceKind.VideoInput:
+            case DeviceKind.Camera:
                 call.SelectCameraAsync(id);
                 return;
-            case DeviceKind.AudioOutput:
+            case DeviceKind.Speaker:
                 call.SelectSpeaker(id);
                 return;
         }
@@ -559,7 +562,7 @@ internal sealed class AppDelegate
             case GlobalHotKeys.Action.LeaveCall:
                 LeaveCall();
                 return;
-            case GlobalHotKeys.Action.ToggleDeafened:
+            case GlobalHotKeys.Action.ToggleDeafen:
                 call.SetDeafenedAsync(!call.IsDeafened);
                 return;
             case GlobalHotKeys.Action.ToggleScreenShare:
@@ -573,7 +576,7 @@ internal sealed class AppDelegate
                 }
                 StopAllSharesAsync(call);
                 return;
-            case GlobalHotKeys.Action.ToggleFloatingPanel:
+            case GlobalHotKeys.Action.ToggleFloatingDock:
                 if (_floating == null)
                 {
                     return;

@@ -73,6 +73,7 @@ internal sealed partial class IslandShapeView: Panel
     private sealed partial class ShapePeer: FrameworkElementAutomationPeer
     {
         private IslandShapeView _owner;
+        public ShapePeer(IslandShapeView owner) : base(owner) => _owner = owner;
 
         protected override bool IsControlElementCore() => false;
         protected override bool IsContentElementCore() => false;
@@ -141,6 +142,7 @@ internal sealed partial class IslandShapeView: Panel
         private sealed partial class LayerPeer: FrameworkElementAutomationPeer
         {
             private Layer _layer;
+            public LayerPeer(Layer owner) : base(owner) => _layer = owner;
 
             protected override bool IsControlElementCore() => false;
             protected override bool IsContentElementCore() => false;

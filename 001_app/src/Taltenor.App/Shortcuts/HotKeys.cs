@@ -258,7 +258,7 @@ internal sealed class HotKeys : IDisposable
         _ui.TryEnqueue(() =>
         {
             Taltenor.Core.App.Log.App(pressed ? "push to talk: pressed" : "push to talk: released");
-            OnHeldAction?.Invoke(GlobalHotKeys.Action.Unmute, pressed);
+            OnHeldAction?.Invoke(GlobalHotKeys.Action.PushToTalk, pressed);
         });
     }
 

@@ -47,8 +47,8 @@ internal sealed class ShortcutCheatSheet : StackPanel
         new Entry(WindowsWords.ShortcutToggleCamera.Text(l), GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.ToggleCamera), true),
         new Entry(WindowsWords.ShortcutDeafen.Text(l), GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.ToggleDeafen), true),
         new Entry(WindowsWords.ShortcutShareScreen.Text(l), GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.ToggleScreenShare), true),
-        new Entry(WindowsWords.ShortcutToggleDock.Text(l), GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.ToggleDock), true),
-        new Entry(WindowsWords.ShortcutLeave.Text(l), GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.Leave), true),
+        new Entry(WindowsWords.ShortcutToggleDock.Text(l), GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.ToggleFloatingDock), true),
+        new Entry(WindowsWords.ShortcutLeave.Text(l), GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.LeaveCall), true),
         new Entry(
             WindowsWords.ShortcutPushToTalk.Text(l),
             GlobalHotKeys.DescribedShortcut(GlobalHotKeys.Action.PushToTalk),

@@ -95,13 +95,20 @@ internal sealed class CallChat : ObservableObject
     {
         if (IsOpen && ChatSheetModel.IsFront(Model.Mode))
         {
-            IsOpen = false;
-            Model.Stop();
+            Close();
         }
         else
         {
             Open();
         }
+    }
+
+    /// <summary>Closes the sheet (its close button or Escape).</summary>
+    public void Close()
+    {
+        if (!IsOpen) return;
+        IsOpen = false;
+        Model.Stop();
     }
 
     /// <summary>Starts open in the snapshot's mode with its hand-off, without the focus request.</summary>

@@ -172,6 +172,7 @@ public sealed partial class BubbleShotOverlay : Grid
     private sealed partial class OverlayPeer : FrameworkElementAutomationPeer
     {
         private BubbleShotOverlay _owner;
+        public OverlayPeer(BubbleShotOverlay owner) : base(owner) => _owner = owner;
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Group;
         protected override bool IsControlElementCore() => true;
         protected override string GetNameCore() => _owner.SpokenStatus;
@@ -198,6 +199,7 @@ public sealed partial class BubbleShotOverlay : Grid
         private sealed partial class PicturePeer : FrameworkElementAutomationPeer
         {
             private ShotPicture _owner;
+            public PicturePeer(ShotPicture owner) : base(owner) => _owner = owner;
             protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Image;
             protected override bool IsControlElementCore() => true;
             protected override string GetNameCore() => _owner._label;

@@ -11,6 +11,7 @@ public enum FileKind
     Audio,
     Archive,
     Document,
+    Spreadsheet,
     Code,
     Other,
 }

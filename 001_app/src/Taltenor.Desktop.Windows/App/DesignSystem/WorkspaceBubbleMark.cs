@@ -38,7 +38,7 @@ public sealed class WorkspaceBubbleMark : Grid
         var font = diameter * 13 / 32;
 
         var initials = WebSurfaces.Text(
-            WorkspaceInitials.Make(name), MacFace.Ui, font, text, 700, italic: false, spacingEm: font * 0.01
+            WorkspaceInitials.Make(name), MacFace.Ui, font, text, 700, italic: false, tracking: font * 0.01
         );
         initials.HorizontalAlignment = HorizontalAlignment.Center;
         initials.VerticalAlignment = VerticalAlignment.Center;

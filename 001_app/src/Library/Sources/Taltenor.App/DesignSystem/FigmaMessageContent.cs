@@ -117,6 +117,7 @@ public sealed partial class FigmaOnlyYouLine : Grid
 		private sealed partial class SentencePeer : FrameworkElementAutomationPeer, IInvokeProvider
 		{
 			private SettingsSentence _sentence;
+			public SentencePeer(SettingsSentence owner) : base(owner) => _sentence = owner;
 
 			protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Custom;
 

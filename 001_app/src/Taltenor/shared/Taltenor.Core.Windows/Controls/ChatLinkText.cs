@@ -103,6 +103,7 @@ public static partial class ChatLinkText
         private sealed partial class FirstRunPeer : FrameworkElementAutomationPeer
         {
             private FirstRunText _view;
+            public FirstRunPeer(FirstRunText owner) : base(owner) => _view = owner;
 
             // The block's own peer: name, bounds and children come from it.
             private AutomationPeer? Inner => FrameworkElementAutomationPeer.CreatePeerForElement(_view.Text);

@@ -41,6 +41,7 @@ internal sealed partial class DeviceNotice : Grid
     private sealed partial class TextPeer : FrameworkElementAutomationPeer
     {
         private DeviceNotice _owner;
+        public TextPeer(DeviceNotice owner) : base(owner) => _owner = owner;
 
         protected override AutomationControlType GetAutomationControlTypeCore()
             => AutomationControlType.Text;

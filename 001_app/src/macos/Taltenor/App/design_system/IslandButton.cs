@@ -145,6 +145,7 @@ internal sealed partial class IslandButton
     private sealed partial class IslandButtonPeer : auto.Peers.ButtonAutomationPeer, auto.Provider.ISelectionItemProvider
     {
         private IslandButton _button;
+        public IslandButtonPeer(IslandButton owner) : base(owner) => _button = owner;
 
         protected override IList<auto.Peers.AutomationPeer> GetChildrenCore() => [];
 

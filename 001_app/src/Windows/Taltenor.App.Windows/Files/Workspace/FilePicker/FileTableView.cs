@@ -126,6 +126,7 @@ internal sealed partial class MmssPart : ContentControl {
     // Reports the part to screen readers as an adjustable range value with no children.
     private sealed partial class PartPeer : FrameworkElementAutomationPeer, Microsoft.UI.Xaml.Automation.Provider.IRangeValueProvider {
         private readonly MmssPart _host;
+        public PartPeer(MmssPart owner) : base(owner) => _host = owner;
         protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Custom;
         protected override string GetNameCore() => _host._label;
         protected override string GetHelpTextCore() => _host._text.Text;

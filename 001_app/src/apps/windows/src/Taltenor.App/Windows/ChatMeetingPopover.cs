@@ -247,6 +247,7 @@ public sealed class ChatMeetingPopover : GroupGrid
         private sealed partial class ChoicePeer : ButtonAutomationPeer, ISelectionItemProvider
         {
             private MeetingChoice _owner;
+            public ChoicePeer(MeetingChoice owner) : base(owner) => _owner = owner;
 
             public bool IsSelected => _owner._isChecked;
             public IRawElementProviderSimple? SelectionContainer => null;

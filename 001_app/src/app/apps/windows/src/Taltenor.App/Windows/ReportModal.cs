@@ -497,6 +497,7 @@ internal static partial class ReportModal
         private sealed partial class Peer : RichEditBoxAutomationPeer, Microsoft.UI.Xaml.Automation.Provider.IValueProvider
         {
             private DescriptionEditor _owner;
+            public Peer(DescriptionEditor owner) : base(owner) => _owner = owner;
 
             public string Value => _owner.Text;
 
@@ -553,6 +554,7 @@ internal static partial class ReportModal
         private sealed partial class Peer : FrameworkElementAutomationPeer
         {
             private DescriptionScroller _owner;
+            public Peer(DescriptionScroller owner) : base(owner) => _owner = owner;
 
             protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Pane;
             protected override string GetClassNameCore() => "ScrollViewer";
@@ -573,6 +575,7 @@ internal static partial class ReportModal
         private sealed partial class Peer : FrameworkElementAutomationPeer
         {
             private AttachmentRow _owner;
+            public Peer(AttachmentRow owner) : base(owner) => _owner = owner;
 
             protected override AutomationControlType GetAutomationControlTypeCore() => AutomationControlType.Group;
             protected override bool IsControlElementCore() => true;
