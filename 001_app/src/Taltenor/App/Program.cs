@@ -2,6 +2,7 @@ using System.Diagnostics;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
+using Velopack;
 
 namespace Taltenor.App;
 
@@ -16,6 +17,7 @@ public static class Program
     [STAThread]
     private static int Main(string[] args)
     {
+        VelopackApp.Build().Run();
         StartedAt = Stopwatch.GetTimestamp();
         WinRT.ComWrappersSupport.InitializeComWrappers();
 
