@@ -1,0 +1,239 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using Microsoft.UI;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Hosting;
+using Taltenor.Core.CallKitCore;
+using Taltenor.Core.DesignSystem;
+using Taltenor.Core.Drawing;
+using Taltenor.Media.Screen;
+
+namespace Taltenor.App.Windows;
+
+/// The annotation overlay over a whole screen we share: a topmost, click-through window per display,
+/// painting <see cref="ScreenAnnotationOverlay.Strokes"/> with a <see cref="StrokeLayer"/>. Displays are
+/// named as the share names them (<see cref="CaptureItems"/>: the monitor's device name).
+internal sealed class AnnotationOverlay : IAnnotationOverlaySurface, IDisposable
+{
+    private const uint WsPopup = 0x80000000;
+    private const uint WsExTopmost = 0x8, WsExTransparent = 0x20, WsExToolWindow = 0x80, WsExLayered = 0x80000;
+    private const uint WsExNoActivate = 0x8000000, WsExNoRedirectionBitmap = 0x200000;
+    private const uint WmDisplayChange = 0x007E;
+    private const int SwHide = 0, SwShowNoActivate = 4;
+    private const uint SwpNoActivate = 0x10;
+    private const uint LwaAlpha = 2;
+    private static readonly nint TopMost = -1;
+
+    private static WndProc? s_classProc;
+    private static readonly Dictionary<nint, AnnotationOverlay> s_owners = [];
+
+    private readonly CallSession _call;
+    private readonly ScreenAnnotationOverlay _overlay;
+    private readonly DispatcherQueue _ui;
+    private readonly DispatcherQueueTimer _heartbeat;
+    private readonly StrokeClock _clock;
+    private readonly Dictionary<string, Surface> _surfaces = new(StringComparer.Ordinal);
+    private Surface? _shown;
+
+    public AnnotationOverlay(CallSession call)
+    {
+        _call = call;
+        _ui = DispatcherQueue.GetForCurrentThread();
+        _overlay = ScreenAnnotationOverlay.ForSession(call, ScreenOverlaySetting.Shared, this);
+        _overlay.Strokes.PropertyChanged += (_, _) => _ui.TryEnqueue(Paint);
+        _clock = new StrokeClock(Paint);
+        _heartbeat = _ui.CreateTimer();
+        _heartbeat.Interval = ScreenAnnotationOverlay.HeartbeatInterval;
+        _heartbeat.Tick += (_, _) => _overlay.Heartbeat();
+    }
+
+    public void CallStarted()
+    {
+        if (!_heartbeat.IsRunning)
+        {
+            _heartbeat.Start();
+        }
+        _overlay.Heartbeat();
+    }
+
+    public void CallEnded()
+    {
+        _heartbeat.Stop();
+        _overlay.CallEnded();
+    }
+
+    /// Hidden from the tray until the meeting ends.
+    public void Suppress() => _overlay.Suppress();
+
+    public bool HasDisplay(string displayId) => CaptureItems.Displays().Any(display => display.DeviceName == displayId);
+
+    public void Show(string displayId)
+    {
+        if (_shown?.DisplayId == displayId || CaptureItems.Displays().FirstOrDefault(d => d.DeviceName == displayId) is not { } display)
+        {
+            return;
+        }
+        Hide();
+        if (!_surfaces.TryGetValue(displayId, out var surface))
+        {
+            surface = new Surface(displayId, this);
+            _surfaces[displayId] = surface;
+        }
+        SetWindowPos(surface.Handle, TopMost, display.Left, display.Top, display.Width, display.Height, SwpNoActivate);
+        surface.Source.SiteBridge.MoveAndResize(new(0, 0, display.Width, display.Height));
+        ShowWindow(surface.Handle, SwShowNoActivate);
+        _shown = surface;
+        Paint();
+        _overlay.OverlayReady();
+    }
+
+    public void Hide()
+    {
+        _clock.Stop();
+        if (_shown is { } shown)
+        {
+            shown.Strokes.Reset();
+            ShowWindow(shown.Handle, SwHide);
+            _shown = null;
+        }
+    }
+
+    public void Dispose()
+    {
+        CallEnded();
+        Hide();
+        foreach (var surface in _surfaces.Values)
+        {
+            s_owners.Remove(surface.Handle);
+            surface.Source.Dispose();
+            DestroyWindow(surface.Handle);
+        }
+        _surfaces.Clear();
+    }
+
+    private void Paint()
+    {
+        if (_shown is not { } shown || _overlay.TargetShareId is not { } shareId)
+        {
+            _clock.Stop();
+            return;
+        }
+        var participants = _call.Participants;
+        var root = shown.Strokes;
+        var ticking = root.Paint(
+            _overlay.Strokes.StrokesForShare(shareId),
+            new CGRect(0, 0, root.ActualWidth, root.ActualHeight),
+            DateTimeOffset.UtcNow,
+            stroke => DrawingCanvas.Colour(stroke, participants));
+        if (ticking)
+        {
+            _clock.Start();
+        }
+        else
+        {
+            _clock.Stop();
+        }
+    }
+
+    /// A display went away under the window: it is down, whatever the controller still wants.
+    private void DisplaysChanged()
+    {
+        if (_shown is { } shown && !HasDisplay(shown.DisplayId))
+        {
+            Hide();
+            _overlay.OverlayClosed();
+        }
+    }
+
+    private static nint Dispatch(nint window, uint message, nint wParam, nint lParam)
+    {
+        if (message == WmDisplayChange && s_owners.TryGetValue(window, out var owner))
+        {
+            owner._ui.TryEnqueue(owner.DisplaysChanged);
+        }
+        return DefWindowProcW(window, message, wParam, lParam);
+    }
+
+    private sealed class Surface
+    {
+        public Surface(string displayId, AnnotationOverlay owner)
+        {
+            DisplayId = displayId;
+            var instance = GetModuleHandleW(null);
+            if (s_classProc is null)
+            {
+                s_classProc = Dispatch;
+                var windowClass = new WndClassEx
+                {
+                    Size = (uint)Marshal.SizeOf<WndClassEx>(),
+                    WindowProc = Marshal.GetFunctionPointerForDelegate(s_classProc),
+                    Instance = instance,
+                    ClassName = "TaltenorAnnotationOverlay",
+                };
+                RegisterClassExW(ref windowClass);
+            }
+            Handle = CreateWindowExW(
+                WsExTopmost | WsExTransparent | WsExToolWindow | WsExLayered | WsExNoActivate | WsExNoRedirectionBitmap,
+                "TaltenorAnnotationOverlay", "Taltenor", WsPopup, 0, 0, 1, 1, 0, 0, instance, 0);
+            SetLayeredWindowAttributes(Handle, 0, 255, LwaAlpha);
+            s_owners[Handle] = owner;
+            Source = new DesktopWindowXamlSource();
+            Source.Initialize(Win32Interop.GetWindowIdFromWindow(Handle));
+            Source.Content = new Grid { IsHitTestVisible = false, Children = { Strokes } };
+        }
+
+        public string DisplayId { get; }
+
+        public nint Handle { get; }
+
+        public DesktopWindowXamlSource Source { get; }
+
+        public StrokeLayer Strokes { get; } = new();
+    }
+
+    private delegate nint WndProc(nint window, uint message, nint wParam, nint lParam);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WndClassEx
+    {
+        public uint Size;
+        public uint Style;
+        public nint WindowProc;
+        public int ClassExtra;
+        public int WindowExtra;
+        public nint Instance;
+        public nint Icon;
+        public nint Cursor;
+        public nint Background;
+        public string? MenuName;
+        public string? ClassName;
+        public nint SmallIcon;
+    }
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern ushort RegisterClassExW(ref WndClassEx windowClass);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern nint CreateWindowExW(uint exStyle, string className, string windowName, uint style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
+
+    [DllImport("user32.dll")]
+    private static extern bool SetLayeredWindowAttributes(nint window, uint key, byte alpha, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
+
+    [DllImport("user32.dll")]
+    private static extern bool ShowWindow(nint window, int command);
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyWindow(nint window);
+
+    [DllImport("user32.dll")]
+    private static extern nint DefWindowProcW(nint window, uint message, nint wParam, nint lParam);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    private static extern nint GetModuleHandleW(string? name);
+}
