@@ -3,25 +3,34 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.AppNotifications;
+using Taltenor.App.Effects;
 using Taltenor.App.Notifications;
 using Taltenor.App.Settings;
 using Taltenor.App.Shortcuts;
+using Taltenor.App.Updates;
 using Taltenor.App.Windows;
 using Taltenor.Core.App;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DeepLink;
 using Taltenor.Core.Devices;
+using Taltenor.Core.Effects;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Presence;
+using Taltenor.Core.Settings;
 using Taltenor.Core.Shortcuts;
 using Taltenor.Core.Updates;
 using Taltenor.Core.Windows;
+using Taltenor.LiveKit;
+using Taltenor.Media;
+using Taltenor.Media.Audio;
+using Taltenor.Media.Effects;
 using Windows.ApplicationModel.Activation;
 using WinRT.Interop;
 using Application = Microsoft.UI.Xaml.Application;
@@ -791,5 +800,164 @@ internal sealed class AppDelegate
             return 0;
         }
         return WindowNative.GetWindowHandle(_main.Window);
+    }
+
+    /// <summary>
+    /// Creates every long-lived service and joins them, in order: notifications before
+    /// the launch is handled, the account and its data, presence, the call and its media,
+    /// links, the windows, the tray, updates, then the session's restore and the launch.
+    /// </summary>
+    public async void DidFinishLaunching()
+    {
+        Log.App("launched");
+        var args = AppInstance.GetCurrent().GetActivatedEventArgs();
+        var kind = LaunchKind(args);
+
+        _notifications = new NotificationCentre
+        {
+            OnOpenChat = () =>
+            {
+                NotificationOpened?.Invoke("chat");
+                OpenChatFromNotification();
+            },
+            OnOpenTranscripts = url =>
+            {
+                NotificationOpened?.Invoke(url.AbsoluteUri);
+                OpenUrl(url);
+            },
+        };
+        _notifications.Register();
+
+        var api = new APIClient();
+        _session = new AuthSession(api, localization: _l);
+        _workspacesApi = new WorkspacesAPI(api, _session.AccessTokenForRequestAsync, _session.TokenAfterRejectionAsync);
+        _workspaces = new WorkspaceStore(_workspacesApi, localization: _l);
+        _preferences = new PreferencesStore(new PreferencesAPI(api, _session.AccessTokenForRequestAsync), localization: _l);
+        _accountLanguage = new AccountLanguage(_preferences, _l);
+
+        _presence = new PresenceController(
+            async refresh => refresh ? (await _session.RefreshTokensAsync()).AccessToken : await _session.AccessTokenForRequestAsync(),
+            localization: _l);
+        _workspaces.OnWorkspaceChange = workspace => _presence.Connect(workspace.Id);
+        _workspaces.OnNoWorkspace = _presence.Disconnect;
+        _workspaces.OccupancySnapshot = () => _workspaces.Rooms.ToDictionary(room => room.Id, room => _presence.Store.OccupantCount(room.Id));
+        _presence.OnRoomsChanged = () => _ = _workspaces.ReloadRoomsAsync();
+        _presence.OnSummaryExported = export =>
+            _notifications.Post(CoreNotificationCentre.SummaryExported(export, _workspaces.Selected!.Id, _l));
+
+        var liveKit = new LiveKitLibrary(new MediaDevices(Log.Call), Log.Call);
+        var call = new CallSession(
+            _workspacesApi,
+            liveKit: liveKit,
+            sounds: new WindowsSoundLibrary(),
+            idleMusicTracks: new RemoteIdleMusicTracks(),
+            cameraEffects: new CameraEffects(() => new CameraEffectProcessor(Log.Call)),
+            frameCapture: new CameraFrameCapture());
+        _call = call;
+        WireCall(call, _session, _workspaces, _presence, _workspacesApi);
+        ApplyCallPreferences();
+        var googlePicker = new GooglePickerBrowserFlow(activateApp: ShowFrontSurface);
+        call.OnOpenGooglePicker = async (fragment, title) => await googlePicker.PickAsync(fragment, title) ?? [];
+        call.OnOpenSettings = key => _settings!.Show(Enum.TryParse<SettingsTab>(key, true, out var tab) ? tab : null);
+        _sharing = new ScreenShareCapture(call.Sharing, liveKit, ShareOwnerWindow, Log.Share) { Localization = _l };
+
+        _links = new DeepLinkFollower(_session, _workspaces, _workspacesApi, _linkNotices, new DeepLinkSurfaces
+        {
+            ShowMainWindow = ShowFrontSurface,
+            OpenWeb = OpenUrl,
+            JoinRoom = JoinCallAsync,
+            JoinInstantRoom = JoinInstantRoomAsync,
+            LoadChatHistory = call.LoadChatHistoryAsync,
+            LeaveCall = call.LeaveAsync,
+        })
+        {
+            Intercept = googlePicker.Receive,
+        };
+
+        _settings = new SettingsWindowController(_l, new SettingsModels(_session, _preferences, _workspacesApi, _l, call.Devices, call.DeviceSettings, call)
+        {
+            NotificationSetting = () => NotificationCentre.Setting,
+        });
+        _cheatSheet = new CheatSheetWindowController(_l, () => call.DeviceSettings.IsPushToTalkEnabled);
+        _main = new MainWindowController(new MainWindowModels(_session, _l, _linkNotices, _workspaces, _presence, _preferences, _workspacesApi, call, _rating)
+        {
+            Actions = new MainWindowActions
+            {
+                OpenRoom = room => JoinCall(room.Id),
+                StartInstantRoom = StartQuickRoom,
+                OpenSettings = () => _settings!.Show(),
+                OpenSettingsTab = tab => _settings!.Show(tab),
+                SwitchToFloating = () => SwitchTo(CallViewMode.FloatingPanel),
+                LeaveCall = LeaveCall,
+            },
+        });
+        _floating = new FloatingPanelController(
+            call,
+            _l,
+            onLeave: LeaveCall,
+            onOpenShare: shareId =>
+            {
+                call.ShowShare(shareId);
+                SwitchTo(CallViewMode.Main);
+            },
+            onSwitchToFullSize: () => SwitchTo(CallViewMode.Main),
+            onOpenChat: OpenChatFromNotification,
+            onChatHandOff: handOff =>
+            {
+                call.ChatHandOff = handOff;
+                OpenChatFromNotification();
+            },
+            onOpenSettings: tab => _settings!.Show(tab),
+            onEscape: DismissTopMostOverlay);
+        _annotations = new AnnotationOverlay(call);
+        AccessibilityAnnouncer.FrontSurface = () => _floating is { IsVisible: true } floating ? floating.Content : _main?.Window.Content;
+
+        _menuBar = new MenuBarController(
+            _l,
+            () => MenuBarSnapshot.Read(_session, _workspaces, _presence, _call, _preferences, _loginItem, _updater),
+            new MenuBarActions
+            {
+                OpenMainWindow = ShowFrontSurface,
+                Refresh = () => _ = _workspaces.ReloadRoomsAsync(),
+                OpenSettings = () => _settings!.Show(),
+                HideAnnotations = () => _annotations!.Suppress(),
+                CheckForUpdates = () => _updater.CheckForUpdates(),
+                JoinRoom = JoinCall,
+                LeaveCall = LeaveCall,
+                ToggleFloatingLock = () => SetFloatingLocked(!call.IsFloatingLocked),
+                StartQuickRoom = StartQuickRoom,
+                SelectWorkspace = workspace => _ = _workspaces.SelectAsync(workspace),
+                SelectDevice = SelectDevice,
+                ToggleSlackStatus = () => _ = _preferences.UpdateAsync(preferences => preferences with { SlackStatusEnabled = !preferences.SlackStatusEnabled }),
+                ToggleLoginItem = () => _loginItem.SetEnabled(!_loginItem.IsEnabled),
+                RevealLogs = RevealLogs,
+                SignOut = () => _ = _session.SignOutAsync(),
+                Quit = Quit,
+            });
+
+        if (UpdateFeed.For(RuntimeInformation.ProcessArchitecture) is { } feed && new VelopackUpdateEngine(feed) is { IsInstalled: true } engine)
+        {
+            _updates = new UpdateService(engine, new UpdateWindowController(_l), SharedDefaults.Store)
+            {
+                IsCallInProgress = () => _call?.IsInCall ?? false,
+                RequestQuit = Quit,
+            };
+            _updater = _updates;
+            _updates.Start();
+        }
+
+        _session.OnStateChange = _ => _ui.TryEnqueue(() => _ = SignedInStateChangedAsync());
+        AppInstance.GetCurrent().Activated += (_, activation) =>
+        {
+            var at = Stopwatch.GetTimestamp();
+            _ui.TryEnqueue(() => Activated(activation, at));
+        };
+        Activated(args, Program.StartedAt);
+        if (AppLaunch.OpensWindowAtLaunch(kind, (args.Data as ILaunchActivatedEventArgs)?.Arguments))
+        {
+            _main.Show();
+        }
+        await _session.RestoreAsync();
+        Log.App($"started in {Stopwatch.GetElapsedTime(Program.StartedAt).TotalMilliseconds:0} ms");
     }
 }
