@@ -848,6 +848,7 @@ internal sealed class AppDelegate
         var liveKit = new LiveKitLibrary(new MediaDevices(Log.Call), Log.Call);
         var call = new CallSession(
             _workspacesApi,
+            smartRoomAudio: SmartRoomAudioFactory.CreateCoordinator(log: Log.Call),
             liveKit: liveKit,
             sounds: new WindowsSoundLibrary(),
             idleMusicTracks: new RemoteIdleMusicTracks(),
