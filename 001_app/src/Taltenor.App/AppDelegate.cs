@@ -950,7 +950,7 @@ internal sealed class AppDelegate
             _updates.Start();
         }
 
-        _session.OnStateChange = _ => _ui.TryEnqueue(() => _ = SignedInStateChangedAsync());
+        _session.OnStateChange = state => _ui.TryEnqueue(() => _ = SignedInStateChangedAsync());
         AppInstance.GetCurrent().Activated += (_, activation) =>
         {
             var at = Stopwatch.GetTimestamp();

@@ -32,7 +32,7 @@ public static class Program
         {
             SynchronizationContext.SetSynchronizationContext(
                 new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
-            _ = new TaltenorApp();
+            new TaltenorApp();
         });
         return 0;
     }
