@@ -10,7 +10,7 @@ namespace Taltenor.Media;
 /// Device enumeration and capture sources backed by WASAPI and Windows device
 /// enumeration.
 /// </summary>
-public sealed class MediaDevices : ICaptureDevices, IDeviceQuery
+public sealed class MediaDevices : ICaptureDevices, IDeviceQuery, ICameraChoice
 {
 	readonly Action<string> _log;
 
@@ -63,8 +63,12 @@ public sealed class MediaDevices : ICaptureDevices, IDeviceQuery
 	/// <c>requestAddDeviceOptions</c> and hands the result back with
 	/// <c>DidAddDevice</c>.
 	/// </summary>
+	/// <summary>The camera last opened, for Core's call session; null is the default camera.</summary>
+	public string? CameraDeviceId { get; private set; }
+
 	public IVideoCaptureSource OpenCamera (CameraCaptureOptions options)
 	{
+		CameraDeviceId = options.DeviceId;
 		var camera = new CameraCapture(options, _log);
 		camera.Lost += id => DeviceLost?.Invoke(DeviceKind.Camera, id ?? "");
 		lock (OpenedCameras) OpenedCameras.Add(camera);
