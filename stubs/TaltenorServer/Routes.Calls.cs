@@ -220,6 +220,8 @@ public sealed partial class StandInServer
                 room.Meta["recording"] = true;
                 room.Meta["recordingAuto"] = false;
                 room.Meta["recordingStartedAt"] = Iso(State.Now);
+                // The answers were to the last recording: the client reads them off the participant attribute.
+                foreach (var identity in room.Consent.Keys) LiveKit.SetParticipantAttribute(room.Id, identity, "recordingConsent", null);
                 room.Consent.Clear();
                 WriteMeta(room);
             }
@@ -244,6 +246,7 @@ public sealed partial class StandInServer
         {
             if (actor.Room.Meta["recording"]?.GetValue<bool>() != true) return Json(new JsonObject { ["answer"] = null });
             actor.Room.Consent[actor.Identity] = answer;
+            LiveKit.SetParticipantAttribute(actor.Room.Id, actor.Identity, "recordingConsent", answer);
             return Json(new JsonObject { ["answer"] = answer });
         }
     }
