@@ -65,3 +65,22 @@ public class CallRulesTests
         Assert.Equal((null, null, false), (farEnd.MeasuringSince, farEnd.HeardAt, farEnd.Verified));
     }
 }
+
+public class RejoinTests
+{
+    [Fact]
+    public void A_rejoin_stops_the_shares_it_gave_no_ticket_to_and_keeps_all_without_tickets()
+    {
+        var stopped = new List<string>();
+        var sharing = new Taltenor.Core.Sharing.ScreenSharePublisher();
+        foreach (var id in new[] { "a", "b" })
+            sharing.Record(id, new(Taltenor.Core.Sharing.ShareSurface.Monitor, null, StopCapture: () => stopped.Add(id)));
+
+        sharing.ReplaceTickets(null);
+        Assert.Equal(2, sharing.Published.Count);
+
+        sharing.ReplaceTickets(["a"]);
+        Assert.Equal(["a"], sharing.Published.Keys);
+        Assert.Equal(["b"], stopped);
+    }
+}

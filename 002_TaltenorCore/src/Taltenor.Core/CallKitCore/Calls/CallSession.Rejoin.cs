@@ -32,10 +32,11 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 /// <summary>The screen shares a rejoin lets this member keep.</summary>
 public static class ShareTickets
 {
-    /// <summary>Forgets the shares the rejoin gave no ticket to; without tickets, every share is kept.</summary>
+    /// <summary>Stops the shares the rejoin gave no ticket to; without tickets, every share is kept.</summary>
     public static void ReplaceTickets(this ScreenSharePublisher sharing, IReadOnlyList<string>? shareIds)
     {
         if (shareIds is null) return;
-        sharing.Reconcile(shareIds.ToHashSet(StringComparer.Ordinal));
+        foreach (var revoked in sharing.Reconcile(shareIds.ToHashSet(StringComparer.Ordinal)))
+            _ = sharing.StopAsync(revoked);
     }
 }
