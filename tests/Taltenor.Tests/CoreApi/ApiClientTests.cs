@@ -78,4 +78,16 @@ public class ApiClientTests
         Assert.Contains("127.0.0.1", shown.Message);
         Assert.IsType<HttpRequestException>(failure);
     }
+
+    [Fact]
+    public async Task A_rejoin_goes_ahead_unless_the_room_is_gone()
+    {
+        var (api, token) = await SignedInAsync();
+        var workspaces = new WorkspacesAPI(api, () => Task.FromResult(token));
+        var workspace = (await workspaces.ListWorkspacesAsync())[0];
+        var room = (await workspaces.ListRoomsAsync(workspace.Id))[0];
+
+        Assert.True(await workspaces.ConfirmRoomAsync(room.Id));
+        Assert.False(await workspaces.ConfirmRoomAsync("no-such-room"));
+    }
 }
