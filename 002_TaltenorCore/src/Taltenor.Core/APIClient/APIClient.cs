@@ -15,7 +15,8 @@ namespace Taltenor.Core.APIClient;
 /// </summary>
 public sealed class APIClient
 {
-    public static readonly HttpClient SharedSession = new() { Timeout = TimeSpan.FromSeconds(60) };
+    /// <summary>One connection pool for the app; uploads and Google imports stream for minutes, so the cap is long.</summary>
+    public static readonly HttpClient SharedSession = new() { Timeout = TimeSpan.FromMinutes(10) };
 
     public static JsonSerializerOptions JsonDecoder => WireJson.ApiDecoder;
 
