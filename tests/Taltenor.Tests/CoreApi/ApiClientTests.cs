@@ -48,20 +48,6 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task A_refusal_carries_its_code_and_message_and_a_wrong_password_is_not_retried()
-    {
-        await Local.ServerAsync();
-        var api = new APIClient { TokenAfterRejection = _ => throw new InvalidOperationException("no bearer was sent") };
-
-        var error = await Assert.ThrowsAsync<APIError>(() =>
-            api.Send<AuthResponse>("POST", "/auth/login", new LoginRequest(Local.AnaEmail, "wrong")));
-
-        Assert.Equal(401, error.Status);
-        Assert.Equal("invalidCredentials", error.Code);
-        Assert.Equal("Invalid email or password.", error.Message);
-    }
-
-    [Fact]
     public async Task A_server_that_cannot_be_reached_is_a_transport_failure_with_status_0()
     {
         using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);

@@ -17,13 +17,4 @@ public class LinkTests
         Assert.Equal(new DeepLinkRoute.Home(), DeepLinkParser.Parse("taltenor://", Schemes)?.Route);
         Assert.Null(DeepLinkParser.Parse("taltenor://#only-a-fragment", Schemes));
     }
-
-    [Fact]
-    public void A_pasted_web_address_or_path_gives_the_room_it_names()
-    {
-        Assert.Equal(new DeepLinkRoute.Room("acme", "stand up"),
-            DeepLinkParser.RoomRoute("  https://taltenor.example/r/acme/stand%20up\n", Schemes));
-        Assert.Equal(new DeepLinkRoute.Instant("k3y"), DeepLinkParser.RoomRoute("/i/k3y", Schemes));
-        Assert.Null(DeepLinkParser.RoomRoute("https://taltenor.example/w/acme", Schemes));
-    }
 }

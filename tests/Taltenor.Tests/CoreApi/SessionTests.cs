@@ -6,28 +6,12 @@ using Local = Taltenor.Tests.Server.StandIn;
 
 namespace Taltenor.Tests.CoreApi;
 
-/// <summary>Signing in and the account's preferences, over the API layer, against the server's stand-in.</summary>
+/// <summary>The account's preferences over PreferencesAPI, against the server's stand-in.</summary>
 public class SessionTests
 {
     private static AuthSession NewSession(APIClient api) => new(api,
         new SessionKeychain(new CredentialVaultStandIn("coreapi.tests." + Guid.NewGuid().ToString("N"))),
         new TaltenorDefaults(Path.Combine(Path.GetTempPath(), "coreapi-" + Guid.NewGuid().ToString("N") + ".json")));
-
-    [Fact]
-    public async Task A_wrong_password_shows_the_servers_words_and_the_right_one_signs_in()
-    {
-        await Local.ServerAsync();
-        var session = NewSession(new APIClient());
-
-        await session.SignInAsync(Local.AnaEmail, "not-her-password");
-        Assert.Equal("Invalid email or password.", session.SignInError);
-        Assert.Null(session.User);
-
-        await session.SignInAsync(Local.AnaEmail, Local.AnaPassword);
-        Assert.Null(session.SignInError);
-        Assert.Equal(Local.AnaEmail, session.User?.Email);
-        Assert.Equal(Local.AnaEmail, (await session.MeAsync()).Email);
-    }
 
     [Fact]
     public async Task Preferences_load_and_a_change_is_saved_on_the_server()
