@@ -50,6 +50,7 @@ public class DesignSystemTests
             Assert.True(ink.X >= -1 && ink.Y >= -1 && ink.X + ink.Width <= 25 && ink.Y + ink.Height <= 25, $"{icon} leaves the canvas: {ink}");
         }
         Assert.Equal("chevron-down", TaltenorIcons.Name(TaltenorIcon.ChevronDown));
+        Assert.Equal("close", TaltenorIcons.Name(TaltenorIcon.Xmark));
     }
 
     [Fact]
