@@ -57,6 +57,22 @@ public class UpdateServiceTests : IDisposable
         Assert.Equal(1, _presenter.Offers);
     }
 
+    [Fact]
+    public void The_offer_window_lists_the_release_notes_and_installs_by_default()
+    {
+        var offer = new UpdateOffer("2.0.0", "# What's new\n- Faster joins\n* Quieter rooms\n\nThanks!", 1000);
+
+        var window = UpdateWindowContent.Available(new Localization(AppLanguage.En), offer, "1.0.0");
+
+        Assert.Equal(
+            [new ReleaseNotesBlock("What's new", false), new ReleaseNotesBlock("Faster joins", true),
+             new ReleaseNotesBlock("Quieter rooms", true), new ReleaseNotesBlock("Thanks!", false)],
+            window.Notes);
+        Assert.Equal(UpdateAction.Install, window.DefaultButton?.Action);
+        Assert.Equal(UpdateAction.RemindLater, window.CloseAction);
+        Assert.True(window.IsResizable);
+    }
+
     public void Dispose() => Directory.Delete(_folder, recursive: true);
 
     private sealed class Engine : IUpdateEngine
