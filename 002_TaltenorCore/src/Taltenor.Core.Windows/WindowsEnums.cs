@@ -36,9 +36,6 @@ public enum CallViewMode
     Main = Window,
 }
 
-/// <summary>What the events tray hangs from.</summary>
-public enum EventsTrayPlacement { Timer, TopCenter, Floating }
-
 /// <summary>How a Figma card's status line reads.</summary>
 public enum FigmaLineTone { Warning, Subtle, Muted }
 
