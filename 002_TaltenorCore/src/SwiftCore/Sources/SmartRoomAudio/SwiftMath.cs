@@ -47,6 +47,9 @@ internal static class SwiftMath {
         return y;
     }
 
+    /// <summary><c>Swift.min(x,y)</c> for a pair of <c>Int</c>.</summary>
+    public static int Min(int x, int y) => y < x ? y : x;
+
     /// <summary><c>Swift.max(x,y)</c> for a pair of <c>Int</c>.</summary>
     public static int Max(int x, int y) => y >= x ? y : x;
 
