@@ -15,8 +15,6 @@ public static class Program
         }
         await using var server = await StandInServer.StartAsync(port, seed);
         Console.WriteLine($"Taltenor server stand-in: API {server.ApiBaseUrl}, presence {server.ApiBaseUrl}/ws/presence");
-        var stop = new TaskCompletionSource();
-        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-        await stop.Task;
+        await server.WaitForShutdownAsync(); // Ctrl+C or SIGTERM
     }
 }

@@ -57,6 +57,8 @@ public sealed partial class StandInServer : IAsyncDisposable
 
     public static StandInServer Start(int port, string? seedPath = null) => StartAsync(port, seedPath).GetAwaiter().GetResult();
 
+    public Task WaitForShutdownAsync() => _app?.WaitForShutdownAsync() ?? Task.CompletedTask;
+
     public async ValueTask DisposeAsync()
     {
         if (_app is null) return;
