@@ -89,6 +89,7 @@ public sealed class AppParts : IAsyncDisposable
     {
         Presence.Disconnect();
         Presence.Dispose();
+        File.Delete(DefaultsPath);
         return ValueTask.CompletedTask;
     }
 }
