@@ -60,13 +60,16 @@ public sealed partial class StandInServer
                     return Results.Bytes(Encoding.UTF8.GetBytes(Ics(meeting)), "text/calendar", $"{meeting.Name}.ics");
                 }
             });
-            api.MapPost(prefix + "/link-previews/{previewId}/view-link", (HttpContext c, string key, string previewId) =>
+            // Signed in, a preview is addressed on its own; a guest reaches it through the call's code.
+            api.MapPost((prefix == "/i/{key}" ? prefix : "") + "/link-previews/{previewId}/view-link", (HttpContext c, string previewId) =>
             {
                 using (State.Gate.EnterScope())
                 {
-                    var room = actorFor(c, key).Room;
-                    var preview = room.Messages.SelectMany(m => m.Previews).FirstOrDefault(p => (string?)p["id"] == previewId)
-                        ?? throw new Refusal(404, "Preview not found.", "notFound");
+                    IEnumerable<RoomRecord> rooms;
+                    if (prefix == "/i/{key}") rooms = [CodeActor(c, (string)c.Request.RouteValues["key"]!).Room];
+                    else { var user = Caller(c); rooms = State.Rooms.Values.Where(r => State.RoleOf(r.WorkspaceId, user.Id) is not null); }
+                    if (!rooms.SelectMany(r => r.Messages).SelectMany(m => m.Previews).Any(p => (string?)p["id"] == previewId))
+                        throw new Refusal(404, "Preview not found.", "notFound");
                     return Json(FileLink(c, "preview:" + previewId, ViewLifetime));
                 }
             });
