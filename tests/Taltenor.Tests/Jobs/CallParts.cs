@@ -1,0 +1,220 @@
+using System.Collections.Concurrent;
+using Taltenor.Core.APIClient;
+using Taltenor.Core.CallKitCore;
+using Taltenor.Core.CallKitCore.LiveKit;
+using Taltenor.Core.Effects;
+using Taltenor.Core.Preferences;
+using Taltenor.Core.Presence;
+using Taltenor.Core.SmartRoomAudio;
+using Taltenor.LiveKit;
+using Taltenor.Media.Audio;
+using Taltenor.Media.Effects;
+
+namespace Taltenor.Tests.Jobs;
+
+/// <summary>
+/// The call joined as AppDelegate.DidFinishLaunching joins it (gaps/app.md A.2 step 5): a CallSession over
+/// LiveKitLibrary (004) and the LiveKit stand-in, with the idle-music tracks and camera effects of 003, then the
+/// joins WireCall, ShowCallSurface, LeaveCall and ApplyCallPreferences make, over <see cref="AppParts"/>.
+/// The Windows devices are the host: a microphone and camera the test feeds, a speaker and sound clips that keep
+/// what they are given.
+/// </summary>
+public sealed class CallParts : IAsyncDisposable
+{
+    public required AppParts App { get; init; }
+    public required HostDevices Devices { get; init; }
+    public required HostSounds Sounds { get; init; }
+    public required LiveKitLibrary LiveKit { get; init; }
+    public required PreferencesStore Preferences { get; init; }
+    public required CallSession Call { get; init; }
+    public ConcurrentQueue<CallSession.State> States { get; } = new();
+
+    public static async Task<CallParts> StartAsync(string email, string password, SmartRoomAudioCoordinator? smartRoomAudio = null)
+    {
+        var app = await AppParts.StartAsync();
+        var devices = new HostDevices();
+        var sounds = new HostSounds();
+        var liveKit = new LiveKitLibrary(devices);
+        var preferences = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
+        var call = new CallSession(
+            app.Api,
+            smartRoomAudio: smartRoomAudio,
+            liveKit: liveKit,
+            sounds: sounds,
+            idleMusicTracks: new RemoteIdleMusicTracks(folder: Path.Combine(Path.GetTempPath(), "taltenor-tests", Guid.NewGuid().ToString("N"))),
+            cameraEffects: new CameraEffects(() => new CameraEffectProcessor(_ => { }, allowDirectML: false)),
+            frameCapture: devices);
+        var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, Call = call };
+        parts.WireCall();
+        await app.SignInAsync(email, password);
+        await preferences.LoadAsync();
+        parts.ApplyCallPreferences();
+        return parts;
+    }
+
+    /// <summary>AppDelegate.WireCall's joins that reach the core (the views and tray left out).</summary>
+    private void WireCall()
+    {
+        var (call, session, workspaces, presence, api) = (Call, App.Session, App.Workspaces, App.Presence, App.Api);
+        presence.OnKnock = call.ReceiveKnock;
+        presence.OnKnockAnswered = answer =>
+        {
+            if (answer.UserId != session.User?.Id)
+            {
+                call.KnockWasAnswered(answer);
+                return;
+            }
+            call.KnockAnswered(answer.Approved);
+        };
+        presence.OnMessage = message =>
+        {
+            if (message.RoomId != call.RoomId) return;
+            var chatMessage = message.Message.Message;
+            call.Uploads.NoteServerMessage(chatMessage);
+            call.Chat.Append(chatMessage, false, true);
+        };
+        presence.OnMeetingUpdated = card => call.Chat.UpdateMeeting(card);
+        presence.OnMessageUpdated = message =>
+        {
+            if (message.RoomId == call.RoomId) call.Chat.Update(message.Message.Message);
+        };
+        presence.OnTyping = typing =>
+        {
+            if (typing.RoomId != call.RoomId || typing.UserId == session.User?.Id) return;
+            call.Chat.NoteTyping(typing.UserId, typing.Name);
+        };
+        presence.OnChatCleared = roomId =>
+        {
+            if (roomId == call.RoomId) call.Chat.ClearHistory();
+        };
+        call.HasAccount = () => session.State is AuthSession.SessionState.SignedInState;
+        call.SocketCarriesChatUpdates = () => call.MemberWorkspaceId is { } id
+            && presence.Status is PresenceSocket.Status.Connected && workspaces.Selected?.Id == id;
+        call.OnTypingLocally = () =>
+        {
+            if (call.RoomId is { } roomId) presence.Typing(roomId);
+        };
+        call.OnCameraEffectsChanged = effects => Preferences.UpdateAsync(previous => previous with { CameraEffects = effects });
+        call.OnAvatarCaptured = async photoUrl =>
+        {
+            await api.SetAvatarAsync(photoUrl);
+            await session.RefreshUserAsync();
+            return session.User?.AvatarUrl;
+        };
+        call.OnStateChange = state =>
+        {
+            States.Enqueue(state);
+            // ShowCallSurface: presence enter once connected.
+            if (state is CallSession.State.Connected && call.CurrentState is CallSession.State.Connected
+                && call.RoomId is { } roomId && workspaces.Rooms.Any(room => room.Id == roomId))
+                presence.Enter(roomId);
+        };
+    }
+
+    /// <summary>AppDelegate.ApplyCallPreferences.</summary>
+    public void ApplyCallPreferences()
+    {
+        var preferences = Preferences;
+        Call.PhraseVoice = () => (preferences.Preferences.PhraseLanguage
+            ?? EffectiveLanguage.Of(preferences.Preferences.Language, null), preferences.Preferences.Gender ?? default);
+        Call.IsIdleMusicEnabled = () => preferences.Preferences.IdleMusic;
+        Call.LocalAvatarKey = App.Session.User?.AvatarUrl;
+        Call.ApplyCameraEffects(preferences.Preferences.CameraEffects);
+        Call.ApplySmartRoomAudio(preferences.Preferences.SmartRoomAudio);
+    }
+
+    /// <summary>AppDelegate.JoinAndLoadAsync.</summary>
+    public async Task<bool> JoinAsync(string roomId)
+    {
+        var joined = await Call.JoinAsync(roomId);
+        await Call.LoadChatHistoryAsync();
+        return joined;
+    }
+
+    /// <summary>AppDelegate.LeaveCall: presence leave, then the call's.</summary>
+    public async Task LeaveAsync()
+    {
+        if (Call.RoomId is { } roomId && App.Workspaces.Rooms.Any(room => room.Id == roomId)) App.Presence.Leave(roomId);
+        await Call.LeaveAsync();
+    }
+
+    /// <summary>A room of its own in the signed-in member's selected workspace, so tests don't share one.</summary>
+    public async Task<string> NewRoomAsync(string name)
+    {
+        var suffix = Guid.NewGuid().ToString("N")[..6];
+        var room = await App.Api.CreateRoomAsync(App.Workspaces.Selected!.Id, name + " " + suffix, name.ToLowerInvariant() + "-" + suffix);
+        await App.Workspaces.ReloadRoomsAsync();
+        return room.Id;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        try { await Call.LeaveAsync(); } catch (Exception) { }
+        await App.DisposeAsync();
+    }
+
+    /// <summary>The host's devices: a microphone and camera the test feeds, a speaker that keeps what it plays.</summary>
+    public sealed class HostDevices : ICaptureDevices, IAudioCaptureSource, IVideoCaptureSource, IAudioPlayout, ICameraFrameCapture
+    {
+        public AudioCaptureSink? Microphone { get; private set; }
+        public Action<VideoFrame>? Camera { get; private set; }
+        public ConcurrentQueue<string> Played { get; } = new();
+
+        public IReadOnlyList<AudioDevice> InputDevices() => [new("mic-1", "Microphone", true), new("mic-2", "Headset", false)];
+        public IReadOnlyList<AudioDevice> OutputDevices() => [new("speaker-1", "Speakers", true)];
+        public IAudioCaptureSource OpenMicrophone(AudioDevice device) => this;
+        public IVideoCaptureSource OpenCamera(CameraCaptureOptions options) => this;
+        public IAudioPlayout Playout(AudioDevice device) => this;
+
+        public int SampleRate => 48000;
+        public int Channels => 1;
+        public void Start(AudioCaptureSink sink) => Microphone = sink;
+        public void Start(Action<VideoFrame> sink) => Camera = sink;
+        void IAudioCaptureSource.Stop() => Microphone = null;
+        void IVideoCaptureSource.Stop() => Camera = null;
+
+        public event AudioRenderedHandler? Rendered;
+        public void Play(string trackSid, ReadOnlySpan<short> interleaved, int sampleRate, int channels)
+        {
+            Played.Enqueue(trackSid);
+            Rendered?.Invoke(interleaved, sampleRate, channels);
+        }
+        public void Ended(string trackSid) { }
+
+        /// <summary>A grey frame from the camera.</summary>
+        public static VideoFrame Frame(int width = 64, int height = 48) =>
+            new(width, height, VideoFrameFormat.BGRA, Enumerable.Repeat((byte)128, width * height * 4).ToArray(), 0);
+
+        /// <summary>CameraFrameCapture less its WinUI preview: the track's first frame as a PNG data URL.</summary>
+        public async Task<CameraSnapshot?> FirstFrameAsync(ILocalVideoTrack track, bool mirrored, TimeSpan timeout)
+        {
+            Camera?.Invoke(Frame());
+            await Task.Yield();
+            var pixels = VideoFramePixels.ToBgra(Frame(), mirrored);
+            return pixels is null ? null : new CameraSnapshot("data:image/png;base64," + Convert.ToBase64String(pixels.Value.Bgra), new object());
+        }
+    }
+
+    /// <summary>The host's sound output: clips that note being played.</summary>
+    public sealed class HostSounds : ISoundLibrary
+    {
+        public ConcurrentQueue<string> Played { get; } = new();
+        public ISoundClip Load(string resourceName) => new Clip(this, resourceName);
+        public bool Contains(string resourceName) => true;
+        public bool OutputExists(string deviceId) => true;
+
+        private sealed class Clip(HostSounds owner, string name) : ISoundClip
+        {
+            public double Volume { get; set; } = 1;
+            public bool Loops { get; set; }
+            public bool IsPlaying { get; private set; }
+            public TimeSpan CurrentTime { get; set; }
+            public string? OutputDeviceId { get; set; }
+            public bool Play() { owner.Played.Enqueue(name); return IsPlaying = true; }
+            public bool Pause() { IsPlaying = false; return true; }
+            public bool Resume() => IsPlaying = true;
+            public void Stop() => IsPlaying = false;
+            public event Action? Finished { add { } remove { } }
+        }
+    }
+}
