@@ -82,7 +82,7 @@ public class ApiClientTests
     {
         await Local.ServerAsync();
         var api = new APIClient();
-        var signIn = await api.Send<AuthResponse>("POST", "/auth/login", new LoginRequest("cleo@taltenor.test", "cleo-password-1"));
+        var signIn = await api.Send<AuthResponse>("POST", "/auth/login", new LoginRequest("eve@taltenor.test", "eve-password-1"));
         var workspaces = new WorkspacesAPI(api, () => Task.FromResult(signIn.AccessToken));
         var workspace = await workspaces.CreateWorkspaceAsync("Reports " + Guid.NewGuid().ToString("N")[..8], "");
         var path = Path.GetTempFileName();
