@@ -38,7 +38,7 @@ public sealed class CallParts : IAsyncDisposable
         var preferences = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
         var call = new CallSession(
             app.Api,
-            smartRoomAudio: smartRoomAudio,
+            smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices)),
             liveKit: liveKit,
             sounds: sounds,
             idleMusicTracks: new RemoteIdleMusicTracks(folder: Path.Combine(Path.GetTempPath(), "taltenor-tests", Guid.NewGuid().ToString("N"))),
@@ -154,7 +154,8 @@ public sealed class CallParts : IAsyncDisposable
     }
 
     /// <summary>The host's devices: a microphone and camera the test feeds, a speaker that keeps what it plays.</summary>
-    public sealed class HostDevices : ICaptureDevices, IAudioCaptureSource, IVideoCaptureSource, IAudioPlayout, ICameraFrameCapture
+    public sealed class HostDevices : ICaptureDevices, IAudioCaptureSource, IVideoCaptureSource, IAudioPlayout, ICameraFrameCapture,
+        IRoomAudioInput, IRoomTokenOutput
     {
         public AudioCaptureSink? Microphone { get; private set; }
         public Action<VideoFrame>? Camera { get; private set; }
@@ -180,6 +181,22 @@ public sealed class CallParts : IAsyncDisposable
             Rendered?.Invoke(interleaved, sampleRate, channels);
         }
         public void Ended(string trackSid) { }
+
+        // The room's ears (WasapiRoomAudioInput / WasapiTokenOutput on Windows): a quiet room, tokens kept.
+        public event Action? ConfigurationChanged { add { } remove { } }
+        public RoomAudioTap? RoomTap { get; private set; }
+        public ConcurrentQueue<float[]> Tokens { get; } = new();
+        bool IRoomAudioInput.IsRunning => RoomTap != null;
+        public RoomAudioFormat Format(RoomAudioInputRequest request) => new(48000, 1);
+        public void Start(RoomAudioInputRequest request, RoomAudioTap tap) => RoomTap = tap;
+        void IRoomAudioInput.Stop() => RoomTap = null;
+        double IRoomTokenOutput.SampleRate => 48000;
+        bool IRoomTokenOutput.IsPlaying => IsTokenOutputPlaying;
+        public bool IsTokenOutputPlaying { get; private set; }
+        public bool Attach(double sampleRate, string? deviceId) => true;
+        void IRoomTokenOutput.Play() => IsTokenOutputPlaying = true;
+        public void Schedule(float[] mono) => Tokens.Enqueue(mono);
+        public void Detach() => IsTokenOutputPlaying = false;
 
         /// <summary>A grey frame from the camera.</summary>
         public static VideoFrame Frame(int width = 64, int height = 48) =>

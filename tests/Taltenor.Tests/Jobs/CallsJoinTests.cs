@@ -1,0 +1,69 @@
+using Taltenor.Core.CallKitCore;
+using Xunit;
+using static Taltenor.Tests.Jobs.AppParts;
+using ServerStandIn = Taltenor.Tests.Server.StandIn;
+
+namespace Taltenor.Tests.Jobs;
+
+/// <summary>C1, C2, C5, C6: joining, instant meetings, locking, leaving, through CallParts against the stand-ins.</summary>
+public sealed class CallsJoinTests
+{
+    [Fact]
+    public async Task C1_JoiningARoomConnectsPublishesLoadsHistoryAndEntersPresence()
+    {
+        await using var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
+        await using var ben = await CallParts.StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
+        var roomId = await ana.NewRoomAsync("C1");
+        await ana.App.Api.SendMessageAsync(roomId, "before the call");
+        await ben.App.Workspaces.ReloadRoomsAsync();
+
+        Assert.True(await ana.JoinAsync(roomId));
+        await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
+        Assert.Equal(roomId, ana.Call.RoomId);
+        Assert.True(ana.Call.CanLock);
+        await EventuallyAsync(() => ana.Call.IsMicrophoneEnabled && ana.Call.IsCameraEnabled);
+        await EventuallyAsync(() => ana.Devices.Microphone != null && ana.Devices.Camera != null);
+        Assert.Contains(ana.Call.Chat.Messages, message => message.Body == "before the call");
+        await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) == 1);
+
+        Assert.True(await ben.JoinAsync(roomId));
+        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+    }
+
+    [Fact]
+    public async Task C2_InstantMeetingByCodeUnderADisplayName()
+    {
+        await using var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
+        var room = await ana.App.Api.CreateInstantRoomAsync(ana.App.Workspaces.Selected!.Id);
+
+        Assert.True(await ana.Call.JoinInstantRoomAsync(room.InviteCode!, "Guest Ana"));
+        await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
+        Assert.Contains(ana.Call.Participants, participant => participant.IsLocal && participant.DisplayName == "Guest Ana");
+    }
+
+    [Fact]
+    public async Task C5_C6_LockAndUnlockThenLeaveAndRemovalShowsWhy()
+    {
+        await using var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
+        await using var ben = await CallParts.StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
+        var roomId = await ana.NewRoomAsync("C5");
+        await ana.JoinAsync(roomId);
+        await ben.JoinAsync(roomId);
+        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+
+        await ana.Call.SetLockedAsync(true);
+        await EventuallyAsync(() => ana.Call.IsCallLocked && ben.Call.IsCallLocked && ben.Call.LockedByName == "Ana Ortiz");
+        await ana.Call.SetLockedAsync(false);
+        await EventuallyAsync(() => !ana.Call.IsCallLocked && !ben.Call.IsCallLocked);
+
+        var benIdentity = ben.Call.Grant!.Identity;
+        await ana.Call.RemoveParticipantAsync(benIdentity);
+        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
+        await EventuallyAsync(() => ana.Call.Participants.Count == 1);
+
+        await ana.LeaveAsync();
+        Assert.IsType<CallSession.State.Idle>(ana.Call.CurrentState);
+        Assert.Null(ana.Call.RoomId);
+        await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) == 0);
+    }
+}
