@@ -35,15 +35,20 @@ public sealed class CallParts : IAsyncDisposable
         var devices = new HostDevices();
         var sounds = new HostSounds();
         var liveKit = new LiveKitLibrary(devices);
+        // The app makes the call on its UI thread; here a thread of its own stands for it.
+        var ui = new UiThread();
+        var outer = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(ui);
         var preferences = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
         var call = new CallSession(
             app.Api,
-            smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices)),
+            smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices), mainThread: ui),
             liveKit: liveKit,
             sounds: sounds,
             idleMusicTracks: new RemoteIdleMusicTracks(folder: Path.Combine(Path.GetTempPath(), "taltenor-tests", Guid.NewGuid().ToString("N"))),
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(_ => { }, allowDirectML: false)),
             frameCapture: devices);
+        SynchronizationContext.SetSynchronizationContext(outer);
         var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, Call = call };
         parts.WireCall();
         await app.SignInAsync(email, password);
@@ -209,6 +214,32 @@ public sealed class CallParts : IAsyncDisposable
             await Task.Yield();
             var pixels = VideoFramePixels.ToBgra(Frame(), mirrored);
             return pixels is null ? null : new CameraSnapshot("data:image/png;base64," + Convert.ToBase64String(pixels.Value.Bgra), new object());
+        }
+    }
+
+    /// <summary>The app's UI thread: one thread running what is posted to it, in order.</summary>
+    public sealed class UiThread : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _queue = new();
+
+        public UiThread()
+        {
+            var thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+                    try { callback(state); } catch (Exception) { }
+            }) { IsBackground = true, Name = "ui" };
+            thread.Start();
+        }
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public override void Send(SendOrPostCallback d, object? state)
+        {
+            using var done = new ManualResetEventSlim();
+            Post(_ => { try { d(state); } finally { done.Set(); } }, null);
+            done.Wait();
         }
     }
 

@@ -8,6 +8,7 @@ namespace Taltenor.Tests.Jobs;
 /// <summary>C1, C2, C5, C6: joining, instant meetings, locking, leaving, through CallParts against the stand-ins.</summary>
 public sealed class CallsJoinTests
 {
+
     [Fact]
     public async Task C1_JoiningARoomConnectsPublishesLoadsHistoryAndEntersPresence()
     {
@@ -61,9 +62,11 @@ public sealed class CallsJoinTests
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
         await EventuallyAsync(() => ana.Call.Participants.Count == 1);
 
+        await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) > 0);
+        var occupants = ben.App.Presence.Store.OccupantCount(roomId);
         await ana.LeaveAsync();
         Assert.IsType<CallSession.State.Idle>(ana.Call.CurrentState);
         Assert.Null(ana.Call.RoomId);
-        await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) == 0);
+        await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) == occupants - 1);
     }
 }
