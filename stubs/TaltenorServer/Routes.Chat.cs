@@ -60,12 +60,14 @@ public sealed partial class StandInServer
                     return Results.Bytes(Encoding.UTF8.GetBytes(Ics(meeting)), "text/calendar", $"{meeting.Name}.ics");
                 }
             });
-            api.MapPost(prefix + "/link-previews/{previewId}/view-link", (HttpContext c, string key, string previewId) =>
+            // A member's route has no room in its path (backend.md 2.7): any room of the caller's workspaces.
+            api.MapPost((prefix == "/i/{key}" ? prefix : "") + "/link-previews/{previewId}/view-link", (HttpContext c, string previewId) =>
             {
                 using (State.Gate.EnterScope())
                 {
-                    var room = actorFor(c, key).Room;
-                    var preview = room.Messages.SelectMany(m => m.Previews).FirstOrDefault(p => (string?)p["id"] == previewId)
+                    var rooms = prefix == "/i/{key}" ? [CodeActor(c, (string)c.Request.RouteValues["key"]!).Room]
+                        : State.Rooms.Values.Where(r => State.RoleOf(r.WorkspaceId, Caller(c).Id) is not null).ToList();
+                    var preview = rooms.SelectMany(r => r.Messages).SelectMany(m => m.Previews).FirstOrDefault(p => (string?)p["id"] == previewId)
                         ?? throw new Refusal(404, "Preview not found.", "notFound");
                     return Json(FileLink(c, "preview:" + previewId, ViewLifetime));
                 }
