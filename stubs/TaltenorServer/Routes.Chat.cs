@@ -60,15 +60,16 @@ public sealed partial class StandInServer
                     return Results.Bytes(Encoding.UTF8.GetBytes(Ics(meeting)), "text/calendar", $"{meeting.Name}.ics");
                 }
             });
-            // A member's route has no room in its path (backend.md 2.7): any room of the caller's workspaces.
+            // Signed in, a preview is addressed on its own; a guest reaches it through the call's code.
             api.MapPost((prefix == "/i/{key}" ? prefix : "") + "/link-previews/{previewId}/view-link", (HttpContext c, string previewId) =>
             {
                 using (State.Gate.EnterScope())
                 {
-                    var rooms = prefix == "/i/{key}" ? [CodeActor(c, (string)c.Request.RouteValues["key"]!).Room]
-                        : State.Rooms.Values.Where(r => State.RoleOf(r.WorkspaceId, Caller(c).Id) is not null).ToList();
-                    var preview = rooms.SelectMany(r => r.Messages).SelectMany(m => m.Previews).FirstOrDefault(p => (string?)p["id"] == previewId)
-                        ?? throw new Refusal(404, "Preview not found.", "notFound");
+                    IEnumerable<RoomRecord> rooms;
+                    if (prefix == "/i/{key}") rooms = [CodeActor(c, (string)c.Request.RouteValues["key"]!).Room];
+                    else { var user = Caller(c); rooms = State.Rooms.Values.Where(r => State.RoleOf(r.WorkspaceId, user.Id) is not null); }
+                    if (!rooms.SelectMany(r => r.Messages).SelectMany(m => m.Previews).Any(p => (string?)p["id"] == previewId))
+                        throw new Refusal(404, "Preview not found.", "notFound");
                     return Json(FileLink(c, "preview:" + previewId, ViewLifetime));
                 }
             });
