@@ -56,6 +56,7 @@ public class StartTests
         Assert.IsType<CallSession.State.Connected>(call.CurrentState);
         Assert.Equal(design.Id, call.RoomId);
         Assert.Contains(call.Grant!.Identity, LiveKitServer.Participants(design.Id));
+        await call.LeaveAsync();
     }
 
     /// <summary>Ears that hear nothing, as on a machine without a microphone: Smart Room Audio stays out of the call.</summary>
