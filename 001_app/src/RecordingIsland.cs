@@ -20,6 +20,8 @@ using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Observation;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
+using Microsoft.UI.Xaml.Automation.Peers;
+using TextElement = Taltenor.App.DesignSystem.TextElement;
 
 namespace Taltenor.App.Windows;
 
@@ -199,7 +201,7 @@ sealed class RecordingSummaryBody : StackPanel
         _allow = new WebButton
         {
             Variant = WebButtonVariant.Primary,
-            Size = main ? WebControlSize.Regular : WebControlSize.Compact,
+            Size = main ? WebControlSize.Md : WebControlSize.Sm,
             SpinsWhileLoading = true,
             Localization = l,
             HorizontalAlignment = HorizontalAlignment.Left,
@@ -263,12 +265,12 @@ sealed class RecordingSummaryBody : StackPanel
         {
             _stackKey = key;
             if (_stack != null) _people.Children.Remove(_stack);
-            _stack = people.Count == 0 ? null : new AvatarStack(_l, people, expanded: _variant == RecordingSummaryVariant.Expanded, maximumPeople: _maximumPeople, ring: RecordingIslandStyle.Ring(_variant), focusable: _focusable);
+            _stack = people.Count == 0 ? null : new AvatarStack(_l, people, isDialog: _variant == RecordingSummaryVariant.Expanded, maximum: _maximumPeople, ring: RecordingIslandStyle.Ring(_variant), focusable: _focusable);
             if (_stack != null) _people.Children.Add(_stack);
         }
 
         var consent = _session.RecordingConsent;
-        _warning.Visibility = _session.RecordingConsentAnswer == RecordingConsentAnswer.Allowed ? Visibility.Collapsed : Visibility.Visible;
+        _warning.Visibility = _session.RecordingConsentAnswer == RecordingConsentAnswer.Agreed ? Visibility.Collapsed : Visibility.Visible;
         _warningText.Text = _l["room.recording.island.notRecorded"];
         if (_warning.Children[0] is TextElement banner) banner.Text = _warningText.Text;
         _allow.Title = _l["room.recording.island.allow"];

@@ -11,6 +11,8 @@ using Microsoft.UI.Xaml.Shapes;
 
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.DesignSystem;
+using Microsoft.UI.Xaml.Automation.Peers;
+using GradientStop = Microsoft.UI.Xaml.Media.GradientStop;
 
 namespace Taltenor.App.Windows;
 

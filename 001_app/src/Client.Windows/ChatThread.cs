@@ -277,7 +277,7 @@ public sealed class ChatThread : Grid
         string someone = _l["common.someone"];
         string Author(ChatMessage message) => _session.AuthorName(message, someone);
         // Read per message, so a reveal swaps only that message's look.
-        bool Revealed(string id) => _session.ChatImages.State(id) == ChatImageStore.ImageState.Revealed;
+        bool Revealed(string id) => _session.ChatImages.State(id) == ChatImageStore.ImageState.Loaded;
         var looks = ChatThreadLook.Of(rows, Author, Revealed, _l, DateTimeOffset.Now);
         var wanted = new List<UIElement>(looks.Count);
         var kept = new HashSet<string>(StringComparer.Ordinal);

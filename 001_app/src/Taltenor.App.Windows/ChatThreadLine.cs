@@ -37,7 +37,7 @@ public sealed class ChatThreadLine : Grid
         // Start rows get the author's avatar; grouped rows leave the gutter empty.
         if (!isGrouped)
         {
-            var avatar = new WebAvatar(author, null, WebAvatarSize.Message, null)
+            var avatar = new WebAvatar(author, null, WebAvatarSize.Sm, null)
             {
                 VerticalAlignment = VerticalAlignment.Top,
             };
@@ -61,8 +61,8 @@ public sealed class ChatThreadLine : Grid
             // The timestamp is pushed down by the difference between the
             // name's and its own line height.
             time.VerticalAlignment = VerticalAlignment.Top;
-            var slotDelta = TaltenorFont.MacLine(MacFace.Ui, 14).LineHeight
-                - TaltenorFont.MacLine(MacFace.Ui, 12).LineHeight;
+            var slotDelta = TaltenorFont.MacLine(MacFace.Ui, 14).Line
+                - TaltenorFont.MacLine(MacFace.Ui, 12).Line;
             time.Margin = new Thickness(0, slotDelta, 0, 0);
             header.Children.Add(name);
             header.Children.Add(time);

@@ -142,7 +142,7 @@ sealed class FloatingChromeView : Grid
             _shareSurface,
             ShareMenuItems,
             TaltenorMenuEdge.Above,
-            gap: 16)
+            radius: 16)
         {
             Width = 32,
             Height = 32,
@@ -170,7 +170,7 @@ sealed class FloatingChromeView : Grid
                 return;
             }
 
-            if (await _session.SetRecordingAsync(value: true))
+            if (await _session.SetRecordingAsync(recording: true))
             {
                 _context.OnSwitchToFullSize?.Invoke();
             }
@@ -201,9 +201,9 @@ sealed class FloatingChromeView : Grid
             {
                 TaltenorMenuItem.Command(
                     _l["floating.background"],
-                    iconSource: null,
-                    enabled: true,
-                    () => _context.OnOpenSettings?.Invoke(Core.Settings.SettingsTab.Video)),
+                    icon: null,
+                    isEnabled: true,
+                    () => _context.OnOpenSettings?.Invoke(Core.Settings.SettingsTab.Camera)),
                 new TaltenorMenuItem.Separator(),
             };
 
@@ -415,9 +415,9 @@ sealed class FloatingChromeView : Grid
         _reactAnchor.Open(new ReactionsPopover(
             _session,
             _l,
-            selected: () => _reactAnchor.Close(),
-            more: null,
-            showsCustomizerLink: false));
+            onClose: () => _reactAnchor.Close(),
+            tabStore: null,
+            showsHandFocus: false));
 
         SetReacting(isReacting: true);
     }
@@ -454,7 +454,7 @@ sealed class FloatingChromeView : Grid
             defaultLabel,
             settingsLabel,
             id => Select(kind, id),
-            () => _context.OnOpenSettings?.Invoke(Core.Settings.SettingsTab.Audio));
+            () => _context.OnOpenSettings?.Invoke(Core.Settings.SettingsTab.Devices));
     }
 
     private void Select(DeviceKind kind, string id)

@@ -10,6 +10,7 @@ using Windows.UI;
 
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.DesignSystem;
+using Microsoft.UI.Xaml.Automation.Peers;
 
 namespace Taltenor.App.Windows;
 

@@ -226,7 +226,7 @@ public sealed class FigmaChipView : GroupGrid
     public FigmaChipView(FigmaChip chip, Localization l, Action onRemove)
     {
         Height = 30;
-        bool error = chip.State == FigmaChip.ChipState.Error;
+        bool error = chip.State == FigmaChip.ChipState.NoAccess;
         Children.Add(new ContinuousRectangle
         {
             Radius = 10,
@@ -244,8 +244,8 @@ public sealed class FigmaChipView : GroupGrid
         };
         FrameworkElement glyph = chip.State switch
         {
-            FigmaChip.ChipState.Loading => new RingSpinner(12),
-            FigmaChip.ChipState.Error => AlertIcon(),
+            FigmaChip.ChipState.Checking => new RingSpinner(12),
+            FigmaChip.ChipState.NoAccess => AlertIcon(),
             _ => new FigmaMark(12),
         };
         glyph.VerticalAlignment = VerticalAlignment.Center;
@@ -253,7 +253,7 @@ public sealed class FigmaChipView : GroupGrid
         row.Children.Add(glyph);
         string title = FigmaPopoverRules.ChipLabel(chip, l);
         var text = WebSurfaces.Text(title, MacFace.Ui, 13,
-            chip.State is FigmaChip.ChipState.Ready or FigmaChip.ChipState.Error
+            chip.State is FigmaChip.ChipState.Ok or FigmaChip.ChipState.NoAccess
                 ? Web.Ink : Web.InkSubtle, 500);
         text.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(text);
@@ -297,7 +297,7 @@ public sealed class FigmaChipView : GroupGrid
 
         protected override void OnStateChanged(bool animate)
         {
-            _glyph?.AnimateColor(IsHovered ? Web.Ink : Web.InkSubtle);
+            _glyph?.AnimateColor(WebPaint.Color(IsHovered ? Web.Ink : Web.InkSubtle), 0.12);
         }
     }
 }

@@ -21,15 +21,15 @@ public sealed class FileDropOverlay : Grid
 
     public FileDropOverlay(DropRegion style, Localization l)
     {
-        int margin = style == DropRegion.Room ? 12 : 8;
-        _radius = style switch { DropRegion.Room => 22, DropRegion.Panel => 18, _ => 10 };
-        double size = style switch { DropRegion.Room => 56, DropRegion.Panel => 44, _ => 40 };
-        double icon = style switch { DropRegion.Room => 26, DropRegion.Panel => 20, _ => 18 };
+        int margin = style == DropRegion.CallWindow ? 12 : 8;
+        _radius = style switch { DropRegion.CallWindow => 22, DropRegion.Floating => 18, _ => 10 };
+        double size = style switch { DropRegion.CallWindow => 56, DropRegion.Floating => 44, _ => 40 };
+        double icon = style switch { DropRegion.CallWindow => 26, DropRegion.Floating => 20, _ => 18 };
         Margin = new(margin);
         IsHitTestVisible = false;
         AutomationProperties.SetAccessibilityView(this, AccessibilityView.Raw);
 
-        if (style != DropRegion.Chat)
+        if (style != DropRegion.ChatPanel)
         {
             Children.Add(MaterialSurface.Themed(() => MacMaterials.DropOverlay, Tokens.Light.Bg, Tokens.Light.GlassStrong.Alpha,
                                                 SwatchShapeKind.Rectangle, _radius));
@@ -41,7 +41,7 @@ public sealed class FileDropOverlay : Grid
 
         _frame = new Path
         {
-            Stroke = WebPaint.Brush(Tokens.Colors.Accent.Opacity(style == DropRegion.Chat ? 0.85 : 0.8)),
+            Stroke = WebPaint.Brush(Tokens.Colors.Accent.Opacity(style == DropRegion.ChatPanel ? 0.85 : 0.8)),
             StrokeThickness = 2,
             StrokeDashArray = [4, 3],
         };
@@ -49,7 +49,7 @@ public sealed class FileDropOverlay : Grid
 
         StackPanel content = new()
         {
-            Spacing = style switch { DropRegion.Room => 16, DropRegion.Panel => 12, _ => 10 },
+            Spacing = style switch { DropRegion.CallWindow => 16, DropRegion.Floating => 12, _ => 10 },
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -62,9 +62,9 @@ public sealed class FileDropOverlay : Grid
         medallion.Children.Add(glyph);
         content.Children.Add(medallion);
 
-        TextBlock label = style == DropRegion.Panel
+        TextBlock label = style == DropRegion.Floating
             ? WebSurfaces.Text(l["chat.attachment.dropOnChat"], MacFace.Ui, 16, Web.Ink, 600, wrap: true)
-            : WebSurfaces.Text(l["chat.attachment.dropOnRoom"], MacFace.Display, style == DropRegion.Room ? 22 : 17, Web.Ink, 600, wrap: true);
+            : WebSurfaces.Text(l["chat.attachment.dropOnRoom"], MacFace.Display, style == DropRegion.CallWindow ? 22 : 17, Web.Ink, 600, wrap: true);
         label.TextAlignment = TextAlignment.Center;
         label.HorizontalAlignment = HorizontalAlignment.Center;
         content.Children.Add(label);

@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Media;
 using Taltenor.Core.DesignSystem;
 using System.Collections.Generic;
 using Windows.Foundation;
+using GradientStop = Microsoft.UI.Xaml.Media.GradientStop;
 
 namespace Taltenor.App.DesignSystem;
 

@@ -16,14 +16,14 @@ public static class FocusVisibilityWatcher
     }
 
     private static void OnKeyDown(object sender, KeyRoutedEventArgs args) =>
-        FocusVisibility.Shared.Note(InputKind.Keyboard);
+        FocusVisibility.Shared.Note(InputKind.KeyDown);
 
     private static void OnPointerPressed(object sender, PointerRoutedEventArgs args)
     {
         PointerPoint point = args.GetCurrentPoint(sender as UIElement);
-        InputKind kind = point.Properties.IsRightButtonPressed ? InputKind.ContextMenu
-                       : point.Properties.IsLeftButtonPressed ? InputKind.Pointer
-                       : InputKind.Dismiss;
+        InputKind kind = point.Properties.IsRightButtonPressed ? InputKind.RightMouseDown
+                       : point.Properties.IsLeftButtonPressed ? InputKind.LeftMouseDown
+                       : InputKind.OtherMouseDown;
         FocusVisibility.Shared.Note(kind);
     }
 }

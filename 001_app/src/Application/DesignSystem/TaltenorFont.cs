@@ -65,6 +65,10 @@ public static class TaltenorFont
         text.Margin = new Thickness(margin.Left, margin.Top, margin.Right, margin.Bottom - spacing);
     }
 
+    /// How far a size's glyphs move to sit on the baseline of a line <paramref name="lineHeight"/> tall.
+    public static double Nudge(double size, double lineHeight) =>
+        MacLine(MacFace.Ui, size).Baseline - NunitoBaselineShare * lineHeight;
+
     /// The unclamped ascent for one size.
     public static double NunitoAscent(double size) => NunitoAscentShare * size;
 

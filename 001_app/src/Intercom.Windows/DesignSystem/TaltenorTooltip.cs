@@ -83,7 +83,7 @@ public sealed class TaltenorTooltip
             _box = new Border
             {
                 Background = WebPaint.Brush(Web.BgElevated),
-                BorderBrush = WebPaint.Brush(Web.Hairline()),
+                BorderBrush = WebPaint.Brush(Web.Hairline(Web.BorderOpacity)),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(16),
                 Padding = new Thickness(10, 6, 10, 6),

@@ -39,22 +39,22 @@ internal static class IslandContent
             case RoomEvent.Vibing vibing:
                 var status = vibing.Event.Status;
                 return new IslandFixedContent(
-                    layer == IslandModel.Layer.Expanded
+                    layer == IslandModel.Layer.Open
                         ? IslandVibing.Open(vibing.Event, actions, environment)
                         : IslandVibing.Small(vibing.Event, actions, environment, onOpen),
                     (next, _) => next is RoomEvent.Vibing v && v.Event.Status == status);
 
             case RoomEvent.Poll poll:
                 PollTally tally = new(poll.Event, viewer.Participants, viewer.MyPollVotes.TryGetValue(poll.Event.Id, out int v) ? v : null);
-                return layer == IslandModel.Layer.Expanded
+                return layer == IslandModel.Layer.Open
                     ? new IslandPollOpen(poll.Event, tally, viewer, actions, environment, onFold, choice)
                     : new IslandPollSmall(poll.Event, tally, environment, onOpen);
 
             case RoomEvent.Timer timer:
-                return new IslandTimerContent(timer.Event, layer == IslandModel.Layer.Expanded, viewer, actions, environment, onOpen, onFold);
+                return new IslandTimerContent(timer.Event, layer == IslandModel.Layer.Open, viewer, actions, environment, onOpen, onFold);
 
             case RoomEvent.Roster roster:
-                return new IslandRosterContent(roster.Event, layer == IslandModel.Layer.Expanded, viewer, actions, environment, onOpen);
+                return new IslandRosterContent(roster.Event, layer == IslandModel.Layer.Open, viewer, actions, environment, onOpen);
         }
 
         throw new ArgumentOutOfRangeException(nameof(roomEvent));
@@ -108,7 +108,7 @@ internal static class IslandContent
     public static void ClipRounded(FrameworkElement element, double radius) => element.SizeChanged += (_, args) =>
     {
         Microsoft.UI.Composition.Visual visual = ElementCompositionPreview.GetElementVisual(element);
-        IReadOnlyList<PathCommand> path = new SwatchShape(SwatchShapeKind.RoundedRect, new CGSize(args.NewSize.Width, args.NewSize.Height), cornerRadius: radius).Outline(new CGPoint(0, 0));
+        IReadOnlyList<PathCommand> path = new SwatchShape(SwatchShapeKind.RoundedRect, new CGSize(args.NewSize.Width, args.NewSize.Height), CornerRadius: radius).Outline(new CGPoint(0, 0));
         visual.Clip = visual.Compositor.CreateGeometricClip(ShapeVisuals.Geometry(visual.Compositor, path));
     };
 }

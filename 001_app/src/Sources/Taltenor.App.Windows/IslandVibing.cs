@@ -62,7 +62,7 @@ internal static class IslandVibing
         StackPanel stack = new();
         stack.Children.Add(heading);
         stack.Children.Add(note);
-        IslandButton control = new("vibing", IslandModel.Layer.Expanded, environment, IslandGhostLabel.Make(muted ? l["room.island.unmute"] : l["room.island.mute"], muted ? TaltenorIcon.Microphone : TaltenorIcon.NoMicrophone), muted ? actions.UnmuteVibing : actions.MuteVibing,
+        IslandButton control = new("vibing", IslandModel.Layer.Open, environment, IslandGhostLabel.Make(muted ? l["room.island.unmute"] : l["room.island.mute"], muted ? TaltenorIcon.Microphone : TaltenorIcon.NoMicrophone), muted ? actions.UnmuteVibing : actions.MuteVibing,
             true, 11, null, muted ? l["room.island.unmute"] : l["room.island.mute"], null);
         return IslandContent.Group(IslandContent.Pad(
             IslandStyle.Row(12, Icon(muted, large: true),

@@ -69,7 +69,7 @@ internal sealed partial class IslandShapeView
             };
             var environment = new IslandLayerEnvironment
                 { Model = _model, Localization = _l };
-            _circleButton = new(inputs.Event.Id, IslandModel.Layer.Closed,
+            _circleButton = new(inputs.Event.Id, IslandModel.Layer.Circle,
                 environment, sliver, () => _inputs?.OnCircle(),
                 true, 16, inputs.CircleLabel, null, null);
             Children.Add(_circleButton);

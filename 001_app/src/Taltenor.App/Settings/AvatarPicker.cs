@@ -12,7 +12,7 @@ internal static class AvatarPicker
     {
         var path = await FilePicker.PickAsync(owner, Taltenor.Core.Settings.AvatarPicker.Extensions);
         if (path == null) return null;
-        if (!Taltenor.Core.Settings.AvatarPicker.Accepts(path)) throw new Taltenor.Core.Settings.AvatarPicker.FailureException(Taltenor.Core.Settings.AvatarPicker.Failure.Decode);
+        if (!Taltenor.Core.Settings.AvatarPicker.Accepts(path)) throw new Taltenor.Core.Settings.AvatarPicker.FailureException(Taltenor.Core.Settings.AvatarPicker.Failure.NotAnImage);
         return await Task.Run(() => Taltenor.Core.Settings.AvatarPicker.Encode(path, WicImageCodec.Instance));
     }
 }

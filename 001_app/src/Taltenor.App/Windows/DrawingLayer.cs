@@ -90,7 +90,7 @@ sealed class DrawingLayer : Grid
         _session.Strokes.PropertyChanged += OnStrokesChanged;
         _prune = DispatcherQueue.CreateTimer();
         _prune.Interval = DrawingCanvas.PruneInterval;
-        _prune.Tick += delegate { _session.Strokes.Prune(now: null); };
+        _prune.Tick += delegate { _session.Strokes.Prune(at: null); };
         _prune.Start();
         ApplyGate();
         Paint();
@@ -162,7 +162,7 @@ sealed class DrawingLayer : Grid
             Content,
             now,
             colour: stroke => DrawingCanvas.Colour(stroke, participants),
-            shows: stroke => DrawingCanvas.IsPainted(stroke, isBurnedIn, local, now));
+            isPainted: stroke => DrawingCanvas.IsPainted(stroke, isBurnedIn, local, now));
 
         if ((keepTicking || _session.Strokes.Strokes.Any(stroke => stroke.ShareId == shareId)) && IsLoaded)
         {

@@ -43,14 +43,14 @@ internal sealed class FloatingParticipantCell : Grid
         var session = context.Session;
         var l = context.Localization;
         var tile = ParticipantBubble.Make(session, participant, size, l,
-            isLocked: locked, allowsReaction: true);
+            isLocked: locked);
         var pill = new BubbleMessagePillSlot(
             session.Chat.Bubbles,
             participant.Id,
             size,
             participant.DisplayName,
             // The quick field resolves per tap so flipping the mode switch is honoured.
-            onTap: () =>
+            onOpenChat: () =>
             {
                 if (context.QuickField is { } q) q.Open(); else context.OnOpenChat?.Invoke();
             },

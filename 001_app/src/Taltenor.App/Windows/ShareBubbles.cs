@@ -41,7 +41,7 @@ internal static class ShareBubbles
         var track = share.Track;
         var video = new ShareVideoView(
             track,
-            VideoShape.Rectangle,
+            VideoShape.Box,
             VideoLayoutMode.Fill,
             label,
             giftWidth: 0.0,

@@ -24,6 +24,7 @@ using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using TextElement = Taltenor.App.DesignSystem.TextElement;
 
 namespace Taltenor.App.Windows;
 

@@ -39,8 +39,8 @@ internal static class RecordingDialog
         var l = context.Localization;
 
         var chip = new RecordingTimerChip(session, l,
-            RecordingSummaryVariant.CallActiveRec, onConsentPromptRequested: session.ReopenRecordingConsent,
-            inIsland: true);
+            RecordingSummaryVariant.CallActiveRec, onPress: session.ReopenRecordingConsent,
+            focusable: true);
         var modal = new WebModal(
             l["room.recording.island.title"],
             null,

@@ -48,7 +48,7 @@ internal sealed class ShareStageTile : PlainButton, IDisposable
 		HorizontalContentAlignment = HorizontalAlignment.Stretch;
 		VerticalContentAlignment = VerticalAlignment.Stretch;
 
-		Video = new ShareVideoView(share.Track, VideoShape.Sharp, VideoMode(role), "share stage", 0, Expected(share));
+		Video = new ShareVideoView(share.Track, VideoShape.Box, VideoMode(role), "share stage", 0, Expected(share));
 
 		_gridCaption.Children.Add(new CapsuleShape { Fill = WebPaint.Brush(Black(0.6)) });
 		_gridCaptionText = Caption(12);

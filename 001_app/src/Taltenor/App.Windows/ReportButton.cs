@@ -34,7 +34,7 @@ internal sealed class ReportButton : PlainButton
         // 影の確定値は S8 コンストラクタ引数(plainShadowSpec family・design-v2 §3.8)。closed 0.4
         root.Children.Add(new CircleShape
         {
-            ShapeShadow = new ShadowSpec(Web.Shadow(0.4), Radius: 12, OffsetX: 0, OffsetY: 8),
+            ShapeShadow = new ShadowSpec(Web.Shadow(0.4), Radius: 12, X: 0, Y: 8),
         });
         root.Children.Add(_fill);
         root.Children.Add(new CircleShape

@@ -32,7 +32,7 @@ internal sealed class FloatingDockContext
         OnLeave = onLeave;
         QuickField = quickField;
         Bands = bands;
-        Island = snapshotIsland ?? new IslandModel(IslandFront.Surface.Collapsed, null);
+        Island = snapshotIsland ?? new IslandModel(IslandFront.Surface.Floating, null);
         EventsTray = snapshotEventsTray ?? new EventsTrayModel(null);
     }
 

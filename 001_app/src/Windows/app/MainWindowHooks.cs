@@ -10,6 +10,7 @@ using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
 
 using Windows.Foundation;
+using Taltenor.Core;
 
 namespace Taltenor.App.Windows;
 
@@ -39,7 +40,7 @@ internal static class MainWindowHooks
         Localization localization = models.Localization;
         modal = CreateModals.CreateRoom(
             localization,
-            create: (name, slug) => CreateFailure.CreateRoomAsync(store, name, slug, localization),
+            onCreate: (name, slug) => CreateFailure.CreateRoomAsync(store, name, slug, localization),
             close: close);
     }
 
@@ -58,7 +59,7 @@ internal static class MainWindowHooks
         Localization localization = models.Localization;
         modal = CreateModals.CreateWorkspace(
             localization,
-            create: (name, slug) => CreateFailure.CreateWorkspaceAsync(store, name, slug, localization),
+            onCreate: (name, slug) => CreateFailure.CreateWorkspaceAsync(store, name, slug, localization),
             close: close);
     }
 
@@ -95,7 +96,7 @@ internal static class MainWindowHooks
 
         modal = Taltenor.App.Windows.JoinByLinkModal.Make(
             localization,
-            open: route => JoinByLink.OpenAsync(route, surfaces, localization),
+            onOpen: route => JoinByLink.OpenAsync(route, surfaces, localization),
             close: close);
     }
 
@@ -115,9 +116,9 @@ internal static class MainWindowHooks
         modal = Taltenor.App.Windows.RoomSettingsModal.Make(
             models.Localization,
             room,
-            slug: store.Selected?.Slug ?? workspace.Slug,
-            store: store,
-            close: close);
+            workspaceSlug: store.Selected?.Slug ?? workspace.Slug,
+            workspaces: store,
+            onClose: close);
     }
 
     public static WebModal? DeleteInstantRoomModal(MainWindowModels models, Workspace workspace, Room room, Action close)
@@ -149,8 +150,8 @@ internal static class MainWindowHooks
     {
         modal = CreateModals.ConfirmLeaveCall(
             models.Localization,
-            dismiss: close,
-            @continue: () =>
+            onCancel: close,
+            onConfirm: () =>
             {
                 close();
                 confirm();
@@ -205,9 +206,9 @@ internal static class MainWindowHooks
         view = new ScheduledMeetingsPanel(
             meetings,
             localization,
-            scheduleNew: () => present(Taltenor.App.Windows.ScheduleMeetingModal.Make(
+            onNew: () => present(Taltenor.App.Windows.ScheduleMeetingModal.Make(
                 localization, meetings, null, models.Session.User?.Id, null, null, null)),
-            edit: meeting => present(Taltenor.App.Windows.ScheduleMeetingModal.Make(
+            onEdit: meeting => present(Taltenor.App.Windows.ScheduleMeetingModal.Make(
                 localization, meetings, meeting, models.Session.User?.Id, null, null, null)));
     }
 
@@ -228,7 +229,7 @@ internal static class MainWindowHooks
         if (api is null) return;
 
         WebModal created = Taltenor.App.Windows.ReportModal.Create(
-            models.Workspaces?.Workspaces ?? Array.Empty<Workspace>(),
+            models.Workspaces?.Workspaces ?? ValueList<Workspace>.Empty,
             models.Workspaces?.Selected?.Id,
             api,
             models.Localization);
@@ -245,7 +246,7 @@ internal static class MainWindowHooks
         Localization localization = models.Localization;
         return CreateModals.CreateFirstWorkspace(
             localization,
-            create: (name, slug) => CreateFailure.CreateWorkspaceAsync(store, name, slug, localization),
+            onCreate: (name, slug) => CreateFailure.CreateWorkspaceAsync(store, name, slug, localization),
             close: close);
     }
 

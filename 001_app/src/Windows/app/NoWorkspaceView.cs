@@ -6,6 +6,7 @@ using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
 using Taltenor.Core;
+using Taltenor.App.Preferences;
 
 namespace Taltenor.App.Windows;
 

@@ -16,6 +16,7 @@ using Taltenor.Core.Observation;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Presence;
 using Taltenor.Core.Windows;
+using Taltenor.Core;
 
 namespace Taltenor.App.Windows;
 

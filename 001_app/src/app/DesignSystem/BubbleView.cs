@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Taltenor.Core.DesignSystem;
 using static Taltenor.Core.DesignSystem.Tokens;
+using GradientStop = Microsoft.UI.Xaml.Media.GradientStop;
 
 namespace Taltenor.App.DesignSystem;
 
@@ -53,7 +54,7 @@ public sealed class BubbleView : Panel
         _state = state;
         _gradient = gradient;
 
-        Background = new SolidColorBrush(Colors.Transparent); // ensures hit-testing over the whole disc
+        Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent); // ensures hit-testing over the whole disc
         AutomationProperties.SetAccessibilityView(_face, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
         Children.Add(_aura);
         Children.Add(_ring);

@@ -449,8 +449,8 @@ internal sealed class MenuRow : ContentControl
             case VirtualKey.Down: _menu.MoveFocus(this, 1); break;
             case VirtualKey.Home: _menu.MoveFocus(this, int.MinValue); break;
             case VirtualKey.End: _menu.MoveFocus(this, int.MaxValue); break;
-            case VirtualKey.Escape: _menu.RequestClose(reopenTrigger: false); break;
-            case VirtualKey.Left: _menu.RequestClose(reopenTrigger: false); break;
+            case VirtualKey.Escape: _menu.RequestClose(all: false); break;
+            case VirtualKey.Left: _menu.RequestClose(all: false); break;
             case VirtualKey.Tab: _menu.MoveFocus(this, ShiftPressed() ? -1 : 1); break;
             case VirtualKey.Right or VirtualKey.Enter or VirtualKey.Space when Item is TaltenorMenuItem.Submenu || e.Key != VirtualKey.Right:
                 _menu.Choose(this); break;
@@ -508,6 +508,6 @@ internal sealed class MenuRow : ContentControl
 
         void IExpandCollapseProvider.Expand() => parent._menu.Choose(parent);
 
-        void IExpandCollapseProvider.Collapse() => parent._menu.RequestClose(reopenTrigger: false);
+        void IExpandCollapseProvider.Collapse() => parent._menu.RequestClose(all: false);
     }
 }

@@ -14,6 +14,8 @@ using Taltenor.Core.Preferences;
 using WinColor = global::Windows.UI.Color;
 using WinStack = Microsoft.UI.Xaml.Controls.StackPanel;
 using System;
+using Taltenor.Core.CallKitCore;
+using GradientStop = Microsoft.UI.Xaml.Media.GradientStop;
 
 namespace Taltenor.App.DesignSystem;
 

@@ -80,10 +80,10 @@ internal sealed class NotificationCentre : IDisposable
     public static SystemNotificationState Setting =>
         AppNotificationManager.Default.Setting switch
         {
-            AppNotificationSetting.Enabled => SystemNotificationState.Authorized,
-            AppNotificationSetting.DisabledForApplication => SystemNotificationState.Denied,
-            AppNotificationSetting.DisabledForUser => SystemNotificationState.Disabled,
-            _ => SystemNotificationState.NotRegistered,
+            AppNotificationSetting.Enabled => SystemNotificationState.On,
+            AppNotificationSetting.DisabledForApplication => SystemNotificationState.OffForApp,
+            AppNotificationSetting.DisabledForUser => SystemNotificationState.OffForAll,
+            _ => SystemNotificationState.OffByPolicy,
         };
 
     /// <summary>

@@ -27,7 +27,7 @@ namespace Taltenor.App.Settings
     )
     {
         public Func<SystemNotificationState> NotificationSetting { get; init; } =
-            () => SystemNotificationState.Enabled;
+            () => SystemNotificationState.On;
 
         public Action OpenNotificationSettings { get; init; } = () =>
             Process.Start(new ProcessStartInfo("ms-settings:notifications") { UseShellExecute = true });

@@ -34,7 +34,7 @@ internal sealed class SettingsWindowController
     public const double MinimumContentHeight = 520;
     private readonly Window _window;
     private readonly Grid _content;
-    private readonly SettingsRoute _route = new(SettingsTab.General);
+    private readonly SettingsRoute _route = new(SettingsTab.Personal);
 
     public SettingsWindowController(Localization l, SettingsModels? models = null)
     {
@@ -58,7 +58,7 @@ internal sealed class SettingsWindowController
         // Cmd+Win+W is its one command (7a122711; accelerators.swift).
         AppMenuKeyHandler.Attach(root, () => _window.AppWindow.Hide());
         TitleBar = WindowFrame.Apply(
-            _window, l["macApp.settingsWindow"], CaptionButtons.All);
+            _window, l["macApp.settingsWindow"], CaptionButtons.All, false);
         root.Children.Add(TitleBar);
         WindowPlacement.SizeAndCentre(_window, ContentWidth,
             ContentHeight + 32);

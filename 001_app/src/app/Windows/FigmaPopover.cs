@@ -36,7 +36,7 @@ public sealed class FigmaPopover : GroupGrid
     private bool _isPosting;
     private bool _postFailed;
     private bool _isConnecting;
-    private LinkLayout _layout = LinkLayout.Auto;
+    private LinkLayout _layout = LinkLayout.Single;
 
     public FigmaPopover(
         CallSession session, Localization l, FigmaChipsModel chips,

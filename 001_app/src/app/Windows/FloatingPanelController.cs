@@ -233,8 +233,8 @@ public sealed partial class FloatingPanelController : IDisposable
         _quickField.Close();
         _bands.RequestFold();
 
-        SetBand(FloatingBands.Name.Quality, 0);        // Leave nothing held open for next time.
-        SetBand(FloatingBands.Name.EventStatus, 0);
+        SetBand(FloatingBands.Name.Knock, 0);        // Leave nothing held open for next time.
+        SetBand(FloatingBands.Name.EventsTray, 0);
 
         _panel.OrderOut();
     }

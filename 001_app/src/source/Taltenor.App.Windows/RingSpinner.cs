@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Taltenor.App.DesignSystem;
 using Taltenor.Core.DesignSystem;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace Taltenor.App.Windows;
 

@@ -44,6 +44,9 @@ public sealed record UpdateScheduledMeetingRequest
     public string? TimeZone { get; init; }
     public bool? MembersOnly { get; init; }
     public ValueList<string>? Invitees { get; init; }
+
+    /// <summary>Nothing to change: every field left out.</summary>
+    public bool IsEmpty => Name is null && StartsAt is null && TimeZone is null && MembersOnly is null && Invitees is null;
 }
 
 /// <summary>An answer whose body is not read.</summary>

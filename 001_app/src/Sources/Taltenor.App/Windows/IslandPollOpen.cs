@@ -215,15 +215,15 @@ internal sealed class IslandPollOpen : Grid, IIslandContent
         }
         else if (!IsClosed)
         {
-            _footerEnd.Children.Add(new IslandButton(_poll.Id, Layer.Bubble, _environment,
+            _footerEnd.Children.Add(new IslandButton(_poll.Id, Layer.Open, _environment,
                 IslandGhostLabel.Make(localization["room.poll.endPoll"]), () => _actions.EndPoll?.Invoke(_poll.Id),
-                radius: 11, accessibleName: localization["room.poll.endPoll"]));
+                ringRadius: 11, accessibilityLabel: localization["room.poll.endPoll"]));
         }
         else
         {
-            _footerEnd.Children.Add(new IslandButton(_poll.Id, Layer.Bubble, _environment,
+            _footerEnd.Children.Add(new IslandButton(_poll.Id, Layer.Open, _environment,
                 IslandGhostLabel.Make(localization["room.timer.dismiss"]), () => _actions.Dismiss?.Invoke(_poll.Id),
-                radius: 11, accessibleName: localization["room.timer.dismiss"]));
+                ringRadius: 11, accessibilityLabel: localization["room.timer.dismiss"]));
         }
     }
 
@@ -306,7 +306,7 @@ internal sealed class IslandPollOpen : Grid, IIslandContent
         label.Children.Add(words);
         var pollId = _poll.Id;
         var model = _environment.Model;
-        var parts = new VoteButtonParts(new IslandButton(pollId, Layer.Bubble, _environment, label, async () =>
+        var parts = new VoteButtonParts(new IslandButton(pollId, Layer.Open, _environment, label, async () =>
         {
             if (_choice[pollId] is not { } index || _viewer.IsVoting || _actions.Vote is not { } vote)
             {
@@ -324,7 +324,7 @@ internal sealed class IslandPollOpen : Grid, IIslandContent
             {
                 Taltenor.Core.App.Log.App("island: vote failed: " + exception.GetType().Name);
             }
-        }, radius: 11, accessibleName: localization["room.poll.vote"], widthRatio: 0.92), fill, words);
+        }, ringRadius: 11, accessibilityLabel: localization["room.poll.vote"], widthRatio: 0.92), fill, words);
         parts.SetReady(IsVoteReady);
         return parts;
     }
@@ -356,8 +356,8 @@ internal sealed class IslandPollOpen : Grid, IIslandContent
             line.Margin = new Thickness(12, 0, 12, 0);
             label.Children.Add(line);
 
-            Button = new IslandButton(owner._poll.Id, Layer.Bubble, owner._environment,
-                label, () => owner.Pick(index), radius: owner.RowRadius, accessibleName: answer);
+            Button = new IslandButton(owner._poll.Id, Layer.Open, owner._environment,
+                label, () => owner.Pick(index), ringRadius: owner.RowRadius, accessibilityLabel: answer);
             Button.SetSelectable(() => IsSelected, () => owner.Pick(index));
             Draw(IsSelected);
         }

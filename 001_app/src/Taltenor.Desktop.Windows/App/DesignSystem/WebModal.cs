@@ -13,6 +13,7 @@ using Taltenor.Core.Preferences;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Automation.Provider;
+using Taltenor.App.Preferences;
 
 namespace Taltenor.App.DesignSystem;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
@@ -57,9 +58,15 @@ public sealed class WebModal : Grid
 
     public WebModal(string title, string? description = null, WebModalSize size = WebModalSize.Md, bool hidesClose = false,
         FrameworkElement? center = null, IReadOnlyList<Microsoft.UI.Xaml.Documents.Inline>? descriptionInlines = null,
-        Localization? localization = null, FrameworkElement? leading = null, FrameworkElement? trailing = null, double headerSpacing = 0)
+        Localization? localization = null, FrameworkElement? leading = null, FrameworkElement? trailing = null, double headerSpacing = 0,
+        bool isSuccess = false)
     {
         _l = localization;
+        if (isSuccess && leading is null)
+        {
+            leading = IconView.Create(TaltenorIcon.Check, 18, Web.SuccessText);
+            leading.VerticalAlignment = VerticalAlignment.Center;
+        }
         var scrim = new Rectangle { Fill = new SolidColorBrush(Microsoft.UI.Colors.Black) { Opacity = 0.5 } };
         scrim.PointerPressed += (_, args) => { args.Handled = true; RequestClose(); };
         Children.Add(scrim);

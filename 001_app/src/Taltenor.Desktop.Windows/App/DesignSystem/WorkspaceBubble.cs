@@ -42,7 +42,7 @@ public sealed class WorkspaceBubble : PlainButton
         grid.Children.Add(new CircleShape { Fill = WebPaint.Brush(fill), Stroke = WebPaint.Brush(Web.Hairline(0.12)), StrokeThickness = 1 });
 
         var initials = WebSurfaces.Text(
-            WorkspaceInitials.Make(name), MacFace.Ui, 13, text, 700, italic: false, spacingEm: 0.13
+            WorkspaceInitials.Make(name), MacFace.Ui, 13, text, 700, italic: false, tracking: 0.13
         );
         initials.HorizontalAlignment = HorizontalAlignment.Center;
         initials.VerticalAlignment = VerticalAlignment.Center;

@@ -66,7 +66,7 @@ internal sealed class AddAnswerButton : PlainButton
 
         var focus = new ContinuousRectangle();
         root.Children.Add(focus);
-        _ = new FocusRing(this, focus, 12);
+        _ = new FocusRing(this, focus, 12, Tokens.Colors.Accent);
         Content = root;
         AutomationProperties.SetName(this, title);
 
@@ -106,7 +106,7 @@ internal sealed class RemoveAnswerButton : PlainButton
         // Rings flush with the circle so two never stack.
         var focus = new CircleShape();
         root.Children.Add(focus);
-        _ = new FocusRing(this, focus, 13);
+        _ = new FocusRing(this, focus, 13, Tokens.Colors.Accent);
         Content = root;
 
         AutomationProperties.SetName(this, label);

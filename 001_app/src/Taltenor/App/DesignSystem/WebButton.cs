@@ -162,7 +162,7 @@ public sealed partial class WebButton : Button
 
     protected override AutomationPeer OnCreateAutomationPeer() => new WebButtonPeer(this);
 
-    private sealed class WebButtonPeer(WebButton owner) : ExpandableButtonPeer(owner)
+    private sealed class WebButtonPeer(WebButton owner) : ExpandableButtonPeer(owner, owner._expanded)
     {
         protected override AutomationControlType GetAutomationControlTypeCore() =>
             owner.IsSpinning ? AutomationControlType.ProgressBar : base.GetAutomationControlTypeCore();

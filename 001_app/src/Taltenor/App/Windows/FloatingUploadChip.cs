@@ -100,7 +100,7 @@ internal sealed class FloatingUploadChip : Grid
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var icon = new FileTypeSquare(upload.File.Name, upload.File.MimeType, frame: 30, icon: 9);
+        var icon = new FileTypeSquare(upload.File.Name, upload.File.MimeType, size: 30, radius: 9);
         row.Children.Add(icon);
 
         var column = new StackPanel { Spacing = 4, VerticalAlignment = VerticalAlignment.Center };

@@ -47,7 +47,7 @@ public sealed class GhostIconButton : PlainButton
     private IconView Glyph(TaltenorIcon icon)
     {
         double inner = _size * 0.46;
-        AccessibleFrame = new(new((_size - inner) / 2, (_size - inner) / 2, inner, inner));
+        AccessibleFrame = new global::Windows.Foundation.Rect((_size - inner) / 2, (_size - inner) / 2, inner, inner);
         var glyph = IconView.Create(icon, inner, Web.InkSubtle);
         glyph.HorizontalAlignment = HorizontalAlignment.Center;
         glyph.VerticalAlignment = VerticalAlignment.Center;

@@ -73,7 +73,7 @@ public sealed class ChatAttachmentRow : Grid
             if (upload.State is FileUploadCoordinator.PendingUpload.UploadState.Failed failed)
             {
                 var error = WebSurfaces.Text(UploadFailureText.Text(failed.Failure, _l),
-                    MacFace.Ui, 12, Web.DangerText, 400, wraps: true);
+                    MacFace.Ui, 12, Web.DangerText, 400, wrap: true);
                 error.MaxLines = 2;
                 error.HorizontalAlignment = HorizontalAlignment.Left;
                 _lines.Children.Add(error);

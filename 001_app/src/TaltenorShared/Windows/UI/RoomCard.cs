@@ -11,6 +11,7 @@ using Taltenor.Core.Windows;
 using SharedRoomCard = Taltenor.Core.Windows.RoomCard;
 using DataTransferClipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
 using DataTransferDataPackage = Windows.ApplicationModel.DataTransfer.DataPackage;
+using Taltenor.Core.CallKitCore;
 
 namespace Taltenor.App.Windows;
 

@@ -64,14 +64,14 @@ public sealed class ChatSheet : Grid
         _sheet.Children.Add(_threadArea);
 
         _header = Header(roomName);
-        _composer = new ChatComposer(session, l, onChat: () => Swap(true), onMeetings: () => OpenPopover(false),
-            onFigma: () => OpenPopover(true), onToggle: open => _model.Update(
-                model => { model.MenuOpen = open; return model; }),
-            onEscape: onEscape, chrome: false);
+        _composer = new ChatComposer(session, l, onWorkspaceFiles: () => Swap(true), onScheduledMeeting: () => OpenPopover(false),
+            onFigma: () => OpenPopover(true), onMenuOpenChange: open => _model.Update(
+                model => model with { MenuOpen = open }),
+            onEscape: onEscape);
         _composer.FocusChanged += focused => _model.Update(
-            model => { model.FocusInSheet = focused; return model; });
+            model => model with { FocusInSheet = focused });
         _composer.DraftChanged += draft => _model.Update(
-            model => { model.HasDraft = draft.Length > 0; return model; });
+            model => model with { HasDraft = draft.Length > 0 });
         _footer = ChatSheetFooterLayout.Make(session, l, _composer, _popovers, model);
 
         _body.Children.Add(_header);
@@ -104,7 +104,7 @@ public sealed class ChatSheet : Grid
             session.Chat.SetReading(false);
             session.DropTargets.PropertyChanged -= OnDropChanged;
             _model.PropertyChanged -= OnModelChanged;
-            session.DropTargets.Report(DropRegion.Chat);
+            session.DropTargets.Report(DropRegion.ChatPanel, null);
             UnwatchOutside();
         };
         SizeChanged += (_, _) => ReportDropRegion();
@@ -181,8 +181,8 @@ public sealed class ChatSheet : Grid
     {
         ChatMotion.Set(_frost, "Opacity", 0);
         ChatMotion.Set(_frost, "X", 64);
-        ChatMotion.Run(_frost, "Opacity", 1, 0.32, curve: ChatMotion.EaseOut);
-        ChatMotion.Run(_frost, "X", 0, 0.32, curve: ChatMotion.EaseOut);
+        ChatMotion.Run(_frost, "Opacity", 1, 0.32, 0, ChatMotion.EaseOut);
+        ChatMotion.Run(_frost, "X", 0, 0.32, 0, ChatMotion.EaseOut);
         _frost.AnimateEdge(72, 360, 0.38);
 
         ChatMotion.Set(_header, "Y", -6);
@@ -202,9 +202,9 @@ public sealed class ChatSheet : Grid
     private void TurnOff()
     {
         _thread.Reveal = ChatReveal.Evicted;          // evict the rows, keep list + anchor for a clean return
-        ChatMotion.Run(_header, "Opacity", 0, 0.06, curve: ChatMotion.EaseIn);
-        ChatMotion.Run(_footer, "Opacity", 0, 0.06, curve: ChatMotion.EaseIn);
-        ChatMotion.Run(_footer, "Y", 6, 0.06, curve: ChatMotion.EaseIn);
+        ChatMotion.Run(_header, "Opacity", 0, 0.06, 0, ChatMotion.EaseIn);
+        ChatMotion.Run(_footer, "Opacity", 0, 0.06, 0, ChatMotion.EaseIn);
+        ChatMotion.Run(_footer, "Y", 6, 0.06, 0, ChatMotion.EaseIn);
 
         const double fade = 0.10;
         ChatMotion.Run(_frost, "Opacity", 0, fade, 0.03, ChatMotion.EaseIn);
@@ -253,7 +253,8 @@ public sealed class ChatSheet : Grid
         if (figma)
         {
             PlacedAbove placed = new() { MaximumWidth = 440, Gap = 6 };
-            placed.Children.Add(new FigmaPopover(_session, _l, ClosePopovers,
+            placed.Children.Add(new FigmaPopover(_session, _l,
+                new FigmaChipsModel(_session.ResolveFigmaLinkAsync, _session.RefreshFigmaStatus), ClosePopovers,
                 () => { ClosePopovers(); _composer.FocusField(); }));
             _popovers.Children.Add(placed);
         }
@@ -261,17 +262,16 @@ public sealed class ChatSheet : Grid
         {
             PlacedAbove placed = new() { Gap = 8, FixedSize = true };
             placed.Children.Add(new ChatMeetingPopover(meetings, _session, _l,
-                onAddToCalendar: () => { ClosePopovers(); _session.IsSchedulingFromChat = true; },
-                onDismiss: ClosePopovers));
+                onNewMeeting: () => { ClosePopovers(); _session.IsSchedulingFromChat = true; },
+                onClose: ClosePopovers));
             _popovers.Children.Add(placed);
         }
         else _isMeetingPopoverOpen = false;
 
         if (_isMeetingPopoverOpen || _isFigmaPopoverOpen) WatchOutside();
-        _model.Update(model =>
+        _model.Update(model => model with
         {
-            model.PickerOpen = _isMeetingPopoverOpen || _isFigmaPopoverOpen || _picker != null;
-            return model;
+            PickerOpen = _isMeetingPopoverOpen || _isFigmaPopoverOpen || _picker != null,
         });
     }
 
@@ -281,7 +281,7 @@ public sealed class ChatSheet : Grid
         _isFigmaPopoverOpen = false;
         _popovers.Children.Clear();
         UnwatchOutside();
-        _model.Update(model => { model.PickerOpen = _picker != null; return model; });
+        _model.Update(model => model with { PickerOpen = _picker != null });
     }
 
     private bool _isMeetingPopoverOpen;
@@ -347,17 +347,17 @@ public sealed class ChatSheet : Grid
             _composer.FocusField();
         }
         _session.Chat.SetReading(!toFiles);
-        _model.Update(model => { model.PickerOpen = toFiles || _isMeetingPopoverOpen || _isFigmaPopoverOpen; return model; });
+        _model.Update(model => model with { PickerOpen = toFiles || _isMeetingPopoverOpen || _isFigmaPopoverOpen });
         AccessibilityAnnouncer.Announce(this, _l[toFiles ? "chat.workspaceFiles.title" : "chat.title"]);
     }
 
     /// <summary>Shows the file-drop overlay over the card while a drag targets the chat.</summary>
     private void OnDropChanged(object? sender, PropertyChangedEventArgs args)
     {
-        bool active = _session.DropTargets.Active == DropRegion.Chat;
+        bool active = _session.DropTargets.Active == DropRegion.ChatPanel;
         if (active && _overlay == null)
         {
-            _overlay = new FileDropOverlay(DropRegion.Chat, _l) { Margin = new(80, 8, 8, 8) };
+            _overlay = new FileDropOverlay(DropRegion.ChatPanel, _l) { Margin = new(80, 8, 8, 8) };
             _sheet.Children.Add(_overlay);
         }
         else if (!active && _overlay != null)
@@ -374,12 +374,12 @@ public sealed class ChatSheet : Grid
         if (!IsLoaded || XamlRoot?.Content is not { } root) return;
         if (!FrontVisible || !_isOn)
         {
-            _session.DropTargets.Report(DropRegion.Chat);
+            _session.DropTargets.Report(DropRegion.ChatPanel, null);
             return;
         }
         global::Windows.Foundation.Rect bounds = _sheet.TransformToVisual(root).TransformBounds(
             new global::Windows.Foundation.Rect(0, 0, _sheet.ActualWidth, _sheet.ActualHeight));
-        _session.DropTargets.Report(DropRegion.Chat, new CGRect(bounds.X, bounds.Y, bounds.Width, bounds.Height));
+        _session.DropTargets.Report(DropRegion.ChatPanel, new CGRect(bounds.X, bounds.Y, bounds.Width, bounds.Height));
     }
 
     protected override AutomationPeer OnCreateAutomationPeer() => new SheetPeer(this);

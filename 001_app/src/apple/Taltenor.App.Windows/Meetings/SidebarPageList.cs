@@ -101,7 +101,7 @@ internal sealed class SidebarPageRow : PlainButton
         if (compact)
         {
             // popover-page-row: justify-center, the icon over the 16 px stack.
-            _icon = IconView.Create(AppSidebar.Icon(page), adaptive: 16, Ink());
+            _icon = IconView.Create(AppSidebar.Icon(page), size: 16, Ink());
             _icon.HorizontalAlignment = HorizontalAlignment.Center;
             _icon.VerticalAlignment = VerticalAlignment.Center;
             content.Children.Add(_icon);
@@ -120,7 +120,7 @@ internal sealed class SidebarPageRow : PlainButton
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             bar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            _icon = IconView.Create(AppSidebar.Icon(page), adaptive: 20, Ink());
+            _icon = IconView.Create(AppSidebar.Icon(page), size: 20, Ink());
             _icon.VerticalAlignment = VerticalAlignment.Center;
             bar.Children.Add(_icon);
 

@@ -8,6 +8,7 @@ using Taltenor.Core.Effects;
 using Taltenor.Core.Settings;
 using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
+using AvatarPicker = Taltenor.Core.Settings.AvatarPicker;
 
 namespace Taltenor.App.Effects;
 

@@ -228,7 +228,7 @@ sealed partial class CallView : Grid
 
     void OnDropChanged(object? sender, PropertyChangedEventArgs args)
     {
-        _chat.Model.Update(state => state with { Dragging = _session.DropTargets.Active is not null });
+        _chat.Model.Update(state => state with { DragOver = _session.DropTargets.Active is not null });
         QueueRedraw();
     }
 
@@ -326,7 +326,7 @@ sealed partial class CallView : Grid
         var key = announcement.Kind switch
         {
             RecordingAnnouncement.AnnouncementKind.Started => "room.recording.announce.started",
-            RecordingAnnouncement.AnnouncementKind.AutoNotice => "room.recording.auto.notice",
+            RecordingAnnouncement.AnnouncementKind.StartedAutomatically => "room.recording.auto.notice",
             _ => "room.recording.announce.stopped",
         };
         AccessibilityAnnouncer.Announce(this, _l[key], false);
@@ -402,7 +402,7 @@ sealed partial class CallView : Grid
         var tiles = _session.CallTiles;
         _page = CoreCallView.PageAfterCountChange(_page, tiles.Count);
 
-        var top = CoreCallView.TopNotices.Of(_session, MeasuredSameRoomHeight(), _context.Island, MeasuredKnockHeight());
+        var top = TopNoticesNow();
         var field = CoreCallView.FieldFor(stage, tiles.Count, _page, top);
 
         var (offset, length) = field.Range.GetOffsetAndLength(tiles.Count);
@@ -447,7 +447,7 @@ sealed partial class CallView : Grid
             var cached = exists
                 ? new CGRect(Canvas.GetLeft(known.View), Canvas.GetTop(known.View), known.Size, known.Size)
                 : default;
-            if (BubbleCellRefresh.For(exists, exists && known.Size == field.Cell) == BubbleCellRefresh.Step.ViewModelUpdate
+            if (BubbleCellRefresh.For(exists, exists && known.Size == field.Cell) == BubbleCellRefresh.Step.UpdateInPlace
                 && !BubbleCellRefresh.RebuildsAfterUpdate(
                     CallViewHooks.UpdateFieldCell(_context, known.View, item, field.Cell),
                     known.Item == item))
@@ -611,12 +611,12 @@ sealed partial class CallView : Grid
 
     void RedrawDrop()
     {
-        if (_session.DropTargets.Active is not DropRegion.FullPage)
+        if (_session.DropTargets.Active is not DropRegion.CallWindow)
         {
             _dropSlot.Children.Clear();
             return;
         }
-        if (_dropSlot.Children.Count == 0 && CallViewHooks.DropOverlay(_l, DropRegion.FullPage) is { } view)
+        if (_dropSlot.Children.Count == 0 && CallViewHooks.DropOverlay(_l, DropRegion.CallWindow) is { } view)
         {
             _dropSlot.Children.Add(view);
         }

@@ -65,7 +65,7 @@ internal static class RosterContinueDialog
             keep.Title = l["room.recording.roster.continue"];
             fresh.Title = l["room.recording.roster.newMeeting"];
             keep.IsLoading = pressing == RosterChangePress.Continue;
-            fresh.IsLoading = pressing == RosterChangePress.FreshMeeting;
+            fresh.IsLoading = pressing == RosterChangePress.New;
             keep.IsEnabled = pressing is null;
             fresh.IsEnabled = pressing is null;
             modal.IsBusy = pressing is not null;
@@ -95,7 +95,7 @@ internal static class RosterContinueDialog
         }
 
         keep.Pressed += () => Press(RosterChangePress.Continue);
-        fresh.Pressed += () => Press(RosterChangePress.FreshMeeting);
+        fresh.Pressed += () => Press(RosterChangePress.New);
 
         void OnSessionChanged(object? sender, PropertyChangedEventArgs args)
         {

@@ -306,7 +306,7 @@ internal sealed class IslandView : Panel
     private string? RosterOpenKey(IReadOnlyList<RoomEvent> events)
     {
         if (!_opensRosterByItself ||
-            _model.Surface != Taltenor.Core.CallKitCore.IslandFront.Surface.Front ||
+            _model.Surface != Taltenor.Core.CallKitCore.IslandFront.Surface.Full ||
             !_model.State.Order.Contains("roster"))
             return null;
         return events.OfType<RoomEvent.Roster>().FirstOrDefault()?.Event.OpenKey;

@@ -198,7 +198,7 @@ public sealed class GlassControlButton : PlainButton
         set => Surface.IsActive = value;
     }
 
-    public bool? IsExpanded => _expanded;
+    public bool? IsExpanded { get => _expanded; set => _expanded = value; }
 
     protected override void OnStateChanged(bool animate)
     {

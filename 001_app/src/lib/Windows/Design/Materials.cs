@@ -30,7 +30,7 @@ public sealed class GlassPopover : Grid
         }
 
         Children.Add(new ContinuousRectangle { Radius = Radius, ShapeShadow = new ShadowSpec(Web.Shadow(.5), 15, 0, 12) });
-        Children.Add(MaterialSurface.Themed(() => MacMaterials.GlassPopoverLight, Colors.Ivory, .945, radius: Radius));
+        Children.Add(MaterialSurface.Themed(() => MacMaterials.GlassPopoverLight, Colors.Ivory, .945, kind: SwatchShapeKind.RoundedRect, radius: Radius));
         Children.Add(new ContinuousRectangle { Radius = Radius, Stroke = WebPaint.Brush(Web.Hairline(.08)), StrokeThickness = .5 });
         Body.Padding = new Thickness(12);
         Children.Add(Body);

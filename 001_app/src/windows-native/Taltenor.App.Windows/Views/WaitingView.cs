@@ -123,7 +123,7 @@ internal sealed class WaitingView : Grid
     {
         (string title, TaltenorColor color, string? hint) = answer switch
         {
-            CallSession.KnockAnswer.Pending => (_l["room.waiting.asking"], Colors.Text.Secondary, null),
+            CallSession.KnockAnswer.Asking => (_l["room.waiting.asking"], Colors.Text.Secondary, null),
             CallSession.KnockAnswer.Unanswered => (_l["room.waiting.unanswered"], Web.WarningText, (string?)_l["room.waiting.unansweredHint"]),
             CallSession.KnockAnswer.Admitted => (_l["room.waiting.admitted"], Web.SuccessText, null),
             _ => (_l["room.waiting.denied"], Web.DangerText, _l["room.waiting.deniedHint"]),
@@ -140,7 +140,7 @@ internal sealed class WaitingView : Grid
         label.VerticalAlignment = VerticalAlignment.Center;
         line.Children.Add(label);
         // Dots while asking, or once admitted.
-        if (answer is CallSession.KnockAnswer.Pending or CallSession.KnockAnswer.Admitted)
+        if (answer is CallSession.KnockAnswer.Asking or CallSession.KnockAnswer.Admitted)
             line.Children.Add(new WaitingDots { VerticalAlignment = VerticalAlignment.Center });
         block.Children.Add(line);
         if (hint is not null)

@@ -36,8 +36,8 @@ public sealed class PlanBadge : Grid
     /// <summary>(text, ink, fill) for the badged plans; null for null and free.</summary>
     public static (string Text, TaltenorColor Ink, TaltenorColor Fill)? Look(WorkspacePlan? plan) => plan switch
     {
-        WorkspacePlan.pro => ("Pro", Tokens.Colors.White, Tokens.Colors.Indigo),
-        WorkspacePlan.ultra => ("Ultra", Tokens.Colors.Ivory, Tokens.Colors.Burgundy),
+        WorkspacePlan.Pro => ("Pro", Tokens.Colors.White, Tokens.Colors.Indigo),
+        WorkspacePlan.Ultra => ("Ultra", Tokens.Colors.Ivory, Tokens.Colors.Burgundy),
         _ => null,
     };
 

@@ -68,7 +68,7 @@ sealed class FloatingTopStack : StackPanel
                 }
                 if (Parent == null)
                 {
-                    context.Bands?.Request(FloatingBands.Name.Menu, 0);
+                    context.Bands?.Request(FloatingBands.Name.Island, 0);
                     context.Bands?.Request(FloatingBands.Name.Knock, 0);
                 }
             });
@@ -97,21 +97,21 @@ sealed class FloatingTopStack : StackPanel
                     var band = IslandBand.Band(_layoutHeight, _context.TopStackHeight, opening);
                     if (band > 0)
                     {
-                        _context.Bands?.Request(FloatingBands.Name.Menu, band);
+                        _context.Bands?.Request(FloatingBands.Name.Island, band);
                     }
                 },
                 pollChoice: _context.PollChoice,
                 onHide: null,
                 onResetSize: null,
                 hoverEnlarge: true);
-            _island.Folded += () => _context.Bands?.Request(FloatingBands.Name.Menu, 0);
+            _island.Folded += () => _context.Bands?.Request(FloatingBands.Name.Island, 0);
             Children.Insert(0, _island);
         }
         if (!Children.Contains(_bar))
         {
             Children.Add(_bar);
         }
-        _knock ??= new KnockCard(_context.Session, _context.Localization, floating: true);
+        _knock ??= new KnockCard(_context.Session, _context.Localization, isCompact: true);
         if (!Children.Contains(_knock))
         {
             Children.Add(_knock);
@@ -152,7 +152,7 @@ sealed class FloatingTopStack : StackPanel
         }
         _foldRequest = state.FoldRequest;
         _context.Island.Fold();
-        _context.EventsTray.Close(animate: false);
+        _context.EventsTray.Close(refocus: false);
     }
 
     void RedrawBar()

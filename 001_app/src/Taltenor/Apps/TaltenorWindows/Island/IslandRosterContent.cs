@@ -41,7 +41,7 @@ internal sealed class IslandRosterSmall : Grid
         FrameworkElement label = named ? IslandRosterContent.Groups(text, viewer, environment) : new IslandLabel(_words, environment);
         StackPanel words = IslandStyle.Row(8, label, _digits);
         StackPanel content = IslandStyle.Row(8, _icon, IslandWords.Wrap(environment, words));
-        _button = new IslandButton("roster", IslandModel.Layer.Roster, environment, IslandContent.SmallFrame(content, 6, 12),
+        _button = new IslandButton("roster", IslandModel.Layer.Small, environment, IslandContent.SmallFrame(content, 6, 12),
                                    onOpen, first: true, top: 12, progress: SpokenName(reading));
         // Where the names are shown, the tooltip and the help text carry them in full.
         if (named)
@@ -321,7 +321,7 @@ internal sealed class IslandRosterOpen : Grid
             label.HorizontalAlignment = HorizontalAlignment.Center;
             label.VerticalAlignment = VerticalAlignment.Center;
             frame.Children.Add(label);
-            Button = new IslandButton("roster", IslandModel.Layer.RosterOpen, environment, frame,
+            Button = new IslandButton("roster", IslandModel.Layer.Open, environment, frame,
                                       () => { if (!_isDisabled) action(); },
                                       first: constrained, top: 18, progress: title,
                                       order: primary ? 1 : null)

@@ -66,7 +66,7 @@ public sealed class FigmaLayoutTile : PlainButton
         var canvas = new Canvas { Width = 44, Height = 30, HorizontalAlignment = HorizontalAlignment.Left, IsHitTestVisible = false };
         AutomationProperties.SetAccessibilityView(canvas, Microsoft.UI.Xaml.Automation.Peers.AccessibilityView.Raw);
         var brush = WebPaint.Brush(isChecked ? Web.Accent300.OnLight(Light.Accent) : Colors.Text.Disabled);
-        var rects = layout == LinkLayout.Two
+        var rects = layout == LinkLayout.Compare
             ? new[] { new CGRect(0.5, 0.5, 20, 29), new CGRect(23.5, 0.5, 20, 29) }
             : new[] { new CGRect(0.5, 0.5, 21, 14), new CGRect(22.5, 0.5, 21, 14),
                       new CGRect(0.5, 15.5, 21, 14), new CGRect(22.5, 15.5, 21, 14) };
@@ -78,7 +78,7 @@ public sealed class FigmaLayoutTile : PlainButton
                 Fill = brush,
             });
         }
-        if (layout == LinkLayout.Two)
+        if (layout == LinkLayout.Compare)
         {
             canvas.Children.Add(new Microsoft.UI.Xaml.Shapes.Line
             {

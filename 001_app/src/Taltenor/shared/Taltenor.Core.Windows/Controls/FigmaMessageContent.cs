@@ -9,6 +9,7 @@ using Taltenor.Core.Preferences;
 using Windows.Foundation;
 using Geometry = Taltenor.Core.Windows.FigmaCardGeometry;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
+using Taltenor.Core;
 
 namespace Taltenor.App.Windows;
 
@@ -21,7 +22,7 @@ public sealed class FigmaMessageContent : Grid
     public FigmaMessageContent(ChatMessage message, bool isLocal, CallSession session, Taltenor.Core.Preferences.Localization l)
     {
         var part = Taltenor.Core.Windows.FigmaMessagePart.Choose(message, isLocal,
-            preview => session.LinkPreviewImages.State(preview) == LinkPreviewImageStore.ImageState.Ready);
+            preview => session.LinkPreviewImages.State(preview) == LinkPreviewImageStore.ImageState.Loaded);
         var canRefresh = Taltenor.Core.Windows.FigmaMessagePart.CanRefresh(message, isLocal);
         // The message's previews, for the gallery and compare views.
         var links = message.LinkPreviews ?? ValueList<LinkPreview>.Empty;

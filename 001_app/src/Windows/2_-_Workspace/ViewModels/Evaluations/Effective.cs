@@ -12,6 +12,7 @@ using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Preferences;
+using GradientStop = Microsoft.UI.Xaml.Media.GradientStop;
 
 namespace Taltenor.App.DesignSystem;
 

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Windows;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
+using Taltenor.App.DesignSystem;
 
 namespace Taltenor.App.Windows;
 

@@ -34,7 +34,7 @@ internal static class SidebarUserPill
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-        var avatar = new WebAvatar(displayName, avatarUrl, WebAvatarSize.Small, null, 2)
+        var avatar = new WebAvatar(displayName, avatarUrl, WebAvatarSize.Sm, null, 2)
         {
             VerticalAlignment = VerticalAlignment.Center,
         };

@@ -278,7 +278,7 @@ internal sealed partial class FloatingDockHost : Grid
         {
             var item = visible[i];
             bool exists = _tiles.TryGetValue(item.Id, out var entry);
-            if (BubbleCellRefresh.For(exists, exists && entry.Size == tile) == BubbleCellRefresh.Step.Update
+            if (BubbleCellRefresh.For(exists, exists && entry.Size == tile) == BubbleCellRefresh.Step.UpdateInPlace
                 && !BubbleCellRefresh.RebuildsAfterUpdate(FloatingDockHooks.UpdateTile(_context, entry.View, item, tile), entry.Item == item))
             {
                 entry = (item, entry.Size, entry.View);

@@ -148,7 +148,7 @@ internal sealed class SettingsView : Grid
 
         switch (_route.Tab)
         {
-            case SettingsTab.Profile:
+            case SettingsTab.Personal:
                 if (_models.IsX64BuildOnArm())
                     _pane.Children.Add(ArmBuildCard.Make(_l, _models.OpenDownloads));
                 _pane.Children.Add(new ProfileCard(_models));

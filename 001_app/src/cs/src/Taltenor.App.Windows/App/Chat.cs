@@ -78,7 +78,7 @@ public sealed partial class SendButton : PlainButton
     protected override void OnStateChanged(bool animate)
     {
         if (_box is null) return;
-        _fill.SetFillColor(IsHovered && IsEnabled ? DesignColors.DeepIndigo.Light : DesignColors.DeepIndigo.Base, duration: 0);
+        _fill.SetFillColor(IsHovered && IsEnabled ? DesignColors.DeepIndigo.Light : DesignColors.DeepIndigo.Base, seconds: 0);
         _box.Opacity = IsEnabled ? 1 : 0.2;
     }
 }
@@ -145,7 +145,7 @@ public class GroupGrid : Grid
 
 public sealed partial class ChatGalleryView : StackPanel
 {
-    private static readonly ChatImageSize Square = new ChatImageSize(width: 1, height: 1);
+    private static readonly ChatImageSize Square = new ChatImageSize(Width: 1, Height: 1);
 
     private readonly Source _source;
     private readonly CallSession _session;
@@ -164,7 +164,7 @@ public sealed partial class ChatGalleryView : StackPanel
         Margin = new Thickness(0, 6, 0, 0);
         _grid = new GalleryGrid(Sizes, opened: false);
         Children.Add(_grid);
-        _less = new ShowLessButton(l["chat.gallery.showLess"], localMargin: 0) { Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
+        _less = new ShowLessButton(l["chat.gallery.showLess"], horizontalPadding: 0) { Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = HorizontalAlignment.Left };
         _less.Click += (_, _) => { SetOpened(false); _more?.Focus(FocusState.Keyboard); };
         _failed = WebSurfaces.Text(l["chat.attachment.downloadFailed"], MacFace.Ui, 12, Web.DangerText);
         _failed.Margin = new Thickness(0, 4, 0, 0);
@@ -210,7 +210,7 @@ public sealed partial class ChatGalleryView : StackPanel
             FrameworkElement tile = _source switch
             {
                 Source.Posted posted => new GalleryPictureTile(posted.Pictures[index], _session, _l, _grid,
-                                                               onFailed: () => _failed.Visibility = Visibility.Visible),
+                                                               onDownloadFailed: () => _failed.Visibility = Visibility.Visible),
                 Source.Pending pending => new PendingPictureTile(pending.Uploads[index], _session, _l, _grid),
                 _ => new Grid(),
             };

@@ -59,7 +59,7 @@ public sealed partial class PaperclipFace : Grid
 
     public void SetHovered(bool hovered)
     {
-        _fill.SetFillColor(hovered ? DesignColors.Hover : new CGColor(0, 0, 0, "#000000", 0), duration: 0.12);
+        _fill.SetFillColor(hovered ? DesignColors.Hover : new CGColor(0, 0, 0, "#000000", 0), seconds: 0.12);
         _glyph.AnimateColor(hovered ? Web.Ink : Web.InkSubtle, 0.12);
     }
 }

@@ -52,7 +52,7 @@ internal static class IslandGhostLabel
 internal static class IslandFoldButton
 {
     public static IslandButton Make(string eventId, IslandLayerEnvironment environment, Action action, bool isFirst = false) =>
-        new(eventId, IslandModel.Layer.Fold, environment,
+        new(eventId, IslandModel.Layer.Open, environment,
             new winui.Grid
             {
                 Width = 26, Height = 26, Background = new winuiSolidColourBrush(winuiColours.Transparent),

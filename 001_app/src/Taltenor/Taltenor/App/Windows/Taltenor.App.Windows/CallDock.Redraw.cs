@@ -1,4 +1,5 @@
 using Microsoft.UI.Xaml;
+using Taltenor.App.DesignSystem;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Windows;
 

@@ -262,7 +262,7 @@ internal sealed partial class CallDock : GroupPanel
                 _l["room.controls.background"],
                 null,
                 true,
-                () => _context.OnOpenSettings(SettingsTab.Room)),
+                () => _context.OnOpenSettings(SettingsTab.Camera)),
             new TaltenorMenuItem.Separator()
         };
         items.AddRange(DeviceItems(DeviceKind.Camera));

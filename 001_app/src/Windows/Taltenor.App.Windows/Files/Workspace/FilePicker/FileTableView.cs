@@ -24,6 +24,7 @@ using static Taltenor.Core.DesignSystem.Tokens;
 using Taltenor.Core.Windows.Events;
 using Brush = Microsoft.UI.Xaml.Media.Brush;
 using Color = Windows.UI.Color;
+using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
 
 namespace Taltenor.App.Windows;
 

@@ -73,7 +73,7 @@ public sealed class MainWindowController
 
         _window = new WinUIWindow { Content = _frame };
         AppIcon.Apply(_window);
-        TitleBar = WindowFrame.Apply(_window);
+        TitleBar = WindowFrame.Apply(_window, null, CaptionButtons.All, false);
 
         _frame.Children.Add(TitleBar);
 
@@ -81,7 +81,7 @@ public sealed class MainWindowController
         if (models.Call is { } call)
         {
             FileDropContainerView.Install(_frame, () =>
-                call.IsInCall ? call : null, DropRegion.File);
+                call.IsInCall ? call : null, DropRegion.CallWindow);
         }
 
         var wasDeactivated = false;
@@ -307,7 +307,7 @@ public sealed class MainWindowController
         {
             Background = WebPaint.Brush(Tokens.Colors.Bg);
             Children.Add(new RootView(models));
-            Children.Add(new WindowTitleBar());
+            Children.Add(new WindowTitleBar(null, false));
         }
 
         protected override AutomationPeer OnCreateAutomationPeer()

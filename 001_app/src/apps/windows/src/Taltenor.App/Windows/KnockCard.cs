@@ -204,7 +204,7 @@ public sealed class KnockCard : Grid
   {
     _session.Knocks.Photos.TryGetValue(request.UserId, out var photo); // nil → initials
     var avatar = new WebAvatar(request.Name, AppEnvironment.ResolveAvatarUrl(photo),
-      R.WebAvatarSize.S)
+      R.WebAvatarSize.Sm)
     {
       VerticalAlignment = VerticalAlignment.Center, // .knock-card-avatar: align-self center
     };

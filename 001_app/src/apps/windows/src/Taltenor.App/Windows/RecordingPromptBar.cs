@@ -15,6 +15,7 @@ using Taltenor.Core.Preferences;
 using static Taltenor.Core.DesignSystem.Tokens;
 using static Taltenor.Core.DesignSystem.Web;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
+using Size = Windows.Foundation.Size;
 
 namespace Taltenor.App.Windows;
 
@@ -134,7 +135,7 @@ sealed class RecordingPromptBar : GroupPanel
         _compact = compact;
         _holder = holder;
         _onDialogRaised = onDialogRaised;
-        var isOff = prompt == RecordingPrompt.TurnOff;
+        var isOff = prompt == RecordingPrompt.Auto;
 
         Height = 44;
         HorizontalAlignment = HorizontalAlignment.Center;
@@ -241,11 +242,11 @@ sealed class RecordingPromptBar : GroupPanel
 
     void Redraw()
     {
-        var isOff = _prompt == RecordingPrompt.TurnOff;
-        _label.Text = _prompt == RecordingPrompt.TurnOn
+        var isOff = _prompt == RecordingPrompt.Auto;
+        _label.Text = _prompt == RecordingPrompt.Ask
             ? _l[_compact ? "room.recording.prompt.askShort" : "room.recording.prompt.ask"]
             : _l[_compact ? "room.recording.auto.noticeShort" : "room.recording.auto.notice"];
-        var action = _prompt == RecordingPrompt.TurnOn
+        var action = _prompt == RecordingPrompt.Ask
             ? _l[_compact ? "room.recording.prompt.startShort" : "room.recording.prompt.start"]
             : _l["room.recording.auto.turnOff"];
         _primaryText.Text = action;
@@ -260,7 +261,7 @@ sealed class RecordingPromptBar : GroupPanel
 
     async void Primary()
     {
-        var raised = _prompt == RecordingPrompt.TurnOff
+        var raised = _prompt == RecordingPrompt.Auto
             ? await _session.TurnOffRecordingFromPromptAsync()
             : await _session.StartRecordingFromPromptAsync();
         if (raised) _onDialogRaised?.Invoke();

@@ -15,6 +15,7 @@ using Taltenor.Core.Preferences;
 using Taltenor.Core.Presence;
 using Taltenor.Core.Windows;
 using Tokens = Taltenor.Core.DesignSystem.Tokens;
+using Taltenor.Core;
 
 namespace Taltenor.App.Windows;
 
@@ -193,7 +194,7 @@ internal sealed class WorkspaceView : Grid
 
     private void RedrawSidebar()
     {
-        var all = _models.Workspaces?.Workspaces ?? Array.Empty<Workspace>();
+        var all = _models.Workspaces?.Workspaces ?? ValueList<Workspace>.Empty;
         var selected = _models.Workspaces?.Selected;
         var user = _models.Session.User;
         // Every input the sidebar reads, so nothing rebuilds unless one of them differs.

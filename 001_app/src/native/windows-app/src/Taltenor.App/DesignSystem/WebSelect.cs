@@ -31,7 +31,7 @@ public sealed class WebSelect<TValue> : StackPanel
         Children.Add(WebSurfaces.Text(label, MacFace.Ui, 14,
             Web.InkSubtle, weight: 500));
 
-        _value = WebSurfaces.Text("");
+        _value = WebSurfaces.Text("", MacFace.Ui, 14, Web.Ink);
         _value.VerticalAlignment = VerticalAlignment.Center;
         AutomationProperties.SetAccessibilityView(_value, AccessibilityView.Raw);
 
@@ -115,7 +115,8 @@ public sealed class WebSelect<TValue> : StackPanel
         .Select(option => (TaltenorMenuItem)new TaltenorMenuItem.Toggle(
             option.Title,
             EqualityComparer<TValue>.Default.Equals(option.Value, _selection),
-            onInvoke: () =>
+            Enabled: true, Picture: null,
+            Run: () =>
             {
                 Selection = option.Value;
                 SelectionChanged?.Invoke(option.Value);

@@ -82,6 +82,13 @@ public sealed class WebSwitch : PlainButton
 
     public string Label { get; }
 
+    /// <summary>The hint shown on hover, or null for none.</summary>
+    public string? Tooltip
+    {
+        get => Microsoft.UI.Xaml.Controls.ToolTipService.GetToolTip(this) as string;
+        set => Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip(this, value);
+    }
+
     public event Action<bool>? Toggled;
 
     public bool IsOn

@@ -11,6 +11,7 @@ using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
 using Windows.Foundation;
 using Path = Microsoft.UI.Xaml.Shapes.Path;
+using Microsoft.UI.Xaml.Automation.Peers;
 
 namespace Taltenor.App.Windows;
 
@@ -117,7 +118,7 @@ internal sealed class ShareStartMenu : Grid {
 
     public ShareStartMenu(TaltenorIcon icon, string label, Localization l, Action<SharePickerStart> onStart, double size = 40) {
         _surface = new(icon, size);
-        Button = new(_surface, () => Items(l, true, onStart), alignment: TaltenorMenuEdge.Above, dx: size / 2) { Width = size, Height = size };
+        Button = new(_surface, () => Items(l, true, onStart), edge: TaltenorMenuEdge.Above, radius: (int)(size / 2)) { Width = size, Height = size };
         Button.StateChanged += Paint;
         Button.IsEnabledChanged += (_, _) => Paint();
         Label = label;
@@ -142,7 +143,7 @@ internal sealed class ShareStartMenu : Grid {
 
     /// <summary>The menu's two verbs: share the entire screen or a window.</summary>
     public static IReadOnlyList<TaltenorMenuItem> Items(Localization l, bool isEnabled = true, Action<SharePickerStart> onStart = null) => [
-        TaltenorMenuItem.Command(l["room.controls.shareEntireScreen"], enabled: isEnabled, run: () => onStart?.Invoke(SharePickerStart.EntireScreen)),
-        TaltenorMenuItem.Command(l["room.controls.shareWindow"], enabled: isEnabled, run: () => onStart?.Invoke(SharePickerStart.Window)),
+        TaltenorMenuItem.Command(l["room.controls.shareEntireScreen"], icon: null, isEnabled: isEnabled, action: () => onStart?.Invoke(SharePickerStart.EntireScreen)),
+        TaltenorMenuItem.Command(l["room.controls.shareWindow"], icon: null, isEnabled: isEnabled, action: () => onStart?.Invoke(SharePickerStart.Window)),
     ];
 }

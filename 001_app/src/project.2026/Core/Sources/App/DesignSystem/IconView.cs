@@ -16,7 +16,6 @@ namespace Taltenor.App.DesignSystem;
 /// <c>Path</c> does not keep a stroke's own width when the viewbox scales, so a 20-pixel
 /// chevron drawn for a 24-unit viewbox comes out two pixels wide. The icon is therefore
 /// built as pure geometry at its real size and drawn with <c>Canvas</c>.
-[WinRT.WinRTExposedType(typeof(WinRT.TaltenorVtableClasses.Taltenor_App_Windows_FigmaMessageContentWinRTTypeDetails))]
 [WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
 public sealed class IconView : Canvas
 {

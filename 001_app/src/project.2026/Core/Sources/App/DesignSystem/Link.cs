@@ -15,7 +15,6 @@ namespace Taltenor.App.DesignSystem;
 /// A web anchor outside a document: one label and one destination, opened in the default
 /// browser. The template supplies the label as <c>PART_Label</c>; colour, face, size and
 /// weight are set on it here.
-[WinRT.WinRTExposedType(typeof(WinRT.TaltenorVtableClasses.Taltenor_App_Windows_LeafButtonWinRTTypeDetails))]
 [WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
 public sealed class Link : HyperlinkButton
 {

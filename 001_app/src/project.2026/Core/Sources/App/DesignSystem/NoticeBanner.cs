@@ -11,7 +11,6 @@ namespace Taltenor.App.DesignSystem;
 ///
 /// Its words are the headline and the body beneath it, read out as a live region. Its peer
 /// is a group, so the reader gathers that text and reaches the buttons inside.</summary>
-[WinRT.WinRTExposedType(typeof(WinRT.TaltenorVtableClasses.Taltenor_App_Windows_FigmaMessageContentWinRTTypeDetails))]
 [WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
 public sealed class NoticeBanner : Grid
 {
@@ -24,7 +23,7 @@ public sealed class NoticeBanner : Grid
         Children.Add(new ContinuousRectangle { Radius = 18,
             ShapeShadow = new ShadowSpec(Web.Shadow(0.4), 12, 0, 8) });
         Children.Add(MaterialSurface.Themed(() => MacMaterials.NoticeLight,
-            Tokens.Light.Surface, 0.95, radius: 18));
+            Tokens.Light.Surface, 0.95, kind: SwatchShapeKind.RoundedRect, radius: 18));
         Children.Add(new ContinuousRectangle { Radius = 18,
             Stroke = WebPaint.Brush(Tokens.Colors.Warning.Opacity(0.4)), StrokeThickness = 1 });
 
@@ -63,7 +62,6 @@ public sealed class NoticeBanner : Grid
 
     protected override AutomationPeer OnCreateAutomationPeer() => new GroupPeer(this);
 
-    [WinRT.WinRTExposedType(typeof(WinRT.TaltenorVtableClasses.Taltenor_App_Windows_WorkspaceFilePicker_Skeleton_SkeletonPeerWinRTTypeDetails))]
     [WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Automation.Peers.IAutomationPeerOverrides")]
     private sealed class GroupPeer : FrameworkElementAutomationPeer
     {

@@ -45,6 +45,7 @@ internal static class DeviceCards
 		// page is open is reflected live.
 		models.Devices.PropertyChanged += Changed;
 		models.DeviceSettings.PropertyChanged += Changed;
+		WebSwitch idleMusic = null!;
 		models.Preferences.PropertyChanged += PrefsChanged;
 		if (models.Call is { } activeCall) activeCall.PropertyChanged += Changed;
 		void Changed(object? sender, PropertyChangedEventArgs args)
@@ -104,7 +105,7 @@ internal static class DeviceCards
 		// The standalone control below the devices card: whether a hold starts
 		// music, kept apart so it no longer hangs under the device selectors.
 		// The screen builds its own card around this control.
-		var idleMusic = new WebSwitch(models.Localization["settings.audio.idleMusic"],
+		idleMusic = new WebSwitch(models.Localization["settings.audio.idleMusic"],
 			models.Preferences.Preferences.IdleMusic)
 		{ Tooltip = models.Localization["settings.audio.idleMusicHint"] };
 		idleMusic.Toggled += async next =>

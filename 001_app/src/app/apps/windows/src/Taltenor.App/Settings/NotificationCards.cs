@@ -116,7 +116,7 @@ internal static class NotificationCards
         var l = models.Localization;
         var card = new WebCard(SystemNotificationsCard.Title(l), headingSize: 14)
         {
-            CornerStyle = RoundedCornerStyle.IndividualRoundedCorners,
+            CornerStyle = RoundedCornerStyle.Continuous,
         };
         // The heading sits on the H1 line (18px/24).
         if (card.Heading is { } heading) BoardLine(heading, 18, 24);
@@ -184,6 +184,19 @@ internal static class ArmBuildCard
     public static void OpenDownloads()
     {
         _ = global::Windows.System.Launcher.LaunchUriAsync(DownloadsLink);
+    }
+
+    /// <summary>The card: its title and body in the card's line squaring, and the button to the downloads page.</summary>
+    public static WebCard Make(Localization l, Action openDownloads)
+    {
+        var card = new WebCard(Title.Text(l), headingSize: 14);
+        var body = WebSurfaces.Text(Body.Text(l), MacFace.Ui, 12, Web.InkMuted, wrap: true);
+        Line(body, 12, 17);
+        card.Body.Children.Add(body);
+        var download = new WebButton { Title = Download.Text(l), Variant = WebButtonVariant.Secondary, Size = WebControlSize.Sm, Localization = l, HorizontalAlignment = HorizontalAlignment.Left };
+        download.Pressed += openDownloads;
+        card.Body.Children.Add(download);
+        return card;
     }
 
     /// <summary>The card's line squaring, the same as the notification cards' text.</summary>

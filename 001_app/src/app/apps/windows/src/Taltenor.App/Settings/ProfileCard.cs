@@ -152,7 +152,7 @@ internal sealed class ProfileCard : Grid
 		{
 			(GenderChoice.Male, _l["settings.profile.genderMale"]),
 			(GenderChoice.Female, _l["settings.profile.genderFemale"]),
-		}, gender, _l["settings.profile.gender"], showControlLabel: false);
+		}, gender, _l["settings.profile.gender"]);
 		genderToggle.SelectionChanged += choice =>
 		{
 			var next = choice == GenderChoice.Female ? Gender.Female : Gender.Male;
@@ -185,7 +185,7 @@ internal sealed class ProfileCard : Grid
 			(ThemePreference.Automatic, _l["settings.profile.themeAutomatic"]),
 			(ThemePreference.Light, _l["settings.profile.themeLight"]),
 			(ThemePreference.Dark, _l["settings.profile.themeDark"]),
-		}, prefs.Theme ?? ThemeController.Shared.Preference, _l["settings.profile.theme"], showControlLabel: false);
+		}, prefs.Theme ?? ThemeController.Shared.Preference, _l["settings.profile.theme"]);
 		themeToggle.SelectionChanged += next =>
 		{
 			// Colour the app the moment the user picks it, then remember it on

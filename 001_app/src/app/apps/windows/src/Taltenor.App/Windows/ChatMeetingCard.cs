@@ -78,7 +78,7 @@ public sealed class ChatMeetingCard : GroupGrid
                 WebAvatar avatar = new(
                     invitee.Name ?? invitee.Initial ?? " ",
                     AppEnvironment.ResolveAvatarUrl(invitee.AvatarUrl, null),
-                    WebAvatarSize.Small,
+                    WebAvatarSize.Sm,
                     null,
                     1) {
                     RenderTransformOrigin = new Point(0.5, 0.5),

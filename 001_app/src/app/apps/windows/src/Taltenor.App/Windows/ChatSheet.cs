@@ -174,7 +174,7 @@ public sealed partial class ChatSheetBehind : Grid
         _thread = new ChatThread(session, l, true);
         _sheet.Children.Add(ChatSheetThreadArea.Wrap(_thread, model));
         var composer = new ChatComposer(session, l, () => { }, () => { }, () => { }, _ => { },
-            () => { }, pane: true);
+            () => { }, isInert: true);
         _sheet.Children.Add(ChatSheetFooterLayout.Make(session, l, composer, new Grid(), null));
         Children.Add(_sheet);
         SizeChanged += (_, args) => _sheet.Width = ChatSheetGeometry.Width(args.NewSize.Width);

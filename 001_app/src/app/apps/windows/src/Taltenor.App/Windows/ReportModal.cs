@@ -179,7 +179,7 @@ internal static partial class ReportModal
             }
             _descriptionErrorText = start is DescriptionMissing m ? m.Error : _descriptionErrorText;
 
-            Modal = new(id: l["feedback.report.title"], size: WebModalSize.Md,
+            Modal = new(title: l["feedback.report.title"], size: WebModalSize.Md,
                 isSuccess: _isSent, localization: l);
             Modal.Body.Children.Add(_host);
 

@@ -46,7 +46,7 @@ internal static class RoomSettingsModal
         var slug = new WebInput { Text = room.Slug };
         var warning = WebSurfaces.Text("", MacFace.Ui, 14, Web.WarningText, 400, italic: true);
         warning.HorizontalAlignment = HorizontalAlignment.Left;
-        LiveRegion.Set(warning);
+        LiveRegion.Set(warning, AutomationLiveSetting.Polite);
         rest.Children.Add(slug);
         rest.Children.Add(warning);
         fields.Children.Add(name);
@@ -160,7 +160,7 @@ internal static class RoomSettingsModal
             _consequences.Margin = new Thickness(0, 4, 0, 0);
             _error = WebSurfaces.Text("", MacFace.Ui, 14, Web.DangerText, italic: true);
             _error.Margin = new Thickness(0, 12, 0, 0);
-            LiveRegion.Set(_error);
+            LiveRegion.Set(_error, AutomationLiveSetting.Polite);
 
             content.Children.Add(_title);
             content.Children.Add(_consequences);

@@ -509,7 +509,7 @@ internal static partial class ScheduleMeetingModal
                 SelectionMode = CalendarViewSelectionMode.Single,
                 MinDate = new DateTimeOffset(_form.Today(_now()), TimeSpan.Zero),
                 Language = MeetingTime.Locale(_l.FormattingCulture).Name,
-                FirstDayOfWeek = MeetingTime.Locale(_l.FormattingCulture).DateTimeFormat.FirstDayOfWeek,
+                FirstDayOfWeek = (global::Windows.Globalization.DayOfWeek)(int)MeetingTime.Locale(_l.FormattingCulture).DateTimeFormat.FirstDayOfWeek,
             };
             AutomationProperties.SetName(calendar, _l["scheduledMeetings.form.chooseDate"]);
             calendar.SelectedDates.Add(new DateTimeOffset(_form.Day, TimeSpan.Zero));
@@ -936,7 +936,7 @@ internal static partial class ScheduleMeetingModal
             if (_fill is null) return;
             _fill.SetFillColor(
                 Tokens.Colors.Danger.Opacity(IsHovered && IsEnabled ? 0.18 : 0.12),
-                animateSeconds: 0);
+                seconds: 0);
             _row.Opacity = IsEnabled ? 1 : 0.5;
         }
     }
