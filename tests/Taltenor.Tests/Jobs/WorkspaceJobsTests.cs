@@ -49,25 +49,28 @@ public class WorkspaceJobsTests
     {
         await using var ben = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
-        await SelectAsync(ben, "acme");
         await SelectAsync(ana, "acme");
-        var design = ben.Workspaces.Rooms.First(r => r.Slug == "design");
+        var suffix = Guid.NewGuid().ToString("N")[..6];
+        var busy = (await ana.Workspaces.CreateRoomAsync("Busy", "busy-" + suffix))!;
+        var quiet = (await ana.Workspaces.CreateRoomAsync("Quiet", "quiet-" + suffix))!; // newer: ahead by age alone
+        await SelectAsync(ben, "acme");
         await AppParts.EventuallyAsync(() => ana.Presence.Status is Core.Presence.PresenceSocket.Status.Connected);
 
-        ana.Presence.Enter(design.Id);
-        await AppParts.EventuallyAsync(() => ben.Presence.Store.OccupantCount(design.Id) == 1);
-        Assert.Equal(ana.Session.User!.Id, ben.Presence.Store.Occupants[design.Id].Single());
+        ana.Presence.Enter(busy.Id);
+        await AppParts.EventuallyAsync(() => ben.Presence.Store.OccupantCount(busy.Id) == 1);
+        Assert.Equal(ana.Session.User!.Id, ben.Presence.Store.Occupants[busy.Id].Single());
         await ben.Workspaces.ReloadRoomsAsync();
-        Assert.Equal(design.Id, ben.Workspaces.Rooms.First().Id); // occupied rooms sort ahead of empty ones
+        var order = ben.Workspaces.Rooms.Select(r => r.Id).ToList();
+        Assert.True(order.IndexOf(busy.Id) < order.IndexOf(quiet.Id)); // occupied rooms sort ahead of empty ones
 
-        await ana.Api.SetRoomLockAsync(design.Id, true);
-        await AppParts.EventuallyAsync(() => ben.Presence.LockedRooms.Contains(design.Id));
-        var knock = await ben.Api.KnockAsync(design.Id);
+        await ana.Api.SetRoomLockAsync(busy.Id, true);
+        await AppParts.EventuallyAsync(() => ben.Presence.LockedRooms.Contains(busy.Id));
+        var knock = await ben.Api.KnockAsync(busy.Id);
         Assert.True(knock.Delivered);
 
-        await ana.Api.SetRoomLockAsync(design.Id, false);
-        ana.Presence.Leave(design.Id);
-        await AppParts.EventuallyAsync(() => !ben.Presence.LockedRooms.Contains(design.Id) && ben.Presence.Store.OccupantCount(design.Id) == 0);
+        await ana.Api.SetRoomLockAsync(busy.Id, false);
+        ana.Presence.Leave(busy.Id);
+        await AppParts.EventuallyAsync(() => !ben.Presence.LockedRooms.Contains(busy.Id) && ben.Presence.Store.OccupantCount(busy.Id) == 0);
     }
 
     [Fact]
@@ -88,21 +91,21 @@ public class WorkspaceJobsTests
     [Fact]
     public async Task B4_my_pending_join_requests_show_and_clear_when_answered()
     {
-        await using var cleo = await SignedInAsync("cleo@taltenor.test", "cleo-password-1");
-        Assert.True(cleo.Workspaces.HasNoWorkspace);
+        await using var gus = await SignedInAsync("gus@taltenor.test", "gus-password-1");
+        Assert.True(gus.Workspaces.HasNoWorkspace);
         var socket = new Core.Presence.PresenceSocket(async refresh =>
-            refresh ? (await cleo.Session.RefreshTokensAsync()).AccessToken : await cleo.Session.AccessTokenForRequestAsync());
-        using var requests = new Core.Windows.MyJoinRequestsModel(cleo.Api.MyJoinRequestsAsync, () => cleo.Workspaces.LoadAsync(), socket);
+            refresh ? (await gus.Session.RefreshTokensAsync()).AccessToken : await gus.Session.AccessTokenForRequestAsync());
+        using var requests = new Core.Windows.MyJoinRequestsModel(gus.Api.MyJoinRequestsAsync, () => gus.Workspaces.LoadAsync(), socket);
         requests.Start();
         await AppParts.EventuallyAsync(() => requests.Phase == Core.Windows.MyJoinRequestsModel.LoadPhase.Loaded
             && socket.CurrentStatus is Core.Presence.PresenceSocket.Status.Connected);
         Assert.Equal("Acme", requests.Requests.Single().WorkspaceName);
 
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
-        await ana.Client.SendReturningData("POST", $"/workspaces/{requests.Requests[0].WorkspaceId}/join-requests/{cleo.Session.User!.Id}",
+        await ana.Client.SendReturningData("POST", $"/workspaces/{requests.Requests[0].WorkspaceId}/join-requests/{gus.Session.User!.Id}",
             new { approved = true }, await ana.Session.AccessTokenForRequestAsync(), null);
 
-        await AppParts.EventuallyAsync(() => requests.Requests.Count == 0 && cleo.Workspaces.Selected?.Slug == "acme");
+        await AppParts.EventuallyAsync(() => requests.Requests.Count == 0 && gus.Workspaces.Selected?.Slug == "acme");
     }
 
     [Fact]

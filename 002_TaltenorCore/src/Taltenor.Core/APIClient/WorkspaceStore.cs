@@ -140,7 +140,7 @@ public sealed class WorkspaceStore : ObservableObject
         try { created = await _api.CreateRoomAsync(current.Id, name, slug); }
         catch (APIError) { throw; }
         catch (Exception ex) { throw APIError.Transport(ex, AppEnvironment.ApiBaseUrl); }
-        Rooms = Sorted(Rooms.Append(created), Occupancy());
+        Rooms = Sorted(Rooms.Where(c => c.Id != created.Id).Append(created), Occupancy());
         return created;
     }
 
@@ -152,7 +152,7 @@ public sealed class WorkspaceStore : ObservableObject
         try { created = await _api.CreateInstantRoomAsync(current.Id); }
         catch (APIError) { throw; }
         catch (Exception ex) { throw APIError.Transport(ex, AppEnvironment.ApiBaseUrl); }
-        Rooms = Sorted(Rooms.Append(created), Occupancy());
+        Rooms = Sorted(Rooms.Where(c => c.Id != created.Id).Append(created), Occupancy());
         return created;
     }
 
