@@ -35,15 +35,20 @@ public sealed class CallParts : IAsyncDisposable
         var devices = new HostDevices();
         var sounds = new HostSounds();
         var liveKit = new LiveKitLibrary(devices);
+        // The app makes the call on its UI thread; here a thread of its own stands for it.
+        var ui = new UiThread();
+        var outer = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(ui);
         var preferences = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
         var call = new CallSession(
             app.Api,
-            smartRoomAudio: smartRoomAudio,
+            smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices), mainThread: ui),
             liveKit: liveKit,
             sounds: sounds,
             idleMusicTracks: new RemoteIdleMusicTracks(folder: Path.Combine(Path.GetTempPath(), "taltenor-tests", Guid.NewGuid().ToString("N"))),
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(_ => { }, allowDirectML: false)),
             frameCapture: devices);
+        SynchronizationContext.SetSynchronizationContext(outer);
         var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, Call = call };
         parts.WireCall();
         await app.SignInAsync(email, password);
@@ -154,7 +159,8 @@ public sealed class CallParts : IAsyncDisposable
     }
 
     /// <summary>The host's devices: a microphone and camera the test feeds, a speaker that keeps what it plays.</summary>
-    public sealed class HostDevices : ICaptureDevices, IAudioCaptureSource, IVideoCaptureSource, IAudioPlayout, ICameraFrameCapture
+    public sealed class HostDevices : ICaptureDevices, IAudioCaptureSource, IVideoCaptureSource, IAudioPlayout, ICameraFrameCapture,
+        IRoomAudioInput, IRoomTokenOutput
     {
         public AudioCaptureSink? Microphone { get; private set; }
         public Action<VideoFrame>? Camera { get; private set; }
@@ -181,6 +187,22 @@ public sealed class CallParts : IAsyncDisposable
         }
         public void Ended(string trackSid) { }
 
+        // The room's ears (WasapiRoomAudioInput / WasapiTokenOutput on Windows): a quiet room, tokens kept.
+        public event Action? ConfigurationChanged { add { } remove { } }
+        public RoomAudioTap? RoomTap { get; private set; }
+        public ConcurrentQueue<float[]> Tokens { get; } = new();
+        bool IRoomAudioInput.IsRunning => RoomTap != null;
+        public RoomAudioFormat Format(RoomAudioInputRequest request) => new(48000, 1);
+        public void Start(RoomAudioInputRequest request, RoomAudioTap tap) => RoomTap = tap;
+        void IRoomAudioInput.Stop() => RoomTap = null;
+        double IRoomTokenOutput.SampleRate => 48000;
+        bool IRoomTokenOutput.IsPlaying => IsTokenOutputPlaying;
+        public bool IsTokenOutputPlaying { get; private set; }
+        public bool Attach(double sampleRate, string? deviceId) => true;
+        void IRoomTokenOutput.Play() => IsTokenOutputPlaying = true;
+        public void Schedule(float[] mono) => Tokens.Enqueue(mono);
+        public void Detach() => IsTokenOutputPlaying = false;
+
         /// <summary>A grey frame from the camera.</summary>
         public static VideoFrame Frame(int width = 64, int height = 48) =>
             new(width, height, VideoFrameFormat.BGRA, Enumerable.Repeat((byte)128, width * height * 4).ToArray(), 0);
@@ -192,6 +214,32 @@ public sealed class CallParts : IAsyncDisposable
             await Task.Yield();
             var pixels = VideoFramePixels.ToBgra(Frame(), mirrored);
             return pixels is null ? null : new CameraSnapshot("data:image/png;base64," + Convert.ToBase64String(pixels.Value.Bgra), new object());
+        }
+    }
+
+    /// <summary>The app's UI thread: one thread running what is posted to it, in order.</summary>
+    public sealed class UiThread : SynchronizationContext
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _queue = new();
+
+        public UiThread()
+        {
+            var thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in _queue.GetConsumingEnumerable())
+                    try { callback(state); } catch (Exception) { }
+            }) { IsBackground = true, Name = "ui" };
+            thread.Start();
+        }
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public override void Send(SendOrPostCallback d, object? state)
+        {
+            using var done = new ManualResetEventSlim();
+            Post(_ => { try { d(state); } finally { done.Set(); } }, null);
+            done.Wait();
         }
     }
 
