@@ -505,6 +505,13 @@ public sealed partial class Room
 
     internal static void Remove(Session session) => Leave(session, DisconnectReason.ParticipantRemoved);
 
+    internal static void Drop(Session session) => Leave(session, DisconnectReason.UnknownReason);
+
+    internal static List<string> ScreenShares(string identity) =>
+        [.. Rooms.Values.SelectMany(room => room.Sessions).Where(session => session.Local.Identity == identity)
+            .SelectMany(session => session.Publications).Where(publication => publication.Options.Source == TrackSource.SourceScreenshare)
+            .Select(publication => publication.Local.Name)];
+
     /// <summary>Tells every room who is speaking now, each in its own participants.</summary>
     private static void Speakers(ServerRoom room)
     {

@@ -62,6 +62,16 @@ public static class LiveKitServer
     /// <summary>Disconnects a participant (reason: removed); false when it is not in the room.</summary>
     public static bool RemoveParticipant(string room, string identity) => Update(room, identity, Room.Remove);
 
+    /// <summary>Cuts a participant's connection as a network loss would: no reason the client could act on.</summary>
+    public static bool DropConnection(string room, string identity) => Update(room, identity, Room.Drop);
+
+    /// <summary>The names of the screen-share tracks an identity publishes now, in any room.</summary>
+    public static IReadOnlyList<string> ScreenShares(string identity)
+    {
+        using (Room.Gate.EnterScope())
+            return Room.ScreenShares(identity);
+    }
+
     /// <summary>The identities connected to a room now.</summary>
     public static IReadOnlyList<string> Participants(string room)
     {

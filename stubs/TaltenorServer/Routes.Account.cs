@@ -86,6 +86,14 @@ public sealed partial class StandInServer
             return Results.NoContent();
         });
 
+        // The screen shares the caller may keep publishing after a reconnect: those it publishes now.
+        api.MapGet("/me/publishing-tickets", (HttpContext c) =>
+        {
+            string id;
+            using (State.Gate.EnterScope()) id = Caller(c).Id;
+            return Json(new JsonArray([.. LiveKit.ScreenShares(id).Select(name => (JsonNode?)name)]));
+        });
+
         api.MapGet("/me", (HttpContext c) =>
         {
             using (State.Gate.EnterScope()) return Json(User(c, Caller(c)));

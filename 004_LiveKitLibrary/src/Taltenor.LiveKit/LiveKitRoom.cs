@@ -37,6 +37,7 @@ public sealed class LiveKitRoom : ILiveKitRoom
   private IRoomDelegate[] _delegates = Array.Empty<IRoomDelegate>();
   private global::LiveKit.Rtc.Room _native;
   private bool _hasConnected;
+  private (string Url, string Token)? _lastConnection;
 
   private HashSet<string> _speaking = new(StringComparer.Ordinal);
   private IReadOnlyList<IParticipant> _activeSpeakers = Array.Empty<IParticipant>();
@@ -115,7 +116,27 @@ public sealed class LiveKitRoom : ILiveKitRoom
       throw;
     }
 
+    _lastConnection = (url, token);
     Transition(ConnectionState.Connected);
+  }
+
+  /// <summary>Connects again with the last connection's URL and token, publishing the microphone when asked;
+  /// the camera, with its processor, is the session's to publish again.</summary>
+  public async Task<bool> ReconnectAsync(bool microphone, bool camera)
+  {
+    if (_lastConnection is not { } last)
+      return false;
+    try
+    {
+      await ConnectAsync(last.Url, last.Token);
+      if (microphone)
+        await _local.SetMicrophoneAsync(true);
+      return true;
+    }
+    catch (Exception)
+    {
+      return false;
+    }
   }
 
   private static void DisposeQuietly(global::LiveKit.Rtc.Room old)

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.CallKitCore.LiveKit;
+using Taltenor.Core.Devices;
 using Taltenor.Core.Effects;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Presence;
@@ -29,6 +30,10 @@ public sealed class CallParts : IAsyncDisposable
     public required CallSession Call { get; init; }
     public ConcurrentQueue<CallSession.State> States { get; } = new();
 
+    /// <summary>Seated member n of the seeded "Calls" workspace (odd seats own it): each test takes seats of its own.</summary>
+    public static Task<CallParts> StartAsync(int seat, SmartRoomAudioCoordinator? smartRoomAudio = null) =>
+        StartAsync($"call{seat}@taltenor.test", $"call{seat}-password", smartRoomAudio);
+
     public static async Task<CallParts> StartAsync(string email, string password, SmartRoomAudioCoordinator? smartRoomAudio = null)
     {
         var app = await AppParts.StartAsync();
@@ -42,6 +47,7 @@ public sealed class CallParts : IAsyncDisposable
         var preferences = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
         var call = new CallSession(
             app.Api,
+            settings: new DeviceSettings(app.Defaults),
             smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices), mainThread: ui),
             liveKit: liveKit,
             sounds: sounds,

@@ -1,7 +1,6 @@
 using Taltenor.Core.CallKitCore;
 using Xunit;
 using static Taltenor.Tests.Jobs.AppParts;
-using ServerStandIn = Taltenor.Tests.Server.StandIn;
 
 namespace Taltenor.Tests.Jobs;
 
@@ -12,8 +11,8 @@ public sealed class CallsJoinTests
     [Fact]
     public async Task C1_JoiningARoomConnectsPublishesLoadsHistoryAndEntersPresence()
     {
-        await using var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
-        await using var ben = await CallParts.StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
+        await using var ana = await CallParts.StartAsync(1);
+        await using var ben = await CallParts.StartAsync(2);
         var roomId = await ana.NewRoomAsync("C1");
         await ana.App.Api.SendMessageAsync(roomId, "before the call");
         await ben.App.Workspaces.ReloadRoomsAsync();
@@ -34,7 +33,7 @@ public sealed class CallsJoinTests
     [Fact]
     public async Task C2_InstantMeetingByCodeUnderADisplayName()
     {
-        await using var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
+        await using var ana = await CallParts.StartAsync(3);
         var room = await ana.App.Api.CreateInstantRoomAsync(ana.App.Workspaces.Selected!.Id);
 
         Assert.True(await ana.Call.JoinInstantRoomAsync(room.InviteCode!, "Guest Ana"));
@@ -45,15 +44,15 @@ public sealed class CallsJoinTests
     [Fact]
     public async Task C5_C6_LockAndUnlockThenLeaveAndRemovalShowsWhy()
     {
-        await using var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
-        await using var ben = await CallParts.StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
+        await using var ana = await CallParts.StartAsync(5);
+        await using var ben = await CallParts.StartAsync(6);
         var roomId = await ana.NewRoomAsync("C5");
         await ana.JoinAsync(roomId);
         await ben.JoinAsync(roomId);
         await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
 
         await ana.Call.SetLockedAsync(true);
-        await EventuallyAsync(() => ana.Call.IsCallLocked && ben.Call.IsCallLocked && ben.Call.LockedByName == "Ana Ortiz");
+        await EventuallyAsync(() => ana.Call.IsCallLocked && ben.Call.IsCallLocked && ben.Call.LockedByName == "Call5 Tester");
         await ana.Call.SetLockedAsync(false);
         await EventuallyAsync(() => !ana.Call.IsCallLocked && !ben.Call.IsCallLocked);
 

@@ -1,0 +1,117 @@
+using LiveKit.Server;
+using Taltenor.Core.CallKitCore;
+using Taltenor.Core.Devices;
+using Xunit;
+using static Taltenor.Tests.Jobs.AppParts;
+
+namespace Taltenor.Tests.Jobs;
+
+/// <summary>C3, C4, C7–C11: the waiting room, reconnecting, devices, deafen, push-to-talk and the participant menu.</summary>
+public sealed class CallsRoomTests
+{
+    private static async Task<(CallParts Ana, CallParts Ben, string RoomId)> BothInARoomAsync(int seat, string name)
+    {
+        var ana = await CallParts.StartAsync(seat);
+        var ben = await CallParts.StartAsync(seat + 1);
+        var roomId = await ana.NewRoomAsync(name);
+        await ben.App.Workspaces.ReloadRoomsAsync();
+        await ana.JoinAsync(roomId);
+        await ben.JoinAsync(roomId);
+        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        return (ana, ben, roomId);
+    }
+
+    [Fact]
+    public async Task C3_C4_KnockOnALockedRoomIsDeniedThenLetIn()
+    {
+        await using var ana = await CallParts.StartAsync(7);
+        await using var ben = await CallParts.StartAsync(8);
+        var roomId = await ana.NewRoomAsync("C3");
+        await ben.App.Workspaces.ReloadRoomsAsync();
+        await ana.JoinAsync(roomId);
+        await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
+        await ana.Call.SetLockedAsync(true);
+
+        await ben.JoinAsync(roomId);
+        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Knocking);
+        await EventuallyAsync(() => ana.Call.VisibleKnocks.Count == 1);
+        Assert.Contains("knock", ana.Sounds.Played);
+        ana.Call.AnswerKnock(ana.Call.VisibleKnocks[0].UserId, false);
+        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Knocking { Answer: CallSession.KnockAnswer.Denied });
+
+        ben.Call.KnockAgain();
+        await EventuallyAsync(() => ana.Call.VisibleKnocks.Count == 1);
+        ana.Call.LetEveryoneIn();
+        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Connected && ana.Call.Participants.Count == 2);
+        Assert.Empty(ben.Call.VisibleKnocks);
+    }
+
+    [Fact]
+    public async Task C7_ADroppedConnectionRejoinsAndPublishesAgain()
+    {
+        var (ana, ben, roomId) = await BothInARoomAsync(9, "C7");
+        await using var _ = ana;
+        await using var __ = ben;
+        var identity = ben.Call.Grant!.Identity;
+
+        Assert.True(LiveKitServer.DropConnection(roomId, identity));
+        await EventuallyAsync(() => ben.States.Any(state => state is CallSession.State.Reconnecting));
+        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Connected && !ben.Call.IsRejoining);
+        await EventuallyAsync(() => ana.Call.Participants.Any(p => p.Id == identity && p.IsMicrophoneEnabled && p.IsCameraEnabled));
+    }
+
+    [Fact]
+    public async Task C8_C9_C10_DevicesDeafenAndPushToTalk()
+    {
+        var (ana, ben, _) = await BothInARoomAsync(11, "C8");
+        await using var a = ana;
+        await using var b = ben;
+        var benId = ben.Call.Grant!.Identity;
+
+        await ana.Call.SetMicrophoneAsync(false);
+        await ana.Call.SetCameraAsync(false);
+        await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && !p.IsMicrophoneEnabled && !p.IsCameraEnabled));
+        Assert.Null(ana.Devices.Camera);
+        await ana.Call.SelectMicrophoneAsync("mic-2");
+        ana.Call.SelectSpeaker("speaker-1");
+        await ana.Call.SetMicrophoneAsync(true);
+        Assert.True(ana.Call.IsMicrophoneEnabled);
+        var stored = new DeviceSettings(new Taltenor.Core.Preferences.TaltenorDefaults(ana.App.DefaultsPath));
+        Assert.Equal(("mic-2", "speaker-1"), (stored.MicrophoneId, stored.SpeakerId));
+
+        await ana.Call.SetDeafenedAsync(true);
+        Assert.False(ana.Call.IsMicrophoneEnabled);
+        Assert.Equal(0d, ana.Call.Volume(benId));
+        await ana.Call.SetDeafenedAsync(false);
+        Assert.True(ana.Call.IsMicrophoneEnabled);
+        Assert.Equal(1d, ana.Call.Volume(benId));
+
+        await ana.Call.SetMicrophoneAsync(false);
+        await ana.Call.SetPushToTalkAsync(true);
+        await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && p.IsMicrophoneEnabled));
+        await ana.Call.SetPushToTalkAsync(false);
+        await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && !p.IsMicrophoneEnabled));
+    }
+
+    [Fact]
+    public async Task C11_VolumeHiddenVideoMuteForAllAndRemoval()
+    {
+        var (ana, ben, roomId) = await BothInARoomAsync(13, "C11");
+        await using var a = ana;
+        await using var b = ben;
+        var benId = ben.Call.Grant!.Identity;
+        CallParticipant Ben() => ana.Call.Participants.Single(p => p.Id == benId);
+
+        ana.Call.SetVolume(0.5, benId);
+        ana.Call.ToggleHiddenVideo(benId);
+        await EventuallyAsync(() => Ben().Volume == 0.5 && Ben().IsVideoLocallyHidden);
+
+        ana.Call.MuteForAll(benId);
+        await EventuallyAsync(() => Ben().IsMutedForAll);
+        await EventuallyAsync(() => ben.Call.Participants.Single(p => p.IsLocal).IsMutedForAll);
+
+        await ana.Call.RemoveParticipantAsync(benId);
+        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
+        await EventuallyAsync(() => !LiveKitServer.Participants(roomId).Contains(benId));
+    }
+}
