@@ -3,6 +3,8 @@ using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Notifications;
 using Taltenor.Core.Preferences;
+using Taltenor.Core.Settings;
+using Taltenor.Core.Windows;
 using Taltenor.StandIn.Server;
 using ServerStandIn = Taltenor.Tests.Server.StandIn;
 using Xunit;
@@ -12,12 +14,13 @@ namespace Taltenor.Tests.Jobs;
 /// <summary>Jobs D1-D7, D11 and D12 in a call: Ana and Ben in a room of their own in Acme.</summary>
 public class ChatCallJobsTests
 {
-    private static async Task<(CallParts Ana, CallParts Ben)> BothInOwnRoomAsync()
+    private static async Task<(CallParts Ana, CallParts Ben)> BothInOwnRoomAsync(Func<CallParts, Task>? beforeJoin = null)
     {
         var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         var ben = await CallParts.StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         foreach (var parts in new[] { ana, ben })
             await parts.App.Workspaces.SelectAsync(parts.App.Workspaces.Workspaces.First(w => w.Slug == "acme"));
+        if (beforeJoin != null) await beforeJoin(ana);
         var roomId = await ana.NewRoomAsync("Chat");
         await ben.App.Workspaces.ReloadRoomsAsync();
         Assert.True(await ana.JoinAsync(roomId));
@@ -26,6 +29,13 @@ public class ChatCallJobsTests
             && ana.App.Presence.Status is Core.Presence.PresenceSocket.Status.Connected
             && ben.App.Presence.Status is Core.Presence.PresenceSocket.Status.Connected);
         return (ana, ben);
+    }
+
+    // The browser that follows an OAuth authorize page to its end.
+    private static async Task ConnectAsync(Uri authorizeUrl)
+    {
+        using var browser = new System.Net.Http.HttpClient();
+        (await browser.GetAsync(authorizeUrl)).EnsureSuccessStatusCode();
     }
 
     private static string TempFile(string name, byte[] bytes)
@@ -129,5 +139,68 @@ public class ChatCallJobsTests
         Assert.Contains("SUMMARY:Design review", await File.ReadAllTextAsync(revealed!));
         Assert.EndsWith(".ics", revealed);
         File.Delete(revealed!);
+    }
+
+    [Fact]
+    public async Task D8_google_picks_come_back_from_the_browser_and_import_with_progress_or_the_error_line()
+    {
+        var (ana, ben) = await BothInOwnRoomAsync(async ana => await ConnectAsync(await ana.App.Api.StartGoogleConnectAsync()));
+        await using var _a = ana;
+        await using var _b = ben;
+        var pick = new GooglePick { Id = "1AbCdEfGhIjKlMn" + Guid.NewGuid().ToString("N")[..8], Name = "Plan", MimeType = "application/vnd.google-apps.document", SizeBytes = 24 };
+
+        // The web page the browser opens answers through the app's scheme with the nonce it was given.
+        Uri? opened = null;
+        GooglePickerBrowserFlow flow = null!;
+        flow = new GooglePickerBrowserFlow(new Uri("https://app.taltenor.test"), "taltenor", url =>
+        {
+            opened = url;
+            var nonce = GooglePickerBrowserFlow.Values(url.Fragment.TrimStart('#'))!["nonce"];
+            var picks = Uri.EscapeDataString(System.Text.Json.JsonSerializer.Serialize(new[] { new { id = pick.Id, name = pick.Name, mimeType = pick.MimeType, sizeBytes = 24 } }));
+            Task.Run(() => flow.Receive(new Uri($"taltenor://google-picked#nonce={nonce}&picks={picks}")));
+            return true;
+        });
+        ana.Call.OnOpenGooglePicker = async (fragment, title) => await flow.PickAsync(fragment, title) ?? [];
+        await AppParts.EventuallyAsync(() => ana.Call.GooglePickerAvailable);
+        var sent = new List<long>();
+        ana.Call.Uploads.PropertyChanged += (_, _) =>
+        {
+            foreach (var row in ana.Call.Uploads.Uploads)
+                if (row.State is FileUploadCoordinator.PendingUpload.UploadState.Uploading { Sent: var bytes }) lock (sent) sent.Add(bytes);
+        };
+
+        await ana.Call.PickFromGoogleAsync(GoogleImportSource.Docs, "Docs", "en");
+        Assert.Contains("/google-picker#token=", opened!.AbsoluteUri);
+        Assert.Contains("source=docs", opened.Fragment);
+        await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Any(m => m.Attachment?.Name == pick.Id + ".txt"));
+        lock (sent) Assert.NotEmpty(sent);
+
+        ben.Call.Uploads.EnqueueImport([pick], GoogleImportSource.Drive); // Ben never connected Google: the stream's error line
+        await AppParts.EventuallyAsync(() => ben.Call.Uploads.Uploads.Any(row =>
+            row.State is FileUploadCoordinator.PendingUpload.UploadState.Failed { Failure: UploadFailure.GoogleReconnect }));
+    }
+
+    [Fact]
+    public async Task D9_D10_figma_links_resolve_post_into_the_call_show_their_previews_and_a_quick_refresh_is_refused()
+    {
+        var (ana, ben) = await BothInOwnRoomAsync();
+        await using var _a = ana;
+        await using var _b = ben;
+        const string link = "https://www.figma.com/design/AbCdEfGhIjKlMnOpQrStUv/Checkout-Flow";
+        Assert.True(ana.Call.FigmaAvailable);
+
+        await ConnectAsync((await ana.Call.StartFigmaConnectAsync())!);
+        Assert.Equal(new ResolvedFigmaLink.Ok("Checkout Flow"), await ana.Call.ResolveFigmaLinkAsync(link));
+        await ana.Call.PostFigmaLinksAsync([link, link], LinkLayout.Compare);
+        await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Any(m => m.LinkPreviews?.Count == 2));
+        var posted = ben.Call.Chat.Messages.First(m => m.LinkPreviews?.Count == 2);
+        Assert.Equal(LinkLayout.Compare, posted.LinkLayout);
+        var image = await ben.Call.LinkPreviewImages.LinkProvider(posted.LinkPreviews![0].Id, default);
+        Assert.Equal(StandInServer.Png(1, 1), await new System.Net.Http.HttpClient().GetByteArrayAsync(image.Url));
+
+        var refused = await Assert.ThrowsAsync<APIError>(() => ana.Call.RefreshLinkPreviewAsync(posted.Id, posted.LinkPreviews[0].Id));
+        Assert.Equal(429, refused.Status);
+        var again = await ana.App.Api.FetchMessageAsync(ana.Call.Grant!, posted.Id);
+        Assert.True(again.LinkPreviews![0].RefreshRefused);
     }
 }
