@@ -1,0 +1,134 @@
+using Taltenor.Core.APIClient;
+using Taltenor.Core.CallKitCore;
+using ServerStandIn = Taltenor.Tests.Server.StandIn;
+using Xunit;
+
+namespace Taltenor.Tests.Jobs;
+
+/// <summary>Jobs F1-F5: recording, consent, the shared timer and poll, and the roster change, in a call on the stand-ins.</summary>
+public class MeetingToolsTests
+{
+    /// <summary>A signed-in member in their own new room of <paramref name="slug"/>, connected.</summary>
+    private static async Task<(CallParts Parts, string RoomId)> InCallAsync(string email, string password, string slug, string? roomId = null)
+    {
+        var parts = await CallParts.StartAsync(email, password);
+        await parts.App.Workspaces.SelectAsync(parts.App.Workspaces.Workspaces.First(w => w.Slug == slug));
+        roomId ??= await parts.NewRoomAsync("Meet");
+        Assert.True(await parts.JoinAsync(roomId));
+        await AppParts.EventuallyAsync(() => parts.Call.CurrentState is CallSession.State.Connected);
+        return (parts, roomId);
+    }
+
+    private static TimerEvent? Timer(CallSession call) => call.SharedRoomEvents.OfType<RoomEvent.Timer>().FirstOrDefault()?.Event;
+    private static PollEvent? Poll(CallSession call) => call.SharedRoomEvents.OfType<RoomEvent.Poll>().FirstOrDefault()?.Event;
+
+    [Fact]
+    public async Task F1_recording_starts_and_stops_from_room_metadata_and_a_free_plan_is_blocked()
+    {
+        var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
+        await using (ana)
+        {
+            Assert.False(await ana.Call.SetRecordingAsync(true));
+            await AppParts.EventuallyAsync(() => ana.Call.IsRecording && ana.Call.RecordingStartedAt is not null);
+            await AppParts.EventuallyAsync(() => ana.Call.RecordingConsentAnswer == RecordingConsentAnswer.Agreed); // pressing record agrees
+            await ana.Call.StopRecordingConfirmedAsync();
+            await AppParts.EventuallyAsync(() => !ana.Call.IsRecording);
+        }
+
+        var (ben, freeRoom) = await InCallAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword, "side-project");
+        await using (ben)
+        {
+            Assert.Equal("pro", ben.Call.Grant?.RecordingRequiresPlan);
+            Assert.True(await ben.Call.SetRecordingAsync(true)); // blocked before asking
+            Assert.Equal(RecordingBlock.BlockReason.NotOnPlan, ben.Call.RecordingBlock.Reason);
+            var refusal = await Assert.ThrowsAsync<APIError>(() => ben.App.Api.SetRecordingAsync(true, freeRoom));
+            Assert.Equal("planRequired", refusal.RefusalCode);
+            Assert.Equal("pro", RecordingBlock.From(refusal)?.RequiredPlan);
+            Assert.False(ben.Call.IsRecording);
+        }
+    }
+
+    [Fact]
+    public async Task F2_consent_is_agreed_or_declined_per_participant()
+    {
+        var (ana, roomId) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
+        await using (ana)
+        {
+            var (ben, _) = await InCallAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword, "acme", roomId);
+            await using (ben)
+            {
+                Assert.False(await ana.Call.SetRecordingAsync(true));
+                await AppParts.EventuallyAsync(() => ben.Call.IsRecording && ben.Call.IsRecordingConsentOpen);
+                await ben.Call.AnswerRecordingConsentAsync(RecordingConsentAnswer.Declined);
+                await AppParts.EventuallyAsync(() => ben.Call.RecordingConsentAnswer == RecordingConsentAnswer.Declined);
+                Assert.False(ben.Call.AllowRecording()); // after a refusal the agreement goes in the background
+                await AppParts.EventuallyAsync(() => ben.Call.RecordingConsentAnswer == RecordingConsentAnswer.Agreed);
+                await ana.Call.StopRecordingConfirmedAsync();
+            }
+        }
+    }
+
+    [Fact]
+    public async Task F3_a_shared_timer_starts_pauses_resumes_gains_a_minute_stops_and_a_second_one_is_busy()
+    {
+        var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
+        await using var _ = ana;
+        var call = ana.Call;
+        Assert.IsType<EventStartOutcome.Started>(await call.StartTimerAsync(120_000));
+        await AppParts.EventuallyAsync(() => Timer(call)?.State is TimerEvent.TimerState.Running);
+        var id = Timer(call)!.Id;
+        Assert.Equal(new EventStartOutcome.Busy(id), await call.StartTimerAsync(60_000));
+
+        call.ControlTimer(id, TimerControl.Pause);
+        await AppParts.EventuallyAsync(() => Timer(call)?.State is TimerEvent.TimerState.Paused);
+        call.ControlTimer(id, TimerControl.AddMinute);
+        await AppParts.EventuallyAsync(() => Timer(call)?.DurationMs == 180_000);
+        call.ControlTimer(id, TimerControl.Resume);
+        await AppParts.EventuallyAsync(() => Timer(call)?.State is TimerEvent.TimerState.Running);
+        call.ControlTimer(id, TimerControl.Stop);
+        await AppParts.EventuallyAsync(() => Timer(call) is null);
+    }
+
+    [Fact]
+    public async Task F4_a_poll_takes_one_vote_each_reads_mine_back_and_refuses_votes_once_closed()
+    {
+        var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
+        await using var _ = ana;
+        var call = ana.Call;
+        Assert.IsType<EventStartOutcome.Failed>(await call.StartPollAsync("Lunch?", ["Yes"]));
+        Assert.IsType<EventStartOutcome.Started>(await call.StartPollAsync("Lunch?", ["Yes", "No", "Later"]));
+        await AppParts.EventuallyAsync(() => Poll(call) is not null);
+        var id = Poll(call)!.Id;
+
+        Assert.True(await call.VoteAsync(id, 2));
+        Assert.Equal(2, call.MyPollVotes[id]);
+        Assert.False(await call.VoteAsync(id, 0)); // alreadyVoted: my vote is read again
+        await AppParts.EventuallyAsync(() => call.MyPollVotes.TryGetValue(id, out var mine) && mine == 2);
+
+        call.EndPoll(id);
+        await AppParts.EventuallyAsync(() => Poll(call)?.State is PollEvent.PollState.Closed);
+        Assert.False(await call.VoteAsync(id, 1)); // pollClosed
+        Assert.Equal("pollClosed", (await Assert.ThrowsAsync<APIError>(() => call.Api.VoteInRoomPollAsync(id, 1, call.Grant!))).Code);
+    }
+
+    [Fact]
+    public async Task F5_someone_joining_a_recorded_meeting_opens_a_roster_change_decided_once()
+    {
+        var (ana, roomId) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
+        await using (ana)
+        {
+            Assert.False(await ana.Call.SetRecordingAsync(true));
+            await AppParts.EventuallyAsync(() => ana.Call.IsRecording);
+            var (ben, _) = await InCallAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword, "acme", roomId);
+            await using (ben)
+            {
+                await AppParts.EventuallyAsync(() => ana.Call.RosterEvent?.State is RosterEvent.RosterState.Open);
+                await ana.Call.PressRosterChangeAsync(RosterChangePress.New);
+                await AppParts.EventuallyAsync(() => ben.Call.RosterEvent?.State is RosterEvent.RosterState.Done { Outcome: RosterOutcome.New });
+                Assert.NotNull(ben.Call.MeetingStartedAt);
+                await ben.Call.PressRosterChangeAsync(RosterChangePress.Continue); // alreadyDecided is ignored
+            }
+            await ana.Call.StopRecordingConfirmedAsync();
+        }
+    }
+}
