@@ -139,14 +139,6 @@ public sealed partial class StandInServer
             return Results.NoContent();
         });
 
-        // The screen shares a rejoining member may keep publishing. The stand-in limits none: it answers null,
-        // which the client reads as "no tickets", keeping every share.
-        api.MapGet("/me/publishing-tickets", (HttpContext c) =>
-        {
-            using (State.Gate.EnterScope()) Caller(c);
-            return Results.Text("null", "application/json");
-        });
-
         api.MapGet("/me/join-requests", (HttpContext c) =>
         {
             using (State.Gate.EnterScope())
