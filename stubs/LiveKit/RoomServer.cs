@@ -254,8 +254,8 @@ public sealed partial class Room
 
         if (reason is { } ended)
         {
-            client.Post(() => client.ConnectionStateChanged?.Invoke(client, ConnectionState.ConnDisconnected));
             client.Post(() => client.Disconnected?.Invoke(client, ended));
+            client.Post(() => client.ConnectionStateChanged?.Invoke(client, ConnectionState.ConnDisconnected));
         }
     }
 

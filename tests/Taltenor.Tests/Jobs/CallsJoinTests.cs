@@ -58,7 +58,7 @@ public sealed class CallsJoinTests
 
         var benIdentity = ben.Call.Grant!.Identity;
         await ana.Call.RemoveParticipantAsync(benIdentity);
-        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
+        try { await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom }); } catch (TimeoutException) { Assert.Fail(string.Join(",", ben.States)); }
         await EventuallyAsync(() => ana.Call.Participants.Count == 1);
 
         await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) > 0);

@@ -405,6 +405,11 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
         if (CurrentState is not State.Knocking knock) return;
         if (approved) {
             SetState(new State.Knocking(knock.RoomId, KnockAnswer.Admitted));
+            // Let in: the knocking ends and the join is made again, now with the room's leave.
+            _knockLoop?.Cancel();
+            _knockLoop = null;
+            SetState(State.IdleValue);
+            _ = JoinAsync(knock.RoomId);
         } else {
             _knockLoop?.Cancel();
             _knockLoop = null;
@@ -421,6 +426,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
         _knockLoop?.Cancel();
         var loop = new CancellationTokenSource();
         _knockLoop = loop;
+        SetState(new State.Knocking(roomId, KnockAnswer.Asking));
 
         Run(async () => {
             var attempt = 0;
