@@ -10,6 +10,7 @@ using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows.Events;
+using Taltenor.Core.Windows;
 
 namespace Taltenor.App.Windows;
 
@@ -55,7 +56,7 @@ sealed class EventsButton : Grid
 
         Width = Height = Size;
 
-        _button = new GlassControlButton(TaltenorIcon.Timer, l["room.events.start"], Size, nativeFocusRing: false, l: l);
+        _button = new GlassControlButton(TaltenorIcon.Timer, l["room.events.start"], Size, isSquare: false, localization: l);
         _button.Click += (_, _) => _model.Toggle();
         Children.Add(_button);
         Children.Add(_overlay);
@@ -217,7 +218,7 @@ sealed class EventsButton : Grid
         _clickRoot = null;
     }
 
-    PointerEventHandler ClickHandler => _clickHandler ??= (_, args) =>
+    PointerEventHandler ClickHandler => _clickHandler ??= new PointerEventHandler((_, args) =>
     {
         if (!_model.IsOpen)
         {
@@ -231,9 +232,9 @@ sealed class EventsButton : Grid
         bool overTray = _tray?.Contains(args.GetCurrentPoint(_tray).Position) ?? false;
         if (!overButton && !overTray)
         {
-            _model.Close();
+            _model.Close(refocus: false);
         }
-    };
+    });
 
     void Chip(SharedEventKind kind)
     {
@@ -282,7 +283,7 @@ sealed class EventsButton : Grid
         switch (outcome)
         {
             case EventStartOutcome.Started:
-                _model.Close(clear: true);
+                _model.Close(refocus: true);
                 break;
             case EventStartOutcome.Busy busy:
                 ShowInIsland(busy.EventId);
@@ -292,7 +293,7 @@ sealed class EventsButton : Grid
 
     void ShowInIsland(string? id)
     {
-        _model.Close(clear: true);
+        _model.Close(refocus: false);
         if (id is not null)
         {
             _onOpenInIsland(id);

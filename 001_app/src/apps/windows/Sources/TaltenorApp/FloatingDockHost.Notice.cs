@@ -1,5 +1,6 @@
 using Microsoft.UI.Xaml;
 using Taltenor.Core.Windows;
+using Taltenor.App.DesignSystem;
 
 namespace Taltenor.App.Windows;
 

@@ -86,6 +86,10 @@ internal sealed class EventsTray : Grid
         set => _shift.X = value;
     }
 
+    /// <summary>Whether a point, in the tray's own space, falls on the panel (where it is shifted to).</summary>
+    public bool Contains(Point point) =>
+        point.X >= Shift && point.X <= Shift + PanelWidth && point.Y >= 0 && point.Y <= ActualHeight;
+
     public static bool IsAvailable(SharedEventKind kind) => EventsTrayRules.IsAvailable(kind);
 
     /// <summary>Whether a timer or poll is being started: their Start buttons spin meanwhile.</summary>
