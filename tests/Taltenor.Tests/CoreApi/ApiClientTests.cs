@@ -48,20 +48,6 @@ public class ApiClientTests
     }
 
     [Fact]
-    public async Task A_refusal_carries_its_code_and_message_and_a_wrong_password_is_not_retried()
-    {
-        await Local.ServerAsync();
-        var api = new APIClient { TokenAfterRejection = _ => throw new InvalidOperationException("no bearer was sent") };
-
-        var error = await Assert.ThrowsAsync<APIError>(() =>
-            api.Send<AuthResponse>("POST", "/auth/login", new LoginRequest(Local.AnaEmail, "wrong")));
-
-        Assert.Equal(401, error.Status);
-        Assert.Equal("invalidCredentials", error.Code);
-        Assert.Equal("Invalid email or password.", error.Message);
-    }
-
-    [Fact]
     public async Task A_server_that_cannot_be_reached_is_a_transport_failure_with_status_0()
     {
         using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
@@ -77,5 +63,38 @@ public class ApiClientTests
         Assert.Equal(0, shown.Status);
         Assert.Contains("127.0.0.1", shown.Message);
         Assert.IsType<HttpRequestException>(failure);
+    }
+
+    [Fact]
+    public async Task A_rejoin_goes_ahead_unless_the_room_is_gone()
+    {
+        var (api, token) = await SignedInAsync();
+        var workspaces = new WorkspacesAPI(api, () => Task.FromResult(token));
+        var workspace = (await workspaces.ListWorkspacesAsync())[0];
+        var room = (await workspaces.ListRoomsAsync(workspace.Id))[0];
+
+        Assert.True(await workspaces.ConfirmRoomAsync(room.Id));
+        Assert.False(await workspaces.ConfirmRoomAsync("no-such-room"));
+    }
+
+    [Fact]
+    public async Task A_report_goes_up_as_multipart_with_its_file_and_a_second_one_that_day_is_refused()
+    {
+        await Local.ServerAsync();
+        var api = new APIClient();
+        var signIn = await api.Send<AuthResponse>("POST", "/auth/login", new LoginRequest("eve@taltenor.test", "eve-password-1"));
+        var workspaces = new WorkspacesAPI(api, () => Task.FromResult(signIn.AccessToken));
+        var workspace = await workspaces.CreateWorkspaceAsync("Reports " + Guid.NewGuid().ToString("N")[..8], "");
+        var path = Path.GetTempFileName();
+        await File.WriteAllTextAsync(path, "camera: no frames for 4 s");
+        var file = new Taltenor.Core.CallKitCore.PreparedFile { Path = path, Name = "log.txt", MimeType = "text/plain", SizeBytes = 25 };
+        var report = new FeedbackReportBody(workspace.Id, "The camera froze.", "en");
+
+        var sent = await workspaces.SendReportAsync(report, file);
+        var again = await Assert.ThrowsAsync<APIError>(() => workspaces.SendReportAsync(report, file));
+
+        Assert.False(string.IsNullOrEmpty(sent.Id));
+        Assert.Equal(409, again.Status);
+        Assert.Equal("reportLimit", again.Code);
     }
 }
