@@ -44,7 +44,7 @@ internal static class ShareBubbles
             VideoShape.Box,
             VideoLayoutMode.Fill,
             label,
-            giftWidth: 0.0,
+            cornerRadius: 0.0,
             expectedSize: share.Dimensions is { } dims
                 ? new VideoDimensions((int)dims.Width, (int)dims.Height)
                 : null);

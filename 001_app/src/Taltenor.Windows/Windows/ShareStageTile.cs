@@ -69,7 +69,7 @@ internal sealed class ShareStageTile : PlainButton, IDisposable
 		_root.Children.Add(_ring);
 		Content = _root;
 		_focus = new FocusRing(this, _ring, 24, Tokens.Colors.Accent.DarkValue);
-		Click += (_, _) => { if (_role != TileRole.Pinned) _onToggle(_share.Id); };
+		Click += (_, _) => { if (_role != TileRole.Spotlight) _onToggle(_share.Id); };
 		Apply();
 	}
 
@@ -87,14 +87,14 @@ internal sealed class ShareStageTile : PlainButton, IDisposable
 		Apply();
 	}
 
-	public void Place(CGRect rect, bool animating)
+	public void Place(CGRect rect, bool animate)
 	{
 		Frame = rect;
 		Canvas.SetLeft(this, rect.X);
 		Canvas.SetTop(this, rect.Y);
 		Width = rect.Width;
 		Height = rect.Height;
-		Video.IsAnimating = animating;
+		Video.IsAnimating = animate;
 	}
 
 	// Every visual part follows the current role: corners, surface, video mode, border, caption and accessibility.

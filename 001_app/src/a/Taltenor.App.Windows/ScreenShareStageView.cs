@@ -51,7 +51,7 @@ internal sealed partial class ScreenShareStageView : Grid
         Background = new SolidColorBrush(Colors.Black);  // the stage is always dark: the tiles are letterboxed against black
         AppTheme.KeepDark(this);
         Children.Add(_layer);
-        _header = new ShareStageHeader(_l, unpin: () => _session.Pin(null), screenshot: TakeScreenshot, stopShare: StopShare);
+        _header = new ShareStageHeader(_l, onBackToGrid: () => _session.Pin(null), onTakeScreenshot: TakeScreenshot, onStopShare: StopShare);
         Canvas.SetZIndex(_header, 30);
         _layer.Children.Add(_header);
         _rail = new ShareStageRail(context);
@@ -122,7 +122,7 @@ internal sealed partial class ScreenShareStageView : Grid
             bool added = !_tiles.TryGetValue(share.Id, out ShareStageTile? tile);
             if (added)
             {
-                tile = new ShareStageTile(share, role, _l, toggle: id => _session.TogglePin(id));
+                tile = new ShareStageTile(share, role, _l, onToggle: id => _session.TogglePin(id));
                 _tiles[share.Id] = tile;
                 _layer.Children.Add(tile);
             }
@@ -196,7 +196,7 @@ internal sealed partial class ScreenShareStageView : Grid
             readFrame = () => Task.Run(async () => VideoFramePixels.ToBgra(kept, false) is { } pixels
                 ? await ScreenshotPng.EncodeAsync(pixels.Bgra, pixels.Width, pixels.Height) : null);
         }
-        _ = _session.TakeScreenshot(share, readFrame);
+        _session.TakeScreenshot(share, readFrame);
     }
 
     /// Springs the tiles between the two tilings (Animation.swiftSpring, response 0.35, dampingFraction 0.66 — the stage's own

@@ -113,7 +113,7 @@ public sealed class ShareVideoView : Grid, IDisposable
     {
         IVideoTrack source = _track as IVideoTrack;
         if (source != null && MeetingVideo.For(_surface) == null) source = null;
-        _binding.Show(source, animate: false);
+        _binding.Show(source, mirrored: false);
     }
 
     private void OnLoaded()
@@ -183,7 +183,7 @@ public sealed class ShareVideoView : Grid, IDisposable
         try
         {
             video.LayoutBox(global::System.Numerics.Vector2.Zero, new global::System.Numerics.Vector2((float)w, (float)h),
-                root.RasterizationScale, (float)_cornerRadius, animate: !_isAnimating);
+                root.RasterizationScale, (float)_cornerRadius, resizeSurface: !_isAnimating);
         }
         catch (Exception e)
         {

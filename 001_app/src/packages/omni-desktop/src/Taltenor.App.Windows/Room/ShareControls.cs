@@ -53,6 +53,7 @@ internal sealed class ShareScreenshotButton : PlainButton {
     /// <summary>Whether a capture is in flight; a click while working does nothing.</summary>
     public bool IsWorking {
         get => _isWorking;
+        set { _isWorking = value; _camera.Visibility = value ? Visibility.Collapsed : Visibility.Visible; _loader.Visibility = value ? Visibility.Visible : Visibility.Collapsed; }
     }
 
     protected override void OnStateChanged(bool animate) {

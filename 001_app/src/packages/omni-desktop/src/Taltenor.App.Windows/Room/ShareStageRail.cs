@@ -55,7 +55,7 @@ internal sealed class ShareStageRail : Grid {
                 _rows[p.Id] = row;
             } else {
                 // The same bubble, repainted in place: its click options switch with the room.
-                ParticipantBubble.Update(row.Tile, session, p, 104, _context.Localization, controls: false, backToBubbles: RailRow.BackToBubbles(session, _context.Localization));
+                ParticipantBubble.Update(row.Tile, session, p, 104, _context.Localization, interaction: RailRow.BackToBubbles(session, _context.Localization));
             }
             var slot = _column.Children.IndexOf(row);
             if (slot != index) {
@@ -98,7 +98,7 @@ internal sealed class ShareStageRail : Grid {
             Width = 104;
             Height = 104;
             HorizontalAlignment = HorizontalAlignment.Center;
-            Tile = ParticipantBubble.Make(context.Session, participant, 104, context.Localization, isVideo: false, controls: false, backToBubbles: BackToBubbles(context.Session, context.Localization), buttonsVisible: true);
+            Tile = ParticipantBubble.Make(context.Session, participant, 104, context.Localization, interaction: BackToBubbles(context.Session, context.Localization));
             Children.Add(Tile);
             // The message's pill on this tip; clicking it asks for the chat.
             Children.Add(new BubbleMessagePillSlot(context.Session.Chat.Bubbles, participant.Id, 104, participant.DisplayName, () => context.Session.IsChatRequested = true, context.Localization) { KeepsDark = true });
