@@ -61,7 +61,7 @@ internal static class IslandContent
     }
 
     /// <summary>Sets the element's margin to the given insets and returns the element.</summary>
-    public static T Pad<T>(T element, double leading, double top, double trailing, double bottom) where T : FrameworkElement
+    public static T Pad<T>(T element, double leading = 14, double top = 16, double trailing = 16, double bottom = 16) where T : FrameworkElement
     {
         element.Margin = new Thickness(leading, top, trailing, bottom);
         return element;

@@ -161,8 +161,8 @@ sealed class IslandTimerSmall : Grid
             IslandWords.Wrap(environment, IslandStyle.Row(8, new IslandLabel(_word, environment), _digits)));
 
         _button = new IslandButton(timer.Id, IslandModel.Layer.Small, environment,
-            IslandContent.SmallFrame(content), onOpen, inline: true, fontSize: 12,
-            label: _word + ", " + reading.Display);
+            IslandContent.SmallFrame(content, 6, 12), onOpen, isFirst: true, ringRadius: 12,
+            name: _word + ", " + reading.Display);
         Children.Add(_button);
     }
 
@@ -264,10 +264,10 @@ sealed class IslandTimerOpen : Grid
         // you would have asked for next is.
         var dismiss = new IslandButton(_timer.Id, IslandModel.Layer.Open, _environment,
             IslandGhostLabel.Make(l10n["room.timer.dismiss"]), () => _actions.Dismiss?.Invoke(_timer.Id),
-            inline: true, fontSize: 11, label: l10n["room.timer.dismiss"]);
+            isFirst: true, ringRadius: 11, accessibilityLabel: l10n["room.timer.dismiss"]);
 
         return IslandContent.Group(IslandContent.Pad(IslandStyle.Row(12,
-            new IslandIcon(TaltenorIcon.Clock, 44, 22, motion: EventRingView.RingMotion.Poll), text, dismiss)));
+            new IslandIcon(TaltenorIcon.Clock, 44, 22, ringMotion: EventRingView.RingMotion.Poll), text, dismiss)));
     }
 
     FrameworkElement Running(TimerClock.Reading reading)
@@ -306,7 +306,7 @@ sealed class IslandTimerOpen : Grid
         addMinute.Children.Add(label);
         _addMinute = new IslandButton(_timer.Id, IslandModel.Layer.Open, _environment, addMinute,
             () => { if (_addMinute?.IsEnabled == true) _actions.TimerControl?.Invoke(_timer.Id, TimerControl.AddMinute); },
-            inline: false, fontSize: 13, label: l10n["room.timer.addMinute"])
+            isFirst: false, ringRadius: 13, accessibilityLabel: l10n["room.timer.addMinute"])
         {
             IsEnabled = TimerClock.AddMinuteMs(reading.RemainingSeconds) > 0,
         };

@@ -324,7 +324,7 @@ internal sealed class IslandPollOpen : Grid, IIslandContent
             {
                 Taltenor.Core.App.Log.App("island: vote failed: " + exception.GetType().Name);
             }
-        }, ringRadius: 11, accessibilityLabel: localization["room.poll.vote"], widthRatio: 0.92), fill, words);
+        }, ringRadius: 11, accessibilityLabel: localization["room.poll.vote"], pressedScale: 0.92), fill, words);
         parts.SetReady(IsVoteReady);
         return parts;
     }

@@ -520,7 +520,7 @@ internal sealed class IslandView : Panel
         _model.Sync(events, viewer.MyIdentity,
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() +
             viewer.ClockOffsetMs,
-            viewed: null, myPollVotes: new HashSet<string>(viewer.MyPollVotes.Keys, StringComparer.Ordinal));
+            dismissed: null, votedPolls: new HashSet<string>(viewer.MyPollVotes.Keys, StringComparer.Ordinal));
     }
 
     /// Completes a timer that reached zero locally, since nothing else
@@ -548,7 +548,7 @@ internal sealed class IslandView : Panel
         if (_model.OpenRequest is not (string id, int serial) ||
             serial == _seenOpenRequest) return;
         _seenOpenRequest = serial;
-        if (_model.Layout(events).Front?.Id == id) Open(id, viaHover: false);
+        if (_model.Layout(events).smallEvent?.Id == id) Open(id, viaHover: false);
         else _model.Open(id);
     }
 
@@ -594,7 +594,7 @@ internal sealed class IslandView : Panel
 
     private void OnKeyDown(object sender, KeyRoutedEventArgs args)
     {
-        if (args.Key != VirtualKey.Escape || !_model.Layout(Events).IsOpen) return;
+        if (args.Key != VirtualKey.Escape || _model.State.Open is null) return;
         _model.Fold();
         args.Handled = true;
     }

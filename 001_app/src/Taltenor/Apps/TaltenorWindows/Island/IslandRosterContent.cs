@@ -35,14 +35,14 @@ internal sealed class IslandRosterSmall : Grid
         bool newcomer = roster.IsNewcomer;
         bool named = !text.Names && !newcomer;
         _words = newcomer ? str["room.recording.roster.inProgress"] : text.Title;
-        _icon = IslandRosterContent.Icon(roster, text, reading, describes: false);
+        _icon = IslandRosterContent.Icon(roster, text, reading, large: false);
         _digits = IslandStyle.Silent(IslandStyle.Text(reading.Display, 13, reading.IsWarning ? IslandStyle.Warning : IslandStyle.Title,
                                                       600, true, 0));
         FrameworkElement label = named ? IslandRosterContent.Groups(text, viewer, environment) : new IslandLabel(_words, environment);
         StackPanel words = IslandStyle.Row(8, label, _digits);
         StackPanel content = IslandStyle.Row(8, _icon, IslandWords.Wrap(environment, words));
         _button = new IslandButton("roster", IslandModel.Layer.Small, environment, IslandContent.SmallFrame(content, 6, 12),
-                                   onOpen, first: true, top: 12, progress: SpokenName(reading));
+                                   onOpen, isFirst: true, ringRadius: 12, name: SpokenName(reading));
         // Where the names are shown, the tooltip and the help text carry them in full.
         if (named)
         {
@@ -110,7 +110,7 @@ internal sealed class IslandRosterOpen : Grid
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        _icon = IslandRosterContent.Icon(roster, text, reading, describes: true);
+        _icon = IslandRosterContent.Icon(roster, text, reading, large: true);
         _icon.VerticalAlignment = VerticalAlignment.Center;
         row.Children.Add(_icon);
         // A heading where the event is new or titled, the names otherwise; the started line below.
@@ -177,7 +177,7 @@ internal sealed class IslandRosterOpen : Grid
     }
 
     protected override Microsoft.UI.Xaml.Automation.Peers.AutomationPeer OnCreateAutomationPeer()
-        => new IslandGroupPeer(this, hidden: null);
+        => new IslandGroupPeer(this, isHidden: null);
 
     private static TaltenorColor DigitsColour(TimerClock.Reading reading)
         => reading.IsWarning ? IslandStyle.Warning : IslandStyle.Title;
@@ -323,8 +323,8 @@ internal sealed class IslandRosterOpen : Grid
             frame.Children.Add(label);
             Button = new IslandButton("roster", IslandModel.Layer.Open, environment, frame,
                                       () => { if (!_isDisabled) action(); },
-                                      first: constrained, top: 18, progress: title,
-                                      order: primary ? 1 : null)
+                                      isFirst: constrained, ringRadius: 18, name: title,
+                                      pressedScale: primary ? 1 : null)
             {
                 // Both controls span their column.
                 HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -393,7 +393,7 @@ internal static class IslandRosterDone
     public static FrameworkElement Make(string text, IslandLayerEnvironment environment)
     {
         IslandIcon icon = new(TaltenorIcon.Check, size: 24, glyphSize: 13, colour: IslandStyle.Success,
-                              fraction: 1, ringMotion: EventRingView.RingMotion.Poll);
+                              ring: 1, ringMotion: EventRingView.RingMotion.Poll);
         StackPanel row = IslandStyle.Row(8, icon, IslandWords.Wrap(environment, new IslandLabel(text, environment)));
         // One spoken item for the glyph and the text together.
         SpokenFrame phrase = new()

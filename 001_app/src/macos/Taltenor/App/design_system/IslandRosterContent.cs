@@ -105,7 +105,7 @@ internal sealed partial class IslandRosterContent : winui.Grid, IIslandContent
         new(roster.Joined.Count > 0 && roster.Left.Count > 0 || !text.Names ? TaltenorIcon.Person
             : roster.Joined.Count == 0 ? TaltenorIcon.PersonMinus : TaltenorIcon.PersonPlus,
             large ? 44 : 24, large ? 22 : 13, IconColour(reading),
-            Ring: reading.Progress, RingMotion: EventRingView.RingMotion.Timer, Warn: reading.IsWarning);
+            ring: reading.Progress, ringMotion: EventRingView.RingMotion.Timer, isWarning: reading.IsWarning);
 
     public static TaltenorColor IconColour(TimerClock.Reading reading) => reading.IsWarning ? IslandStyle.Warning : IslandStyle.Icon;
 
@@ -118,7 +118,7 @@ internal sealed partial class IslandRosterContent : winui.Grid, IIslandContent
             var words = IslandStyle.Silent(IslandStyle.Text(group.Text, 12, IslandStyle.Title, 600));
             var stack = new AvatarStack(environment.Localization,
                 [.. group.People.Select(viewer.Face)],
-                overlap: environment.Compact ? 3 : 6, stroke: IslandStyle.Fill, markPreview: true);
+                isDialog: false, maximum: environment.Compact ? 3 : 6, ring: IslandStyle.Fill, focusable: false, decorative: true);
             row.Children.Add(IslandStyle.Row(4, [words, stack]));
         }
         return row;
