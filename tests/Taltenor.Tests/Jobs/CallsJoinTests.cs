@@ -47,6 +47,7 @@ public sealed class CallsJoinTests
         await using var ana = await CallParts.StartAsync(5);
         await using var ben = await CallParts.StartAsync(6);
         var roomId = await ana.NewRoomAsync("C5");
+        await ben.App.Workspaces.ReloadRoomsAsync();
         await ana.JoinAsync(roomId);
         await ben.JoinAsync(roomId);
         await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
@@ -58,7 +59,7 @@ public sealed class CallsJoinTests
 
         var benIdentity = ben.Call.Grant!.Identity;
         await ana.Call.RemoveParticipantAsync(benIdentity);
-        try { await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom }); } catch (TimeoutException) { Assert.Fail(string.Join(",", ben.States)); }
+        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
         await EventuallyAsync(() => ana.Call.Participants.Count == 1);
 
         await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) > 0);
