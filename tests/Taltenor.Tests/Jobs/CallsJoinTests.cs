@@ -70,3 +70,27 @@ public sealed class CallsJoinTests
         await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) == occupants - 1);
     }
 }
+
+/// <summary>C12: a hand and a reaction reach the other side as LiveKit data.</summary>
+public sealed class CallsPresenceTests
+{
+    [Fact]
+    public async Task C12_HandAndReactionReachTheOtherSide()
+    {
+        await using var ana = await CallParts.StartAsync(15);
+        await using var ben = await CallParts.StartAsync(16);
+        var roomId = await ana.NewRoomAsync("C12");
+        await ben.App.Workspaces.ReloadRoomsAsync();
+        await ana.JoinAsync(roomId);
+        await ben.JoinAsync(roomId);
+        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        var anaId = ana.Call.Grant!.Identity;
+
+        await ana.Call.SetHandRaisedAsync(true);
+        await ana.Call.ReactAsync("🎉");
+        await EventuallyAsync(() => ben.Call.Presence.RaisedHands.Contains(anaId));
+        await EventuallyAsync(() => ben.Call.Presence.Reactions.GetValueOrDefault(anaId) == "🎉");
+        await ana.Call.SetHandRaisedAsync(false);
+        await EventuallyAsync(() => !ben.Call.Presence.RaisedHands.Contains(anaId));
+    }
+}
