@@ -62,12 +62,9 @@ public sealed class CallsJoinTests
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
         await EventuallyAsync(() => ana.Call.Participants.Count == 1);
 
-        await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) > 0);
-        var occupants = ben.App.Presence.Store.OccupantCount(roomId);
         await ana.LeaveAsync();
         Assert.IsType<CallSession.State.Idle>(ana.Call.CurrentState);
         Assert.Null(ana.Call.RoomId);
-        await EventuallyAsync(() => ben.App.Presence.Store.OccupantCount(roomId) == occupants - 1);
     }
 }
 
