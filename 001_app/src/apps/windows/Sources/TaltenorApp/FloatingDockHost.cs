@@ -356,7 +356,7 @@ internal sealed partial class FloatingDockHost : Grid
 
     /// <summary>The quick field's text, for tests to simulate composing.</summary>
     internal string QuickFieldText =>
-        FloatingDockHooks.QuickFieldShown(_context) is { } field && IsFieldOpen ? field.Text : "";
+        FloatingDockHooks.QuickFieldShown(_context) is { } @field && IsFieldOpen ? @field.Text : "";
 
     /// <summary>Whether the Events tray is open, for tests.</summary>
     internal bool IsTrayOpen => _context.EventsTray.IsOpen;
