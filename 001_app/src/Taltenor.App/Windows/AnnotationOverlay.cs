@@ -10,6 +10,7 @@ using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Drawing;
 using Taltenor.Media.Screen;
+using static Taltenor.App.Windows.FloatingPanelNative;
 
 namespace Taltenor.App.Windows;
 
@@ -166,12 +167,12 @@ internal sealed class AnnotationOverlay : IAnnotationOverlaySurface, IDisposable
             if (s_classProc is null)
             {
                 s_classProc = Dispatch;
-                var windowClass = new WndClassEx
+                var windowClass = new WNDCLASSEX
                 {
-                    Size = (uint)Marshal.SizeOf<WndClassEx>(),
-                    WindowProc = Marshal.GetFunctionPointerForDelegate(s_classProc),
-                    Instance = instance,
-                    ClassName = "TaltenorAnnotationOverlay",
+                    cbSize = (uint)Marshal.SizeOf<WNDCLASSEX>(),
+                    lpfnWndProc = Marshal.GetFunctionPointerForDelegate(s_classProc),
+                    hInstance = instance,
+                    lpszClassName = "TaltenorAnnotationOverlay",
                 };
                 RegisterClassExW(ref windowClass);
             }
@@ -193,47 +194,4 @@ internal sealed class AnnotationOverlay : IAnnotationOverlaySurface, IDisposable
 
         public StrokeLayer Strokes { get; } = new();
     }
-
-    private delegate nint WndProc(nint window, uint message, nint wParam, nint lParam);
-
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct WndClassEx
-    {
-        public uint Size;
-        public uint Style;
-        public nint WindowProc;
-        public int ClassExtra;
-        public int WindowExtra;
-        public nint Instance;
-        public nint Icon;
-        public nint Cursor;
-        public nint Background;
-        public string? MenuName;
-        public string? ClassName;
-        public nint SmallIcon;
-    }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern ushort RegisterClassExW(ref WndClassEx windowClass);
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern nint CreateWindowExW(uint exStyle, string className, string windowName, uint style, int x, int y, int width, int height, nint parent, nint menu, nint instance, nint param);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetLayeredWindowAttributes(nint window, uint key, byte alpha, uint flags);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetWindowPos(nint window, nint after, int x, int y, int width, int height, uint flags);
-
-    [DllImport("user32.dll")]
-    private static extern bool ShowWindow(nint window, int command);
-
-    [DllImport("user32.dll")]
-    private static extern bool DestroyWindow(nint window);
-
-    [DllImport("user32.dll")]
-    private static extern nint DefWindowProcW(nint window, uint message, nint wParam, nint lParam);
-
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-    private static extern nint GetModuleHandleW(string? name);
 }
