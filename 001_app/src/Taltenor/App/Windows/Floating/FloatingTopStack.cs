@@ -89,10 +89,8 @@ sealed class FloatingTopStack : StackPanel
             }
             _island = new IslandView(
                 _context.Island, _context.Session, _context.Localization,
-                floating: false,
                 fitWidth: fit,
-                widenOnResize: true,
-                onWidthChange: opening =>
+                onWillOpen: opening =>
                 {
                     var band = IslandBand.Band(_layoutHeight, _context.TopStackHeight, opening);
                     if (band > 0)
@@ -100,10 +98,7 @@ sealed class FloatingTopStack : StackPanel
                         _context.Bands?.Request(FloatingBands.Name.Island, band);
                     }
                 },
-                pollChoice: _context.PollChoice,
-                onHide: null,
-                onResetSize: null,
-                hoverEnlarge: true);
+                pollChoice: _context.PollChoice);
             _island.Folded += () => _context.Bands?.Request(FloatingBands.Name.Island, 0);
             Children.Insert(0, _island);
         }
