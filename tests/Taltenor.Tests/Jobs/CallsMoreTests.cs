@@ -1,0 +1,51 @@
+using Taltenor.Core.CallKitCore;
+using Taltenor.Core.Preferences;
+using Xunit;
+using static Taltenor.Tests.Jobs.AppParts;
+
+namespace Taltenor.Tests.Jobs;
+
+/// <summary>C13–C18: camera effects, the bubble shot and the rest of the call's extras.</summary>
+public sealed class CallsMoreTests
+{
+    [Fact]
+    public async Task C17_AFilterPickedInTheCallIsSavedAndAppliedAtTheNextStart()
+    {
+        await using (var ana = await CallParts.StartAsync(17))
+        {
+            var picked = CameraFilters.Next(ana.Call.PendingCameraEffects.Filter);
+            ana.Call.CycleOwnFilter();
+            Assert.Equal(picked, ana.Call.PendingCameraEffects.Filter);
+            await EventuallyAsync(() => SavedFilter(ana) == picked);
+            await using var again = await CallParts.StartAsync(17);
+            Assert.Equal(picked, again.Preferences.Preferences.CameraEffects.Filter);
+            Assert.Equal(picked, again.Call.PendingCameraEffects.Filter);
+            again.Call.SetOwnFilter(CameraFilter.Natural);
+            await EventuallyAsync(() => again.Preferences.Preferences.CameraEffects.Filter == CameraFilter.Natural);
+        }
+    }
+
+    private static CameraFilter SavedFilter(CallParts parts)
+    {
+        var store = new PreferencesStore(new PreferencesAPI(parts.App.Client, parts.App.Session.AccessTokenForRequestAsync));
+        store.LoadAsync().GetAwaiter().GetResult();
+        return store.Preferences.CameraEffects.Filter;
+    }
+
+    [Fact]
+    public async Task C18_TheBubbleShotBecomesMyAvatar()
+    {
+        await using var ana = await CallParts.StartAsync(19);
+        var roomId = await ana.NewRoomAsync("C18");
+        await ana.JoinAsync(roomId);
+        await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
+        await ana.Call.SetCameraAsync(true);
+        var before = ana.App.Session.User?.AvatarUrl;
+
+        ana.Call.StartShot();
+        await EventuallyAsync(() => ana.Call.Shot is BubbleShotState.Review);
+        ana.Call.AcceptShot();
+        await EventuallyAsync(() => ana.App.Session.User?.AvatarUrl is { } url && url != before);
+        await EventuallyAsync(() => ana.Call.LocalAvatarKey == ana.App.Session.User!.AvatarUrl);
+    }
+}
