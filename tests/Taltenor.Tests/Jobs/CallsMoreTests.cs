@@ -1,5 +1,6 @@
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Preferences;
+using Taltenor.Core.Windows;
 using Xunit;
 using static Taltenor.Tests.Jobs.AppParts;
 
@@ -47,5 +48,20 @@ public sealed class CallsMoreTests
         ana.Call.AcceptShot();
         await EventuallyAsync(() => ana.App.Session.User?.AvatarUrl is { } url && url != before);
         await EventuallyAsync(() => ana.Call.LocalAvatarKey == ana.App.Session.User!.AvatarUrl);
+    }
+
+    [Fact]
+    public async Task C13_TheFloatingPanelIsRememberedAndLockingRedrawsIt()
+    {
+        await using var ana = await CallParts.StartAsync(17);
+        new CallViewPreference(ana.App.Defaults).Mode = CallViewMode.FloatingPanel;
+        Assert.Equal(CallViewMode.FloatingPanel, new CallViewPreference(new TaltenorDefaults(ana.App.DefaultsPath)).Mode);
+        new CallViewPreference(ana.App.Defaults).Mode = CallViewMode.Window;
+
+        var changed = new List<string?>();
+        ana.Call.PropertyChanged += (_, args) => changed.Add(args.PropertyName);
+        ana.Call.IsFloatingLocked = true;
+        Assert.Contains(nameof(CallSession.FloatingTiles), changed);
+        Assert.True(ana.Call.IsFloatingLocked);
     }
 }
