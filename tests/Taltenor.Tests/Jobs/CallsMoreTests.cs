@@ -1,6 +1,8 @@
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
+using Taltenor.Core.Windows.Island;
+using Taltenor.Core.APIClient;
 using Xunit;
 using static Taltenor.Tests.Jobs.AppParts;
 
@@ -63,5 +65,22 @@ public sealed class CallsMoreTests
         ana.Call.IsFloatingLocked = true;
         Assert.Contains(nameof(CallSession.FloatingTiles), changed);
         Assert.True(ana.Call.IsFloatingLocked);
+    }
+
+    [Fact]
+    public async Task C14_ATimerInTheRoomMetadataFrontsTheIsland()
+    {
+        await using var ana = await CallParts.StartAsync(17);
+        await ana.JoinAsync(await ana.NewRoomAsync("C14"));
+        await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
+        Assert.IsType<EventStartOutcome.Started>(await ana.Call.StartTimerAsync(120_000));
+        await EventuallyAsync(() => ana.Call.SharedRoomEvents.OfType<RoomEvent.Timer>().Any());
+
+        var events = ana.Call.SharedRoomEvents;
+        var island = new IslandModel(IslandFront.Surface.Floating);
+        island.Sync(events, ana.Call.Grant!.Identity, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+        var (front, queued, _) = island.Layout(events);
+        Assert.IsType<RoomEvent.Timer>(front);
+        Assert.Empty(queued);
     }
 }
