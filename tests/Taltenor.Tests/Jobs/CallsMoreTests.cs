@@ -83,4 +83,23 @@ public sealed class CallsMoreTests
         Assert.IsType<RoomEvent.Timer>(front);
         Assert.Empty(queued);
     }
+
+    [Fact]
+    public async Task C12_ASpokenPhraseIsPlayedOnTheOtherSide()
+    {
+        await using var ana = await CallParts.StartAsync(17);
+        await using var ben = await CallParts.StartAsync(18);
+        var roomId = await ana.NewRoomAsync("C12p");
+        await ben.App.Workspaces.ReloadRoomsAsync();
+        await ana.JoinAsync(roomId);
+        await ben.JoinAsync(roomId);
+        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        var (language, voice) = ana.Call.PhraseVoice();
+        var clip = Phrase.Yes.ClipName(language, voice);
+
+        // The host's clips never finish, so the call is not awaited past its publishing.
+        _ = ana.Call.SayPhraseAsync(Phrase.Yes);
+        await EventuallyAsync(() => ben.Sounds.Played.Contains(clip));
+        Assert.Contains(clip, ana.Sounds.Played);
+    }
 }
