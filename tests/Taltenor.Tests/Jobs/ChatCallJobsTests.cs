@@ -129,9 +129,9 @@ public class ChatCallJobsTests
         });
 
         await ana.Call.PostMeetingCardAsync(meeting.Id);
-        await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Any(m => m.Meeting != null));
-        var card = ben.Call.Chat.Messages.First(m => m.Meeting != null).Meeting!;
-        Assert.Equal("Design review", card.Name);
+        MeetingCard? card = null;
+        await AppParts.EventuallyAsync(() => (card = ben.Call.Chat.Messages.FirstOrDefault(m => m.Meeting != null)?.Meeting) != null);
+        Assert.Equal("Design review", card!.Name);
 
         string? revealed = null;
         ben.Call.RevealFile = path => revealed = path;
