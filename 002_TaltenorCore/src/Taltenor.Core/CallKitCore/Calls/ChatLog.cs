@@ -96,6 +96,8 @@ public sealed class ChatLog : ObservableObject
     {
         var index = IndexOf(message.Id);
         if (index < 0 || Messages[index] == message) return;
+        // A copy that names no meeting card (the call's relay) keeps the card the server's copy brought.
+        if (message.Meeting is null && Messages[index].Meeting is { } card) message = message with { Meeting = card };
         Messages = Replaced(Messages, index, message);
         Bubbles.Update(message.Id, message.IsFigmaAttachment);
     }
