@@ -87,6 +87,16 @@ public sealed partial class StandInServer : IAsyncDisposable
         });
         MapFileLinks(app);
         MapOAuthConsent(app);
+        // The idle-music tracks of the web site (backend.md 2.16), made here: track n is n x 300 silent MP3 frames.
+        app.MapGet("/sounds/idle-music-{n:int:range(1,4)}.mp3", (int n) => Results.Bytes(SilentMp3(n * 300), "audio/mpeg"));
+    }
+
+    /// <summary>MPEG-1 Layer III frames (128 kbit/s, 44.1 kHz, 417 bytes each) with empty audio data.</summary>
+    private static byte[] SilentMp3(int frames)
+    {
+        var bytes = new byte[frames * 417];
+        for (var i = 0; i < bytes.Length; i += 417) (bytes[i], bytes[i + 1], bytes[i + 2], bytes[i + 3]) = (0xFF, 0xFB, 0x90, 0x64);
+        return bytes;
     }
 
     private static string MimeFor(string key) => Path.GetExtension(key).ToLowerInvariant() switch

@@ -27,6 +27,7 @@ public sealed class CallParts : IAsyncDisposable
     public required HostSounds Sounds { get; init; }
     public required LiveKitLibrary LiveKit { get; init; }
     public required PreferencesStore Preferences { get; init; }
+    public required RemoteIdleMusicTracks IdleMusicTracks { get; init; }
     public required CallSession Call { get; init; }
     public ConcurrentQueue<CallSession.State> States { get; } = new();
 
@@ -44,6 +45,7 @@ public sealed class CallParts : IAsyncDisposable
         var ui = new UiThread();
         var outer = SynchronizationContext.Current;
         SynchronizationContext.SetSynchronizationContext(ui);
+        var idleMusicTracks = new RemoteIdleMusicTracks(folder: Path.Combine(Path.GetTempPath(), "taltenor-tests", Guid.NewGuid().ToString("N")));
         var preferences = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
         var call = new CallSession(
             app.Api,
@@ -51,11 +53,11 @@ public sealed class CallParts : IAsyncDisposable
             smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices), mainThread: ui),
             liveKit: liveKit,
             sounds: sounds,
-            idleMusicTracks: new RemoteIdleMusicTracks(folder: Path.Combine(Path.GetTempPath(), "taltenor-tests", Guid.NewGuid().ToString("N"))),
+            idleMusicTracks: idleMusicTracks,
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(_ => { }, allowDirectML: false)),
             frameCapture: devices);
         SynchronizationContext.SetSynchronizationContext(outer);
-        var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, Call = call };
+        var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, IdleMusicTracks = idleMusicTracks, Call = call };
         parts.WireCall();
         await app.SignInAsync(email, password);
         await preferences.LoadAsync();
@@ -249,7 +251,7 @@ public sealed class CallParts : IAsyncDisposable
         }
     }
 
-    /// <summary>The host's sound output: clips that note being played.</summary>
+    /// <summary>The host's sound output: clips that note being played, and a clip that doesn't loop ends soon after.</summary>
     public sealed class HostSounds : ISoundLibrary
     {
         public ConcurrentQueue<string> Played { get; } = new();
@@ -264,11 +266,24 @@ public sealed class CallParts : IAsyncDisposable
             public bool IsPlaying { get; private set; }
             public TimeSpan CurrentTime { get; set; }
             public string? OutputDeviceId { get; set; }
-            public bool Play() { owner.Played.Enqueue(name); return IsPlaying = true; }
+            public bool Play()
+            {
+                owner.Played.Enqueue(name);
+                _ = EndAsync();
+                return IsPlaying = true;
+            }
             public bool Pause() { IsPlaying = false; return true; }
             public bool Resume() => IsPlaying = true;
             public void Stop() => IsPlaying = false;
-            public event Action? Finished { add { } remove { } }
+            public event Action? Finished;
+
+            private async Task EndAsync()
+            {
+                await Task.Delay(50);
+                if (Loops || !IsPlaying) return;
+                IsPlaying = false;
+                Finished?.Invoke();
+            }
         }
     }
 }

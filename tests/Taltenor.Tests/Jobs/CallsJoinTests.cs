@@ -68,11 +68,11 @@ public sealed class CallsJoinTests
     }
 }
 
-/// <summary>C12: a hand and a reaction reach the other side as LiveKit data.</summary>
+/// <summary>C12: a hand, a reaction and a spoken phrase reach the other side as LiveKit data.</summary>
 public sealed class CallsPresenceTests
 {
     [Fact]
-    public async Task C12_HandAndReactionReachTheOtherSide()
+    public async Task C12_HandReactionAndPhraseReachTheOtherSide()
     {
         await using var ana = await CallParts.StartAsync(15);
         await using var ben = await CallParts.StartAsync(16);
@@ -89,5 +89,9 @@ public sealed class CallsPresenceTests
         await EventuallyAsync(() => ben.Call.Presence.Reactions.GetValueOrDefault(anaId) == "🎉");
         await ana.Call.SetHandRaisedAsync(false);
         await EventuallyAsync(() => !ben.Call.Presence.RaisedHands.Contains(anaId));
+
+        var (language, voice) = ana.Call.PhraseVoice();
+        Assert.True(await ana.Call.SayPhraseAsync(Phrase.Yes));
+        await EventuallyAsync(() => ben.Sounds.Played.Contains(Phrase.Yes.ClipName(language, voice)));
     }
 }

@@ -1,0 +1,100 @@
+using Taltenor.Core;
+using Taltenor.Core.APIClient;
+using Taltenor.Core.App;
+using Taltenor.Core.CallKitCore;
+using Taltenor.Core.DesignSystem;
+using Taltenor.Core.Preferences;
+using Taltenor.Core.Windows;
+using Taltenor.Core.Windows.Island;
+using Taltenor.Media.Audio;
+using Xunit;
+using static Taltenor.Tests.Jobs.AppParts;
+
+namespace Taltenor.Tests.Jobs;
+
+/// <summary>C13–C15: the call's view, its island and the music while alone.</summary>
+public sealed class CallsViewTests
+{
+    [Fact]
+    public async Task C13_TheLastCallViewIsKeptAndTheTrayLocksTheFloatingPanel()
+    {
+        await using var ana = await CallParts.StartAsync(17);
+        // AppDelegate.SwitchTo keeps the view for the next call, and a relaunch reads it back.
+        new CallViewPreference(ana.App.Defaults).Mode = CallViewMode.FloatingPanel;
+        Assert.Equal(CallViewMode.FloatingPanel, new CallViewPreference(new TaltenorDefaults(ana.App.DefaultsPath)).Mode);
+        new CallViewPreference(ana.App.Defaults).Mode = CallViewMode.Main;
+        Assert.Equal(CallViewMode.Main, new CallViewPreference(new TaltenorDefaults(ana.App.DefaultsPath)).Mode);
+
+        await ana.JoinAsync(await ana.NewRoomAsync("C13"));
+        await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
+        // The tray's item runs AppDelegate.SetFloatingLocked(!IsFloatingLocked) and then reads "Unlock view".
+        var actions = new MenuBarActions { ToggleFloatingLock = () => ana.Call.IsFloatingLocked = !ana.Call.IsFloatingLocked };
+        var l = new Localization(AppLanguage.En);
+        TaltenorMenuItem LockItem() => MenuBarMenu.Build(MenuBarSnapshot.Read(ana.App.Session, ana.App.Workspaces, ana.App.Presence,
+            ana.Call, ana.Preferences, null, new NoUpdater()), actions, l).Single(item => item.Title == l["macApp.menu.lockView"] || item.Title == l["macApp.menu.unlockView"]);
+
+        LockItem().Action!.Invoke();
+        Assert.True(ana.Call.IsFloatingLocked);
+        Assert.Equal(l["macApp.menu.unlockView"], LockItem().Title);
+        LockItem().Action!.Invoke();
+        Assert.False(ana.Call.IsFloatingLocked);
+    }
+
+    private sealed class NoUpdater : IUpdater
+    {
+        public bool IsAvailable => false;
+        public void CheckForUpdates() { }
+    }
+
+    [Fact]
+    public async Task C14_TheIslandFrontsTheRoomsEventsFromItsMetadata()
+    {
+        await using var ana = await CallParts.StartAsync(19);
+        await using var ben = await CallParts.StartAsync(20);
+        var roomId = await ana.NewRoomAsync("C14");
+        await ben.App.Workspaces.ReloadRoomsAsync();
+        await ana.JoinAsync(roomId);
+        await ben.JoinAsync(roomId);
+        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        // Ben's call window, synced as IslandView.Sync does.
+        var island = new IslandModel(IslandFront.Surface.Full);
+        (RoomEvent? Front, ValueList<RoomEvent> Queued, bool Open) Island()
+        {
+            island.Sync(ben.Call.IslandEvents, ben.Call.Grant!.Identity, ben.Call.ServerNowMs,
+                votedPolls: ben.Call.MyPollVotes.Keys.ToHashSet(StringComparer.Ordinal));
+            return island.Layout(ben.Call.IslandEvents);
+        }
+
+        Assert.IsType<EventStartOutcome.Started>(await ana.Call.StartTimerAsync(120_000));
+        await EventuallyAsync(() => ben.Call.IslandEvents.OfType<RoomEvent.Timer>().Any());
+        var (front, queued, open) = Island();
+        Assert.IsType<RoomEvent.Timer>(front);
+        Assert.Empty(queued);
+        Assert.False(open);
+
+        // Someone else's poll comes to the front, open for my vote; the timer waits behind it.
+        Assert.IsType<EventStartOutcome.Started>(await ana.Call.StartPollAsync("Lunch?", ["Yes", "No"]));
+        await EventuallyAsync(() => ben.Call.IslandEvents.OfType<RoomEvent.Poll>().Any());
+        (front, queued, open) = Island();
+        Assert.IsType<RoomEvent.Poll>(front);
+        var timer = Assert.IsType<RoomEvent.Timer>(Assert.Single(queued));
+        Assert.True(open);
+
+        ben.Call.DismissEvent(timer.Id);
+        (front, queued, _) = Island();
+        Assert.IsType<RoomEvent.Poll>(front);
+        Assert.Empty(queued);
+    }
+
+    [Fact]
+    public async Task C15_AloneInACallTheIdleTrackIsFetchedFromTheWebSite()
+    {
+        await using var ana = await CallParts.StartAsync(27);
+        await ana.JoinAsync(await ana.NewRoomAsync("C15"));
+        await EventuallyAsync(() => ana.IdleMusicTracks.IsCached(IdleMusicPlayer.Tracks[0]));
+
+        // A track the site doesn't have is not cached as empty.
+        Assert.False(await ana.IdleMusicTracks.FetchAsync("idle-music-5"));
+        Assert.False(ana.IdleMusicTracks.IsCached("idle-music-5"));
+    }
+}
