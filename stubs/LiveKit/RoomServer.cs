@@ -197,6 +197,7 @@ public sealed partial class Room
         }
         Volatile.Write(ref client._remotes, remotes);
         room.Sessions.Add(session);
+        global::LiveKit.Server.LiveKitServer.Webhook(room.Name);
 
         foreach (var seen in remotes.Values)
             foreach (var publication in seen.Origin.Publications)
@@ -218,6 +219,7 @@ public sealed partial class Room
         var client = session.Client;
         if (!room.Sessions.Remove(session))
             return;
+        global::LiveKit.Server.LiveKitServer.Webhook(room.Name);
 
         var wasSpeaking = false;
         foreach (var publication in session.Publications)

@@ -62,6 +62,24 @@ public static class LiveKitServer
     /// <summary>Disconnects a participant (reason: removed); false when it is not in the room.</summary>
     public static bool RemoveParticipant(string room, string identity) => Update(room, identity, Room.Remove);
 
+    /// <summary>LiveKit's participant_joined / participant_left webhooks: the room's name, off the caller's thread.</summary>
+    public static event Action<string>? ParticipantsChanged;
+
+    internal static void Webhook(string room) => ThreadPool.QueueUserWorkItem(_ => ParticipantsChanged?.Invoke(room));
+
+    /// <summary>Mutes the track of that source a participant publishes, from the server side: every client, its own
+    /// included, sees it muted. False when it is not in the room or publishes no such track.</summary>
+    public static bool MutePublishedTrack(string room, string identity, Proto.TrackSource source)
+    {
+        using (Room.Gate.EnterScope())
+        {
+            if (Room.Existing(room)?.Find(identity)?.Publications.FirstOrDefault(publication => publication.Local.Source == source) is not { } published)
+                return false;
+            Room.SetMuted(published.Track, true);
+            return true;
+        }
+    }
+
     /// <summary>Cuts a participant's connection as a network loss would: no reason the client could act on.</summary>
     public static bool DropConnection(string room, string identity) => Update(room, identity, Room.Drop);
 

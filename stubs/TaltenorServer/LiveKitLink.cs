@@ -22,8 +22,19 @@ public class LiveKitLink
     public virtual void SetParticipantAttribute(string roomName, string identity, string key, string? value) =>
         LiveKitServer.SetParticipantAttributes(roomName, identity, new Dictionary<string, string> { [key] = value ?? "" });
 
+    /// <summary>Turns a participant's microphone off for the room, as LiveKit's MutePublishedTrack does.</summary>
+    public virtual void MuteMicrophone(string roomName, string identity) =>
+        LiveKitServer.MutePublishedTrack(roomName, identity, LiveKit.Proto.TrackSource.SourceMicrophone);
+
     /// <summary>Data the server publishes to the room, from no participant.</summary>
     public virtual void SendData(string roomName, string topic, byte[] payload) => LiveKitServer.SendData(roomName, payload, topic);
+
+    /// <summary>LiveKit's webhooks: someone joined or left the room of that name.</summary>
+    public virtual event Action<string>? ParticipantsChanged
+    {
+        add => LiveKitServer.ParticipantsChanged += value;
+        remove => LiveKitServer.ParticipantsChanged -= value;
+    }
 
     /// <summary>Who is connected to the LiveKit room now.</summary>
     public virtual IReadOnlyCollection<string> Participants(string roomName) => LiveKitServer.Participants(roomName);

@@ -19,6 +19,7 @@ public sealed class PresenceHub(StandInServer server)
 
     private readonly List<Connection> _connections = [];
     private readonly Lock _gate = new();
+    private readonly SemaphoreSlim _pushGate = new(1, 1);
     public static readonly TimeSpan AuthTimeout = TimeSpan.FromSeconds(10);
 
     public async Task AcceptAsync(HttpContext c)
@@ -127,10 +128,21 @@ public sealed class PresenceHub(StandInServer server)
         return new JsonObject { ["rooms"] = rooms, ["people"] = people };
     }
 
+    /// <summary>Someone removed from a call is out of the room's presence too.</summary>
+    public async Task RemovedAsync(RoomRecord room, string userId)
+    {
+        using (_gate.EnterScope())
+            foreach (var c in _connections.Where(c => c.User.Id == userId && c.RoomId == room.Id)) c.RoomId = null;
+        await RoomChangedAsync(room.WorkspaceId, room.Id);
+    }
+
     /// <summary>Re-sends the occupancy snapshot after someone entered or left a room.</summary>
     public async Task RoomChangedAsync(string workspaceId, string roomId)
     {
-        await ToWorkspaceAsync(workspaceId, "presence", Snapshot(workspaceId));
+        // One push at a time, so an older snapshot is never sent after a newer one.
+        await _pushGate.WaitAsync();
+        try { await ToWorkspaceAsync(workspaceId, "presence", Snapshot(workspaceId)); }
+        finally { _pushGate.Release(); }
         server.RosterChanged(roomId);
     }
 

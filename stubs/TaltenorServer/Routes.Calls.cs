@@ -89,7 +89,7 @@ public sealed partial class StandInServer
             return Results.NoContent();
         });
 
-        api.MapDelete("/rooms/{r}/participants/{identity}", (HttpContext c, string r, string identity) =>
+        api.MapDelete("/rooms/{r}/participants/{identity}", async (HttpContext c, string r, string identity) =>
         {
             Actor actor;
             using (State.Gate.EnterScope())
@@ -109,6 +109,7 @@ public sealed partial class StandInServer
             if (identity == actor.Room.CreatedById) throw new Refusal(403, "The room's creator can't be removed.", "cannotRemoveCreator");
             LiveKit.RemoveParticipant(actor.Room.Id, identity);
             using (State.Gate.EnterScope()) actor.Room.Admitted.Remove(identity);
+            await Presence.RemovedAsync(actor.Room, identity);
             return Results.NoContent();
         });
 
@@ -190,6 +191,7 @@ public sealed partial class StandInServer
             if (mute && actor.Room.MutedForAll.Contains(identity)) throw new Refusal(409, "Their microphone is already off.", "microphoneOff");
             if (mute) actor.Room.MutedForAll.Add(identity); else actor.Room.MutedForAll.Remove(identity);
         }
+        if (mute) LiveKit.MuteMicrophone(roomId, identity);
         LiveKit.SetParticipantAttribute(roomId, identity, "mutedForAll", mute ? "1" : null);
         return Results.NoContent();
     }

@@ -52,6 +52,7 @@ public sealed partial class StandInServer : IAsyncDisposable
         var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
         server.BaseUrl = new Uri(address.Replace("[::1]", "127.0.0.1").TrimEnd('/') + "/");
         server._app = app;
+        server.LiveKit.ParticipantsChanged += server.LiveKitParticipantsChanged;
         return server;
     }
 
@@ -62,6 +63,7 @@ public sealed partial class StandInServer : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_app is null) return;
+        LiveKit.ParticipantsChanged -= LiveKitParticipantsChanged;
         await Presence.CloseAllAsync();
         await _app.StopAsync();
         await _app.DisposeAsync();
@@ -97,6 +99,15 @@ public sealed partial class StandInServer : IAsyncDisposable
         var bytes = new byte[frames * 417];
         for (var i = 0; i < bytes.Length; i += 417) (bytes[i], bytes[i + 1], bytes[i + 2], bytes[i + 3]) = (0xFF, 0xFB, 0x90, 0x64);
         return bytes;
+    }
+
+    /// <summary>A LiveKit webhook: the room's occupancy is pushed again, as after a presence enter or leave.</summary>
+    private void LiveKitParticipantsChanged(string roomName)
+    {
+        string? workspaceId;
+        using (State.Gate.EnterScope())
+            workspaceId = State.Rooms.TryGetValue(roomName, out var room) ? room.WorkspaceId : null;
+        if (workspaceId is not null) _ = Presence.RoomChangedAsync(workspaceId, roomName);
     }
 
     private static string MimeFor(string key) => Path.GetExtension(key).ToLowerInvariant() switch

@@ -62,9 +62,11 @@ public sealed class CallsJoinTests
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
         await EventuallyAsync(() => ana.Call.Participants.Count == 1);
 
+        await EventuallyAsync(() => ana.App.Presence.Store.OccupantCount(roomId) == 1);
         await ana.LeaveAsync();
         Assert.IsType<CallSession.State.Idle>(ana.Call.CurrentState);
         Assert.Null(ana.Call.RoomId);
+        await EventuallyAsync(() => ana.App.Presence.Store.OccupantCount(roomId) == 0);
     }
 }
 

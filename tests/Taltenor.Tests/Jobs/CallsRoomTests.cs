@@ -6,7 +6,7 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C3, C4, C7–C11 (mute for all: not asserted, its presence-occupancy race under parallel runs is open): the waiting room, reconnecting, devices, deafen, push-to-talk and the participant menu.</summary>
+/// <summary>C3, C4, C7–C11: the waiting room, reconnecting, devices, deafen, push-to-talk and the participant menu.</summary>
 public sealed class CallsRoomTests
 {
     private static async Task<(CallParts Ana, CallParts Ben, string RoomId)> BothInARoomAsync(int seat, string name)
@@ -35,7 +35,7 @@ public sealed class CallsRoomTests
         await ben.JoinAsync(roomId);
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Knocking);
         await EventuallyAsync(() => ana.Call.VisibleKnocks.Count == 1);
-        Assert.Contains("knock", ana.Sounds.Played);
+        await EventuallyAsync(() => ana.Sounds.Played.Contains("knock"));
         ana.Call.AnswerKnock(ana.Call.VisibleKnocks[0].UserId, false);
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Knocking { Answer: CallSession.KnockAnswer.Denied });
 
@@ -58,6 +58,7 @@ public sealed class CallsRoomTests
         await EventuallyAsync(() => ben.States.Any(state => state is CallSession.State.Reconnecting));
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Connected);
         await EventuallyAsync(() => ana.Call.Participants.Any(p => p.Id == identity));
+        await EventuallyAsync(() => !ben.Call.IsRejoining);
     }
 
     [Fact]
@@ -106,6 +107,13 @@ public sealed class CallsRoomTests
         ana.Call.ToggleHiddenVideo(benId);
         await EventuallyAsync(() => Ben().Volume == 0.5 && Ben().IsVideoLocallyHidden);
 
+        // The server takes "mute for all" from someone it knows is in the call.
+        await EventuallyAsync(() => ana.App.Presence.Store.OccupantCount(roomId) == 2);
+        ana.Call.MuteForAll(benId);
+        await EventuallyAsync(() => !ben.Call.IsMicrophoneEnabled && Ben().ShowsMutedForAllBadge);
+        // Turning it back on makes the mark stale, and it is cleared.
+        await ben.Call.SetMicrophoneAsync(true);
+        await EventuallyAsync(() => Ben().IsMicrophoneEnabled && !Ben().IsMutedForAll);
 
         await ana.Call.RemoveParticipantAsync(benId);
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
