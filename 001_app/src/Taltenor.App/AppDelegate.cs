@@ -856,6 +856,7 @@ internal sealed class AppDelegate
             sounds: new WindowsSoundLibrary(),
             idleMusicTracks: new RemoteIdleMusicTracks(),
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(Log.Call)),
+            brandingImages: new BrandingImages(Log.Call),
             frameCapture: new CameraFrameCapture());
         _call = call;
         WireCall(call, _session, _workspaces, _presence, _workspacesApi);

@@ -556,8 +556,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// <summary>The own-tile screenshot sequence currently on screen; Idle when there is none.</summary>
     public BubbleShotState Shot
     {
-        get => _shot;
-        private set => this.SetProperty(ref _shot, value);
+        get => _bubbleShot;
+        private set => this.SetProperty(ref _bubbleShot, value);
     }
 
     /// <summary>Store the accepted capture as this participant's avatar. Null until one is wired in.</summary>

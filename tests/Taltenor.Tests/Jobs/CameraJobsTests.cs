@@ -1,0 +1,56 @@
+using Taltenor.Core.CallKitCore;
+using Taltenor.Core.Preferences;
+using Xunit;
+using static Taltenor.Tests.Jobs.AppParts;
+
+namespace Taltenor.Tests.Jobs;
+
+/// <summary>C17, C18: camera effects saved with the preferences, and the bubble shot made the avatar, through CallParts.</summary>
+public sealed class CameraJobsTests
+{
+    [Fact]
+    public async Task C17_AFilterPickedInTheCallIsSavedAndAppliedAtTheNextStart()
+    {
+        CameraFilter picked;
+        await using (var ana = await CallParts.StartAsync(23))
+        {
+            await ana.JoinAsync(await ana.NewRoomAsync("C17"));
+            await EventuallyAsync(() => ana.Call.IsCameraEnabled);
+            picked = ana.Call.PendingCameraEffects.Filter.Next();
+
+            ana.Call.CycleOwnFilter();
+            Assert.Equal(picked, ana.Call.PendingCameraEffects.Filter);
+            var server = ana.App.Server.State;
+            await EventuallyAsync(() =>
+            {
+                using (server.Gate.EnterScope())
+                    return (string?)server.Users.Values.Single(u => u.Email == "call23@taltenor.test")
+                        .Preferences["cameraEffects"]?["filter"] == picked.RawValue();
+            });
+        }
+
+        await using var again = await CallParts.StartAsync(23);
+        Assert.Equal(picked, again.Call.PendingCameraEffects.Filter);
+    }
+
+    [Fact]
+    public async Task C18_ABubbleShotAcceptedInTheCallBecomesTheAvatar()
+    {
+        await using var ana = await CallParts.StartAsync(25);
+        Assert.IsType<BubbleShotState.Idle>(ana.Call.Shot);
+        await ana.JoinAsync(await ana.NewRoomAsync("C18"));
+        await EventuallyAsync(() => ana.Call.IsCameraEnabled && ana.Devices.Camera != null);
+        var before = ana.App.Session.User?.AvatarUrl;
+
+        ana.Call.StartShot();
+        await EventuallyAsync(() => ana.Call.Shot is BubbleShotState.Review { IsSaving: false });
+        ana.Call.AcceptShot();
+        await EventuallyAsync(() => ana.Call.Shot is BubbleShotState.Idle);
+
+        await ana.App.Session.RefreshUserAsync();
+        var after = ana.App.Session.User?.AvatarUrl;
+        Assert.NotNull(after);
+        Assert.NotEqual(before, after);
+        Assert.Equal(after, ana.Call.LocalAvatarKey);
+    }
+}
