@@ -29,6 +29,8 @@ public sealed class CallParts : IAsyncDisposable
     public required PreferencesStore Preferences { get; init; }
     public required RemoteIdleMusicTracks IdleMusicTracks { get; init; }
     public required CallSession Call { get; init; }
+    /// <summary>The UI thread the call runs on, for what the user presses.</summary>
+    public required UiThread Ui { get; init; }
     public ConcurrentQueue<CallSession.State> States { get; } = new();
 
     /// <summary>Seated member n of the seeded "Calls" workspace (odd seats own it): each test takes seats of its own.</summary>
@@ -57,7 +59,7 @@ public sealed class CallParts : IAsyncDisposable
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(_ => { }, allowDirectML: false)),
             frameCapture: devices);
         SynchronizationContext.SetSynchronizationContext(outer);
-        var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, IdleMusicTracks = idleMusicTracks, Call = call };
+        var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, IdleMusicTracks = idleMusicTracks, Call = call, Ui = ui };
         parts.WireCall();
         await app.SignInAsync(email, password);
         await preferences.LoadAsync();
