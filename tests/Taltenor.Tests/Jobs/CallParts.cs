@@ -37,6 +37,19 @@ public sealed class CallParts : IAsyncDisposable
     public static Task<CallParts> StartAsync(int seat, SmartRoomAudioCoordinator? smartRoomAudio = null) =>
         StartAsync($"call{seat}@taltenor.test", $"call{seat}-password", smartRoomAudio);
 
+    /// <summary>Seats n and n + 1 in a new room of n's, each seeing the other.</summary>
+    public static async Task<(CallParts Ana, CallParts Ben, string RoomId)> BothInARoomAsync(int seat, string name)
+    {
+        var ana = await StartAsync(seat);
+        var ben = await StartAsync(seat + 1);
+        var roomId = await ana.NewRoomAsync(name);
+        await ben.App.Workspaces.ReloadRoomsAsync();
+        await ana.JoinAsync(roomId);
+        await ben.JoinAsync(roomId);
+        await AppParts.EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        return (ana, ben, roomId);
+    }
+
     public static async Task<CallParts> StartAsync(string email, string password, SmartRoomAudioCoordinator? smartRoomAudio = null)
     {
         var app = await AppParts.StartAsync();

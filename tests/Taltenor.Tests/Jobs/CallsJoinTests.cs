@@ -44,13 +44,9 @@ public sealed class CallsJoinTests
     [Fact]
     public async Task C5_C6_LockAndUnlockThenLeaveAndRemovalShowsWhy()
     {
-        await using var ana = await CallParts.StartAsync(5);
-        await using var ben = await CallParts.StartAsync(6);
-        var roomId = await ana.NewRoomAsync("C5");
-        await ben.App.Workspaces.ReloadRoomsAsync();
-        await ana.JoinAsync(roomId);
-        await ben.JoinAsync(roomId);
-        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        var (ana, ben, roomId) = await CallParts.BothInARoomAsync(5, "C5");
+        await using var _ = ana;
+        await using var __ = ben;
 
         await ana.Call.SetLockedAsync(true);
         await EventuallyAsync(() => ana.Call.IsCallLocked && ben.Call.IsCallLocked && ben.Call.LockedByName == "Call5 Tester");
@@ -76,13 +72,9 @@ public sealed class CallsPresenceTests
     [Fact]
     public async Task C12_HandReactionAndPhraseReachTheOtherSide()
     {
-        await using var ana = await CallParts.StartAsync(15);
-        await using var ben = await CallParts.StartAsync(16);
-        var roomId = await ana.NewRoomAsync("C12");
-        await ben.App.Workspaces.ReloadRoomsAsync();
-        await ana.JoinAsync(roomId);
-        await ben.JoinAsync(roomId);
-        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        var (ana, ben, roomId) = await CallParts.BothInARoomAsync(15, "C12");
+        await using var _ = ana;
+        await using var __ = ben;
         var anaId = ana.Call.Grant!.Identity;
 
         await ana.Call.SetHandRaisedAsync(true);

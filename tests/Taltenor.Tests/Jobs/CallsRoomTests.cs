@@ -9,18 +9,6 @@ namespace Taltenor.Tests.Jobs;
 /// <summary>C3, C4, C7–C11: the waiting room, reconnecting, devices, deafen, push-to-talk and the participant menu.</summary>
 public sealed class CallsRoomTests
 {
-    private static async Task<(CallParts Ana, CallParts Ben, string RoomId)> BothInARoomAsync(int seat, string name)
-    {
-        var ana = await CallParts.StartAsync(seat);
-        var ben = await CallParts.StartAsync(seat + 1);
-        var roomId = await ana.NewRoomAsync(name);
-        await ben.App.Workspaces.ReloadRoomsAsync();
-        await ana.JoinAsync(roomId);
-        await ben.JoinAsync(roomId);
-        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
-        return (ana, ben, roomId);
-    }
-
     [Fact]
     public async Task C3_C4_KnockOnALockedRoomIsDeniedThenLetIn()
     {
@@ -49,7 +37,7 @@ public sealed class CallsRoomTests
     [Fact]
     public async Task C7_ADroppedConnectionRejoinsAndPublishesAgain()
     {
-        var (ana, ben, roomId) = await BothInARoomAsync(9, "C7");
+        var (ana, ben, roomId) = await CallParts.BothInARoomAsync(9, "C7");
         await using var _ = ana;
         await using var __ = ben;
         var identity = ben.Call.Grant!.Identity;
@@ -64,7 +52,7 @@ public sealed class CallsRoomTests
     [Fact]
     public async Task C8_C9_C10_DevicesDeafenAndPushToTalk()
     {
-        var (ana, ben, _) = await BothInARoomAsync(11, "C8");
+        var (ana, ben, _) = await CallParts.BothInARoomAsync(11, "C8");
         await using var a = ana;
         await using var b = ben;
         var benId = ben.Call.Grant!.Identity;
@@ -97,7 +85,7 @@ public sealed class CallsRoomTests
     [Fact]
     public async Task C11_VolumeHiddenVideoMuteForAllAndRemoval()
     {
-        var (ana, ben, roomId) = await BothInARoomAsync(13, "C11");
+        var (ana, ben, roomId) = await CallParts.BothInARoomAsync(13, "C11");
         await using var a = ana;
         await using var b = ben;
         var benId = ben.Call.Grant!.Identity;

@@ -49,13 +49,9 @@ public sealed class CallsViewTests
     [Fact]
     public async Task C14_TheIslandFrontsTheRoomsEventsFromItsMetadata()
     {
-        await using var ana = await CallParts.StartAsync(19);
-        await using var ben = await CallParts.StartAsync(20);
-        var roomId = await ana.NewRoomAsync("C14");
-        await ben.App.Workspaces.ReloadRoomsAsync();
-        await ana.JoinAsync(roomId);
-        await ben.JoinAsync(roomId);
-        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        var (ana, ben, _) = await CallParts.BothInARoomAsync(19, "C14");
+        await using var a = ana;
+        await using var b = ben;
         // Ben's call window, synced as IslandView.Sync does.
         var island = new IslandModel(IslandFront.Surface.Full);
         (RoomEvent? Front, ValueList<RoomEvent> Queued, bool Open) Island()

@@ -13,13 +13,9 @@ public sealed class SmartRoomAudioJobTests
     [Fact]
     public async Task C16_RoomMatesShareOneMicTheSpeakerTakesItAndADifferentRoomReleasesBoth()
     {
-        await using var ana = await CallParts.StartAsync(21);
-        await using var ben = await CallParts.StartAsync(22);
-        var roomId = await ana.NewRoomAsync("C16");
-        await ben.App.Workspaces.ReloadRoomsAsync();
-        await ana.JoinAsync(roomId);
-        await ben.JoinAsync(roomId);
-        await EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
+        var (ana, ben, roomId) = await CallParts.BothInARoomAsync(21, "C16");
+        await using var _ = ana;
+        await using var __ = ben;
 
         // Both on speakers in one network: the device-state and ping messages make them room-mates,
         // the lower identity plays the room's audio and holds its microphone, the other is warned.
