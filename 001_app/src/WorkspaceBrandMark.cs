@@ -46,7 +46,7 @@ static class BrandingPictures
         catch (Exception) { return null; }
     }
 
-    private static async System.Threading.Tasks.Task<byte[]?> BytesAsync(string key)
+    internal static async System.Threading.Tasks.Task<byte[]?> BytesAsync(string key)
     {
         byte[]? bytes;
         var url = AppEnvironment.ResolveAvatarUrl(key);
