@@ -1,3 +1,5 @@
+using Taltenor.Core.CallKitCore;
+using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
 using Taltenor.Media.Audio;
 using Taltenor.Media.Effects;
@@ -123,5 +125,17 @@ public class MediaInteropTests
         Assert.False(File.Exists(PersonSegmenter.ModelPath));
         Assert.Null(PersonSegmenter.Create(lines.Add, allowDirectML: false));
         Assert.Contains(lines, line => line.Contains("would not read"));
+    }
+
+    [Fact]
+    public void The_sound_library_beside_the_build_finds_every_phrase_call_sound_and_chime_the_code_plays()
+    {
+        var library = new WindowsSoundLibrary();
+        var names = Enum.GetValues<CallSounds.Event>().Select(CallSounds.ResourceName)
+            .Concat([CallChime.TimerResource, CallChime.KnockResource, CallChime.ChatResource, CallChime.ConsentResource])
+            .Concat(from language in Enum.GetValues<AppLanguage>() from voice in Enum.GetValues<Gender>()
+                    from phrase in PhraseExtensions.AllCases select phrase.ClipName(language, voice));
+
+        Assert.All(names, name => Assert.True(library.Contains(name), name));
     }
 }
