@@ -848,6 +848,7 @@ internal sealed class AppDelegate
         _presence.OnSummaryExported = export =>
             _notifications.Post(CoreNotificationCentre.SummaryExported(export, _workspaces.Selected!.Id, _l));
 
+        ChatImageDecoding.Default = WicChatImageDecoder.Instance;
         var liveKit = new LiveKitLibrary(new MediaDevices(Log.Call), Log.Call);
         var call = new CallSession(
             _workspacesApi,
