@@ -849,16 +849,22 @@ internal sealed class AppDelegate
             _notifications.Post(CoreNotificationCentre.SummaryExported(export, _workspaces.Selected!.Id, _l));
 
         ChatImageDecoding.Default = WicChatImageDecoder.Instance;
-        var liveKit = new LiveKitLibrary(new MediaDevices(Log.Call), Log.Call);
+        var mediaDevices = new MediaDevices(Log.Call);
+        var liveKit = new LiveKitLibrary(mediaDevices, Log.Call);
         var call = new CallSession(
             _workspacesApi,
+            devices: new DeviceCatalog(mediaDevices),
             smartRoomAudio: SmartRoomAudioFactory.CreateCoordinator(log: Log.Call),
             liveKit: liveKit,
             sounds: new WindowsSoundLibrary(),
             idleMusicTracks: new RemoteIdleMusicTracks(),
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(Log.Call)),
             brandingImages: new BrandingImages(Log.Call),
-            frameCapture: new CameraFrameCapture());
+            frameCapture: new CameraFrameCapture())
+        {
+            Localization = _l,
+        };
+        mediaDevices.DeviceLost += (kind, id) => call.NoteDeviceLost(kind, id!);
         _call = call;
         WireCall(call, _session, _workspaces, _presence, _workspacesApi);
         ApplyCallPreferences();

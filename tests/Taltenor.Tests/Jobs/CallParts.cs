@@ -27,6 +27,8 @@ public sealed class CallParts : IAsyncDisposable
     public required HostSounds Sounds { get; init; }
     public required LiveKitLibrary LiveKit { get; init; }
     public required PreferencesStore Preferences { get; init; }
+    /// <summary>The app's language (AppDelegate's <c>_l</c>), which the call speaks.</summary>
+    public required Localization L { get; init; }
     public required RemoteIdleMusicTracks IdleMusicTracks { get; init; }
     public required CallSession Call { get; init; }
     /// <summary>The UI thread the call runs on, for what the user presses.</summary>
@@ -62,17 +64,20 @@ public sealed class CallParts : IAsyncDisposable
         SynchronizationContext.SetSynchronizationContext(ui);
         var idleMusicTracks = new RemoteIdleMusicTracks(folder: Path.Combine(Path.GetTempPath(), "taltenor-tests", Guid.NewGuid().ToString("N")));
         var preferences = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
+        var l = new Localization();
         var call = new CallSession(
             app.Api,
+            devices: new DeviceCatalog(devices),
             settings: new DeviceSettings(app.Defaults),
             smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices), mainThread: ui),
             liveKit: liveKit,
             sounds: sounds,
             idleMusicTracks: idleMusicTracks,
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(_ => { }, allowDirectML: false)),
-            frameCapture: devices);
+            frameCapture: devices) { Localization = l };
+        devices.DeviceLost += (kind, id) => call.NoteDeviceLost(kind, id!);
         SynchronizationContext.SetSynchronizationContext(outer);
-        var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, IdleMusicTracks = idleMusicTracks, Call = call, Ui = ui };
+        var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, L = l, IdleMusicTracks = idleMusicTracks, Call = call, Ui = ui };
         parts.WireCall();
         await app.SignInAsync(email, password);
         await preferences.LoadAsync();
@@ -181,9 +186,10 @@ public sealed class CallParts : IAsyncDisposable
         await App.DisposeAsync();
     }
 
-    /// <summary>The host's devices: a microphone and camera the test feeds, a speaker that keeps what it plays.</summary>
+    /// <summary>The host's devices (MediaDevices on Windows): a microphone and camera the test feeds, a speaker that keeps
+    /// what it plays, and the lists the call offers.</summary>
     public sealed class HostDevices : ICaptureDevices, IAudioCaptureSource, IVideoCaptureSource, IAudioPlayout, ICameraFrameCapture,
-        IRoomAudioInput, IRoomTokenOutput
+        IRoomAudioInput, IRoomTokenOutput, IDeviceQuery
     {
         public AudioCaptureSink? Microphone { get; private set; }
         public Action<VideoFrame>? Camera { get; private set; }
@@ -194,6 +200,13 @@ public sealed class CallParts : IAsyncDisposable
         public IAudioCaptureSource OpenMicrophone(AudioDevice device) => this;
         public IVideoCaptureSource OpenCamera(CameraCaptureOptions options) => this;
         public IAudioPlayout Playout(AudioDevice device) => this;
+        IReadOnlyList<DeviceOption> IDeviceQuery.InputDevices() => [.. InputDevices().Select(d => new DeviceOption(d.DeviceId, d.Name, d.IsDefault))];
+        IReadOnlyList<DeviceOption> IDeviceQuery.OutputDevices() => [.. OutputDevices().Select(d => new DeviceOption(d.DeviceId, d.Name, d.IsDefault))];
+        public IReadOnlyList<DeviceOption> Cameras() => [new("cam-1", "Camera", false)];
+        public event Action? DevicesChanged { add { } remove { } }
+        public event Action<DeviceKind, string?>? DeviceLost;
+        /// <summary>A device stops while in use, as MediaDevices reports it.</summary>
+        public void Lose(DeviceKind kind, string id) => DeviceLost?.Invoke(kind, id);
 
         public int SampleRate => 48000;
         public int Channels => 1;

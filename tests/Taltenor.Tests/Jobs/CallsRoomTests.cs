@@ -1,6 +1,7 @@
 using LiveKit.Server;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Devices;
+using Taltenor.Core.Preferences;
 using Xunit;
 using static Taltenor.Tests.Jobs.AppParts;
 
@@ -80,6 +81,21 @@ public sealed class CallsRoomTests
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && p.IsMicrophoneEnabled));
         await ana.Call.SetPushToTalkAsync(false);
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && !p.IsMicrophoneEnabled));
+    }
+
+    [Fact]
+    public async Task C8_H2_H4_CamerasListedAndALostMicrophoneNoticedInTheChosenLanguage()
+    {
+        await using var ana = await CallParts.StartAsync(3);
+        Assert.Equal(["cam-1"], ana.Call.Devices.Cameras.Select(camera => camera.Id));
+        await ana.Call.SelectMicrophoneAsync("mic-2");
+        await ana.JoinAsync(await ana.NewRoomAsync("C8-lost"));
+        ana.L.Use(AppLanguage.De);
+
+        ana.Devices.Lose(DeviceKind.Microphone, "mic-2");
+        await EventuallyAsync(() => ana.Call.DeviceNotice != null);
+        Assert.Null(ana.Call.DeviceSettings.Selection(DeviceKind.Microphone));
+        Assert.StartsWith("Dieses Mikrofon ist nicht mehr verbunden", ana.Call.DeviceNotice);
     }
 
     [Fact]
