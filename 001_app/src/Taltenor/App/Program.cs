@@ -28,6 +28,7 @@ public static class Program
             return 0;
         }
 
+        Core.App.AppDataFolder.MoveFromInstallFolder();
         Application.Start(_ =>
         {
             SynchronizationContext.SetSynchronizationContext(
