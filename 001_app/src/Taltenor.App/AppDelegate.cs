@@ -863,6 +863,7 @@ internal sealed class AppDelegate
             frameCapture: new CameraFrameCapture())
         {
             Localization = _l,
+            MediaDevices = mediaDevices,
         };
         mediaDevices.DeviceLost += (kind, id) => call.NoteDeviceLost(kind, id!);
         _call = call;
