@@ -9,6 +9,7 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.AppNotifications;
+using Taltenor.App.DesignSystem;
 using Taltenor.App.Effects;
 using Taltenor.App.Notifications;
 using Taltenor.App.Settings;
@@ -19,6 +20,7 @@ using Taltenor.Core.App;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DeepLink;
+using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Devices;
 using Taltenor.Core.Effects;
 using Taltenor.Core.Preferences;
@@ -837,6 +839,13 @@ internal sealed class AppDelegate
         _workspaces = new WorkspaceStore(_workspacesApi, localization: _l);
         _preferences = new PreferencesStore(new PreferencesAPI(api, _session.AccessTokenForRequestAsync), localization: _l);
         _accountLanguage = new AccountLanguage(_preferences, _l);
+        _preferences.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(PreferencesStore.Preferences))
+            {
+                ThemeController.Shared.Follow(_preferences.Preferences);
+            }
+        };
 
         _presence = new PresenceController(
             async refresh => refresh ? (await _session.RefreshTokensAsync()).AccessToken : await _session.AccessTokenForRequestAsync(),
@@ -879,6 +888,8 @@ internal sealed class AppDelegate
             Intercept = googlePicker.Receive,
         };
 
+        // Before the windows, so they open in the remembered theme.
+        AppTheme.Start(_ui);
         _settings = new SettingsWindowController(_l, new SettingsModels(_session, _preferences, _workspacesApi, _l, call.Devices, call.DeviceSettings, call)
         {
             NotificationSetting = () => NotificationCentre.Setting,
