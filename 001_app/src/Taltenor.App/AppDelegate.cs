@@ -895,6 +895,10 @@ internal sealed class AppDelegate
             NotificationSetting = () => NotificationCentre.Setting,
         });
         _cheatSheet = new CheatSheetWindowController(_l, () => call.DeviceSettings.IsPushToTalkEnabled);
+        AppMenuKeyHandler.OpenSettings = () => _settings!.Show();
+        AppMenuKeyHandler.ShowShortcuts = _cheatSheet.Toggle;
+        AppMenuKeyHandler.Escape = DismissTopMostOverlay;
+        AppMenuKeyHandler.Quit = Quit;
         _main = new MainWindowController(new MainWindowModels(_session, _l, _linkNotices, _workspaces, _presence, _preferences, _workspacesApi, call, _rating)
         {
             Actions = new MainWindowActions

@@ -118,7 +118,7 @@ public class SettingsJobsTests
     }
 
     [Fact]
-    public void H8_the_app_keys_run_their_commands_and_the_cheat_sheet_names_them()
+    public void H8_I8_the_app_keys_run_their_commands_through_the_layout_and_the_cheat_sheet_names_them()
     {
         Assert.Equal(AppMenuCommand.OpenSettings, AppMenuKeys.Command(AppMenuKeys.Comma, control: true, shift: false, alt: false, windows: false));
         Assert.Equal(AppMenuCommand.ShowShortcuts, AppMenuKeys.Command(AppMenuKeys.Slash, true, false, false, false));
@@ -127,6 +127,23 @@ public class SettingsJobsTests
         Assert.Null(AppMenuKeys.Command('Q', true, false, alt: true, false));
         Assert.Null(AppMenuKeys.Command('Q', false, false, false, false));
         Assert.Equal(["Ctrl+,", "Ctrl+/", "Esc", "Ctrl+Q", "Ctrl+W"], AppMenuKeys.All.Select(key => key.Shortcut));
+
+        // AppMenuKeyHandler matches through the thread's keyboard layout: on a German one '/' is Shift+7.
+        var german = new GermanLayout();
+        Assert.Equal(AppMenuCommand.ShowShortcuts, AppMenuKeys.Command('7', true, shift: true, false, false, german));
+        Assert.Null(AppMenuKeys.Command(AppMenuKeys.Slash, true, false, false, false, german));
+        Assert.Equal(AppMenuCommand.OpenSettings, AppMenuKeys.Command(AppMenuKeys.Comma, true, false, false, false, german));
+        Assert.Equal(AppMenuCommand.Escape, AppMenuKeys.Command(AppMenuKeys.Escape, false, false, false, false, german));
+    }
+
+    /// <summary>The characters a German layout types on the keys above (ThreadKeyboardLayout on Windows).</summary>
+    private sealed class GermanLayout : IKeyboardLayoutCharacters
+    {
+        public char? Character(ushort virtualKey, bool shift) => (virtualKey, shift) switch
+        {
+            ('7', true) => '/', (AppMenuKeys.Slash, false) => '#', (AppMenuKeys.Comma, false) => ',', _ => null,
+        };
+        public bool Types(char character) => character is '/' or '#' or ',';
     }
 
     /// <summary>A codec over any bytes: a 640×480 picture whose square is the bytes themselves.</summary>
