@@ -910,6 +910,9 @@ internal sealed class AppDelegate
                 SwitchToFloating = () => SwitchTo(CallViewMode.FloatingPanel),
                 LeaveCall = LeaveCall,
             },
+            AccountSocket = () => new PresenceSocket(
+                async refresh => refresh ? (await _session.RefreshTokensAsync()).AccessToken : await _session.AccessTokenForRequestAsync(),
+                localization: _l),
         });
         _floating = new FloatingPanelController(
             call,

@@ -24,6 +24,8 @@ public sealed class AppParts : IAsyncDisposable
     public required WorkspacesAPI Api { get; init; }
     public required WorkspaceStore Workspaces { get; init; }
     public required PresenceController Presence { get; init; }
+    /// <summary>MainWindowModels.AccountSocket: the no-workspace landing's account-scope socket, on the presence token source.</summary>
+    public required Func<PresenceSocket> AccountSocket { get; init; }
 
     /// <summary>What the last sign-in change started (AppDelegate.SignedInStateChangedAsync).</summary>
     public Task Settled { get; private set; } = Task.CompletedTask;
@@ -49,6 +51,8 @@ public sealed class AppParts : IAsyncDisposable
         {
             Server = server, Service = service, DefaultsPath = defaultsPath, Vault = vault, Defaults = defaults,
             Client = client, Session = session, Api = api, Workspaces = workspaces, Presence = presence,
+            AccountSocket = () => new PresenceSocket(async refresh =>
+                refresh ? (await session.RefreshTokensAsync()).AccessToken : await session.AccessTokenForRequestAsync()),
         };
         session.OnStateChange = state => parts.Settled = parts.SignedInStateChangedAsync(state);
         return parts;

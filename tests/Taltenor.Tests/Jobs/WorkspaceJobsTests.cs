@@ -93,8 +93,8 @@ public class WorkspaceJobsTests
     {
         await using var gus = await SignedInAsync("gus@taltenor.test", "gus-password-1");
         Assert.True(gus.Workspaces.HasNoWorkspace);
-        var socket = new Core.Presence.PresenceSocket(async refresh =>
-            refresh ? (await gus.Session.RefreshTokensAsync()).AccessToken : await gus.Session.AccessTokenForRequestAsync());
+        // NoWorkspaceView's model, on the account-scope socket AppDelegate hands it.
+        var socket = gus.AccountSocket();
         using var requests = new Core.Windows.MyJoinRequestsModel(gus.Api.MyJoinRequestsAsync, () => gus.Workspaces.LoadAsync(), socket);
         requests.Start();
         await AppParts.EventuallyAsync(() => requests.Phase == Core.Windows.MyJoinRequestsModel.LoadPhase.Loaded

@@ -49,7 +49,7 @@ internal sealed class NoWorkspaceView : Grid
         if (models.Api is { } api)
         {
             _requests = new MyJoinRequestsModel(api.MyJoinRequestsAsync,
-                models.Workspaces is { } store ? () => store.LoadAsync() : null);
+                models.Workspaces is { } store ? () => store.LoadAsync() : null, models.AccountSocket?.Invoke());
             _requests.PropertyChanged += (_, _) => DispatcherQueue?.TryEnqueue(Redraw);
         }
         Loaded += (_, _) => _requests?.Start();

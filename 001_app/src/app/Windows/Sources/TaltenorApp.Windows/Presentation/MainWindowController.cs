@@ -35,6 +35,9 @@ public sealed record MainWindowModels(
     CallRatingPrompt? Rating = null)
 {
     public MainWindowActions Actions { get; init; } = new();
+
+    /// <summary>A new account-scope presence socket, for the no-workspace landing's join requests.</summary>
+    public Func<PresenceSocket>? AccountSocket { get; init; }
 }
 
 public sealed class MainWindowActions
