@@ -5,7 +5,7 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C17, C18: camera effects saved with the preferences, and the bubble shot made the avatar, through CallParts.</summary>
+/// <summary>C17, H5, C18: camera effects saved with the preferences and applied to the call, and the bubble shot made the avatar, through CallParts.</summary>
 public sealed class CameraJobsTests
 {
     [Fact]
@@ -31,6 +31,22 @@ public sealed class CameraJobsTests
 
         await using var again = await CallParts.StartAsync(23);
         Assert.Equal(picked, again.Call.PendingCameraEffects.Filter);
+    }
+
+    [Fact]
+    public async Task H5_AFilterPickedInSettingsIsWornByTheRunningCallAndTheOwnTileCyclesOnFromIt()
+    {
+        await using var ana = await CallParts.StartAsync(26);
+        var picked = ana.Call.PendingCameraEffects.Filter.Next();
+
+        // CameraCards.Save: the pick is saved to the preferences, and the saved effects applied to the call.
+        var saving = ana.Preferences.UpdateAsync(p => p with { CameraEffects = p.CameraEffects with { Filter = picked } });
+        ana.Call.ApplyCameraEffects(ana.Preferences.Preferences.CameraEffects);
+        await saving;
+        Assert.Equal(picked, ana.Call.PendingCameraEffects.Filter);
+
+        ana.Call.CycleOwnFilter();
+        Assert.Equal(picked.Next(), ana.Preferences.Preferences.CameraEffects.Filter);
     }
 
     [Fact]

@@ -6,7 +6,7 @@ namespace Taltenor.App.Settings;
 
 /// <summary>
 /// The Camera tab: the card that picks the camera's filter.
-/// Each choice is saved to the account's preferences, which the call's camera effects read.
+/// Each choice is saved to the account's preferences and applied to the call, as the own tile's filter cycle does.
 /// </summary>
 internal static class CameraCards
 {
@@ -22,6 +22,9 @@ internal static class CameraCards
         yield return card;
     }
 
-    private static void Save(SettingsModels models, Func<CameraEffectsPreferences, CameraEffectsPreferences> change) =>
+    private static void Save(SettingsModels models, Func<CameraEffectsPreferences, CameraEffectsPreferences> change)
+    {
         _ = models.Preferences.UpdateAsync(preferences => preferences with { CameraEffects = change(preferences.CameraEffects) });
+        models.Call?.ApplyCameraEffects(models.Preferences.Preferences.CameraEffects);
+    }
 }
