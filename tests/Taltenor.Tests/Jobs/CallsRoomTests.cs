@@ -41,12 +41,14 @@ public sealed class CallsRoomTests
         await using var _ = ana;
         await using var __ = ben;
         var identity = ben.Call.Grant!.Identity;
+        Assert.True(ben.Call.IsMicrophoneEnabled && ben.Call.IsCameraEnabled);
 
         Assert.True(LiveKitServer.DropConnection(roomId, identity));
         await EventuallyAsync(() => ben.States.Any(state => state is CallSession.State.Reconnecting));
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Connected);
-        await EventuallyAsync(() => ana.Call.Participants.Any(p => p.Id == identity));
         await EventuallyAsync(() => !ben.Call.IsRejoining);
+        // Ben comes back with what he had on before the drop: his microphone and his camera.
+        await EventuallyAsync(() => ana.Call.Participants.Any(p => p.Id == identity && p.IsMicrophoneEnabled && p.IsCameraEnabled));
     }
 
     [Fact]

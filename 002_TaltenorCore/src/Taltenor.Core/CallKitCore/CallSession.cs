@@ -288,7 +288,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
 
             _inputsBeforeDrop = null;
             this.Sharing.ReplaceTickets(await Api.PublishingTicketsAsync());
-            await RepublishIfNeededAsync();
+            await RepublishIfNeededAsync(inputs);
             StopRejoining();
         });
     }

@@ -18,12 +18,12 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// After a reconnect, publishes again what this member had on but the room no longer carries:
     /// a reconnect that rebuilt the connection can come back without our microphone or camera.
     /// </summary>
-    private async Task RepublishIfNeededAsync()
+    private async Task RepublishIfNeededAsync((bool Microphone, bool Camera) inputs)
     {
         var local = _room.LocalParticipant;
-        if (IsMicrophoneEnabled && !local.IsMicrophoneEnabled())
+        if (inputs.Microphone && !local.IsMicrophoneEnabled())
             await Try(() => local.SetMicrophoneAsync(true));
-        if (IsCameraEnabled && !local.IsCameraEnabled())
+        if (inputs.Camera && !local.IsCameraEnabled())
             await Try(() => SetCameraWithEffectsAsync(true, CameraCaptureOptionsForCall()));
         Refresh();
     }
