@@ -70,12 +70,20 @@ public sealed class CallsRoomTests
         var stored = new DeviceSettings(new Taltenor.Core.Preferences.TaltenorDefaults(ana.App.DefaultsPath));
         Assert.Equal(("mic-2", "speaker-1"), (stored.MicrophoneId, stored.SpeakerId));
 
+        // Ana is not in Ben's physical room ("I'm in a different room"), so she hears him.
+        ana.Ui.Send(_ => ana.Call.LeaveRoomHandling(), null);
+        var heard = false;
+        ana.Devices.Rendered += (samples, _, _) => heard = samples.ContainsAnyExcept((short)0);
+        bool BenHeard() { ben.Devices.Microphone?.Invoke(Enumerable.Repeat((short)8000, 480).ToArray(), 480); return heard; }
+        await EventuallyAsync(BenHeard);
         await ana.Call.SetDeafenedAsync(true);
         Assert.False(ana.Call.IsMicrophoneEnabled);
         Assert.Equal(0d, ana.Call.Volume(benId));
         await ana.Call.SetDeafenedAsync(false);
         Assert.True(ana.Call.IsMicrophoneEnabled);
         Assert.Equal(1d, ana.Call.Volume(benId));
+        heard = false;
+        await EventuallyAsync(BenHeard); // his volume was never set: it comes back to the default
 
         await ana.Call.SetMicrophoneAsync(false);
         await ana.Call.SetPushToTalkAsync(true);

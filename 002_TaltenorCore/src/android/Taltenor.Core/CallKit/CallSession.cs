@@ -972,6 +972,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         }
         else
         {
+            foreach (var silenced in _volumes.Keys.Except(_volumesBeforeDeafen.Keys).ToList())
+                SetVolume(1d, silenced);
             _volumes = _volumesBeforeDeafen;
             ReapplyVolumes();
             if (_microphoneWasEnabledBeforeDeafen)
