@@ -92,9 +92,13 @@ public class SharingJobsTests
         Assert.True(overlay.IsActive);
         await AppParts.EventuallyAsync(() => ben.Call.Strokes.IsBurnedIn(share.Id));
 
-        await ben.Call.PublishDrawingAsync(new DrawingPayload.Start(new DrawingPayload.Stroke("s1", share.Id, 0.0038, "#ff0000", new CGPoint(0.1, 0.2))));
-        await ben.Call.PublishDrawingAsync(new DrawingPayload.Points("s1", [new CGPoint(0.3, 0.4)]));
-        await AppParts.EventuallyAsync(() => overlay.Strokes.StrokesForShare(shareId).SingleOrDefault()?.Points.Count == 2);
+        // Ben's pen, as DrawingLayer holds it: the width is the session's, untouched (the medium preset).
+        var pen = new Pen();
+        pen.Begin(new CGPoint(0.1, 0.2), share.Id, ben.Call.DrawingWidth, "#ff0000", ben.Call);
+        pen.Append(new CGPoint(0.3, 0.4));
+        pen.End();
+        await AppParts.EventuallyAsync(() => overlay.Strokes.StrokesForShare(shareId).SingleOrDefault() is { Points.Count: 2 } stroke
+            && stroke.WidthFactor == DrawingPayload.WidthPresets[1]);
         ben.Call.ClearOwnDrawings();
         await AppParts.EventuallyAsync(() => overlay.Strokes.StrokesForShare(shareId).Count == 0);
         setting.IsEnabled = false;

@@ -20,7 +20,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     BubbleShotState _shot;
     bool _isDrawingEnabled;
     double? _drawingColourHue;
-    double _drawingWidthFactor;
+    double _drawingWidthFactor = 1;
 
     /// <summary>
     /// Start or stop recording the room. True only when the host's plan keeps the recorder out of reach and that block
