@@ -31,7 +31,7 @@ internal sealed class SidebarPageList : StackPanel
         foreach (SidebarPage page in AppSidebar.Pages(plan))
         {
             SidebarPageRow row = new SidebarPageRow(page, plan, l, () => onOpen(page),
-                page == SidebarPage.Meetings ? waitingCount : 0, compact);
+                page == SidebarPage.InvitePeople ? waitingCount : 0, compact);
             // A numeric count floats onto the icon's top-right corner as its own layer:
             // outside the row's clip and outside its hit testing.
             FrameworkElement corner = row.CornerCount;
