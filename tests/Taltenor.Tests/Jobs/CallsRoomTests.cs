@@ -42,12 +42,14 @@ public sealed class CallsRoomTests
         await using var _ = ana;
         await using var __ = ben;
         var identity = ben.Call.Grant!.Identity;
+        Assert.True(ben.Call.IsMicrophoneEnabled && ben.Call.IsCameraEnabled);
 
         Assert.True(LiveKitServer.DropConnection(roomId, identity));
         await EventuallyAsync(() => ben.States.Any(state => state is CallSession.State.Reconnecting));
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Connected);
-        await EventuallyAsync(() => ana.Call.Participants.Any(p => p.Id == identity));
         await EventuallyAsync(() => !ben.Call.IsRejoining);
+        // Ben comes back with what he had on before the drop: his microphone and his camera.
+        await EventuallyAsync(() => ana.Call.Participants.Any(p => p.Id == identity && p.IsMicrophoneEnabled && p.IsCameraEnabled));
     }
 
     [Fact]
@@ -69,12 +71,20 @@ public sealed class CallsRoomTests
         var stored = new DeviceSettings(new Taltenor.Core.Preferences.TaltenorDefaults(ana.App.DefaultsPath));
         Assert.Equal(("mic-2", "speaker-1"), (stored.MicrophoneId, stored.SpeakerId));
 
+        // Ana is not in Ben's physical room ("I'm in a different room"), so she hears him.
+        ana.Ui.Send(_ => ana.Call.LeaveRoomHandling(), null);
+        var heard = false;
+        ana.Devices.Rendered += (samples, _, _) => heard = samples.ContainsAnyExcept((short)0);
+        bool BenHeard() { ben.Devices.Microphone?.Invoke(Enumerable.Repeat((short)8000, 480).ToArray(), 480); return heard; }
+        await EventuallyAsync(BenHeard);
         await ana.Call.SetDeafenedAsync(true);
         Assert.False(ana.Call.IsMicrophoneEnabled);
         Assert.Equal(0d, ana.Call.Volume(benId));
         await ana.Call.SetDeafenedAsync(false);
         Assert.True(ana.Call.IsMicrophoneEnabled);
         Assert.Equal(1d, ana.Call.Volume(benId));
+        heard = false;
+        await EventuallyAsync(BenHeard); // his volume was never set: it comes back to the default
 
         await ana.Call.SetMicrophoneAsync(false);
         await ana.Call.SetPushToTalkAsync(true);

@@ -20,7 +20,7 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     BubbleShotState _shot;
     bool _isDrawingEnabled;
     double? _drawingColourHue;
-    double _drawingWidthFactor;
+    double _drawingWidthFactor = 1;
 
     /// <summary>
     /// Start or stop recording the room. True only when the host's plan keeps the recorder out of reach and that block
@@ -972,6 +972,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         }
         else
         {
+            foreach (var silenced in _volumes.Keys.Except(_volumesBeforeDeafen.Keys).ToList())
+                SetVolume(1d, silenced);
             _volumes = _volumesBeforeDeafen;
             ReapplyVolumes();
             if (_microphoneWasEnabledBeforeDeafen)
