@@ -72,7 +72,7 @@ public sealed class CallParts : IAsyncDisposable
             smartRoomAudio: smartRoomAudio ?? new SmartRoomAudioCoordinator(new RoomAudioListener(devices, devices), mainThread: ui),
             liveKit: liveKit,
             sounds: sounds,
-            idleMusicTracks: idleMusicTracks,
+            idleMusicTracks: new HostIdleMusicTracks(idleMusicTracks, sounds),
             cameraEffects: new CameraEffects(() => new CameraEffectProcessor(_ => { }, allowDirectML: false)),
             frameCapture: devices) { Localization = l };
         devices.DeviceLost += (kind, id) => call.NoteDeviceLost(kind, id!);
@@ -313,5 +313,14 @@ public sealed class CallParts : IAsyncDisposable
                 Finished?.Invoke();
             }
         }
+    }
+
+    /// <summary>The app's fetched idle tracks, played on the host's sound output: WinRT's MediaPlayer can't be made here.</summary>
+    private sealed class HostIdleMusicTracks(RemoteIdleMusicTracks remote, HostSounds sounds) : IRemoteTracks
+    {
+        public bool IsCached(string name) => remote.IsCached(name);
+        public ISoundClip? Load(string name) => remote.IsCached(name) ? sounds.Load(name) : null;
+        public Task<bool> FetchAsync(string name) => remote.FetchAsync(name);
+        public void Prune(IReadOnlyCollection<string> names) => remote.Prune(names);
     }
 }

@@ -88,6 +88,7 @@ public sealed class CallsViewTests
         await using var ana = await CallParts.StartAsync(27);
         await ana.JoinAsync(await ana.NewRoomAsync("C15"));
         await EventuallyAsync(() => ana.IdleMusicTracks.IsCached(IdleMusicPlayer.Tracks[0]));
+        await EventuallyAsync(() => ana.Sounds.Played.Contains(IdleMusicPlayer.Tracks[0]));
 
         // A track the site doesn't have is not cached as empty.
         Assert.False(await ana.IdleMusicTracks.FetchAsync("idle-music-5"));
