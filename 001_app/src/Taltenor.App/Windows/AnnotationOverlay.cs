@@ -19,14 +19,8 @@ namespace Taltenor.App.Windows;
 /// named as the share names them (<see cref="CaptureItems"/>: the monitor's device name).
 internal sealed class AnnotationOverlay : IAnnotationOverlaySurface, IDisposable
 {
-    private const uint WsPopup = 0x80000000;
-    private const uint WsExTopmost = 0x8, WsExTransparent = 0x20, WsExToolWindow = 0x80, WsExLayered = 0x80000;
-    private const uint WsExNoActivate = 0x8000000, WsExNoRedirectionBitmap = 0x200000;
     private const uint WmDisplayChange = 0x007E;
-    private const int SwHide = 0, SwShowNoActivate = 4;
-    private const uint SwpNoActivate = 0x10;
-    private const uint LwaAlpha = 2;
-    private static readonly nint TopMost = -1;
+    private const int SwShowNoActivate = 4;
 
     private static WndProc? s_classProc;
     private static readonly Dictionary<nint, AnnotationOverlay> s_owners = [];
@@ -83,7 +77,7 @@ internal sealed class AnnotationOverlay : IAnnotationOverlaySurface, IDisposable
             surface = new Surface(displayId, this);
             _surfaces[displayId] = surface;
         }
-        SetWindowPos(surface.Handle, TopMost, display.Left, display.Top, display.Width, display.Height, SwpNoActivate);
+        SetWindowPos(surface.Handle, HWND_TOPMOST, display.Left, display.Top, display.Width, display.Height, SWP_NOACTIVATE);
         surface.Source.SiteBridge.MoveAndResize(new(0, 0, display.Width, display.Height));
         ShowWindow(surface.Handle, SwShowNoActivate);
         _shown = surface;
@@ -97,7 +91,7 @@ internal sealed class AnnotationOverlay : IAnnotationOverlaySurface, IDisposable
         if (_shown is { } shown)
         {
             shown.Strokes.Reset();
-            ShowWindow(shown.Handle, SwHide);
+            ShowWindow(shown.Handle, SW_HIDE);
             _shown = null;
         }
     }
@@ -177,9 +171,9 @@ internal sealed class AnnotationOverlay : IAnnotationOverlaySurface, IDisposable
                 RegisterClassExW(ref windowClass);
             }
             Handle = CreateWindowExW(
-                WsExTopmost | WsExTransparent | WsExToolWindow | WsExLayered | WsExNoActivate | WsExNoRedirectionBitmap,
-                "TaltenorAnnotationOverlay", "Taltenor", WsPopup, 0, 0, 1, 1, 0, 0, instance, 0);
-            SetLayeredWindowAttributes(Handle, 0, 255, LwaAlpha);
+                WS_EX_TOPMOST | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_LAYERED | WS_EX_NOACTIVATE | WS_EX_NOREDIRECTIONBITMAP,
+                "TaltenorAnnotationOverlay", "Taltenor", WS_POPUP, 0, 0, 1, 1, 0, 0, instance, 0);
+            SetLayeredWindowAttributes(Handle, 0, 255, LWA_ALPHA);
             s_owners[Handle] = owner;
             Source = new DesktopWindowXamlSource();
             Source.Initialize(Win32Interop.GetWindowIdFromWindow(Handle));
