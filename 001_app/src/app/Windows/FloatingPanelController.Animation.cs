@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Taltenor.Core.DesignSystem;
+using Taltenor.Core.Sharing;
 using Taltenor.Core.Windows;
 
 namespace Taltenor.App.Windows;
@@ -21,12 +22,7 @@ public sealed partial class FloatingPanelController
                 var elapsed = (now - _start) / (double)Stopwatch.Frequency;
                 var t = _duration <= 0 ? 1 : Math.Clamp(elapsed / _duration, 0, 1);
                 var p = _curve.Progress(t);
-                var frame = new CGRect(
-                    _from.X + (_to.X - _from.X) * p,
-                    _from.Y + (_to.Y - _from.Y) * p,
-                    _from.Width + (_to.Width - _from.Width) * p,
-                    _from.Height + (_to.Height - _from.Height) * p);
-                var pixels = ScreenSpace.ToPixels(frame, _scale);
+                var pixels = ScreenSpace.ToPixels(SwiftSpring.Interpolate(_from, _to, p), _scale);
                 if (pixels != _applied)
                 {
                     _panel.SetPixelFrame(pixels);
