@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
+using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 
 namespace Taltenor.App.Windows;
@@ -61,13 +62,7 @@ internal sealed class FeedbackCorner : StackPanel
         if (corner._card is null) return children;
         var cornerPeer = FrameworkElementAutomationPeer.FromElement(corner);
         var gridPeer = FrameworkElementAutomationPeer.FromElement(grid);
-        int from = cornerPeer is null ? -1 : children.IndexOf(cornerPeer);
-        int to = gridPeer is null ? -1 : children.IndexOf(gridPeer);
-        if (from < 0 || to < 0 || from < to) return children;
-        var ordered = children.ToList();
-        ordered.RemoveAt(from);
-        ordered.Insert(to, cornerPeer!);
-        return ordered;
+        return AccessibilityOrder.MoveBefore(children.ToList(), peer => Equals(peer, cornerPeer), peer => Equals(peer, gridPeer)).ToList();
     }
 
     private void OnRatingChanged(object? sender, PropertyChangedEventArgs args)
