@@ -7,7 +7,7 @@ namespace Taltenor.App.DesignSystem;
 /// <summary>
 /// A drawn piece of text — a chip, a banner, a status line — that a screen reader reads as one text
 /// element. It reads <see cref="Text"/> when set, else the words of its <see cref="Source"/>; a live
-/// element announces each change politely.
+/// element announces each change politely through <see cref="LiveRegion"/>.
 /// </summary>
 public sealed class TextElement : Grid
 {
@@ -36,18 +36,11 @@ public sealed class TextElement : Grid
         set
         {
             _isLive = value;
-            AutomationProperties.SetLiveSetting(this, value ? AutomationLiveSetting.Polite : AutomationLiveSetting.Off);
+            LiveRegion.Set(this, value ? AutomationLiveSetting.Polite : AutomationLiveSetting.Off);
         }
     }
 
-    private void Refresh()
-    {
-        AutomationProperties.SetName(this, Text);
-        if (_isLive && FrameworkElementAutomationPeer.FromElement(this) is { } peer)
-        {
-            peer.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
-        }
-    }
+    private void Refresh() => AutomationProperties.SetName(this, Text);
 
     protected override AutomationPeer OnCreateAutomationPeer() => new TextElementPeer(this);
 
