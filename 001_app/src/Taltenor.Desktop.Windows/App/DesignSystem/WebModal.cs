@@ -73,7 +73,7 @@ public sealed class WebModal : Grid
 
         var card = new Grid
         {
-            Width = size switch { WebModalSize.Sm => 400, WebModalSize.Lg => 640, _ => 480 },
+            Width = size.Width(),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
