@@ -13,7 +13,6 @@ using Taltenor.Core.Preferences;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Automation.Provider;
-using Taltenor.App.Preferences;
 
 namespace Taltenor.App.DesignSystem;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
@@ -172,10 +171,6 @@ public sealed class WebModal : Grid
         }
         if (_close is not null && _l is not null) AutomationProperties.SetName(_close, _l["common.close"]);
     }
-
-    /// <summary>Redraws the modal's words whenever the language changes while it is shown.</summary>
-    public void Follow(Localization localization, Action redraw) =>
-        LocalizationEnvironment.Follow(this, localization, redraw);
 
     private void OnKeyDown(object sender, KeyRoutedEventArgs args)
     {
