@@ -12,19 +12,16 @@ using Microsoft.UI.Xaml.Media;
 
 namespace Taltenor.App.Windows;
 
-/// <summary>One of the tray's faces — the chips, the timer setup or the poll setup — and the padding its content keeps.</summary>
+/// <summary>One of the tray's faces — the chips, the timer setup or the poll setup.</summary>
 internal sealed class TrayLayer : Grid
 {
-    public TrayLayer(FrameworkElement content, double padding)
+    public TrayLayer(FrameworkElement content)
     {
-        Padding = padding;
         Content = content;
         Children.Add(content);
     }
 
     public FrameworkElement Content { get; }
-
-    public new double Padding { get; }
 }
 
 /// <summary>
@@ -65,7 +62,7 @@ internal sealed class EventsTray : Grid
         body.Children.Add(_panel);
         body.Children.Add(_layers);
         Children.Add(body);
-        _chips = new TrayLayer(new TrayChips(l, onChip), TrayChips.LayerPadding);
+        _chips = new TrayLayer(new TrayChips(l, onChip));
         AutomationProperties.SetName(this, l["room.events.start"]);
         Show(animate: introduce);
         SizeChanged += (_, args) => OnSize?.Invoke(args.NewSize);
@@ -116,10 +113,10 @@ internal sealed class EventsTray : Grid
         TrayLayer layer = _model.Content switch
         {
             EventsTrayModel.TrayContent.Timer => _timer = fresh || _timer is null
-                ? new TrayLayer(new TimerSetupView(_model, _l, _onStartTimer, _isStartingTimer), TimerSetupView.LayerPadding)
+                ? new TrayLayer(new TimerSetupView(_model, _l, _onStartTimer, _isStartingTimer))
                 : _timer,
             EventsTrayModel.TrayContent.Poll => _poll = fresh || _poll is null
-                ? new TrayLayer(new PollSetupView(_model, _l, _onStartPoll, _isStartingPoll, _windowWidth()), PollSetupView.LayerPadding)
+                ? new TrayLayer(new PollSetupView(_model, _l, _onStartPoll, _isStartingPoll, _windowWidth()))
                 : _poll,
             _ => _chips,
         };
