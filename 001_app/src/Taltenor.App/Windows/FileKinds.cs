@@ -47,7 +47,6 @@ internal static class FileKinds
     public static TaltenorColor Tint(FileKind kind) => kind switch
     {
         FileKind.Pdf => Web.DangerText,
-        FileKind.Archive or FileKind.Video or FileKind.Audio => Web.SuccessText,
         FileKind.Spreadsheet => Web.WarningText,
         FileKind.Image or FileKind.Document => Web.Accent300,
         FileKind.Code => Web.Accent200,
