@@ -13,7 +13,6 @@ using Taltenor.Core.Preferences;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Automation.Provider;
-using Taltenor.App.Preferences;
 
 namespace Taltenor.App.DesignSystem;
 using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
@@ -73,7 +72,7 @@ public sealed class WebModal : Grid
 
         var card = new Grid
         {
-            Width = size switch { WebModalSize.Sm => 400, WebModalSize.Lg => 640, _ => 480 },
+            Width = size.Width(),
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -172,10 +171,6 @@ public sealed class WebModal : Grid
         }
         if (_close is not null && _l is not null) AutomationProperties.SetName(_close, _l["common.close"]);
     }
-
-    /// <summary>Redraws the modal's words whenever the language changes while it is shown.</summary>
-    public void Follow(Localization localization, Action redraw) =>
-        LocalizationEnvironment.Follow(this, localization, redraw);
 
     private void OnKeyDown(object sender, KeyRoutedEventArgs args)
     {
