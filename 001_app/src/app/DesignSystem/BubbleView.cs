@@ -5,6 +5,8 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Taltenor.Core.DesignSystem;
+using Taltenor.Core.Windows.Island;
+using Taltenor.App.Windows;
 using static Taltenor.Core.DesignSystem.Tokens;
 using GradientStop = Microsoft.UI.Xaml.Media.GradientStop;
 
@@ -30,7 +32,7 @@ public sealed class BubbleView : Panel
     private readonly Grid _face = new();
     private readonly Grid _nameLayer = new() { Opacity = 0, IsHitTestVisible = false };
     private readonly Canvas _overlay = new() { IsHitTestVisible = false };
-    private readonly MotionTrack _speech = new(0);
+    private readonly IslandTween _speech = new(0);
 
     private sealed class BubblePeer(BubbleView owner) : FrameworkElementAutomationPeer(owner)
     {
@@ -69,7 +71,7 @@ public sealed class BubbleView : Panel
 
         Apply(animate: false);
 
-        AppTheme.Follow(this, () => DrawShadow(MotionTrack.Now));
+        AppTheme.Follow(this, () => DrawShadow(IslandView.Now));
     }
 
     /// <summary>Pins this one bubble to the dark rendering, whatever theme the app follows.</summary>
@@ -205,16 +207,16 @@ public sealed class BubbleView : Panel
         var target = _state.IsSpeaking ? 1d : 0d;
         if (animate && IsLoaded)
         {
-            _speech.MoveTo(target, MotionTrack.Now, new CubicCurve(0.2, 0.7, 0.3, 1), 0.4);
+            _speech.Retarget(target, IslandView.Now, 0.4, new CubicCurve(0.2, 0.7, 0.3, 1));
         }
         else
         {
             _speech.Set(target);
         }
 
-        DrawShadow(MotionTrack.Now);
+        DrawShadow(IslandView.Now);
 
-        if (_speech.IsMoving(MotionTrack.Now) && !_shadowStepping)
+        if (_speech.IsRunning(IslandView.Now) && !_shadowStepping)
         {
             _shadowStepping = true;
             Microsoft.UI.Xaml.Media.CompositionTarget.Rendering += OnShadowFrame;
@@ -223,8 +225,8 @@ public sealed class BubbleView : Panel
 
     private void OnShadowFrame(object? sender, object? args)
     {
-        var now = MotionTrack.Now;
-        if (!_speech.IsMoving(now) || !IsLoaded)
+        var now = IslandView.Now;
+        if (!_speech.IsRunning(now) || !IsLoaded)
         {
             _speech.Set(_speech.Target);
             _shadowStepping = false;

@@ -7,6 +7,7 @@ using Taltenor.App.DesignSystem;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Windows;
+using Taltenor.Core.Windows.Island;
 
 namespace Taltenor.App.Windows;
 
@@ -16,7 +17,7 @@ internal sealed class ShareStageRail : Grid {
     private readonly ScrollViewer _scroller = new();
     private readonly StackPanel _column = new() { HorizontalAlignment = HorizontalAlignment.Center };
     private readonly Dictionary<string, RailRow> _rows = new(StringComparer.Ordinal);
-    private readonly Dictionary<RailRow, MotionTrack> _tops = [];
+    private readonly Dictionary<RailRow, IslandTween> _tops = [];
     private bool _stepping;
 
     public ShareStageRail(CallViewContext context) {
@@ -67,21 +68,21 @@ internal sealed class ShareStageRail : Grid {
             var top = index == 0 ? 0 : 13 + ParticipantRail.RowTopPadding(false, settled);
             // Each resorted row eases by its own distance, so an overtaken one lands in its new place.
             if (!_tops.TryGetValue(row, out var tracked)) { _tops[row] = new(top); row.Margin = new(0, top, 0, 0); }
-            else if (IsLoaded) tracked.MoveTo(top, MotionTrack.Now, EaseOut, 0.2);
+            else if (IsLoaded) tracked.Retarget(top, IslandView.Now, 0.2, EaseOut);
             else { tracked.Set(top); row.Margin = new(0, top, 0, 0); }
         }
         foreach (var row in _tops.Keys.Where(row => !_rows.ContainsValue(row)).ToList()) _tops.Remove(row);
-        if (!_stepping && _tops.Values.Any(track => track.IsMoving(MotionTrack.Now))) {
+        if (!_stepping && _tops.Values.Any(track => track.IsRunning(IslandView.Now))) {
             _stepping = true;
             CompositionTarget.Rendering += OnTopsFrame;
         }
     }
 
     private void OnTopsFrame(object? sender, object args) {
-        var now = MotionTrack.Now;
+        var now = IslandView.Now;
         var moving = false;
         foreach (var (row, track) in _tops) {
-            moving |= track.IsMoving(now);
+            moving |= track.IsRunning(now);
             row.Margin = new(0, track.Value(now), 0, 0);
         }
         if (moving && IsLoaded) return;
