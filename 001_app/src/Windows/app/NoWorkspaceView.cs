@@ -22,12 +22,13 @@ internal sealed class NoWorkspaceView : Grid
     private readonly WebButton _create;
     private readonly StackPanel _waiting = new() { Spacing = 8 };
     private readonly MyJoinRequestsModel? _requests;
-    private WebModal? _modal;
+    private readonly ModalPresenter<WebModal> _modals;
 
     public NoWorkspaceView(MainWindowModels models)
     {
         _models = models;
         _l = models.Localization;
+        _modals = new(modal => WebModalHost.Present(this, modal), modal => WebModalHost.Dismiss(this, modal));
         Background = WebPaint.Brush(Tokens.Colors.Bg);
 
         var column = new StackPanel
@@ -82,14 +83,7 @@ internal sealed class NoWorkspaceView : Grid
 
     private void OpenCreate()
     {
-        if (_modal is not null) return;
-        void Close()
-        {
-            if (_modal is null) return;
-            WebModalHost.Dismiss(this, _modal);
-            _modal = null;
-        }
-        _modal = MainWindowHooks.CreateFirstWorkspaceModal(_models, Close);
-        if (_modal is not null) WebModalHost.Present(this, _modal);
+        if (_modals.IsOpen("createWorkspace")) return;
+        _modals.Present("createWorkspace", close => MainWindowHooks.CreateFirstWorkspaceModal(_models, close));
     }
 }
