@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -21,12 +20,8 @@ public static partial class TaltenorIcons
 
     /// <summary>The icon's name as automation ids carry it, in kebab case: <c>chevron-down</c>. An icon
     /// the app reads under another name keeps the name it was first declared under.</summary>
-    public static string Name(TaltenorIcon icon) => s_names[icon];
-
-    private static readonly Dictionary<TaltenorIcon, string> s_names = typeof(TaltenorIcon)
-        .GetFields(BindingFlags.Public | BindingFlags.Static)
-        .GroupBy(field => (TaltenorIcon)field.GetValue(null)!)
-        .ToDictionary(group => group.Key, group => WordStart().Replace(group.First().Name, "-$1").ToLowerInvariant());
+    public static string Name(TaltenorIcon icon) =>
+        WordStart().Replace(icon.RawValue(), "-$1").ToLowerInvariant();
 
     [GeneratedRegex("(?<=[a-z0-9])([A-Z])")]
     private static partial Regex WordStart();
