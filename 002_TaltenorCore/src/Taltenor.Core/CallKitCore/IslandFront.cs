@@ -61,12 +61,6 @@ public static class IslandFront
         Full,
         [System.Text.Json.Serialization.JsonStringEnumMemberName("floating")]
         Floating,
-
-        /// <summary>The app's name for <see cref="Full"/>: the island in front, in the call window.</summary>
-        Front = Full,
-
-        /// <summary>The app's name for <see cref="Floating"/>: the island collapsed into the floating panel.</summary>
-        Collapsed = Floating,
     }
 
     // ---------------------------------------------------------------------

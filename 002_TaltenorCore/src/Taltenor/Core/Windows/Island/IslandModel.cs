@@ -109,12 +109,6 @@ public sealed class IslandModel : ObservableObject {
     }
 
     /// <summary>调用端用它标记某个层级目前是否持有键盘焦点。</summary>
-    public enum Layer
-    {
-        Small, Open, Circle,
-
-        // The names the app's island views use for the same layers.
-        Bubble = Open, Closed = Circle, Expanded = Open, Fold = Open, Roster = Small, RosterOpen = Open,
-    }
+    public enum Layer { Small, Open, Circle }
     public readonly record struct FocusTarget(string EventId, Layer Layer);
 }
