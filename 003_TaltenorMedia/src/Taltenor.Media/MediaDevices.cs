@@ -57,15 +57,15 @@ public sealed class MediaDevices : ICaptureDevices, IDeviceQuery, ICameraChoice
 		return microphone;
 	} // OpenMicrophone
 
+	/// <summary>The camera last opened, for Core's call session; null is the default camera.</summary>
+	public string? CameraDeviceId { get; private set; }
+
 	/// <summary>
 	/// Opens the camera and registers it. The DLL does not open cameras itself, so
 	/// the consumer calls this with the options it got from
 	/// <c>requestAddDeviceOptions</c> and hands the result back with
 	/// <c>DidAddDevice</c>.
 	/// </summary>
-	/// <summary>The camera last opened, for Core's call session; null is the default camera.</summary>
-	public string? CameraDeviceId { get; private set; }
-
 	public IVideoCaptureSource OpenCamera (CameraCaptureOptions options)
 	{
 		CameraDeviceId = options.DeviceId;
