@@ -40,12 +40,6 @@ public sealed class CallsViewTests
         Assert.False(ana.Call.IsFloatingLocked);
     }
 
-    private sealed class NoUpdater : IUpdater
-    {
-        public bool IsAvailable => false;
-        public void CheckForUpdates() { }
-    }
-
     [Fact]
     public async Task C14_TheIslandFrontsTheRoomsEventsFromItsMetadata()
     {
