@@ -1,10 +1,11 @@
+using LiveKit.Server;
 using Taltenor.Core.CallKitCore;
 using Xunit;
 using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C1, C2, C5, C6: joining, instant meetings, locking, leaving, through CallParts against the stand-ins.</summary>
+/// <summary>C1, C2, C5, C6, C11's removal: joining, instant meetings, locking, removing, leaving, through CallParts against the stand-ins.</summary>
 public sealed class CallsJoinTests
 {
 
@@ -42,7 +43,7 @@ public sealed class CallsJoinTests
     }
 
     [Fact]
-    public async Task C5_C6_LockAndUnlockThenLeaveAndRemovalShowsWhy()
+    public async Task C5_C6_C11_LockAndUnlockThenLeaveAndRemovalShowsWhy()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(5, "C5");
         await using var _ = ana;
@@ -57,6 +58,7 @@ public sealed class CallsJoinTests
         await ana.Call.RemoveParticipantAsync(benIdentity);
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
         await EventuallyAsync(() => ana.Call.Participants.Count == 1);
+        await EventuallyAsync(() => !LiveKitServer.Participants(roomId).Contains(benIdentity));
 
         await EventuallyAsync(() => ana.App.Presence.Store.OccupantCount(roomId) == 1);
         await ana.LeaveAsync();

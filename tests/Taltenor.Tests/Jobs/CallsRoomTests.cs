@@ -109,7 +109,7 @@ public sealed class CallsRoomTests
     }
 
     [Fact]
-    public async Task C11_VolumeHiddenVideoMuteForAllAndRemoval()
+    public async Task C11_VolumeHiddenVideoAndMuteForAll()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(13, "C11");
         await using var a = ana;
@@ -128,9 +128,5 @@ public sealed class CallsRoomTests
         // Turning it back on makes the mark stale, and it is cleared.
         await ben.Call.SetMicrophoneAsync(true);
         await EventuallyAsync(() => Ben().IsMicrophoneEnabled && !Ben().IsMutedForAll);
-
-        await ana.Call.RemoveParticipantAsync(benId);
-        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
-        await EventuallyAsync(() => !LiveKitServer.Participants(roomId).Contains(benId));
     }
 }
