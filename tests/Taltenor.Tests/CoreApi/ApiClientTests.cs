@@ -76,25 +76,4 @@ public class ApiClientTests
         Assert.True(await workspaces.ConfirmRoomAsync(room.Id));
         Assert.False(await workspaces.ConfirmRoomAsync("no-such-room"));
     }
-
-    [Fact]
-    public async Task A_report_goes_up_as_multipart_with_its_file_and_a_second_one_that_day_is_refused()
-    {
-        await Local.ServerAsync();
-        var api = new APIClient();
-        var signIn = await api.Send<AuthResponse>("POST", "/auth/login", new LoginRequest("eve@taltenor.test", "eve-password-1"));
-        var workspaces = new WorkspacesAPI(api, () => Task.FromResult(signIn.AccessToken));
-        var workspace = await workspaces.CreateWorkspaceAsync("Reports " + Guid.NewGuid().ToString("N")[..8], "");
-        var path = Path.GetTempFileName();
-        await File.WriteAllTextAsync(path, "camera: no frames for 4 s");
-        var file = new Taltenor.Core.CallKitCore.PreparedFile { Path = path, Name = "log.txt", MimeType = "text/plain", SizeBytes = 25 };
-        var report = new FeedbackReportBody(workspace.Id, "The camera froze.", "en");
-
-        var sent = await workspaces.SendReportAsync(report, file);
-        var again = await Assert.ThrowsAsync<APIError>(() => workspaces.SendReportAsync(report, file));
-
-        Assert.False(string.IsNullOrEmpty(sent.Id));
-        Assert.Equal(409, again.Status);
-        Assert.Equal("reportLimit", again.Code);
-    }
 }

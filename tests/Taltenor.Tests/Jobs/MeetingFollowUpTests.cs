@@ -58,9 +58,12 @@ public class MeetingFollowUpTests
         var (file, refusal) = ReportForm.Check(log);
         Assert.Null(refusal);
         var body = ReportForm.Body(app.Workspaces.Selected!.Id, ReportForm.TrimmedDescription("  My microphone cut out. "), L);
-        await app.Api.SendReportAsync(body, file);
+        var sent = await app.Api.SendReportAsync(body, file);
+        Assert.False(string.IsNullOrEmpty(sent.Id));
 
         var again = await Assert.ThrowsAsync<APIError>(() => app.Api.SendReportAsync(body, file));
+        Assert.Equal(409, again.Status);
+        Assert.Equal("reportLimit", again.Code);
         Assert.Equal(new ReportForm.Failure.FormError(L["feedback.report.errorLimit"]), ReportForm.Read(again, L));
     }
 
