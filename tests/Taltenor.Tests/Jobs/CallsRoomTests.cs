@@ -99,6 +99,7 @@ public sealed class CallsRoomTests
         await using var ana = await CallParts.StartAsync(3);
         Assert.Equal(["cam-1"], ana.Call.Devices.Cameras.Select(camera => camera.Id));
         await ana.Call.SelectMicrophoneAsync("mic-2");
+        Assert.Equal("mic-2", ana.Call.DeviceSettings.Selection(DeviceKind.Microphone));
         await ana.JoinAsync(await ana.NewRoomAsync("C8-lost"));
         ana.L.Use(AppLanguage.De);
 

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Taltenor.Core.APIClient;
-using Taltenor.Core.Devices;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Settings;
 using Taltenor.Core.Updates;
@@ -71,15 +70,17 @@ public class SettingsJobsTests
     }
 
     [Fact]
-    public async Task H4_a_picked_microphone_is_remembered_and_idle_music_follows_the_preference()
+    public async Task H4_idle_music_follows_the_preference_and_is_saved_on_the_server()
     {
         await using var parts = await CallParts.StartAsync(Email, Password);
-        await parts.Call.SelectMicrophoneAsync("mic-2");
-        Assert.Equal("mic-2", parts.Call.DeviceSettings.Selection(DeviceKind.Microphone));
+        Assert.True(parts.Preferences.IsLoaded);
 
         var was = parts.Preferences.Preferences.IdleMusic;
         await parts.Preferences.UpdateAsync(p => p with { IdleMusic = !was });
         Assert.Equal(!was, parts.Call.IsIdleMusicEnabled());
+        var reloaded = new PreferencesStore(new PreferencesAPI(parts.App.Client, parts.App.Session.AccessTokenForRequestAsync));
+        await reloaded.LoadAsync();
+        Assert.Equal(!was, reloaded.Preferences.IdleMusic);
     }
 
     [Fact]
