@@ -10,6 +10,8 @@ using Taltenor.Core.SmartRoomAudio;
 using Taltenor.LiveKit;
 using Taltenor.Media.Audio;
 using Taltenor.Media.Effects;
+using Xunit;
+using ServerStandIn = Taltenor.Tests.Server.StandIn;
 
 namespace Taltenor.Tests.Jobs;
 
@@ -50,6 +52,24 @@ public sealed class CallParts : IAsyncDisposable
         await ben.JoinAsync(roomId);
         await AppParts.EventuallyAsync(() => ana.Call.Participants.Count == 2 && ben.Call.Participants.Count == 2);
         return (ana, ben, roomId);
+    }
+
+    /// <summary>Ana and Ben of the seed in a new room of Ana's in Acme, both in the call with presence connected;
+    /// <paramref name="beforeJoin"/> runs for Ana before the room is made.</summary>
+    public static async Task<(CallParts Ana, CallParts Ben)> AnaAndBenInAcmeAsync(string name, Func<CallParts, Task>? beforeJoin = null)
+    {
+        var ana = await StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
+        var ben = await StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
+        foreach (var parts in new[] { ana, ben })
+            await parts.App.Workspaces.SelectAsync(parts.App.Workspaces.Workspaces.First(w => w.Slug == "acme"));
+        if (beforeJoin != null) await beforeJoin(ana);
+        var roomId = await ana.NewRoomAsync(name);
+        await ben.App.Workspaces.ReloadRoomsAsync();
+        Assert.True(await ana.JoinAsync(roomId));
+        Assert.True(await ben.JoinAsync(roomId));
+        await AppParts.EventuallyAsync(() => ana.Call.IsInCall && ben.Call.IsInCall
+            && ana.App.Presence.Status is PresenceSocket.Status.Connected && ben.App.Presence.Status is PresenceSocket.Status.Connected);
+        return (ana, ben);
     }
 
     public static async Task<CallParts> StartAsync(string email, string password, SmartRoomAudioCoordinator? smartRoomAudio = null)

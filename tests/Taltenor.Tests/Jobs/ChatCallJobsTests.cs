@@ -14,23 +14,6 @@ namespace Taltenor.Tests.Jobs;
 /// <summary>Jobs D1-D7, D11 and D12 in a call: Ana and Ben in a room of their own in Acme.</summary>
 public class ChatCallJobsTests
 {
-    private static async Task<(CallParts Ana, CallParts Ben)> BothInOwnRoomAsync(Func<CallParts, Task>? beforeJoin = null)
-    {
-        var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
-        var ben = await CallParts.StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
-        foreach (var parts in new[] { ana, ben })
-            await parts.App.Workspaces.SelectAsync(parts.App.Workspaces.Workspaces.First(w => w.Slug == "acme"));
-        if (beforeJoin != null) await beforeJoin(ana);
-        var roomId = await ana.NewRoomAsync("Chat");
-        await ben.App.Workspaces.ReloadRoomsAsync();
-        Assert.True(await ana.JoinAsync(roomId));
-        Assert.True(await ben.JoinAsync(roomId));
-        await AppParts.EventuallyAsync(() => ana.Call.IsInCall && ben.Call.IsInCall
-            && ana.App.Presence.Status is Core.Presence.PresenceSocket.Status.Connected
-            && ben.App.Presence.Status is Core.Presence.PresenceSocket.Status.Connected);
-        return (ana, ben);
-    }
-
     // The browser that follows an OAuth authorize page to its end.
     private static async Task ConnectAsync(Uri authorizeUrl)
     {
@@ -50,7 +33,7 @@ public class ChatCallJobsTests
     [Fact]
     public async Task D1_D2_D3_D12_a_message_reaches_the_other_side_toasts_there_and_is_in_the_history_of_who_joins_later()
     {
-        var (ana, ben) = await BothInOwnRoomAsync();
+        var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;
         await using var _b = ben;
         var toasts = new List<NotificationContent>();
@@ -76,7 +59,7 @@ public class ChatCallJobsTests
     [Fact]
     public async Task D4_D5_D6_D7_files_upload_with_progress_pictures_go_as_one_gallery_and_both_view_download_and_attach_again()
     {
-        var (ana, ben) = await BothInOwnRoomAsync();
+        var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;
         await using var _b = ben;
         var big = TempFile("big.bin", []);
@@ -119,7 +102,7 @@ public class ChatCallJobsTests
     [Fact]
     public async Task D11_a_meetings_card_is_posted_into_the_chat_and_its_ics_saved_and_revealed()
     {
-        var (ana, ben) = await BothInOwnRoomAsync();
+        var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;
         await using var _b = ben;
         var meeting = await ana.App.Api.CreateScheduledMeetingAsync(ana.App.Workspaces.Selected!.Id, new CreateScheduledMeetingRequest
@@ -144,7 +127,7 @@ public class ChatCallJobsTests
     [Fact]
     public async Task D8_google_picks_come_back_from_the_browser_and_import_with_progress_or_the_error_line()
     {
-        var (ana, ben) = await BothInOwnRoomAsync(async ana => await ConnectAsync(await ana.App.Api.StartGoogleConnectAsync()));
+        var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat", async ana => await ConnectAsync(await ana.App.Api.StartGoogleConnectAsync()));
         await using var _a = ana;
         await using var _b = ben;
         var pick = new GooglePick { Id = "1AbCdEfGhIjKlMn" + Guid.NewGuid().ToString("N")[..8], Name = "Plan", MimeType = "application/vnd.google-apps.document", SizeBytes = 24 };
@@ -183,7 +166,7 @@ public class ChatCallJobsTests
     [Fact]
     public async Task D9_D10_figma_links_resolve_post_into_the_call_show_their_previews_and_a_quick_refresh_is_refused()
     {
-        var (ana, ben) = await BothInOwnRoomAsync();
+        var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;
         await using var _b = ben;
         const string link = "https://www.figma.com/design/AbCdEfGhIjKlMnOpQrStUv/Checkout-Flow";

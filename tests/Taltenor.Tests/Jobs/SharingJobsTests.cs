@@ -4,7 +4,6 @@ using Taltenor.Core.Drawing;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
 using Taltenor.StandIn.Server;
-using ServerStandIn = Taltenor.Tests.Server.StandIn;
 using Xunit;
 
 namespace Taltenor.Tests.Jobs;
@@ -13,19 +12,6 @@ namespace Taltenor.Tests.Jobs;
 public class SharingJobsTests
 {
     private static readonly byte[] Shot = StandInServer.Png(64, 48);
-
-    private static async Task<(CallParts Ana, CallParts Ben)> BothInOwnRoomAsync()
-    {
-        var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
-        var ben = await CallParts.StartAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
-        foreach (var parts in new[] { ana, ben })
-            await parts.App.Workspaces.SelectAsync(parts.App.Workspaces.Workspaces.First(w => w.Slug == "acme"));
-        var roomId = await ana.NewRoomAsync("Share");
-        Assert.True(await ana.JoinAsync(roomId));
-        Assert.True(await ben.JoinAsync(roomId));
-        await AppParts.EventuallyAsync(() => ana.Call.IsInCall && ben.Call.IsInCall);
-        return (ana, ben);
-    }
 
     /// <summary>
     /// The picker, as ScreenShareCapture answers it on Windows: the whole display picked, its frames (made here)
@@ -51,7 +37,7 @@ public class SharingJobsTests
     [Fact]
     public async Task E1_E2_a_share_is_published_as_screencast_pinned_and_staged_on_the_other_side_and_gone_once_stopped()
     {
-        var (ana, ben) = await BothInOwnRoomAsync();
+        var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Share");
         await using var _a = ana;
         await using var _b = ben;
 
@@ -77,7 +63,7 @@ public class SharingJobsTests
     [Fact]
     public async Task E3_E4_strokes_reach_the_sharers_overlay_which_burns_in_and_a_screenshot_of_the_share_is_posted()
     {
-        var (ana, ben) = await BothInOwnRoomAsync();
+        var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Share");
         await using var _a = ana;
         await using var _b = ben;
         var shareId = await PickDisplayAsync(ana);
