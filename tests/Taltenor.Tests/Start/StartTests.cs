@@ -1,11 +1,10 @@
 using LiveKit.Server;
-using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DeepLink;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.SmartRoomAudio;
 using Taltenor.LiveKit;
-using Taltenor.StandIn.CredentialManager;
+using Taltenor.Tests.Jobs;
 using Taltenor.Tests.LiveKit;
 using Local = Taltenor.Tests.Server.StandIn;
 using Xunit;
@@ -13,23 +12,18 @@ using Xunit;
 namespace Taltenor.Tests.Start;
 
 /// <summary>
-/// The start as <c>AppDelegate.DidFinishLaunching</c> joins it (the app's windows can't be made here): one
-/// APIClient under the session, the workspaces and the call, and the link follower's surfaces over the call.
+/// The start as <c>AppDelegate.DidFinishLaunching</c> joins it (the app's windows can't be made here): the app's
+/// parts (<see cref="AppParts"/>) under the call, and the link follower's surfaces over the call.
 /// </summary>
 public class StartTests
 {
     [Fact]
     public async Task A_room_link_given_at_launch_is_held_until_sign_in_then_joins_the_call()
     {
-        await Local.ServerAsync();
-        var l = new Localization();
-        var api = new APIClient();
-        var session = new AuthSession(api, new SessionKeychain(new CredentialVaultStandIn("start-" + Guid.NewGuid())), localization: l);
-        var workspacesApi = new WorkspacesAPI(api, session.AccessTokenForRequestAsync, session.TokenAfterRejectionAsync);
-        var workspaces = new WorkspaceStore(workspacesApi, localization: l);
-        var call = new CallSession(workspacesApi, smartRoomAudio: new SmartRoomAudioCoordinator(new DeafEars()), liveKit: new LiveKitLibrary(new LiveKitRoomTests.NoDevices()));
+        await using var app = await AppParts.StartAsync();
+        var call = new CallSession(app.Api, smartRoomAudio: new SmartRoomAudioCoordinator(new DeafEars()), liveKit: new LiveKitLibrary(new LiveKitRoomTests.NoDevices()));
         var shown = 0;
-        var links = new DeepLinkFollower(session, workspaces, workspacesApi, new LinkNotices(), new DeepLinkSurfaces
+        var links = new DeepLinkFollower(app.Session, app.Workspaces, app.Api, new LinkNotices(), new DeepLinkSurfaces
         {
             ShowMainWindow = () => shown++,
             OpenWeb = url => Assert.Fail("opened " + url),
@@ -45,14 +39,12 @@ public class StartTests
         Assert.Equal(1, shown);
 
         // Signed in, the app loads the workspaces and follows what it held.
-        await session.SignInAsync(Local.AnaEmail, Local.AnaPassword);
-        await workspaces.LoadAsync(null);
+        await app.SignInAsync(Local.AnaEmail, Local.AnaPassword);
         await links.SignedInAsync();
 
-        var design = Assert.Single(workspaces.Rooms, room => room.Name == "Design");
-        Assert.Equal("acme", workspaces.Selected?.Slug);
-        for (var waited = 0; call.CurrentState is not CallSession.State.Connected && waited < 100; waited++)
-            await Task.Delay(50);
+        var design = Assert.Single(app.Workspaces.Rooms, room => room.Name == "Design");
+        Assert.Equal("acme", app.Workspaces.Selected?.Slug);
+        await AppParts.EventuallyAsync(() => call.CurrentState is CallSession.State.Connected);
         Assert.IsType<CallSession.State.Connected>(call.CurrentState);
         Assert.Equal(design.Id, call.RoomId);
         Assert.Contains(call.Grant!.Identity, LiveKitServer.Participants(design.Id));
