@@ -3,6 +3,7 @@ using LiveKit.Server;
 using Taltenor.Core.CallKitCore.LiveKit;
 using Taltenor.LiveKit;
 using Xunit;
+using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.LiveKit;
 
@@ -24,26 +25,26 @@ public class LiveKitRoomTests
         await alice.ConnectAsync(Url, LiveKitServer.MintToken(room, "alice", "Alice"));
         await bob.ConnectAsync(Url, LiveKitServer.MintToken(room, "bob", "Bob"));
 
-        await Until(() => aliceSees.Connected.Contains("bob"));
+        await EventuallyAsync(() => aliceSees.Connected.Contains("bob"));
         Assert.Equal(ConnectionState.Connected, alice.ConnectionState);
         Assert.Equal("Bob", alice.RemoteParticipants.Single().Name);
         Assert.Equal(alice.Sid, bob.Sid);
 
         await bob.LocalParticipant.PublishAsync(Encoding.UTF8.GetBytes("{\"type\":\"chat\"}"),
             new DataPublishOptions(Topic: "chat", Reliable: true));
-        await Until(() => aliceSees.Data.Count == 1);
+        await EventuallyAsync(() => aliceSees.Data.Count == 1);
         Assert.Equal(("bob", "chat", "{\"type\":\"chat\"}"), aliceSees.Data[0]);
 
         LiveKitServer.SetRoomMetadata(room, "{\"locked\":true}");
         LiveKitServer.SetParticipantAttributes(room, "bob", new Dictionary<string, string> { ["mutedForAll"] = "1" });
-        await Until(() => aliceSees.Metadata.Count == 1 && aliceSees.AttributesOf.Contains("bob"));
+        await EventuallyAsync(() => aliceSees.Metadata.Count == 1 && aliceSees.AttributesOf.Contains("bob"));
         Assert.Equal("{\"locked\":true}", aliceSees.Metadata[0]);
         Assert.Equal("{\"locked\":true}", bob.Metadata);
         Assert.Equal("1", alice.RemoteParticipants.Single().Attributes["mutedForAll"]);
         Assert.Equal("1", bob.LocalParticipant.Attributes["mutedForAll"]);
 
         await bob.DisconnectAsync();
-        await Until(() => aliceSees.Disconnected.Contains("bob"));
+        await EventuallyAsync(() => aliceSees.Disconnected.Contains("bob"));
         Assert.Empty(alice.RemoteParticipants);
     }
 
@@ -60,7 +61,7 @@ public class LiveKitRoomTests
 
         await speaker.LocalParticipant.SetMicrophoneAsync(true);
         var tone = Enumerable.Range(0, 480).Select(i => (short)(8000 * Math.Sin(i * 2 * Math.PI / 48))).ToArray();
-        await Until(() =>
+        await EventuallyAsync(() =>
         {
             speakerDevices.Sink?.Invoke(tone, tone.Length);
             return listenerDevices.Played.Any(played => played.Loudest > 0);
@@ -68,10 +69,10 @@ public class LiveKitRoomTests
         var (sid, rate, _) = listenerDevices.Played.First(played => played.Loudest > 0);
         Assert.Equal(48000, rate);
         Assert.Equal(speaker.LocalParticipant.AudioTracks.Single().Sid, sid);
-        await Until(() => listener.ActiveSpeakers.Any(participant => participant.Identity == "speaker"));
+        await EventuallyAsync(() => listener.ActiveSpeakers.Any(participant => participant.Identity == "speaker"));
 
         await speaker.LocalParticipant.SetMicrophoneAsync(false);
-        await Until(() => listener.RemoteParticipants.Single().AudioTracks.Single().IsMuted);
+        await EventuallyAsync(() => listener.RemoteParticipants.Single().AudioTracks.Single().IsMuted);
     }
 
     [Fact]
@@ -93,7 +94,7 @@ public class LiveKitRoomTests
         await alice.LocalParticipant.PublishAsync([1], new DataPublishOptions(["carol"], "screenshot", true));
         await alice.LocalParticipant.PublishAsync([2], new DataPublishOptions([], "drawing", true));
 
-        await Until(() => bobSees.Data.Count == 1 && carolSees.Data.Count == 2);
+        await EventuallyAsync(() => bobSees.Data.Count == 1 && carolSees.Data.Count == 2);
         Assert.Equal("drawing", bobSees.Data[0].Topic);
         Assert.Equal(new[] { "screenshot", "drawing" }, carolSees.Data.Select(data => data.Topic));
     }
@@ -112,14 +113,14 @@ public class LiveKitRoomTests
 
         var track = await library.CreateBufferTrackAsync("screen", TrackSource.ScreenShareVideo, new BufferCaptureOptions(new VideoDimensions(4, 2), 15));
         await sharer.LocalParticipant.PublishAsync(track);
-        await Until(() => viewerSees.Subscribed.Count == 1);
+        await EventuallyAsync(() => viewerSees.Subscribed.Count == 1);
         var publication = viewerSees.Subscribed[0];
         Assert.Equal(TrackSource.ScreenShareVideo, publication.Source);
 
         var renderer = new Renderer();
         ((IVideoTrack)publication.Track!).Add(renderer);
         var rgba = Enumerable.Repeat((byte)255, 4 * 2 * 4).ToArray();
-        await Until(() =>
+        await EventuallyAsync(() =>
         {
             track.Capture(new VideoFrame(4, 2, VideoFrameFormat.RGBA, rgba, 1_000));
             return renderer.Frames.Count > 0;
@@ -140,11 +141,11 @@ public class LiveKitRoomTests
         await alice.ConnectAsync(Url, LiveKitServer.MintToken(room, "alice"));
         var track = await library.CreateBufferTrackAsync("screen", TrackSource.ScreenShareVideo, new BufferCaptureOptions(new VideoDimensions(4, 2), 15));
         var first = await alice.LocalParticipant.PublishAsync(track);
-        await Until(() => aliceSees.Published.Count == 1);
+        await EventuallyAsync(() => aliceSees.Published.Count == 1);
 
         await alice.SimulateFullReconnectAsync();
 
-        await Until(() => aliceSees.Unpublished.Count == 1 && aliceSees.Published.Count == 2);
+        await EventuallyAsync(() => aliceSees.Unpublished.Count == 1 && aliceSees.Published.Count == 2);
         Assert.Equal(first.Sid, aliceSees.Unpublished[0].Sid);
         var current = aliceSees.Published[1];
         Assert.NotEqual(first.Sid, current.Sid);
@@ -154,16 +155,6 @@ public class LiveKitRoomTests
 
     private static RoomOptions Options() =>
         new(new VideoPublishOptions(), new AudioPublishOptions(), AdaptiveStream: false, Dynacast: false);
-
-    internal static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out waiting for the room");
-            await Task.Delay(10);
-        }
-    }
 
     private sealed class Recorder : IRoomDelegate
     {
