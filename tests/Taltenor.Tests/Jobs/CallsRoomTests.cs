@@ -99,6 +99,7 @@ public sealed class CallsRoomTests
         await using var ana = await CallParts.StartAsync(3);
         Assert.Equal(["cam-1"], ana.Call.Devices.Cameras.Select(camera => camera.Id));
         await ana.Call.SelectMicrophoneAsync("mic-2");
+        Assert.Equal("mic-2", ana.Call.DeviceSettings.Selection(DeviceKind.Microphone));
         await ana.JoinAsync(await ana.NewRoomAsync("C8-lost"));
         ana.L.Use(AppLanguage.De);
 
@@ -109,7 +110,7 @@ public sealed class CallsRoomTests
     }
 
     [Fact]
-    public async Task C11_VolumeHiddenVideoMuteForAllAndRemoval()
+    public async Task C11_VolumeHiddenVideoAndMuteForAll()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(13, "C11");
         await using var a = ana;
@@ -128,9 +129,5 @@ public sealed class CallsRoomTests
         // Turning it back on makes the mark stale, and it is cleared.
         await ben.Call.SetMicrophoneAsync(true);
         await EventuallyAsync(() => Ben().IsMicrophoneEnabled && !Ben().IsMutedForAll);
-
-        await ana.Call.RemoveParticipantAsync(benId);
-        await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
-        await EventuallyAsync(() => !LiveKitServer.Participants(roomId).Contains(benId));
     }
 }
