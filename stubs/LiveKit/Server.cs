@@ -83,7 +83,7 @@ public static class LiveKitServer
     /// <summary>Cuts a participant's connection as a network loss would: no reason the client could act on.</summary>
     public static bool DropConnection(string room, string identity) => Update(room, identity, Room.Drop);
 
-    /// <summary>The names of the screen-share tracks an identity publishes now, in any room.</summary>
+    /// <summary>The SIDs of the screen-share tracks an identity publishes now, in any room.</summary>
     public static IReadOnlyList<string> ScreenShares(string identity)
     {
         using (Room.Gate.EnterScope())

@@ -91,7 +91,7 @@ public sealed partial class StandInServer
         {
             string id;
             using (State.Gate.EnterScope()) id = Caller(c).Id;
-            return Json(new JsonArray([.. LiveKit.ScreenShares(id).Select(name => (JsonNode?)name)]));
+            return Json(new JsonArray([.. LiveKit.ScreenShares(id).Select(sid => (JsonNode?)sid)]));
         });
 
         api.MapGet("/me", (HttpContext c) =>
