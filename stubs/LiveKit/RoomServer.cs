@@ -226,7 +226,8 @@ public sealed partial class Room
         {
             publication.Track.Frames.Remove(publication);
             publication.Track.Publication = null;
-            session.Local.Drop(publication.Local.Sid);
+            if (reason is null)
+                session.Local.Drop(publication.Local.Sid);
             wasSpeaking |= publication.Speaking;
             publication.Speaking = false;
         }
@@ -258,6 +259,9 @@ public sealed partial class Room
         {
             client.Post(() => client.Disconnected?.Invoke(client, ended));
             client.Post(() => client.ConnectionStateChanged?.Invoke(client, ConnectionState.ConnDisconnected));
+            // Ended by the server: the client's own tracks go once it has heard so, as the SDK's do.
+            foreach (var publication in session.Publications)
+                client.Post(() => session.Local.Drop(publication.Local.Sid));
         }
     }
 
@@ -512,7 +516,7 @@ public sealed partial class Room
     internal static List<string> ScreenShares(string identity) =>
         [.. Rooms.Values.SelectMany(room => room.Sessions).Where(session => session.Local.Identity == identity)
             .SelectMany(session => session.Publications).Where(publication => publication.Options.Source == TrackSource.SourceScreenshare)
-            .Select(publication => publication.Local.Name)];
+            .Select(publication => publication.Local.Sid)];
 
     /// <summary>Tells every room who is speaking now, each in its own participants.</summary>
     private static void Speakers(ServerRoom room)
