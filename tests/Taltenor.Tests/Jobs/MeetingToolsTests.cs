@@ -79,14 +79,23 @@ public class MeetingToolsTests
         var id = Timer(call)!.Id;
         Assert.Equal(new EventStartOutcome.Busy(id), await call.StartTimerAsync(60_000));
 
-        call.ControlTimer(id, TimerControl.Pause);
-        await AppParts.EventuallyAsync(() => Timer(call)?.State is TimerEvent.TimerState.Paused);
-        call.ControlTimer(id, TimerControl.AddMinute);
-        await AppParts.EventuallyAsync(() => Timer(call)?.DurationMs == 180_000);
-        call.ControlTimer(id, TimerControl.Resume);
-        await AppParts.EventuallyAsync(() => Timer(call)?.State is TimerEvent.TimerState.Running);
-        call.ControlTimer(id, TimerControl.Stop);
-        await AppParts.EventuallyAsync(() => Timer(call) is null);
+        await PressAsync(TimerControl.Pause, () => Timer(call)?.State is TimerEvent.TimerState.Paused);
+        await PressAsync(TimerControl.AddMinute, () => Timer(call)?.DurationMs == 180_000);
+        await PressAsync(TimerControl.Resume, () => Timer(call)?.State is TimerEvent.TimerState.Running);
+        await PressAsync(TimerControl.Stop, () => Timer(call) is null);
+
+        // ControlTimer drops a press while the last one's request is still out, as the button does; the room can show
+        // the last change before its request returns, so a press that changed nothing in 2 s is pressed again.
+        async Task PressAsync(TimerControl control, Func<bool> done)
+        {
+            for (var press = 0; press < 5 && !done(); press++)
+            {
+                call.ControlTimer(id, control);
+                var until = DateTime.UtcNow.AddSeconds(2);
+                while (!done() && DateTime.UtcNow < until) await Task.Delay(25);
+            }
+            Assert.True(done(), $"the timer never took {control}");
+        }
     }
 
     [Fact]
