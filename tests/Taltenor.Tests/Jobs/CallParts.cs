@@ -99,7 +99,10 @@ public sealed class CallParts : IAsyncDisposable
         SynchronizationContext.SetSynchronizationContext(outer);
         var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, L = l, IdleMusicTracks = idleMusicTracks, Call = call, Ui = ui };
         parts.WireCall();
-        await app.SignInAsync(email, password);
+        // Signed in on the UI thread, as the app is: presence then delivers its events there, with the call's own.
+        var signIn = new TaskCompletionSource<Task>();
+        ui.Post(_ => signIn.SetResult(app.SignInAsync(email, password)), null);
+        await await signIn.Task;
         await preferences.LoadAsync();
         parts.ApplyCallPreferences();
         return parts;
