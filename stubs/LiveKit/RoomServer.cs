@@ -226,6 +226,8 @@ public sealed partial class Room
         {
             publication.Track.Frames.Remove(publication);
             publication.Track.Publication = null;
+            // Ended by the server: the ended room keeps showing its own last tracks, so the app still reads what
+            // was on before the drop, whenever it gets to it; a reconnect is a new room.
             if (reason is null)
                 session.Local.Drop(publication.Local.Sid);
             wasSpeaking |= publication.Speaking;
@@ -259,9 +261,6 @@ public sealed partial class Room
         {
             client.Post(() => client.Disconnected?.Invoke(client, ended));
             client.Post(() => client.ConnectionStateChanged?.Invoke(client, ConnectionState.ConnDisconnected));
-            // Ended by the server: the client's own tracks go once it has heard so, as the SDK's do.
-            foreach (var publication in session.Publications)
-                client.Post(() => session.Local.Drop(publication.Local.Sid));
         }
     }
 

@@ -100,9 +100,7 @@ public sealed class CallParts : IAsyncDisposable
         var parts = new CallParts { App = app, Devices = devices, Sounds = sounds, LiveKit = liveKit, Preferences = preferences, L = l, IdleMusicTracks = idleMusicTracks, Call = call, Ui = ui };
         parts.WireCall();
         // Signed in on the UI thread, as the app is: presence then delivers its events there, with the call's own.
-        var signIn = new TaskCompletionSource<Task>();
-        ui.Post(_ => signIn.SetResult(app.SignInAsync(email, password)), null);
-        await await signIn.Task;
+        await parts.OnUiAsync(() => app.SignInAsync(email, password));
         await preferences.LoadAsync();
         parts.ApplyCallPreferences();
         return parts;
@@ -180,11 +178,21 @@ public sealed class CallParts : IAsyncDisposable
     }
 
     /// <summary>AppDelegate.JoinAndLoadAsync.</summary>
-    public async Task<bool> JoinAsync(string roomId)
+    public Task<bool> JoinAsync(string roomId) => OnUiAsync(async () =>
     {
         var joined = await Call.JoinAsync(roomId);
         await Call.LoadChatHistoryAsync();
         return joined;
+    });
+
+    /// <summary>Runs on the call's UI thread, where the app's views call it (the session is not safe from two threads).</summary>
+    public Task OnUiAsync(Func<Task> action) => OnUiAsync(async () => { await action(); return true; });
+
+    public async Task<T> OnUiAsync<T>(Func<Task<T>> action)
+    {
+        var started = new TaskCompletionSource<Task<T>>();
+        Ui.Post(_ => started.SetResult(action()), null);
+        return await await started.Task;
     }
 
     /// <summary>AppDelegate.LeaveCall: presence leave, then the call's.</summary>

@@ -79,11 +79,11 @@ public sealed class CallsPresenceTests
         await using var __ = ben;
         var anaId = ana.Call.Grant!.Identity;
 
-        await ana.Call.SetHandRaisedAsync(true);
+        await ana.OnUiAsync(() => ana.Call.SetHandRaisedAsync(true));
         await ana.Call.ReactAsync("🎉");
         await EventuallyAsync(() => ben.Call.Presence.RaisedHands.Contains(anaId));
         await EventuallyAsync(() => ben.Call.Presence.Reactions.GetValueOrDefault(anaId) == "🎉");
-        await ana.Call.SetHandRaisedAsync(false);
+        await ana.OnUiAsync(() => ana.Call.SetHandRaisedAsync(false));
         await EventuallyAsync(() => !ben.Call.Presence.RaisedHands.Contains(anaId));
 
         var (language, voice) = ana.Call.PhraseVoice();

@@ -60,13 +60,13 @@ public sealed class CallsRoomTests
         await using var b = ben;
         var benId = ben.Call.Grant!.Identity;
 
-        await ana.Call.SetMicrophoneAsync(false);
-        await ana.Call.SetCameraAsync(false);
+        await ana.OnUiAsync(() => ana.Call.SetMicrophoneAsync(false));
+        await ana.OnUiAsync(() => ana.Call.SetCameraAsync(false));
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && !p.IsMicrophoneEnabled && !p.IsCameraEnabled));
         Assert.Null(ana.Devices.Camera);
-        await ana.Call.SelectMicrophoneAsync("mic-2");
+        await ana.OnUiAsync(() => ana.Call.SelectMicrophoneAsync("mic-2"));
         ana.Call.SelectSpeaker("speaker-1");
-        await ana.Call.SetMicrophoneAsync(true);
+        await ana.OnUiAsync(() => ana.Call.SetMicrophoneAsync(true));
         Assert.True(ana.Call.IsMicrophoneEnabled);
         var stored = new DeviceSettings(new Taltenor.Core.Preferences.TaltenorDefaults(ana.App.DefaultsPath));
         Assert.Equal(("mic-2", "speaker-1"), (stored.MicrophoneId, stored.SpeakerId));
@@ -77,19 +77,19 @@ public sealed class CallsRoomTests
         ana.Devices.Rendered += (samples, _, _) => heard = samples.ContainsAnyExcept((short)0);
         bool BenHeard() { ben.Devices.Microphone?.Invoke(Enumerable.Repeat((short)8000, 480).ToArray(), 480); return heard; }
         await EventuallyAsync(BenHeard);
-        await ana.Call.SetDeafenedAsync(true);
+        await ana.OnUiAsync(() => ana.Call.SetDeafenedAsync(true));
         Assert.False(ana.Call.IsMicrophoneEnabled);
         Assert.Equal(0d, ana.Call.Volume(benId));
-        await ana.Call.SetDeafenedAsync(false);
+        await ana.OnUiAsync(() => ana.Call.SetDeafenedAsync(false));
         Assert.True(ana.Call.IsMicrophoneEnabled);
         Assert.Equal(1d, ana.Call.Volume(benId));
         heard = false;
         await EventuallyAsync(BenHeard); // his volume was never set: it comes back to the default
 
-        await ana.Call.SetMicrophoneAsync(false);
-        await ana.Call.SetPushToTalkAsync(true);
+        await ana.OnUiAsync(() => ana.Call.SetMicrophoneAsync(false));
+        await ana.OnUiAsync(() => ana.Call.SetPushToTalkAsync(true));
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && p.IsMicrophoneEnabled));
-        await ana.Call.SetPushToTalkAsync(false);
+        await ana.OnUiAsync(() => ana.Call.SetPushToTalkAsync(false));
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && !p.IsMicrophoneEnabled));
     }
 
@@ -98,7 +98,7 @@ public sealed class CallsRoomTests
     {
         await using var ana = await CallParts.StartAsync(3);
         Assert.Equal(["cam-1"], ana.Call.Devices.Cameras.Select(camera => camera.Id));
-        await ana.Call.SelectMicrophoneAsync("mic-2");
+        await ana.OnUiAsync(() => ana.Call.SelectMicrophoneAsync("mic-2"));
         Assert.Equal("mic-2", ana.Call.DeviceSettings.Selection(DeviceKind.Microphone));
         await ana.JoinAsync(await ana.NewRoomAsync("C8-lost"));
         ana.L.Use(AppLanguage.De);
@@ -118,16 +118,15 @@ public sealed class CallsRoomTests
         var benId = ben.Call.Grant!.Identity;
         CallParticipant Ben() => ana.Call.Participants.Single(p => p.Id == benId);
 
-        ana.Call.SetVolume(0.5, benId);
-        ana.Call.ToggleHiddenVideo(benId);
+        ana.Ui.Send(_ => { ana.Call.SetVolume(0.5, benId); ana.Call.ToggleHiddenVideo(benId); }, null);
         await EventuallyAsync(() => Ben().Volume == 0.5 && Ben().IsVideoLocallyHidden);
 
         // The server takes "mute for all" from someone it knows is in the call.
         await EventuallyAsync(() => ana.App.Presence.Store.OccupantCount(roomId) == 2);
-        ana.Call.MuteForAll(benId);
+        ana.Ui.Send(_ => ana.Call.MuteForAll(benId), null);
         await EventuallyAsync(() => !ben.Call.IsMicrophoneEnabled && Ben().ShowsMutedForAllBadge);
         // Turning it back on makes the mark stale, and it is cleared.
-        await ben.Call.SetMicrophoneAsync(true);
+        await ben.OnUiAsync(() => ben.Call.SetMicrophoneAsync(true));
         await EventuallyAsync(() => Ben().IsMicrophoneEnabled && !Ben().IsMutedForAll);
     }
 }
