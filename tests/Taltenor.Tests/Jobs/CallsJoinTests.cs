@@ -37,7 +37,7 @@ public sealed class CallsJoinTests
         await using var ana = await CallParts.StartAsync(3);
         var room = await ana.App.Api.CreateInstantRoomAsync(ana.App.Workspaces.Selected!.Id);
 
-        Assert.True(await ana.Call.JoinInstantRoomAsync(room.InviteCode!, "Guest Ana"));
+        Assert.True(await ana.OnUiAsync(() => ana.Call.JoinInstantRoomAsync(room.InviteCode!, "Guest Ana")));
         await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
         Assert.Contains(ana.Call.Participants, participant => participant.IsLocal && participant.DisplayName == "Guest Ana");
     }
@@ -49,13 +49,13 @@ public sealed class CallsJoinTests
         await using var _ = ana;
         await using var __ = ben;
 
-        await ana.Call.SetLockedAsync(true);
+        await ana.OnUiAsync(() => ana.Call.SetLockedAsync(true));
         await EventuallyAsync(() => ana.Call.IsCallLocked && ben.Call.IsCallLocked && ben.Call.LockedByName == "Call5 Tester");
-        await ana.Call.SetLockedAsync(false);
+        await ana.OnUiAsync(() => ana.Call.SetLockedAsync(false));
         await EventuallyAsync(() => !ana.Call.IsCallLocked && !ben.Call.IsCallLocked);
 
         var benIdentity = ben.Call.Grant!.Identity;
-        await ana.Call.RemoveParticipantAsync(benIdentity);
+        await ana.OnUiAsync(() => ana.Call.RemoveParticipantAsync(benIdentity));
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Failed { Reason: CallEndReason.RemovedFromRoom });
         await EventuallyAsync(() => ana.Call.Participants.Count == 1);
         await EventuallyAsync(() => !LiveKitServer.Participants(roomId).Contains(benIdentity));
@@ -80,14 +80,14 @@ public sealed class CallsPresenceTests
         var anaId = ana.Call.Grant!.Identity;
 
         await ana.OnUiAsync(() => ana.Call.SetHandRaisedAsync(true));
-        await ana.Call.ReactAsync("🎉");
+        await ana.OnUiAsync(() => ana.Call.ReactAsync("🎉"));
         await EventuallyAsync(() => ben.Call.Presence.RaisedHands.Contains(anaId));
         await EventuallyAsync(() => ben.Call.Presence.Reactions.GetValueOrDefault(anaId) == "🎉");
         await ana.OnUiAsync(() => ana.Call.SetHandRaisedAsync(false));
         await EventuallyAsync(() => !ben.Call.Presence.RaisedHands.Contains(anaId));
 
         var (language, voice) = ana.Call.PhraseVoice();
-        Assert.True(await ana.Call.SayPhraseAsync(Phrase.Yes));
+        Assert.True(await ana.OnUiAsync(() => ana.Call.SayPhraseAsync(Phrase.Yes)));
         await EventuallyAsync(() => ben.Sounds.Played.Contains(Phrase.Yes.ClipName(language, voice)));
     }
 }

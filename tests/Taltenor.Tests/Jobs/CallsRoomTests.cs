@@ -19,7 +19,7 @@ public sealed class CallsRoomTests
         await ben.App.Workspaces.ReloadRoomsAsync();
         await ana.JoinAsync(roomId);
         await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);
-        await ana.Call.SetLockedAsync(true);
+        await ana.OnUiAsync(() => ana.Call.SetLockedAsync(true));
 
         await ben.JoinAsync(roomId);
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Knocking);

@@ -55,7 +55,7 @@ public sealed class CallsViewTests
             return island.Layout(ben.Call.IslandEvents);
         }
 
-        Assert.IsType<EventStartOutcome.Started>(await ana.Call.StartTimerAsync(120_000));
+        Assert.IsType<EventStartOutcome.Started>(await ana.OnUiAsync(() => ana.Call.StartTimerAsync(120_000)));
         await EventuallyAsync(() => ben.Call.IslandEvents.OfType<RoomEvent.Timer>().Any());
         var (front, queued, open) = Island();
         Assert.IsType<RoomEvent.Timer>(front);
@@ -63,7 +63,7 @@ public sealed class CallsViewTests
         Assert.False(open);
 
         // Someone else's poll comes to the front, open for my vote; the timer waits behind it.
-        Assert.IsType<EventStartOutcome.Started>(await ana.Call.StartPollAsync("Lunch?", ["Yes", "No"]));
+        Assert.IsType<EventStartOutcome.Started>(await ana.OnUiAsync(() => ana.Call.StartPollAsync("Lunch?", ["Yes", "No"])));
         await EventuallyAsync(() => ben.Call.IslandEvents.OfType<RoomEvent.Poll>().Any());
         (front, queued, open) = Island();
         Assert.IsType<RoomEvent.Poll>(front);
@@ -82,6 +82,7 @@ public sealed class CallsViewTests
         await using var ana = await CallParts.StartAsync(27);
         await ana.JoinAsync(await ana.NewRoomAsync("C15"));
         await EventuallyAsync(() => ana.IdleMusicTracks.IsCached(IdleMusicPlayer.Tracks[0]));
+        await Task.Delay(IdleMusicPlayer.Delay); // alone this long, the music starts
         await EventuallyAsync(() => ana.Sounds.Played.Contains(IdleMusicPlayer.Tracks[0]));
 
         // A track the site doesn't have is not cached as empty.

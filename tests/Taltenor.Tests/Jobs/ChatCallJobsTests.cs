@@ -43,8 +43,8 @@ public class ChatCallJobsTests
         ana.Call.NoteLocalTyping();
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Typing.ContainsKey(ana.App.Session.User!.Id));
 
-        await ana.Call.SendMessageAsync(new string('x', SendMessageRequest.MaximumLength + 1)); // the server refuses it too
-        await ana.Call.SendMessageAsync("  hello Ben  ");
+        await ana.OnUiAsync(() => ana.Call.SendMessageAsync(new string('x', SendMessageRequest.MaximumLength + 1))); // the server refuses it too
+        await ana.OnUiAsync(() => ana.Call.SendMessageAsync("  hello Ben  "));
         Assert.Equal("hello Ben", ana.Call.Chat.Messages.Single().Body);
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Count == 1 && toasts.Count == 1);
         Assert.Equal(1, ben.Call.Chat.UnreadCount);
@@ -94,8 +94,8 @@ public class ChatCallJobsTests
         Assert.Equal(StandInServer.Png(2, 2), await new System.Net.Http.HttpClient().GetByteArrayAsync(view.Url));
         File.Delete(revealed[0]);
 
-        var attachable = await ana.Call.AttachableFilesAsync("notes", null);
-        await ana.Call.AttachWorkspaceFilesAsync([attachable.Items.First().Id]);
+        var attachable = await ana.OnUiAsync(() => ana.Call.AttachableFilesAsync("notes", null));
+        await ana.OnUiAsync(() => ana.Call.AttachWorkspaceFilesAsync([attachable.Items.First().Id]));
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Count(m => m.Attachment?.Name == "notes.txt") == 2);
     }
 
@@ -111,14 +111,14 @@ public class ChatCallJobsTests
             MembersOnly = false, Invitees = new[] { ServerStandIn.BenEmail }.ToValueList(),
         });
 
-        await ana.Call.PostMeetingCardAsync(meeting.Id);
+        await ana.OnUiAsync(() => ana.Call.PostMeetingCardAsync(meeting.Id));
         MeetingCard? card = null;
         await AppParts.EventuallyAsync(() => (card = ben.Call.Chat.Messages.FirstOrDefault(m => m.Meeting != null)?.Meeting) != null);
         Assert.Equal("Design review", card!.Name);
 
         string? revealed = null;
         ben.Call.RevealFile = path => revealed = path;
-        await ben.Call.DownloadMeetingIcsAsync(card);
+        await ben.OnUiAsync(() => ben.Call.DownloadMeetingIcsAsync(card));
         Assert.Contains("SUMMARY:Design review", await File.ReadAllTextAsync(revealed!));
         Assert.EndsWith(".ics", revealed);
         File.Delete(revealed!);
@@ -152,7 +152,7 @@ public class ChatCallJobsTests
                 if (row.State is FileUploadCoordinator.PendingUpload.UploadState.Uploading { Sent: var bytes }) lock (sent) sent.Add(bytes);
         };
 
-        await ana.Call.PickFromGoogleAsync(GoogleImportSource.Docs, "Docs", "en");
+        await ana.OnUiAsync(() => ana.Call.PickFromGoogleAsync(GoogleImportSource.Docs, "Docs", "en"));
         Assert.Contains("/google-picker#token=", opened!.AbsoluteUri);
         Assert.Contains("source=docs", opened.Fragment);
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Any(m => m.Attachment?.Name == pick.Id + ".txt"));
@@ -172,9 +172,9 @@ public class ChatCallJobsTests
         const string link = "https://www.figma.com/design/AbCdEfGhIjKlMnOpQrStUv/Checkout-Flow";
         Assert.True(ana.Call.FigmaAvailable);
 
-        await ConnectAsync((await ana.Call.StartFigmaConnectAsync())!);
-        Assert.Equal(new ResolvedFigmaLink.Ok("Checkout Flow"), await ana.Call.ResolveFigmaLinkAsync(link));
-        await ana.Call.PostFigmaLinksAsync([link, link], LinkLayout.Compare);
+        await ConnectAsync((await ana.OnUiAsync(() => ana.Call.StartFigmaConnectAsync()))!);
+        Assert.Equal(new ResolvedFigmaLink.Ok("Checkout Flow"), await ana.OnUiAsync(() => ana.Call.ResolveFigmaLinkAsync(link)));
+        await ana.OnUiAsync(() => ana.Call.PostFigmaLinksAsync([link, link], LinkLayout.Compare));
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Any(m => m.LinkPreviews?.Count == 2));
         var posted = ben.Call.Chat.Messages.First(m => m.LinkPreviews?.Count == 2);
         Assert.Equal(LinkLayout.Compare, posted.LinkLayout);

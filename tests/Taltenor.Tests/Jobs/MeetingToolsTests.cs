@@ -28,10 +28,10 @@ public class MeetingToolsTests
         var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using (ana)
         {
-            Assert.False(await ana.Call.SetRecordingAsync(true));
+            Assert.False(await ana.OnUiAsync(() => ana.Call.SetRecordingAsync(true)));
             await AppParts.EventuallyAsync(() => ana.Call.IsRecording && ana.Call.RecordingStartedAt is not null);
             await AppParts.EventuallyAsync(() => ana.Call.RecordingConsentAnswer == RecordingConsentAnswer.Agreed); // pressing record agrees
-            await ana.Call.StopRecordingConfirmedAsync();
+            await ana.OnUiAsync(() => ana.Call.StopRecordingConfirmedAsync());
             await AppParts.EventuallyAsync(() => !ana.Call.IsRecording);
         }
 
@@ -39,7 +39,7 @@ public class MeetingToolsTests
         await using (ben)
         {
             Assert.Equal("pro", ben.Call.Grant?.RecordingRequiresPlan);
-            Assert.True(await ben.Call.SetRecordingAsync(true)); // blocked before asking
+            Assert.True(await ben.OnUiAsync(() => ben.Call.SetRecordingAsync(true))); // blocked before asking
             Assert.Equal(RecordingBlock.BlockReason.NotOnPlan, ben.Call.RecordingBlock.Reason);
             var refusal = await Assert.ThrowsAsync<APIError>(() => ben.App.Api.SetRecordingAsync(true, freeRoom));
             Assert.Equal("planRequired", refusal.RefusalCode);
@@ -57,13 +57,13 @@ public class MeetingToolsTests
             var (ben, _) = await InCallAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword, "acme", roomId);
             await using (ben)
             {
-                Assert.False(await ana.Call.SetRecordingAsync(true));
+                Assert.False(await ana.OnUiAsync(() => ana.Call.SetRecordingAsync(true)));
                 await AppParts.EventuallyAsync(() => ben.Call.IsRecording && ben.Call.IsRecordingConsentOpen);
-                await ben.Call.AnswerRecordingConsentAsync(RecordingConsentAnswer.Declined);
+                await ben.OnUiAsync(() => ben.Call.AnswerRecordingConsentAsync(RecordingConsentAnswer.Declined));
                 await AppParts.EventuallyAsync(() => ben.Call.RecordingConsentAnswer == RecordingConsentAnswer.Declined);
                 Assert.False(ben.Call.AllowRecording()); // after a refusal the agreement goes in the background
                 await AppParts.EventuallyAsync(() => ben.Call.RecordingConsentAnswer == RecordingConsentAnswer.Agreed);
-                await ana.Call.StopRecordingConfirmedAsync();
+                await ana.OnUiAsync(() => ana.Call.StopRecordingConfirmedAsync());
             }
         }
     }
@@ -126,18 +126,18 @@ public class MeetingToolsTests
         var (ana, roomId) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using (ana)
         {
-            Assert.False(await ana.Call.SetRecordingAsync(true));
+            Assert.False(await ana.OnUiAsync(() => ana.Call.SetRecordingAsync(true)));
             await AppParts.EventuallyAsync(() => ana.Call.IsRecording);
             var (ben, _) = await InCallAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword, "acme", roomId);
             await using (ben)
             {
                 await AppParts.EventuallyAsync(() => ana.Call.RosterEvent?.State is RosterEvent.RosterState.Open);
-                await ana.Call.PressRosterChangeAsync(RosterChangePress.New);
+                await ana.OnUiAsync(() => ana.Call.PressRosterChangeAsync(RosterChangePress.New));
                 await AppParts.EventuallyAsync(() => ben.Call.RosterEvent?.State is RosterEvent.RosterState.Done { Outcome: RosterOutcome.New });
                 Assert.NotNull(ben.Call.MeetingStartedAt);
-                await ben.Call.PressRosterChangeAsync(RosterChangePress.Continue); // alreadyDecided is ignored
+                await ben.OnUiAsync(() => ben.Call.PressRosterChangeAsync(RosterChangePress.Continue)); // alreadyDecided is ignored
             }
-            await ana.Call.StopRecordingConfirmedAsync();
+            await ana.OnUiAsync(() => ana.Call.StopRecordingConfirmedAsync());
         }
     }
 }

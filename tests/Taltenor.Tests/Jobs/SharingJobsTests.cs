@@ -55,7 +55,7 @@ public class SharingJobsTests
         ben.Call.ShowShare(share.Id);
         Assert.True(ben.Call.ShareViewChoice.ShowsStage([share.Id]));
 
-        await ana.Call.StopScreenShareAsync(shareId);
+        await ana.OnUiAsync(() => ana.Call.StopScreenShareAsync(shareId));
         Assert.Empty(ana.Call.LocalShareIds);
         await AppParts.EventuallyAsync(() => ben.Call.ScreenShares.Count == 0);
     }
