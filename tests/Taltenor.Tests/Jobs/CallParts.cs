@@ -192,15 +192,16 @@ public sealed class CallParts : IAsyncDisposable
     {
         var started = new TaskCompletionSource<Task<T>>();
         Ui.Post(_ => started.SetResult(action()), null);
-        return await await started.Task;
+        var deadline = TimeSpan.FromSeconds(30); // a stuck UI thread fails the test instead of hanging the run
+        return await (await started.Task.WaitAsync(deadline)).WaitAsync(deadline);
     }
 
     /// <summary>AppDelegate.LeaveCall: presence leave, then the call's.</summary>
-    public async Task LeaveAsync()
+    public Task LeaveAsync() => OnUiAsync(async () =>
     {
         if (Call.RoomId is { } roomId && App.Workspaces.Rooms.Any(room => room.Id == roomId)) App.Presence.Leave(roomId);
         await Call.LeaveAsync();
-    }
+    });
 
     /// <summary>A room of its own in the signed-in member's selected workspace, so tests don't share one.</summary>
     public async Task<string> NewRoomAsync(string name)
@@ -213,7 +214,7 @@ public sealed class CallParts : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        try { await Call.LeaveAsync(); } catch (Exception) { }
+        try { await OnUiAsync(Call.LeaveAsync); } catch (Exception) { }
         await App.DisposeAsync();
     }
 
