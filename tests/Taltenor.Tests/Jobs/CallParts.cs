@@ -188,6 +188,8 @@ public sealed class CallParts : IAsyncDisposable
     /// <summary>Runs on the call's UI thread, where the app's views call it (the session is not safe from two threads).</summary>
     public Task OnUiAsync(Func<Task> action) => OnUiAsync(async () => { await action(); return true; });
 
+    public Task OnUiAsync(Action action) => OnUiAsync(() => { action(); return Task.CompletedTask; });
+
     public async Task<T> OnUiAsync<T>(Func<Task<T>> action)
     {
         var started = new TaskCompletionSource<Task<T>>();

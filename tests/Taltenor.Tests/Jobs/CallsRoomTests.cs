@@ -25,12 +25,12 @@ public sealed class CallsRoomTests
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Knocking);
         await EventuallyAsync(() => ana.Call.VisibleKnocks.Count == 1);
         await EventuallyAsync(() => ana.Sounds.Played.Contains("knock"));
-        ana.Call.AnswerKnock(ana.Call.VisibleKnocks[0].UserId, false);
+        await ana.OnUiAsync(() => ana.Call.AnswerKnock(ana.Call.VisibleKnocks[0].UserId, false));
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Knocking { Answer: CallSession.KnockAnswer.Denied });
 
-        ben.Call.KnockAgain();
+        await ben.OnUiAsync(() => ben.Call.KnockAgain());
         await EventuallyAsync(() => ana.Call.VisibleKnocks.Count == 1);
-        ana.Call.LetEveryoneIn();
+        await ana.OnUiAsync(() => ana.Call.LetEveryoneIn());
         await EventuallyAsync(() => ben.Call.CurrentState is CallSession.State.Connected && ana.Call.Participants.Count == 2);
         Assert.Empty(ben.Call.VisibleKnocks);
     }
@@ -65,14 +65,14 @@ public sealed class CallsRoomTests
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && !p.IsMicrophoneEnabled && !p.IsCameraEnabled));
         Assert.Null(ana.Devices.Camera);
         await ana.OnUiAsync(() => ana.Call.SelectMicrophoneAsync("mic-2"));
-        ana.Call.SelectSpeaker("speaker-1");
+        await ana.OnUiAsync(() => ana.Call.SelectSpeaker("speaker-1"));
         await ana.OnUiAsync(() => ana.Call.SetMicrophoneAsync(true));
         Assert.True(ana.Call.IsMicrophoneEnabled);
         var stored = new DeviceSettings(new Taltenor.Core.Preferences.TaltenorDefaults(ana.App.DefaultsPath));
         Assert.Equal(("mic-2", "speaker-1"), (stored.MicrophoneId, stored.SpeakerId));
 
         // Ana is not in Ben's physical room ("I'm in a different room"), so she hears him.
-        ana.Ui.Send(_ => ana.Call.LeaveRoomHandling(), null);
+        await ana.OnUiAsync(() => ana.Call.LeaveRoomHandling());
         var heard = false;
         ana.Devices.Rendered += (samples, _, _) => heard = samples.ContainsAnyExcept((short)0);
         bool BenHeard() { ben.Devices.Microphone?.Invoke(Enumerable.Repeat((short)8000, 480).ToArray(), 480); return heard; }
@@ -118,12 +118,12 @@ public sealed class CallsRoomTests
         var benId = ben.Call.Grant!.Identity;
         CallParticipant Ben() => ana.Call.Participants.Single(p => p.Id == benId);
 
-        ana.Ui.Send(_ => { ana.Call.SetVolume(0.5, benId); ana.Call.ToggleHiddenVideo(benId); }, null);
+        await ana.OnUiAsync(() => { ana.Call.SetVolume(0.5, benId); ana.Call.ToggleHiddenVideo(benId); });
         await EventuallyAsync(() => Ben().Volume == 0.5 && Ben().IsVideoLocallyHidden);
 
         // The server takes "mute for all" from someone it knows is in the call.
         await EventuallyAsync(() => ana.App.Presence.Store.OccupantCount(roomId) == 2);
-        ana.Ui.Send(_ => ana.Call.MuteForAll(benId), null);
+        await ana.OnUiAsync(() => ana.Call.MuteForAll(benId));
         await EventuallyAsync(() => !ben.Call.IsMicrophoneEnabled && Ben().ShowsMutedForAllBadge);
         // Turning it back on makes the mark stale, and it is cleared.
         await ben.OnUiAsync(() => ben.Call.SetMicrophoneAsync(true));

@@ -70,7 +70,7 @@ public sealed class CallsViewTests
         var timer = Assert.IsType<RoomEvent.Timer>(Assert.Single(queued));
         Assert.True(open);
 
-        ben.Call.DismissEvent(timer.Id);
+        await ben.OnUiAsync(() => ben.Call.DismissEvent(timer.Id));
         (front, queued, _) = Island();
         Assert.IsType<RoomEvent.Poll>(front);
         Assert.Empty(queued);

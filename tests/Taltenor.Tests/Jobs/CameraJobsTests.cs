@@ -18,7 +18,7 @@ public sealed class CameraJobsTests
             await EventuallyAsync(() => ana.Call.IsCameraEnabled);
             picked = ana.Call.PendingCameraEffects.Filter.Next();
 
-            ana.Call.CycleOwnFilter();
+            await ana.OnUiAsync(() => ana.Call.CycleOwnFilter());
             Assert.Equal(picked, ana.Call.PendingCameraEffects.Filter);
             var server = ana.App.Server.State;
             await EventuallyAsync(() =>
@@ -41,11 +41,11 @@ public sealed class CameraJobsTests
 
         // CameraCards.Save: the pick is saved to the preferences, and the saved effects applied to the call.
         var saving = ana.Preferences.UpdateAsync(p => p with { CameraEffects = p.CameraEffects with { Filter = picked } });
-        ana.Call.ApplyCameraEffects(ana.Preferences.Preferences.CameraEffects);
+        await ana.OnUiAsync(() => ana.Call.ApplyCameraEffects(ana.Preferences.Preferences.CameraEffects));
         await saving;
         Assert.Equal(picked, ana.Call.PendingCameraEffects.Filter);
 
-        ana.Call.CycleOwnFilter();
+        await ana.OnUiAsync(() => ana.Call.CycleOwnFilter());
         Assert.Equal(picked.Next(), ana.Preferences.Preferences.CameraEffects.Filter);
     }
 
@@ -58,9 +58,9 @@ public sealed class CameraJobsTests
         await EventuallyAsync(() => ana.Call.IsCameraEnabled && ana.Devices.Camera != null);
         var before = ana.App.Session.User?.AvatarUrl;
 
-        ana.Call.StartShot();
+        await ana.OnUiAsync(() => ana.Call.StartShot());
         await EventuallyAsync(() => ana.Call.Shot is BubbleShotState.Review { IsSaving: false });
-        ana.Call.AcceptShot();
+        await ana.OnUiAsync(() => ana.Call.AcceptShot());
         await EventuallyAsync(() => ana.Call.Shot is BubbleShotState.Idle);
 
         await ana.App.Session.RefreshUserAsync();

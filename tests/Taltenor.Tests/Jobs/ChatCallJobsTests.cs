@@ -40,7 +40,7 @@ public class ChatCallJobsTests
         ben.Call.OnChatUnread = message => toasts.Add(NotificationCentre.ChatMessage(
             message, ben.Call.AuthorName(message, "someone"), "Chat", NotificationCentre.ChatPreview(message, new Localization(AppLanguage.En))));
 
-        ana.Call.NoteLocalTyping();
+        await ana.OnUiAsync(() => ana.Call.NoteLocalTyping());
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Typing.ContainsKey(ana.App.Session.User!.Id));
 
         await ana.OnUiAsync(() => ana.Call.SendMessageAsync(new string('x', SendMessageRequest.MaximumLength + 1))); // the server refuses it too
@@ -72,13 +72,13 @@ public class ChatCallJobsTests
                 if (row.State is FileUploadCoordinator.PendingUpload.UploadState.Uploading { Sent: var bytes }) lock (sent) sent.Add(bytes);
         };
 
-        ana.Call.ShareFiles([big, notes]);
+        await ana.OnUiAsync(() => ana.Call.ShareFiles([big, notes]));
         var refused = ana.Call.Uploads.Uploads.First(row => row.File.Name == "big.bin");
         Assert.IsType<UploadFailure.TooLarge>(Assert.IsType<FileUploadCoordinator.PendingUpload.UploadState.Failed>(refused.State).Failure);
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Any(m => m.Attachment?.Name == "notes.txt"));
         lock (sent) Assert.NotEmpty(sent);
 
-        ana.Call.ShareImages([TempFile("a.png", StandInServer.Png(4, 3)), TempFile("b.png", StandInServer.Png(2, 2))]);
+        await ana.OnUiAsync(() => ana.Call.ShareImages([TempFile("a.png", StandInServer.Png(4, 3)), TempFile("b.png", StandInServer.Png(2, 2))]));
         await AppParts.EventuallyAsync(() => ben.Call.Chat.Messages.Any(m => m.Attachments?.Count == 2));
         var gallery = ben.Call.Chat.Messages.First(m => m.Attachments?.Count == 2).Attachments!;
         Assert.Equal(4, gallery[0].Image?.Width);

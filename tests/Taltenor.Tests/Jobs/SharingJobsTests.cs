@@ -22,15 +22,15 @@ public class SharingJobsTests
         var picked = new TaskCompletionSource();
         sharer.Call.Sharing.Present = _ => picked.TrySetResult();
         sharer.Call.Sharing.Snapshot = _ => Task.FromResult(Shot);
-        sharer.Call.StartScreenShare();
+        await sharer.OnUiAsync(() => sharer.Call.StartScreenShare());
         await picked.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        sharer.Call.Sharing.PickerClosed();
+        await sharer.OnUiAsync(() => sharer.Call.Sharing.PickerClosed());
 
         var size = new VideoDimensions(64, 48);
         var buffer = await sharer.LiveKit.CreateBufferTrackAsync("Screen 1", TrackSource.ScreenShareVideo, new BufferCaptureOptions(size, 30));
         buffer.Capture(CallParts.HostDevices.Frame(64, 48));
         var publication = await sharer.Call.Sharing.Room!.LocalParticipant.PublishAsync(buffer, ScreenSharePublisher.PublishOptions(size));
-        sharer.Call.Sharing.Record(publication.Sid, new ScreenSharePublisher.Capture(ShareSurface.Monitor, "display-1", publication));
+        await sharer.OnUiAsync(() => sharer.Call.Sharing.Record(publication.Sid, new ScreenSharePublisher.Capture(ShareSurface.Monitor, "display-1", publication)));
         return publication.Sid;
     }
 
@@ -48,11 +48,11 @@ public class SharingJobsTests
         Assert.Equal(ana.Call.Grant!.Identity, share.ParticipantIdentity);
 
         Assert.Equal(0, ben.Call.PinnedShareIndex); // the only share is on the stage
-        ben.Call.TogglePin(share.Id);
+        await ben.OnUiAsync(() => ben.Call.TogglePin(share.Id));
         Assert.Equal(share.Id, ben.Call.PinnedShareId);
-        ben.Call.ShowBubbles();
+        await ben.OnUiAsync(() => ben.Call.ShowBubbles());
         Assert.False(ben.Call.ShareViewChoice.ShowsStage([share.Id]));
-        ben.Call.ShowShare(share.Id);
+        await ben.OnUiAsync(() => ben.Call.ShowShare(share.Id));
         Assert.True(ben.Call.ShareViewChoice.ShowsStage([share.Id]));
 
         await ana.OnUiAsync(() => ana.Call.StopScreenShareAsync(shareId));
@@ -85,13 +85,13 @@ public class SharingJobsTests
         pen.End();
         await AppParts.EventuallyAsync(() => overlay.Strokes.StrokesForShare(shareId).SingleOrDefault() is { Points.Count: 2 } stroke
             && stroke.WidthFactor == DrawingPayload.WidthPresets[1]);
-        ben.Call.ClearOwnDrawings();
+        await ben.OnUiAsync(() => ben.Call.ClearOwnDrawings());
         await AppParts.EventuallyAsync(() => overlay.Strokes.StrokesForShare(shareId).Count == 0);
         setting.IsEnabled = false;
         Assert.False(overlay.IsActive);
 
-        ben.Call.TakeScreenshot(share, () => Task.FromResult<byte[]>(null!));
-        await AppParts.EventuallyAsync(() => ana.Call.Chat.Messages.Any(m => m.Attachment?.MimeType == "image/png"));
+        await ben.OnUiAsync(() => ben.Call.TakeScreenshot(share, () => Task.FromResult<byte[]>(null!)));
+        await AppParts.EventuallyAsync(() => new[] { ana, ben }.All(parts => parts.Call.Chat.Messages.Any(m => m.Attachment?.MimeType == "image/png")));
         var posted = ben.Call.Chat.Messages.Single(m => m.Attachment?.MimeType == "image/png");
         Assert.Equal(64, posted.Attachment!.Image?.Width);
     }

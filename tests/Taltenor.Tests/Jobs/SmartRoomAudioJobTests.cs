@@ -30,7 +30,7 @@ public sealed class SmartRoomAudioJobTests
         await EventuallyAsync(() => MicOpen(guest) && !MicOpen(host));
 
         // "I'm in a different room": the co-location-deny reaches the host, and neither is warned or gated.
-        guest.Ui.Send(_ => guest.Call.LeaveRoomHandling(), null);
+        await guest.OnUiAsync(() => guest.Call.LeaveRoomHandling());
         await EventuallyAsync(() => host.Call.SmartRoomAudio.CoLocated.Count == 0 && host.Call.SameRoomWarning is null
             && guest.Call.SameRoomWarning is null && MicOpen(host) && MicOpen(guest));
     }
