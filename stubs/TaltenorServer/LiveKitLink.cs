@@ -39,7 +39,7 @@ public class LiveKitLink
     /// <summary>Who is connected to the LiveKit room now.</summary>
     public virtual IReadOnlyCollection<string> Participants(string roomName) => LiveKitServer.Participants(roomName);
 
-    /// <summary>The screen shares (track names) an identity publishes now.</summary>
+    /// <summary>The screen shares (track SIDs) an identity publishes now.</summary>
     public virtual IReadOnlyList<string> ScreenShares(string identity) => LiveKitServer.ScreenShares(identity);
 
     public virtual void RemoveParticipant(string roomName, string identity) => LiveKitServer.RemoveParticipant(roomName, identity);

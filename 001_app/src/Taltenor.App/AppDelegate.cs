@@ -847,9 +847,10 @@ internal sealed class AppDelegate
             }
         };
 
-        _presence = new PresenceController(
-            async refresh => refresh ? (await _session.RefreshTokensAsync()).AccessToken : await _session.AccessTokenForRequestAsync(),
-            localization: _l);
+        // The presence sockets' token: the current one, or a fresh one after the socket's was refused.
+        Func<bool, Task<string?>> presenceToken = async refresh =>
+            refresh ? (await _session.RefreshTokensAsync()).AccessToken : await _session.AccessTokenForRequestAsync();
+        _presence = new PresenceController(presenceToken, localization: _l);
         _workspaces.OnWorkspaceChange = workspace => _presence.Connect(workspace.Id);
         _workspaces.OnNoWorkspace = _presence.Disconnect;
         _workspaces.OccupancySnapshot = () => _workspaces.Rooms.ToDictionary(room => room.Id, room => _presence.Store.OccupantCount(room.Id));
@@ -918,9 +919,7 @@ internal sealed class AppDelegate
                 SwitchToFloating = () => SwitchTo(CallViewMode.FloatingPanel),
                 LeaveCall = LeaveCall,
             },
-            AccountSocket = () => new PresenceSocket(
-                async refresh => refresh ? (await _session.RefreshTokensAsync()).AccessToken : await _session.AccessTokenForRequestAsync(),
-                localization: _l),
+            AccountSocket = () => new PresenceSocket(presenceToken, localization: _l),
         });
         _floating = new FloatingPanelController(
             call,

@@ -41,8 +41,9 @@ public sealed class AppParts : IAsyncDisposable
         var session = new AuthSession(client, new SessionKeychain(vault), defaults);
         var api = new WorkspacesAPI(client, session.AccessTokenForRequestAsync, session.TokenAfterRejectionAsync);
         var workspaces = new WorkspaceStore(api, defaults);
-        var presence = new PresenceController(async refresh =>
-            refresh ? (await session.RefreshTokensAsync()).AccessToken : await session.AccessTokenForRequestAsync());
+        Func<bool, Task<string?>> presenceToken = async refresh =>
+            refresh ? (await session.RefreshTokensAsync()).AccessToken : await session.AccessTokenForRequestAsync();
+        var presence = new PresenceController(presenceToken);
         workspaces.OnWorkspaceChange = ws => presence.Connect(ws.Id);
         workspaces.OnNoWorkspace = presence.Disconnect;
         workspaces.OccupancySnapshot = () => workspaces.Rooms.ToDictionary(r => r.Id, r => presence.Store.OccupantCount(r.Id));
@@ -51,8 +52,7 @@ public sealed class AppParts : IAsyncDisposable
         {
             Server = server, Service = service, DefaultsPath = defaultsPath, Vault = vault, Defaults = defaults,
             Client = client, Session = session, Api = api, Workspaces = workspaces, Presence = presence,
-            AccountSocket = () => new PresenceSocket(async refresh =>
-                refresh ? (await session.RefreshTokensAsync()).AccessToken : await session.AccessTokenForRequestAsync()),
+            AccountSocket = () => new PresenceSocket(presenceToken),
         };
         session.OnStateChange = state => parts.Settled = parts.SignedInStateChangedAsync(state);
         return parts;

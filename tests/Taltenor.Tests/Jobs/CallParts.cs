@@ -304,13 +304,6 @@ public sealed class CallParts : IAsyncDisposable
         }
 
         public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
-
-        public override void Send(SendOrPostCallback d, object? state)
-        {
-            using var done = new ManualResetEventSlim();
-            Post(_ => { try { d(state); } finally { done.Set(); } }, null);
-            done.Wait();
-        }
     }
 
     /// <summary>The host's sound output: clips that note being played, and a clip that doesn't loop ends soon after.</summary>
