@@ -1,3 +1,4 @@
+using Taltenor.App.Notifications;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Sharing;
@@ -128,7 +129,7 @@ public class MediaInteropTests
     }
 
     [Fact]
-    public void The_sound_library_beside_the_build_finds_every_phrase_call_sound_and_chime_the_code_plays()
+    public void The_build_carries_every_phrase_call_sound_and_chime_the_code_plays_and_the_toast_mark()
     {
         var library = new WindowsSoundLibrary();
         var names = Enum.GetValues<CallSounds.Event>().Select(CallSounds.ResourceName)
@@ -137,5 +138,6 @@ public class MediaInteropTests
                     from phrase in PhraseExtensions.AllCases select phrase.ClipName(language, voice));
 
         Assert.All(names, name => Assert.True(library.Contains(name), name));
+        Assert.True(File.Exists(NotificationCentre.IconPath));
     }
 }

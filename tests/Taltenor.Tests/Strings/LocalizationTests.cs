@@ -18,12 +18,17 @@ public class LocalizationTests
         Assert.Equal("Leave the meeting", l["windowsApp.tray.leaveMeeting"]);
         Assert.Equal("Joining Standup…", l.Format("macApp.menu.joining", "Standup"));
         Assert.Equal("3 people waiting", l.FormatCount("invitePeople.waitingBadge", 3));
+        Assert.Equal("Previous page", l["workspace.overview.previousPage"]);
+        Assert.Equal("Next page", l["workspace.overview.nextPage"]);
+        Assert.Equal("New workspace", l["workspace.sidebar.newWorkspace"]);
+        Assert.Equal("Only your own view is flipped; others see your video as it is.", l["settings.video.mirrorHint"]);
 
         l.Use(AppLanguage.De);
         Assert.Equal("Willkommen zurück", l["auth.login.title"]);
         Assert.Equal("Du hast abgestimmt", l["room.poll.youVoted"]);
         Assert.Equal("Dunkel", l["settings.profile.themeDark"]);
         Assert.Equal("Meeting verlassen", l["windowsApp.tray.leaveMeeting"]);
+        Assert.Equal("Nur deine eigene Ansicht wird gespiegelt; andere sehen dein Video unverändert.", l["settings.video.mirrorHint"]);
 
         l.Use(AppLanguage.Ru);
         Assert.Equal("С возвращением", l["auth.login.title"]);

@@ -2042,6 +2042,7 @@ namespace Taltenor.Core.Resources
             S("%1$@ %2$@ è la versione più recente attualmente disponibile."),
             S("La tua applicazione è aggiornata!"),
             S("Aggiornamento Software"),
+            S("Solo la tua vista viene specchiata; gli altri vedono il tuo video così com'è."),
         };
     }
 }

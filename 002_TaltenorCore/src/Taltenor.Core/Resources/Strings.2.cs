@@ -2657,6 +2657,7 @@ public static partial class Strings
         S("Actualizando %1$@"),
         S("%1$@ %2$@ es la versión más nueva disponible."),
         S("¡Estás al día!"),
-        S("Actualización de software")
+        S("Actualización de software"),
+        S("Solo se invierte tu propia vista; los demás ven tu vídeo tal cual.")
     };
 }

@@ -2041,5 +2041,6 @@ public static partial class Strings
             S("%1$@ %2$@ est la version la plus récente disponible."),
             S("Votre logiciel est à jour !"),
             S("Mise à jour logiciel"),
+            S("Seul ton propre aperçu est inversé ; les autres voient ta vidéo telle quelle."),
     };
 }

@@ -2040,5 +2040,6 @@ public static partial class Strings {
         S("%1$@ %2$@ ist zurzeit die neueste verfügbare Version."),
         S("Du bist auf dem neuesten Stand!"),
         S("Softwareupdate"),
+        S("Nur deine eigene Ansicht wird gespiegelt; andere sehen dein Video unverändert."),
     ];
 }

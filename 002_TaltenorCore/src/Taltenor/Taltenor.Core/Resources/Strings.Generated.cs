@@ -628,6 +628,7 @@ public static partial class Strings
 		["settings.tabsAria"] = 927,
 		["settings.title"] = 928,
 		["settings.video.mirror"] = 937,
+		["settings.video.mirrorHint"] = 2038,
 		["settings.video.title"] = 940,
 		["smartRoomAudio.notMyRoom"] = 946,
 		["smartRoomAudio.warnAssumedRoomBody"] = 951,
@@ -782,6 +783,8 @@ public static partial class Strings
 		["workspace.overview.instantRoom"] = 1583,
 		["workspace.overview.instantRoomStarting"] = 1584,
 		["workspace.overview.linkJoin"] = 1585,
+		["workspace.overview.nextPage"] = 1587,
+		["workspace.overview.previousPage"] = 1588,
 		["workspace.overview.title"] = 1589,
 		["workspace.roomCard.copyLink"] = 1590,
 		["workspace.roomCard.deleteInstantRoom"] = 1591,
@@ -817,6 +820,7 @@ public static partial class Strings
 		["workspace.sidebar.bubbleLabel"] = 1858,
 		["workspace.sidebar.compactMenu"] = 1859,
 		["workspace.sidebar.fullMenu"] = 1860,
+		["workspace.sidebar.newWorkspace"] = 1865,
 		["workspace.sidebar.opensInBrowser"] = 1867,
 		["workspace.sidebar.planBadge"] = 1868,
 		["workspace.sidebar.switchConfirm"] = 1873,
@@ -2872,5 +2876,6 @@ public static partial class Strings
 		S("%1$@ %2$@ — последняя доступная версия."),
 		S("У вас последняя версия!"),
 		S("Обновление программы"),
+		S("Зеркально отражается только ваш вид; остальные видят ваше видео как есть."),
 	};
 }

@@ -18,8 +18,8 @@ public sealed class PagerPill : Grid
     {
         Children.Add(new CapsuleShape { Fill = WebPaint.Brush(Web.BgSurface.Opacity(0.95)) });
         Children.Add(new CapsuleShape { Stroke = WebPaint.Brush(Web.Hairline(0.08)), StrokeThickness = Web.HairlineWidth });
-        _back = new WebIconButton(l["room.pager.previous"], TaltenorIcon.ChevronLeft, WebControlSize.Sm);
-        _forward = new WebIconButton(l["room.pager.next"], TaltenorIcon.ChevronRight, WebControlSize.Sm);
+        _back = new WebIconButton(l["workspace.overview.previousPage"], TaltenorIcon.ChevronLeft, WebControlSize.Sm);
+        _forward = new WebIconButton(l["workspace.overview.nextPage"], TaltenorIcon.ChevronRight, WebControlSize.Sm);
         _back.Click += (_, _) => back();
         _forward.Click += (_, _) => forward();
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, Padding = new Thickness(4) };

@@ -2041,5 +2041,6 @@ public static partial class Strings
         S("%1$@ %2$@ is currently the newest version available."),
         S("You’re up to date!"),
         S("Software Update"),
+        S("Only your own view is flipped; others see your video as it is."),
     };
 }
