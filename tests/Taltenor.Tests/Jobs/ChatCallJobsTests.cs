@@ -181,7 +181,7 @@ public class ChatCallJobsTests
         var image = await ben.Call.LinkPreviewImages.LinkProvider(posted.LinkPreviews![0].Id, default);
         Assert.Equal(StandInServer.Png(1, 1), await new System.Net.Http.HttpClient().GetByteArrayAsync(image.Url));
 
-        var refused = await Assert.ThrowsAsync<APIError>(() => ana.Call.RefreshLinkPreviewAsync(posted.Id, posted.LinkPreviews[0].Id));
+        var refused = await Assert.ThrowsAsync<APIError>(() => ana.OnUiAsync(() => ana.Call.RefreshLinkPreviewAsync(posted.Id, posted.LinkPreviews[0].Id)));
         Assert.Equal(429, refused.Status);
         var again = await ana.App.Api.FetchMessageAsync(ana.Call.Grant!, posted.Id);
         Assert.True(again.LinkPreviews![0].RefreshRefused);

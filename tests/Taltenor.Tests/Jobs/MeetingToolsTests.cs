@@ -61,7 +61,7 @@ public class MeetingToolsTests
                 await AppParts.EventuallyAsync(() => ben.Call.IsRecording && ben.Call.IsRecordingConsentOpen);
                 await ben.OnUiAsync(() => ben.Call.AnswerRecordingConsentAsync(RecordingConsentAnswer.Declined));
                 await AppParts.EventuallyAsync(() => ben.Call.RecordingConsentAnswer == RecordingConsentAnswer.Declined);
-                Assert.False(ben.Call.AllowRecording()); // after a refusal the agreement goes in the background
+                Assert.False(await ben.OnUiAsync(() => Task.FromResult(ben.Call.AllowRecording()))); // after a refusal the agreement goes in the background
                 await AppParts.EventuallyAsync(() => ben.Call.RecordingConsentAnswer == RecordingConsentAnswer.Agreed);
                 await ana.OnUiAsync(() => ana.Call.StopRecordingConfirmedAsync());
             }
@@ -74,10 +74,10 @@ public class MeetingToolsTests
         var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using var _ = ana;
         var call = ana.Call;
-        Assert.IsType<EventStartOutcome.Started>(await call.StartTimerAsync(120_000));
+        Assert.IsType<EventStartOutcome.Started>(await ana.OnUiAsync(() => call.StartTimerAsync(120_000)));
         await AppParts.EventuallyAsync(() => Timer(call)?.State is TimerEvent.TimerState.Running);
         var id = Timer(call)!.Id;
-        Assert.Equal(new EventStartOutcome.Busy(id), await call.StartTimerAsync(60_000));
+        Assert.Equal(new EventStartOutcome.Busy(id), await ana.OnUiAsync(() => call.StartTimerAsync(60_000)));
 
         await PressAsync(TimerControl.Pause, () => Timer(call)?.State is TimerEvent.TimerState.Paused);
         await PressAsync(TimerControl.AddMinute, () => Timer(call)?.DurationMs == 180_000);
@@ -90,7 +90,7 @@ public class MeetingToolsTests
         {
             for (var press = 0; press < 5 && !done(); press++)
             {
-                call.ControlTimer(id, control);
+                await ana.OnUiAsync(() => call.ControlTimer(id, control));
                 var until = DateTime.UtcNow.AddSeconds(2);
                 while (!done() && DateTime.UtcNow < until) await Task.Delay(25);
             }
@@ -104,19 +104,19 @@ public class MeetingToolsTests
         var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using var _ = ana;
         var call = ana.Call;
-        Assert.IsType<EventStartOutcome.Failed>(await call.StartPollAsync("Lunch?", ["Yes"]));
-        Assert.IsType<EventStartOutcome.Started>(await call.StartPollAsync("Lunch?", ["Yes", "No", "Later"]));
+        Assert.IsType<EventStartOutcome.Failed>(await ana.OnUiAsync(() => call.StartPollAsync("Lunch?", ["Yes"])));
+        Assert.IsType<EventStartOutcome.Started>(await ana.OnUiAsync(() => call.StartPollAsync("Lunch?", ["Yes", "No", "Later"])));
         await AppParts.EventuallyAsync(() => Poll(call) is not null);
         var id = Poll(call)!.Id;
 
-        Assert.True(await call.VoteAsync(id, 2));
+        Assert.True(await ana.OnUiAsync(() => call.VoteAsync(id, 2)));
         Assert.Equal(2, call.MyPollVotes[id]);
-        Assert.False(await call.VoteAsync(id, 0)); // alreadyVoted: my vote is read again
+        Assert.False(await ana.OnUiAsync(() => call.VoteAsync(id, 0))); // alreadyVoted: my vote is read again
         await AppParts.EventuallyAsync(() => call.MyPollVotes.TryGetValue(id, out var mine) && mine == 2);
 
-        call.EndPoll(id);
+        await ana.OnUiAsync(() => call.EndPoll(id));
         await AppParts.EventuallyAsync(() => Poll(call)?.State is PollEvent.PollState.Closed);
-        Assert.False(await call.VoteAsync(id, 1)); // pollClosed
+        Assert.False(await ana.OnUiAsync(() => call.VoteAsync(id, 1))); // pollClosed
         Assert.Equal("pollClosed", (await Assert.ThrowsAsync<APIError>(() => call.Api.VoteInRoomPollAsync(id, 1, call.Grant!))).Code);
     }
 
