@@ -25,7 +25,18 @@ public sealed class BubbleMessagePillSlot : Canvas
     private readonly double? _maximumWidth;
     private string? _shownId;
 
-    public bool KeepsDark { get; init; }
+    private readonly bool _keepsDark;
+
+    public bool KeepsDark
+    {
+        get => _keepsDark;
+        init
+        {
+            _keepsDark = value;
+            _shownId = null;
+            Update(animate: false);
+        }
+    }
 
     public BubbleMessagePillSlot(
         BubbleMessageStore store, string identity, double bubble, string authorName,
