@@ -69,8 +69,8 @@ public sealed class FigmaLinkField : Grid
         _full.Margin = new Thickness(6, 0, 6, 0);
         _full.VerticalAlignment = VerticalAlignment.Center;
 
-        _input.GotFocus += (_, _) => Refresh();
-        _input.LostFocus += (_, _) => Refresh();
+        _input.GotFocus += (_, _) => ShowRing(true);
+        _input.LostFocus += (_, _) => ShowRing(false);
         _input.TextChanged += (_, _) => OnTextChanged();
         _input.KeyDown += OnKey;
         // Clicking the empty field space focuses the text control.
@@ -150,6 +150,13 @@ public sealed class FigmaLinkField : Grid
         _edge.Stroke = WebPaint.Brush(bad ? Web.DangerText : Web.TileEdge);
         _edge.StrokeThickness = bad ? 1.5 : 1;
         bool focused = _input.FocusState != FocusState.Unfocused;
+        _ring.Stroke = WebPaint.Brush(focused ? Taltenor.Core.DesignSystem.Tokens.Colors.Accent
+            : new Taltenor.Core.DesignSystem.TaltenorColor(0, 0, 0, "#000000", 0, null));
+    }
+
+    /// <summary>Shows the accent ring while the input is focused.</summary>
+    private void ShowRing(bool focused)
+    {
         _ring.Stroke = WebPaint.Brush(focused ? Taltenor.Core.DesignSystem.Tokens.Colors.Accent
             : new Taltenor.Core.DesignSystem.TaltenorColor(0, 0, 0, "#000000", 0, null));
     }
