@@ -152,7 +152,7 @@ public sealed class ChatSheet : Grid
     /// opening it while the call chat is up fades the front tab back in.</summary>
     private void OnModelChanged(object? sender, PropertyChangedEventArgs args)
     {
-        if (args.PropertyName == nameof(ChatSheetModel.Mode)) ApplyMode(animate: true);
+        if (args.PropertyName == nameof(ChatSheetModel.Mode)) { ApplyMode(animate: true); ReportDropRegion(); }
         if (args.PropertyName == nameof(ChatSheetModel.SnapSignal)) _thread.SnapToEnd();
         if (args.PropertyName == nameof(ChatSheetModel.Lift)) ChatSheetThreadArea.Lift(_threadArea, _model.Lift);
     }
@@ -197,6 +197,7 @@ public sealed class ChatSheet : Grid
 
         _thread.Reveal = ChatReveal.RevealMessages;   // a tab hide evicted them; reappearing lands at the end
         _composer.FocusField();
+        _sheet.IsHitTestVisible = FrontVisible && _isOn;
     }
 
     private void TurnOff()
