@@ -61,7 +61,7 @@ public sealed class TaltenorMenuView : Grid
         Children.Add(_surface);
         AutomationProperties.SetAccessibilityView(this, AccessibilityView.Raw);
         bool leading = items.Any(i => i is TaltenorMenuItem.Toggle);
-        bool trailing = items.Any(i => i is TaltenorMenuItem.Toggle);
+        bool trailing = items.Any(i => i.Icon is not null || i.Image is not null);
         foreach (var item in items)
         {
             if (item is TaltenorMenuItem.Separator)
