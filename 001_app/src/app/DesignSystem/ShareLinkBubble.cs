@@ -182,7 +182,14 @@ public sealed class ShareLinkBubble : PlainButton
 	{
 		var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
 		package.SetText(_url.AbsoluteUri);
-		global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+		try
+		{
+			global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
+		}
+		catch (Exception)
+		{
+			return;
+		}
 
 		_isCopied = true;
 		var copy = ++_copies;
