@@ -686,10 +686,10 @@ public sealed partial class FloatingPanelController : IDisposable
                              FloatingPanelNative.SWP_NOACTIVATE | FloatingPanelNative.SWP_NOMOVE | FloatingPanelNative.SWP_NOSIZE | SWP_SHOWWINDOW);
         }
 
-        /// <summary>Hides the window, stopping any animation in flight.</summary>
+        /// <summary>Hides the window, settling any animation in flight at its end.</summary>
         public void OrderOut()
         {
-            _animation?.Stop();
+            _animation?.Finish();
             const int SW_HIDE = 0;
             FloatingPanelNative.ShowWindow(Handle, SW_HIDE);
         }
@@ -1070,6 +1070,16 @@ public sealed partial class FloatingPanelController : IDisposable
 
                 _running = false;
                 CompositionTarget.Rendering -= OnRendering;
+            }
+
+            /// <summary>Stops at once, lands on the target and runs the completion.</summary>
+            public void Finish()
+            {
+                if (!_running) return;
+
+                Stop();
+                _panel.SetFrame(_to);
+                _completion?.Invoke();
             }
 
             void OnRendering(object? sender, object? args)
