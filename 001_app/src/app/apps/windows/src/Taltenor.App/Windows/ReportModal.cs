@@ -537,12 +537,19 @@ internal static partial class ReportModal
         private async void OnPaste(object sender, TextControlPasteEventArgs e)
         {
             e.Handled = true;
-            var data = global::Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
-            if (!data.Contains(global::Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text)) return;
-            var pasted = await data.GetTextAsync();
-            Document.Selection.TypeText(
-                pasted.Replace("\r\n", "\r", StringComparison.Ordinal)
-                    .Replace('\n', '\r'));
+            try
+            {
+                var data = global::Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
+                if (!data.Contains(global::Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text)) return;
+                var pasted = await data.GetTextAsync();
+                Document.Selection.TypeText(
+                    pasted.Replace("\r\n", "\r", StringComparison.Ordinal)
+                        .Replace('\n', '\r'));
+            }
+            catch (Exception)
+            {
+                // The clipboard is unavailable or its text cannot be read; nothing is pasted.
+            }
         }
     }
 
