@@ -51,7 +51,7 @@ internal sealed class SidebarSurface : Grid
         Children.Add(_art);
         Children.Add(_veil);
         Paint();
-        AppTheme.Follow(this, Paint);
+        AppTheme.Follow(this, () => { Paint(); Draw(); });
         SizeChanged += OnSizeChanged;
         Loaded += (_, _) => Draw();
     }
