@@ -388,6 +388,7 @@ sealed partial class CallView : Grid
                 _stageSlot.Children.Add(stage);
             }
             _context.BubbleFrames = Array.Empty<CGRect>();
+            _pagerSlot.Children.Clear();
             return;
         }
         while (_stageSlot.Children.Count > 1) _stageSlot.Children.RemoveAt(1);
