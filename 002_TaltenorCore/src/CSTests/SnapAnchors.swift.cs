@@ -39,7 +39,7 @@ public static class SnapAnchors {
     }
 
     var y = (anchor == SnapAnchor.TopLeft || anchor == SnapAnchor.TopCentre || anchor == SnapAnchor.TopRight) 
-      ? VerticalFractions[0] : VerticalFractions[1];
+      ? VerticalFractions[1] : VerticalFractions[0];
     
     return new CGPoint(x, y);
   }
