@@ -439,6 +439,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
       try
       {
         var message = await committer(batch.Select(picture => picture.StagedFileId!).ToList());
+        if (!_committing.Contains(galleryId)) return;
         foreach (var id in ids) Settle(id);
         if (OnSent is { } onSent) await onSent(message);
         foreach (var id in ids) Finish(id);
