@@ -127,7 +127,8 @@ public sealed record ChatMessage
         }
         if (payload is not { Type: "chat" }) return null;
         if (payload.Body.Length == 0 &&
-            payload.Attachment is null && payload.Meeting is null) return null;
+            payload.Attachment is null && payload.Meeting is null &&
+            payload.Attachments is null) return null;
         var message = new ChatMessage
         {
             Id = payload.Id,
