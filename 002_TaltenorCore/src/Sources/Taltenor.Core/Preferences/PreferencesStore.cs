@@ -60,13 +60,17 @@ public sealed class PreferencesStore : ObservableObject
         try
         {
             var loaded = await _api.GetAsync(cancellationToken);
+            if (issuedAt == _generation)
+            {
+                Preferences = loaded;
+            }
+            IsLoaded = true;
+            LastError = null;
+            // An edit made while this read was out wins; the zone is corrected only on the record read.
             if (issuedAt != _generation)
             {
                 return;
             }
-            Preferences = loaded;
-            IsLoaded = true;
-            LastError = null;
         }
         catch (Exception failure)
         {
