@@ -19,16 +19,18 @@ namespace Taltenor.Core.CallKitCore;
 /// the controls the call window binds to.
 public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 {
+    private bool _microphoneWasEnabledBeforePushToTalk;
+
     public async Task SetPushToTalkAsync(bool active)
     {
         if (active)
         {
-            _microphoneWasEnabledBeforeDeafen = IsMicrophoneEnabled;
+            _microphoneWasEnabledBeforePushToTalk = IsMicrophoneEnabled;
             await SetMicrophoneAsync(true);
         }
         else
         {
-            await SetMicrophoneAsync(false);
+            await SetMicrophoneAsync(_microphoneWasEnabledBeforePushToTalk);
         }
     }
 
