@@ -195,6 +195,7 @@ public sealed class WorkspaceStore : ObservableObject
 
     public void Clear()
     {
+        _selection++;
         HasLoaded = false;
         Workspaces = ValueList<Workspace>.Empty;
         Selected = null;
