@@ -127,8 +127,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
     }
 
     /// Joins the single-use room behind `code` under `displayName`.
-    public Task<bool> JoinInstantRoomAsync(string code, string displayName)
-        => JoinAsync(() => Api.InstantRoomTokenAsync(code, displayName));
+    public Task<bool> JoinInstantRoomAsync(string code, string displayName) {
+        _lastRequestedRoomId = null;
+        return JoinAsync(() => Api.InstantRoomTokenAsync(code, displayName));
+    }
 
     async Task<bool> JoinAsync(Func<Task<LiveKitGrant>> fetchingGrant) {
         if (IsInCall || IsKnocking) return false;
@@ -279,7 +281,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher {
                     return true;
                 }
                 _fallbackInFlight = Verdict();
-                await _fallbackInFlight;
+                try { await _fallbackInFlight; }
+                finally { _fallbackInFlight = null; }
                 return;
             }
 
