@@ -90,7 +90,7 @@ public static class AccessibilityOrder
         if (above >= 0)
         {
             var ends = faces.Min(face => face.MinX);
-            return tray.MinX - ends < TrayLeadAmongFaces && buttonAt >= 0 ? buttonAt + 1 : above;
+            return ends - tray.MinX < TrayLeadAmongFaces && buttonAt >= 0 ? buttonAt + 1 : above;
         }
 
         var between = entries.FindIndex(entry => entry.Item1.MinY >= tray.MaxY);
