@@ -28,9 +28,20 @@ public static class SwiftDescription
         }
         shortestRoundTrip = value.ToString("R", CultureInfo.InvariantCulture);
         if (shortestRoundTrip.Contains('E'))
-            shortestRoundTrip = value.ToString("F17", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
+            shortestRoundTrip = Positional(shortestRoundTrip);
         return shortestRoundTrip.Contains('.')
             ? shortestRoundTrip
             : shortestRoundTrip + ".0";
+    }
+
+    private static string Positional(string scientific)
+    {
+        var separator = scientific.IndexOf('E');
+        var exponent = int.Parse(scientific[(separator + 1)..], CultureInfo.InvariantCulture);
+        var sign = scientific.StartsWith('-') ? "-" : "";
+        var digits = scientific[sign.Length..separator].Replace(".", "");
+        var point = 1 + exponent;
+        if (digits.Length <= point) return sign + digits.PadRight(point, '0');
+        return sign + digits[..point] + "." + digits[point..];
     }
 }
