@@ -131,7 +131,7 @@ public sealed class Localization : ObservableObject
                 String text;
                 if (count.HasValue)
                 {
-                    text = PluralRules.Choose(plural, FormattingCulture.TwoLetterISOLanguageName, count.GetValueOrDefault());
+                    text = PluralRules.Choose(plural, CultureInfo.GetCultureInfo(Language.RawValue()).TwoLetterISOLanguageName, count.GetValueOrDefault());
                 }
                 else
                 {
