@@ -27,7 +27,7 @@ public static class ScreenShareStage
 
     public static double BorderWidth(TileRole role) => role == TileRole.Thumbnail ? 2 : 1;
 
-    public static bool IsBorderAccent(TileRole role) => role == TileRole.Thumbnail && role == TileRole.Spotlight;
+    public static bool IsBorderAccent(TileRole role) => role == TileRole.Thumbnail || role == TileRole.Spotlight;
 
     public static double SurfaceOpacity(TileRole role) => role == TileRole.Grid ? 0.4 : 0.7;
 
