@@ -43,6 +43,7 @@ public sealed class WasapiPlayout : IAudioPlayout, IDisposable
     private readonly AudioStreamRecovery _recovery = new();
     private readonly Action<string> _log;
     private int _pendingOffset = BlockLength;
+    private int _stopping;
     private RenderStream? _stream;
     private string? _chosenId;
     private bool _onDefault = true;
@@ -171,7 +172,7 @@ public sealed class WasapiPlayout : IAudioPlayout, IDisposable
         string? lost = null;
         lock (_lock)
         {
-            if (_disposed || _stream is not null || _tracks.Count == 0) return;
+            if (_disposed || _stream is not null || _stopping > 0 || _tracks.Count == 0) return;
             string? deviceId = _onDefault ? null : _chosenId;
             try
             {
@@ -235,8 +236,10 @@ public sealed class WasapiPlayout : IAudioPlayout, IDisposable
                 old = _stream;
                 _stream = null;
                 if (old is not null) _starvedBefore += old.Starved;
+                _stopping++;
             }
-            old?.Stop();
+            try { old?.Stop(); }
+            finally { lock (_lock) _stopping--; }
             OpenIfNeeded();
             _log($"playout: {reason}, now on {Opened?.DeviceName}");
         }, null);
@@ -254,9 +257,12 @@ public sealed class WasapiPlayout : IAudioPlayout, IDisposable
             stream = _stream;
             _stream = null;
             _starvedBefore += stream.Starved;
+            _stopping++;
         }
-        stream.Stop();
+        try { stream.Stop(); }
+        finally { lock (_lock) _stopping--; }
         _log("playout: idle, speaker closed");
+        OpenIfNeeded();   // a track that arrived while the speaker was closing
     }
 
     /// <summary>The stream's thread stopped on its own: reopen, retry or fall back to the default.</summary>
