@@ -177,12 +177,11 @@ public sealed class WindowsSoundClip : ISoundClip, System.IDisposable {
             Finished?.Invoke();
         };
 
-        // A failure while the clip is opening, buffering or playing is only logged; any other
+        // A failure while the clip is buffering or playing is only logged; any other
         // ends the clip.
         _player.MediaFailed += (_, args) => {
             var playbackState = _player.PlaybackSession.PlaybackState;
-            var played = playbackState == MediaPlaybackState.Opening
-                     || playbackState == MediaPlaybackState.Buffering
+            var played = playbackState == MediaPlaybackState.Buffering
                      || playbackState == MediaPlaybackState.Playing;
 
             WindowsSoundLibrary.Log?.Invoke(
