@@ -56,7 +56,7 @@ public sealed partial class GaussianBlurEffect : D2DEffect
     };
 }
 
-/// <summary>Stock <c>ColorMatrix</c> (Effect.ColorMatrix, 921F03D6-…): a 5×4 row-major float matrix + AlphaMode (0 Premultiplied/1 Straight) + ClampOutput BOOL.</summary>
+/// <summary>Stock <c>ColorMatrix</c> (Effect.ColorMatrix, 921F03D6-…): a 5×4 row-major float matrix + AlphaMode (1 Premultiplied/2 Straight) + ClampOutput BOOL.</summary>
 [WinRTRuntimeClassName("Windows.Graphics.Effects.IGraphicsEffect")]
 public sealed partial class ColorMatrixEffect : D2DEffect
 {
@@ -69,7 +69,7 @@ public sealed partial class ColorMatrixEffect : D2DEffect
         0, 0, 0, 1,
         0, 0, 0, 0,
     ];
-    public uint AlphaMode { get; set; } = 1; // straight
+    public uint AlphaMode { get; set; } = 1; // premultiplied: the matrix works on the straight colour
     public bool ClampOutput { get; set; } = true;
 
     protected internal override Guid EffectId => new("921F03D6-641C-47DF-852D-B4BB6153AE11");
