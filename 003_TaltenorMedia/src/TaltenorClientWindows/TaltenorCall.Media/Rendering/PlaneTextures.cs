@@ -17,7 +17,7 @@ internal sealed class PlaneTextures : IDisposable
 {
     private const uint FormatR8 = 61;        // DXGI_FORMAT_R8_UNORM
     private const uint FormatR8G8 = 49;      // DXGI_FORMAT_R8G8_UNORM
-    private const uint FormatB8G8R8A8 = 87;  // DXGI_FORMAT_B8G8R8A8_UNORM
+    private const uint FormatR8G8B8A8 = 28;  // DXGI_FORMAT_R8G8B8A8_UNORM
 
     private readonly nint[] _textures;
     private readonly int _width;
@@ -62,7 +62,7 @@ internal sealed class PlaneTextures : IDisposable
             ],
             VideoFrameFormat.RGBA =>
             [
-                (frame.Width, frame.Height, FormatB8G8R8A8),
+                (frame.Width, frame.Height, FormatR8G8B8A8),
             ],
             _ => throw new NotSupportedException($"video frames in {frame.Format} are not drawn"),
         };
