@@ -197,6 +197,12 @@ public sealed partial class ScreenCapture : IDisposable
 
         BorderState = await SetBorderAsync(_session);
 
+        using var _ = _gate.EnterScope();
+        if (_stopped)
+        {
+            return;
+        }
+
         if (OperatingSystem.IsWindowsVersionAtLeast(10, 0, 26100, 0) &&
             ApiInformation.IsPropertyPresent(typeof(GraphicsCaptureSession).FullName, "MinUpdateInterval"))
         {
@@ -317,9 +323,16 @@ public sealed partial class ScreenCapture : IDisposable
                 // The gap has to be painted now. Without this frame the surface keeps
                 // its old size: nothing new arrives while the window is still.
                 Send(0, (candidate.Width, candidate.Height),
-                    Stopwatch.GetTimestamp() * 1_000_000L / Stopwatch.Frequency);
+                    NowMicroseconds());
             }
         }, null, ScreenSharePublisher.ResizeSettle, Timeout.InfiniteTimeSpan);
+    }
+
+    private static long NowMicroseconds()
+    {
+        long ticks = Stopwatch.GetTimestamp();
+        long frequency = Stopwatch.Frequency;
+        return ticks / frequency * 1_000_000L + ticks % frequency * 1_000_000L / frequency;
     }
 
     private void OnClosed(GraphicsCaptureItem sender, object args)
