@@ -9,8 +9,6 @@ using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows;
 using SharedRoomCard = Taltenor.Core.Windows.RoomCard;
-using DataTransferClipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
-using DataTransferDataPackage = Windows.ApplicationModel.DataTransfer.DataPackage;
 using Taltenor.Core.CallKitCore;
 
 namespace Taltenor.App.Windows;
@@ -106,7 +104,7 @@ sealed class RoomCard : Grid
         _dots.VerticalAlignment = VerticalAlignment.Center;
         dots.Children.Add(_dots);
         var actions = new SharedRoomCard.MenuActions(action,
-            () => { if (shareLink is not null) { var p = new DataTransferDataPackage(); p.SetText(shareLink); DataTransferClipboard.SetContent(p); } },
+            () => { if (shareLink is not null) TextClipboard.TrySet(shareLink); },
             onTogglePin, onOpenSettings, onDeleteRoom, onEditMeeting);
         var menuButton = new TaltenorMenuButton(dots, () => SharedRoomCard.MenuItems(room, isLocked, canManage,
                 isOwnInstantRoom, shareLink is not null, actions, l),
