@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.Json;
+using Taltenor.Core;
 using Taltenor.Core.APIClient;
 using Taltenor.Core.CallKitCore;
 using Xunit;
@@ -117,6 +118,20 @@ public class ChatMessageWireTests
         Assert.NotNull(received);
         Assert.Equal("ann", received.AuthorIdentity);
         Assert.Equal(sent with { AuthorIdentity = "ann" }, received);
+    }
+
+    [Fact]
+    public void A_gallery_sent_with_no_text_reads_back_over_the_call()
+    {
+        var sent = new ChatMessage
+        {
+            Id = "m2", AuthorIdentity = "me", Body = "", CreatedAt = new DateTimeOffset(2026, 12, 10, 9, 30, 0, TimeSpan.Zero),
+            Attachments = ValueList.Of(
+                new ChatAttachment { Id = "p1", Name = "a.png", MimeType = "image/png", SizeBytes = 10 },
+                new ChatAttachment { Id = "p2", Name = "b.png", MimeType = "image/png", SizeBytes = 20 }),
+        };
+
+        Assert.Equal(sent with { AuthorIdentity = "ann" }, ChatMessage.Decode(sent.EncodedForChannel(), "ann"));
     }
 
     [Theory]

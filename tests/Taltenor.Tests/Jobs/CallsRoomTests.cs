@@ -91,6 +91,11 @@ public sealed class CallsRoomTests
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && p.IsMicrophoneEnabled));
         await ana.OnUiAsync(() => ana.Call.SetPushToTalkAsync(false));
         await EventuallyAsync(() => ben.Call.Participants.Any(p => !p.IsLocal && !p.IsMicrophoneEnabled));
+        // Releasing push-to-talk gives back the microphone as it was before the press.
+        await ana.OnUiAsync(() => ana.Call.SetMicrophoneAsync(true));
+        await ana.OnUiAsync(() => ana.Call.SetPushToTalkAsync(true));
+        await ana.OnUiAsync(() => ana.Call.SetPushToTalkAsync(false));
+        Assert.True(ana.Call.IsMicrophoneEnabled);
     }
 
     [Fact]

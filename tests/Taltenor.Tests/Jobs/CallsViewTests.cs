@@ -24,6 +24,10 @@ public sealed class CallsViewTests
         Assert.Equal(CallViewMode.FloatingPanel, new CallViewPreference(new TaltenorDefaults(ana.App.DefaultsPath)).Mode);
         new CallViewPreference(ana.App.Defaults).Mode = CallViewMode.Main;
         Assert.Equal(CallViewMode.Main, new CallViewPreference(new TaltenorDefaults(ana.App.DefaultsPath)).Mode);
+        // The floating panel snaps to the top anchors near the work area's top (y-down), to the bottom ones near its bottom.
+        var area = new CGRect(0, 0, 1000, 1000);
+        Assert.Equal(120, SnapAnchor.TopCentre.Centre(area).Y, 6);
+        Assert.Equal(880, SnapAnchor.BottomCentre.Centre(area).Y, 6);
 
         await ana.JoinAsync(await ana.NewRoomAsync("C13"));
         await EventuallyAsync(() => ana.Call.CurrentState is CallSession.State.Connected);

@@ -67,6 +67,13 @@ public class SettingsJobsTests
         // Back to English, followed again.
         await preferences.UpdateAsync(p => p with { Language = AppLanguage.En });
         Assert.Equal(AppLanguage.En, l.Locale);
+
+        // An edit made while the first read is out wins, and the store is loaded all the same.
+        var racing = new PreferencesStore(new PreferencesAPI(app.Client, app.Session.AccessTokenForRequestAsync));
+        var load = racing.LoadAsync();
+        await racing.UpdateAsync(p => p with { IdleMusic = !p.IdleMusic });
+        await load;
+        Assert.True(racing.IsLoaded);
     }
 
     [Fact]

@@ -38,6 +38,9 @@ public class LocalizationTests
         Assert.Equal("3 человека ждут", l.FormatCount("invitePeople.waitingBadge", 3));
         Assert.Equal("5 человек ждут", l.FormatCount("invitePeople.waitingBadge", 5));
         Assert.Equal("21 файл", l.FormatCount("chat.figma.manyFiles", 21));
+        // With no pick, the plural follows the language of the text served, not the regional format's.
+        var system = new Localization(null, () => System.Globalization.CultureInfo.GetCultureInfo("ru-RU"), () => System.Globalization.CultureInfo.GetCultureInfo("en-US"));
+        Assert.Equal("3 человека ждут", system.FormatCount("invitePeople.waitingBadge", 3));
 
         Assert.Equal("room.nothing.here", l["room.nothing.here"]);
     }
