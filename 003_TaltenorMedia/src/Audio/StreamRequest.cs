@@ -1,0 +1,3 @@
+namespace Taltenor.Media.Audio;
+
+internal readonly record struct StreamRequest(string? DeviceId, bool Raw, int? SampleRate, int BufferMilliseconds = 40);
