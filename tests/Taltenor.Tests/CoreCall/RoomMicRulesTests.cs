@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Taltenor.Tests.CoreCall;
 
-/// <summary>The rules C16 rests on: who holds the room's microphone, and when a peer is ruled out of the room.</summary>
+/// <summary>The rules Smart Room Audio rests on: who holds the room's microphone, and when a peer is ruled out of the room.</summary>
 public class RoomMicRulesTests
 {
     [Fact]

@@ -5,11 +5,11 @@ using Xunit;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>Jobs A1-A5: the account session against the server's stand-in.</summary>
+/// <summary>The account session against the server's stand-in.</summary>
 public class AccountJobsTests
 {
     [Fact]
-    public async Task A1_sign_in_keeps_the_pair_in_the_credential_store_and_a_wrong_password_shows_the_servers_message()
+    public async Task Sign_in_keeps_the_pair_in_the_credential_store_and_a_wrong_password_shows_the_servers_message()
     {
         await using var app = await AppParts.StartAsync();
 
@@ -25,7 +25,7 @@ public class AccountJobsTests
     }
 
     [Fact]
-    public async Task A3_a_relaunch_restores_the_session_and_a_refresh_rotates_the_pair()
+    public async Task A_relaunch_restores_the_session_and_a_refresh_rotates_the_pair()
     {
         await using var first = await AppParts.StartAsync();
         await first.SignInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
@@ -45,7 +45,7 @@ public class AccountJobsTests
     }
 
     [Fact]
-    public async Task A4_a_handoff_link_signs_in_and_opens_its_workspace()
+    public async Task A_handoff_link_signs_in_and_opens_its_workspace()
     {
         await using var app = await AppParts.StartAsync();
         await app.Session.RestoreAsync();
@@ -70,7 +70,7 @@ public class AccountJobsTests
     }
 
     [Fact]
-    public async Task A5_sign_out_revokes_the_session_on_the_server_and_clears_the_store()
+    public async Task Sign_out_revokes_the_session_on_the_server_and_clears_the_store()
     {
         await using var app = await AppParts.StartAsync();
         await app.SignInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);

@@ -5,12 +5,12 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C1, C2, C5, C6, C11's removal: joining, instant meetings, locking, removing, leaving, through CallParts against the stand-ins.</summary>
+/// <summary>Joining, instant meetings, locking, removing, leaving, through CallParts against the stand-ins.</summary>
 public sealed class CallsJoinTests
 {
 
     [Fact]
-    public async Task C1_JoiningARoomConnectsPublishesLoadsHistoryAndEntersPresence()
+    public async Task JoiningARoomConnectsPublishesLoadsHistoryAndEntersPresence()
     {
         await using var ana = await CallParts.StartAsync(1);
         await using var ben = await CallParts.StartAsync(2);
@@ -32,7 +32,7 @@ public sealed class CallsJoinTests
     }
 
     [Fact]
-    public async Task C2_InstantMeetingByCodeUnderADisplayName()
+    public async Task InstantMeetingByCodeUnderADisplayName()
     {
         await using var ana = await CallParts.StartAsync(3);
         var room = await ana.App.Api.CreateInstantRoomAsync(ana.App.Workspaces.Selected!.Id);
@@ -43,7 +43,7 @@ public sealed class CallsJoinTests
     }
 
     [Fact]
-    public async Task C5_C6_C11_LockAndUnlockThenLeaveAndRemovalShowsWhy()
+    public async Task LockAndUnlockThenLeaveAndRemovalShowsWhy()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(5, "C5");
         await using var _ = ana;
@@ -68,11 +68,11 @@ public sealed class CallsJoinTests
     }
 }
 
-/// <summary>C12: a hand, a reaction and a spoken phrase reach the other side as LiveKit data.</summary>
+/// <summary>A hand, a reaction and a spoken phrase reach the other side as LiveKit data.</summary>
 public sealed class CallsPresenceTests
 {
     [Fact]
-    public async Task C12_HandReactionAndPhraseReachTheOtherSide()
+    public async Task HandReactionAndPhraseReachTheOtherSide()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(15, "C12");
         await using var _ = ana;

@@ -7,11 +7,11 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C3, C4, C7–C11: the waiting room, reconnecting, devices, deafen, push-to-talk and the participant menu.</summary>
+/// <summary>The waiting room, reconnecting, devices, deafen, push-to-talk and the participant menu.</summary>
 public sealed class CallsRoomTests
 {
     [Fact]
-    public async Task C3_C4_KnockOnALockedRoomIsDeniedThenLetIn()
+    public async Task KnockOnALockedRoomIsDeniedThenLetIn()
     {
         await using var ana = await CallParts.StartAsync(7);
         await using var ben = await CallParts.StartAsync(8);
@@ -36,7 +36,7 @@ public sealed class CallsRoomTests
     }
 
     [Fact]
-    public async Task C7_ADroppedConnectionRejoinsAndPublishesAgain()
+    public async Task ADroppedConnectionRejoinsAndPublishesAgain()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(9, "C7");
         await using var _ = ana;
@@ -53,7 +53,7 @@ public sealed class CallsRoomTests
     }
 
     [Fact]
-    public async Task C8_C9_C10_DevicesDeafenAndPushToTalk()
+    public async Task DevicesDeafenAndPushToTalk()
     {
         var (ana, ben, _) = await CallParts.BothInARoomAsync(11, "C8");
         await using var a = ana;
@@ -99,7 +99,7 @@ public sealed class CallsRoomTests
     }
 
     [Fact]
-    public async Task C8_H2_H4_CamerasListedAndALostMicrophoneNoticedInTheChosenLanguage()
+    public async Task CamerasListedAndALostMicrophoneNoticedInTheChosenLanguage()
     {
         await using var ana = await CallParts.StartAsync(3);
         Assert.Equal(["cam-1"], ana.Call.Devices.Cameras.Select(camera => camera.Id));
@@ -115,7 +115,7 @@ public sealed class CallsRoomTests
     }
 
     [Fact]
-    public async Task C11_VolumeHiddenVideoAndMuteForAll()
+    public async Task VolumeHiddenVideoAndMuteForAll()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(13, "C11");
         await using var a = ana;

@@ -12,11 +12,11 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C13–C15: the call's view, its island and the music while alone.</summary>
+/// <summary>The call's view, its island and the music while alone.</summary>
 public sealed class CallsViewTests
 {
     [Fact]
-    public async Task C13_TheLastCallViewIsKeptAndTheTrayLocksTheFloatingPanel()
+    public async Task TheLastCallViewIsKeptAndTheTrayLocksTheFloatingPanel()
     {
         await using var ana = await CallParts.StartAsync(17);
         // AppDelegate.SwitchTo keeps the view for the next call, and a relaunch reads it back.
@@ -45,7 +45,7 @@ public sealed class CallsViewTests
     }
 
     [Fact]
-    public async Task C14_TheIslandFrontsTheRoomsEventsFromItsMetadata()
+    public async Task TheIslandFrontsTheRoomsEventsFromItsMetadata()
     {
         var (ana, ben, _) = await CallParts.BothInARoomAsync(19, "C14");
         await using var a = ana;
@@ -81,7 +81,7 @@ public sealed class CallsViewTests
     }
 
     [Fact]
-    public async Task C15_AloneInACallTheIdleTrackIsFetchedFromTheWebSite()
+    public async Task AloneInACallTheIdleTrackIsFetchedFromTheWebSite()
     {
         await using var ana = await CallParts.StartAsync(27);
         await ana.JoinAsync(await ana.NewRoomAsync("C15"));

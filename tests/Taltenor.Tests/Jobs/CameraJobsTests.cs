@@ -5,11 +5,11 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C17, H5, C18: camera effects saved with the preferences and applied to the call, and the bubble shot made the avatar, through CallParts.</summary>
+/// <summary>Camera effects saved with the preferences and applied to the call, and the bubble shot made the avatar, through CallParts.</summary>
 public sealed class CameraJobsTests
 {
     [Fact]
-    public async Task C17_AFilterPickedInTheCallIsSavedAndAppliedAtTheNextStart()
+    public async Task AFilterPickedInTheCallIsSavedAndAppliedAtTheNextStart()
     {
         CameraFilter picked;
         await using (var ana = await CallParts.StartAsync(23))
@@ -34,7 +34,7 @@ public sealed class CameraJobsTests
     }
 
     [Fact]
-    public async Task H5_AFilterPickedInSettingsIsWornByTheRunningCallAndTheOwnTileCyclesOnFromIt()
+    public async Task AFilterPickedInSettingsIsWornByTheRunningCallAndTheOwnTileCyclesOnFromIt()
     {
         await using var ana = await CallParts.StartAsync(26);
         var picked = ana.Call.PendingCameraEffects.Filter.Next();
@@ -50,7 +50,7 @@ public sealed class CameraJobsTests
     }
 
     [Fact]
-    public async Task C18_ABubbleShotAcceptedInTheCallBecomesTheAvatar()
+    public async Task ABubbleShotAcceptedInTheCallBecomesTheAvatar()
     {
         await using var ana = await CallParts.StartAsync(25);
         Assert.IsType<BubbleShotState.Idle>(ana.Call.Shot);

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>Jobs D1-D7, D11 and D12 in a call: Ana and Ben in a room of their own in Acme.</summary>
+/// <summary>The chat's jobs in a call: Ana and Ben in a room of their own in Acme.</summary>
 public class ChatCallJobsTests
 {
     // The browser that follows an OAuth authorize page to its end.
@@ -31,7 +31,7 @@ public class ChatCallJobsTests
     }
 
     [Fact]
-    public async Task D1_D2_D3_D12_a_message_reaches_the_other_side_toasts_there_and_is_in_the_history_of_who_joins_later()
+    public async Task A_message_reaches_the_other_side_toasts_there_and_is_in_the_history_of_who_joins_later()
     {
         var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;
@@ -57,7 +57,7 @@ public class ChatCallJobsTests
     }
 
     [Fact]
-    public async Task D4_D5_D6_D7_files_upload_with_progress_pictures_go_as_one_gallery_and_both_view_download_and_attach_again()
+    public async Task Files_upload_with_progress_pictures_go_as_one_gallery_and_both_view_download_and_attach_again()
     {
         var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;
@@ -100,7 +100,7 @@ public class ChatCallJobsTests
     }
 
     [Fact]
-    public async Task D11_a_meetings_card_is_posted_into_the_chat_and_its_ics_saved_and_revealed()
+    public async Task A_meetings_card_is_posted_into_the_chat_and_its_ics_saved_and_revealed()
     {
         var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;
@@ -125,7 +125,7 @@ public class ChatCallJobsTests
     }
 
     [Fact]
-    public async Task D8_google_picks_come_back_from_the_browser_and_import_with_progress_or_the_error_line()
+    public async Task Google_picks_come_back_from_the_browser_and_import_with_progress_or_the_error_line()
     {
         var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat", async ana => await ConnectAsync(await ana.App.Api.StartGoogleConnectAsync()));
         await using var _a = ana;
@@ -164,7 +164,7 @@ public class ChatCallJobsTests
     }
 
     [Fact]
-    public async Task D9_D10_figma_links_resolve_post_into_the_call_show_their_previews_and_a_quick_refresh_is_refused()
+    public async Task Figma_links_resolve_post_into_the_call_show_their_previews_and_a_quick_refresh_is_refused()
     {
         var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Chat");
         await using var _a = ana;

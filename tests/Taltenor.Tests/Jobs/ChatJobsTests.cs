@@ -21,7 +21,7 @@ public class ChatJobsTests
     }
 
     [Fact]
-    public async Task D1_a_guest_reads_the_rooms_history_through_the_invite_code()
+    public async Task A_guest_reads_the_rooms_history_through_the_invite_code()
     {
         var (ana, _) = await AnaInOwnRoomAsync();
         await using var _ana = ana;
@@ -41,7 +41,7 @@ public class ChatJobsTests
     }
 
     [Fact]
-    public void D2_a_draft_over_4000_characters_is_refused_before_it_is_sent()
+    public void A_draft_over_4000_characters_is_refused_before_it_is_sent()
     {
         Assert.True(ChatDraft.CanSend(new string('a', SendMessageRequest.MaximumLength)));
         Assert.False(ChatDraft.CanSend(new string('a', SendMessageRequest.MaximumLength + 1)));
@@ -51,7 +51,7 @@ public class ChatJobsTests
     }
 
     [Fact]
-    public void D12_D13_an_unread_message_toasts_its_room_author_and_text_and_its_links_are_found()
+    public void An_unread_message_toasts_its_room_author_and_text_and_its_links_are_found()
     {
         var l = new Localization(AppLanguage.En);
         var message = new ChatMessage

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>Jobs F6, F7 and G1-G3: rating a call, reporting a problem, and the workspace's scheduled meetings.</summary>
+/// <summary>Rating a call, reporting a problem, and the workspace's scheduled meetings.</summary>
 public class MeetingFollowUpTests
 {
     private static readonly Localization L = new(AppLanguage.En);
@@ -23,7 +23,7 @@ public class MeetingFollowUpTests
     }
 
     [Fact]
-    public async Task F6_a_member_who_left_rates_the_call_with_one_to_five_stars_and_a_guest_is_not_asked()
+    public async Task A_member_who_left_rates_the_call_with_one_to_five_stars_and_a_guest_is_not_asked()
     {
         await using var ana = await CallParts.StartAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         await ana.App.Workspaces.SelectAsync(ana.App.Workspaces.Workspaces.First(w => w.Slug == "acme"));
@@ -45,7 +45,7 @@ public class MeetingFollowUpTests
     }
 
     [Fact]
-    public async Task F7_a_report_goes_with_its_attachment_once_and_an_attachment_over_4_MB_is_refused()
+    public async Task A_report_goes_with_its_attachment_once_and_an_attachment_over_4_MB_is_refused()
     {
         await using var app = await InOwnWorkspaceAsync();
         var folder = Directory.CreateTempSubdirectory("taltenor-report").FullName;
@@ -68,7 +68,7 @@ public class MeetingFollowUpTests
     }
 
     [Fact]
-    public async Task G1_G3_a_meeting_is_scheduled_listed_edited_and_deleted_and_a_past_start_is_refused()
+    public async Task A_meeting_is_scheduled_listed_edited_and_deleted_and_a_past_start_is_refused()
     {
         await using var app = await InOwnWorkspaceAsync();
         var meetings = new ScheduledMeetingsModel(app.Workspaces.Selected!.Id, app.Api);

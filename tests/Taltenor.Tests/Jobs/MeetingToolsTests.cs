@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>Jobs F1-F5: recording, consent, the shared timer and poll, and the roster change, in a call on the stand-ins.</summary>
+/// <summary>Recording, consent, the shared timer and poll, and the roster change, in a call on the stand-ins.</summary>
 public class MeetingToolsTests
 {
     /// <summary>A signed-in member in their own new room of <paramref name="slug"/>, connected.</summary>
@@ -23,7 +23,7 @@ public class MeetingToolsTests
     private static PollEvent? Poll(CallSession call) => call.SharedRoomEvents.OfType<RoomEvent.Poll>().FirstOrDefault()?.Event;
 
     [Fact]
-    public async Task F1_recording_starts_and_stops_from_room_metadata_and_a_free_plan_is_blocked()
+    public async Task Recording_starts_and_stops_from_room_metadata_and_a_free_plan_is_blocked()
     {
         var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using (ana)
@@ -49,7 +49,7 @@ public class MeetingToolsTests
     }
 
     [Fact]
-    public async Task F2_consent_is_agreed_or_declined_per_participant()
+    public async Task Consent_is_agreed_or_declined_per_participant()
     {
         var (ana, roomId) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using (ana)
@@ -69,7 +69,7 @@ public class MeetingToolsTests
     }
 
     [Fact]
-    public async Task F3_a_shared_timer_starts_pauses_resumes_gains_a_minute_stops_and_a_second_one_is_busy()
+    public async Task A_shared_timer_starts_pauses_resumes_gains_a_minute_stops_and_a_second_one_is_busy()
     {
         var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using var _ = ana;
@@ -99,7 +99,7 @@ public class MeetingToolsTests
     }
 
     [Fact]
-    public async Task F4_a_poll_takes_one_vote_each_reads_mine_back_and_refuses_votes_once_closed()
+    public async Task A_poll_takes_one_vote_each_reads_mine_back_and_refuses_votes_once_closed()
     {
         var (ana, _) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using var _ = ana;
@@ -121,7 +121,7 @@ public class MeetingToolsTests
     }
 
     [Fact]
-    public async Task F5_someone_joining_a_recorded_meeting_opens_a_roster_change_decided_once()
+    public async Task Someone_joining_a_recorded_meeting_opens_a_roster_change_decided_once()
     {
         var (ana, roomId) = await InCallAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword, "acme");
         await using (ana)

@@ -8,13 +8,13 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>The settings window's jobs (H1–H8) through the core parts its cards call, as the app joins them.</summary>
+/// <summary>The settings window's jobs through the core parts its cards call, as the app joins them.</summary>
 public class SettingsJobsTests
 {
     private const string Email = "cleo@taltenor.test", Password = "cleo-password-1";
 
     [Fact]
-    public async Task H1_a_new_name_and_avatar_are_saved_and_the_avatar_removed()
+    public async Task A_new_name_and_avatar_are_saved_and_the_avatar_removed()
     {
         await using var app = await StartAsync();
         await app.SignInAsync(Email, Password);
@@ -37,7 +37,7 @@ public class SettingsJobsTests
     }
 
     [Fact]
-    public async Task H2_H3_H5_profile_notification_and_camera_choices_are_saved_and_the_language_followed()
+    public async Task Profile_notification_and_camera_choices_are_saved_and_the_language_followed()
     {
         await using var app = await StartAsync();
         await app.SignInAsync(Email, Password);
@@ -77,7 +77,7 @@ public class SettingsJobsTests
     }
 
     [Fact]
-    public async Task H4_idle_music_follows_the_preference_and_is_saved_on_the_server()
+    public async Task Idle_music_follows_the_preference_and_is_saved_on_the_server()
     {
         await using var parts = await CallParts.StartAsync(Email, Password);
         Assert.True(parts.Preferences.IsLoaded);
@@ -91,7 +91,7 @@ public class SettingsJobsTests
     }
 
     [Fact]
-    public async Task H6_integrations_connect_pick_the_notion_page_and_disconnect()
+    public async Task Integrations_connect_pick_the_notion_page_and_disconnect()
     {
         await using var app = await StartAsync();
         await app.SignInAsync(Email, Password);
@@ -117,7 +117,7 @@ public class SettingsJobsTests
     }
 
     [Fact]
-    public void H7_only_an_x64_build_on_an_arm_pc_is_told_of_the_arm_build()
+    public void Only_an_x64_build_on_an_arm_pc_is_told_of_the_arm_build()
     {
         Assert.True(Emulation.IsX64BuildOnArm(Architecture.X64, Emulation.MachineArm64));
         Assert.False(Emulation.IsX64BuildOnArm(Architecture.X64, Emulation.MachineAmd64));
@@ -126,7 +126,7 @@ public class SettingsJobsTests
     }
 
     [Fact]
-    public void H8_I8_the_app_keys_run_their_commands_through_the_layout_and_the_cheat_sheet_names_them()
+    public void The_app_keys_run_their_commands_through_the_layout_and_the_cheat_sheet_names_them()
     {
         Assert.Equal(AppMenuCommand.OpenSettings, AppMenuKeys.Command(AppMenuKeys.Comma, control: true, shift: false, alt: false, windows: false));
         Assert.Equal(AppMenuCommand.ShowShortcuts, AppMenuKeys.Command(AppMenuKeys.Slash, true, false, false, false));

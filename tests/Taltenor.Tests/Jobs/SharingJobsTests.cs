@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>Jobs E1-E4: Ana shares her screen to Ben in a room of their own; the capture is Windows' host, so the test makes the frames.</summary>
+/// <summary>Ana shares her screen to Ben in a room of their own; the capture is Windows' host, so the test makes the frames.</summary>
 public class SharingJobsTests
 {
     private static readonly byte[] Shot = StandInServer.Png(64, 48);
@@ -35,7 +35,7 @@ public class SharingJobsTests
     }
 
     [Fact]
-    public async Task E1_E2_a_share_is_published_as_screencast_pinned_and_staged_on_the_other_side_and_gone_once_stopped()
+    public async Task A_share_is_published_as_screencast_pinned_and_staged_on_the_other_side_and_gone_once_stopped()
     {
         var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Share");
         await using var _a = ana;
@@ -61,7 +61,7 @@ public class SharingJobsTests
     }
 
     [Fact]
-    public async Task E3_E4_strokes_reach_the_sharers_overlay_which_burns_in_and_a_screenshot_of_the_share_is_posted()
+    public async Task Strokes_reach_the_sharers_overlay_which_burns_in_and_a_screenshot_of_the_share_is_posted()
     {
         var (ana, ben) = await CallParts.AnaAndBenInAcmeAsync("Share");
         await using var _a = ana;

@@ -4,14 +4,14 @@ using static Taltenor.Tests.Jobs.AppParts;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>C16: Smart Room Audio between two seats of one room, over LK topic <c>smart-room-audio</c>.</summary>
+/// <summary>Smart Room Audio between two seats of one room, over LK topic <c>smart-room-audio</c>.</summary>
 public sealed class SmartRoomAudioJobTests
 {
     private static bool MicOpen(CallParts parts) =>
         parts.LiveKit.AudioManager.CapturePostProcessingDelegate is RoomMicGate { IsOpen: true };
 
     [Fact]
-    public async Task C16_RoomMatesShareOneMicTheSpeakerTakesItAndADifferentRoomReleasesBoth()
+    public async Task RoomMatesShareOneMicTheSpeakerTakesItAndADifferentRoomReleasesBoth()
     {
         var (ana, ben, roomId) = await CallParts.BothInARoomAsync(21, "C16");
         await using var _ = ana;

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Taltenor.Tests.Jobs;
 
-/// <summary>Jobs B1-B14: workspaces and rooms against the server's stand-in.</summary>
+/// <summary>Workspaces and rooms against the server's stand-in.</summary>
 public class WorkspaceJobsTests
 {
     private static readonly Localization L = new(AppLanguage.En);
@@ -25,7 +25,7 @@ public class WorkspaceJobsTests
         app.Workspaces.SelectAsync(app.Workspaces.Workspaces.First(w => w.Slug == slug));
 
     [Fact]
-    public async Task B1_lists_my_workspaces_switches_with_my_role_and_remembers_the_choice()
+    public async Task Lists_my_workspaces_switches_with_my_role_and_remembers_the_choice()
     {
         await using var app = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         Assert.Contains("acme", app.Workspaces.Workspaces.Select(w => w.Slug));
@@ -45,7 +45,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B2_rooms_show_who_is_inside_and_which_are_locked_from_the_presence_socket()
+    public async Task Rooms_show_who_is_inside_and_which_are_locked_from_the_presence_socket()
     {
         await using var ben = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
@@ -74,7 +74,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B3_a_new_workspace_gets_a_slug_from_its_name_and_is_selected_with_me_as_owner()
+    public async Task A_new_workspace_gets_a_slug_from_its_name_and_is_selected_with_me_as_owner()
     {
         await using var app = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         var name = "Night Owls " + Guid.NewGuid().ToString("N")[..6];
@@ -89,7 +89,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B4_my_pending_join_requests_show_and_clear_when_answered()
+    public async Task My_pending_join_requests_show_and_clear_when_answered()
     {
         await using var gus = await SignedInAsync("gus@taltenor.test", "gus-password-1");
         Assert.True(gus.Workspaces.HasNoWorkspace);
@@ -109,7 +109,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B5_admins_create_rooms_and_members_are_refused()
+    public async Task Admins_create_rooms_and_members_are_refused()
     {
         await using var ben = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         await SelectAsync(ben, "acme");
@@ -126,7 +126,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B6_a_quick_room_has_an_invite_link_and_the_free_plan_limit_is_refused()
+    public async Task A_quick_room_has_an_invite_link_and_the_free_plan_limit_is_refused()
     {
         await using var ben = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         await SelectAsync(ben, "side-project");
@@ -142,7 +142,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B7_a_pasted_room_link_opens_that_room()
+    public async Task A_pasted_room_link_opens_that_room()
     {
         await using var ben = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         var (route, error) = JoinByLink.Read(new Uri(ben.Server.BaseUrl, "r/acme/lobby").AbsoluteUri, false, L);
@@ -158,7 +158,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B8_pinning_puts_the_room_first_and_a_member_without_the_right_gets_the_pin_failure()
+    public async Task Pinning_puts_the_room_first_and_a_member_without_the_right_gets_the_pin_failure()
     {
         await using var ben = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         await SelectAsync(ben, "side-project");
@@ -176,7 +176,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B9_a_copied_room_link_reads_back_as_that_room()
+    public async Task A_copied_room_link_reads_back_as_that_room()
     {
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         await SelectAsync(ana, "acme");
@@ -190,7 +190,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B10_renaming_a_room_saves_and_a_taken_slug_is_refused()
+    public async Task Renaming_a_room_saves_and_a_taken_slug_is_refused()
     {
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         await SelectAsync(ana, "acme");
@@ -206,7 +206,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B11_an_instant_room_is_deleted_by_its_creator_and_not_by_another_member()
+    public async Task An_instant_room_is_deleted_by_its_creator_and_not_by_another_member()
     {
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         await SelectAsync(ana, "acme");
@@ -224,7 +224,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B12_the_sidebar_offers_the_web_pages_of_the_workspaces_plan()
+    public async Task The_sidebar_offers_the_web_pages_of_the_workspaces_plan()
     {
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         await SelectAsync(ana, "side-project");
@@ -241,7 +241,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B13_the_waiting_count_follows_new_join_requests_pushed_by_the_socket()
+    public async Task The_waiting_count_follows_new_join_requests_pushed_by_the_socket()
     {
         await using var ben = await SignedInAsync(ServerStandIn.BenEmail, ServerStandIn.BenPassword);
         await SelectAsync(ben, "side-project");
@@ -261,7 +261,7 @@ public class WorkspaceJobsTests
     }
 
     [Fact]
-    public async Task B14_the_workspace_branding_image_is_fetched_from_its_url()
+    public async Task The_workspace_branding_image_is_fetched_from_its_url()
     {
         await using var ana = await SignedInAsync(ServerStandIn.AnaEmail, ServerStandIn.AnaPassword);
         await SelectAsync(ana, "acme");
