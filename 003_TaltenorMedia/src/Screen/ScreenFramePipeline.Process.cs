@@ -67,8 +67,8 @@ internal sealed partial class ScreenFramePipeline
     {
         if (_source.Resource == 0 || content.Width <= 0 || content.Height <= 0) return null;
         uint width = (uint)content.Width, height = (uint)content.Height;
-        var target = Texture.Create(_d3d, width, height, format: 87, bind: 0x20);
-        nint staging = Staging(width, height, 87);
+        var target = Texture.Create(_d3d, width, height, format: Dxgi.B8G8R8A8Unorm, bind: D3D11Device.BindRenderTarget);
+        nint staging = Staging(width, height, Dxgi.B8G8R8A8Unorm);
         try
         {
             var mark = EnsureLogo(watermark!, content);

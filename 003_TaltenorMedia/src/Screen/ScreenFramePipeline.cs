@@ -117,10 +117,10 @@ internal sealed partial class ScreenFramePipeline : IDisposable
         if (_surface == surface && _composed.Resource != 0) return;
         ReleaseSurface();
         uint width = (uint)surface.Width, height = (uint)surface.Height;
-        _composed = Texture.Create(_d3d, width, height, format: 87, bind: 8 | 0x20); // BGRA8, SRV + RTV
-        _y = Texture.Create(_d3d, width, height, format: 61, bind: 0x20);            // R8
-        _u = Texture.Create(_d3d, width / 2, height / 2, format: 61, bind: 0x20);
-        _v = Texture.Create(_d3d, width / 2, height / 2, format: 61, bind: 0x20);
+        _composed = Texture.Create(_d3d, width, height, format: Dxgi.B8G8R8A8Unorm, bind: D3D11Device.BindShaderResource | D3D11Device.BindRenderTarget); // BGRA8, SRV + RTV
+        _y = Texture.Create(_d3d, width, height, format: Dxgi.R8Unorm, bind: D3D11Device.BindRenderTarget);            // R8
+        _u = Texture.Create(_d3d, width / 2, height / 2, format: Dxgi.R8Unorm, bind: D3D11Device.BindRenderTarget);
+        _v = Texture.Create(_d3d, width / 2, height / 2, format: Dxgi.R8Unorm, bind: D3D11Device.BindRenderTarget);
         _stagingY = Staging(width, height);
         _stagingU = Staging(width / 2, height / 2);
         _stagingV = Staging(width / 2, height / 2);
