@@ -89,7 +89,7 @@ public sealed partial class StandInServer : IAsyncDisposable
         });
         MapFileLinks(app);
         MapOAuthConsent(app);
-        // The idle-music tracks of the web site (backend.md 2.16), made here: track n is n x 300 silent MP3 frames.
+        // The idle-music tracks of the web site, made here: track n is n x 300 silent MP3 frames.
         app.MapGet("/sounds/idle-music-{n:int:range(1,4)}.mp3", (int n) => Results.Bytes(SilentMp3(n * 300), "audio/mpeg"));
     }
 

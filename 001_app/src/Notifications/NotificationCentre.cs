@@ -8,9 +8,9 @@ namespace Taltenor.App.Notifications;
 
 /// <summary>
 /// The Windows side of the Core notification centre: WindowsAppNotifications.swift's one
-/// seam over the App Notifications API (toast id 4055ead3; a74fc819). <see cref="Post"/> carries
+/// seam over the App Notifications API. <see cref="Post"/> carries
 /// the same content the decision engine reduces to on Mac, with the toast's own Title/Body kept
-/// out of the tag (79a61d91); <see cref="HandleLaunch"/> reduces a click, whether it launched
+/// out of the tag; <see cref="HandleLaunch"/> reduces a click, whether it launched
 /// the app or resumed it, to the same <i>Open transcripts</i> the Open button sends.
 /// </summary>
 internal sealed class NotificationCentre : IDisposable
@@ -25,7 +25,7 @@ internal sealed class NotificationCentre : IDisposable
 
     /// <summary>
     /// Show the window on the transcripts route (WindowsWindows.swift): the typed
-    /// <c>transcripts://summary/{file-id}</c> link (8743717777334d53) opens that summary; a
+    /// <c>transcripts://summary/{file-id}</c> link opens that summary; a
     /// bare or foreign target opens the library.
     /// </summary>
     public Action<Uri>? OnOpenTranscripts { get; set; }
@@ -74,8 +74,8 @@ internal sealed class NotificationCentre : IDisposable
 
     /// <summary>
     /// The user's per-app notification setting (SystemNotificationsCard): a registered app's
-    /// in Windows Settings (task 1318) — what toasts are now ruled by, so the card reads it,
-    /// and the back-from-Settings refresh (1d57c3e4) with it.
+    /// in Windows Settings — what toasts are now ruled by, so the card reads it,
+    /// and the back-from-Settings refresh with it.
     /// </summary>
     public static SystemNotificationState Setting =>
         AppNotificationManager.Default.Setting switch
@@ -90,7 +90,7 @@ internal sealed class NotificationCentre : IDisposable
     /// Present the reduced toast. Posts only a registered app's toast (Register succeeded),
     /// the same gate the decision engine applies on Mac: the live setting can change after
     /// <see cref="Register"/>, and a refused post is logged rather than thrown — presentation
-    /// never interrupts the summary queue (a77d1ece, 618c2b1d, Notifications.cs).
+    /// never interrupts the summary queue (Notifications.cs).
     /// </summary>
     public void Post(NotificationContent content)
     {
@@ -99,12 +99,11 @@ internal sealed class NotificationCentre : IDisposable
         var builder = new AppNotificationBuilder();
         foreach (var (key, value) in content.UserInfo) builder.AddArgument(key, value);
         foreach (var line in content.ToastLines) builder.AddText(line);
-        // c9623141: the two silent paths mute the toast, since Mac's two request signposts
+        // The two silent paths mute the toast, since Mac's two request signposts
         // carry no sound (Notifications.swift:420).
         if (content.IsSilent) builder.MuteAudio();
         var toast = builder.BuildNotification();
-        // A stable, bounded tag; never the user's conversation title, nor the filename
-        // (79a61d91).
+        // A stable, bounded tag; never the user's conversation title, nor the filename.
         toast.Tag = Tag(content.Id);
         // The group decides whether a toast replaces the previous one (AppNotification.Group)
         // — the inversion Mac used to have to post and remove around.
@@ -138,14 +137,14 @@ internal sealed class NotificationCentre : IDisposable
         switch (action)
         {
             case NotificationAction.OpenTranscripts:
-                // The summary the notification names (8743717777334d53); a link that is not
+                // The summary the notification names; a link that is not
                 // a summary's — or an empty one, from the fourth silent path — leaves the
                 // target null, the library.
                 Log.App("notifications: clicked, open the summary");
                 OnOpenTranscripts?.Invoke(Taltenor.Core.Notifications.NotificationCentre.TranscriptsTarget(arguments));
                 break;
             case NotificationAction.OpenChat:
-                // 79a61d91: the chat-request toast opens the GLOBAL chat, never the dead
+                // The chat-request toast opens the GLOBAL chat, never the dead
                 // meetingUrl it once carried.
                 Log.App("notifications: clicked, open the chat");
                 OnOpenChat?.Invoke();

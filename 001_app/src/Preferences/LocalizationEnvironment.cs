@@ -13,8 +13,7 @@ public static class LocalizationEnvironment
     /// <summary>
     /// The view reading <paramref name="localization"/>: observing starts where the view joins
     /// the tree (Loaded) and ends where it leaves it (Unloaded), <paramref name="redraw"/> on
-    /// every flip while it is attached — how a flip repaints a view left open across it
-    /// (1b5ed099, 4045a5ae).
+    /// every flip while it is attached — how a flip repaints a view left open across it.
     /// </summary>
     public static void Follow(FrameworkElement owner, Localization localization, Action redraw)
     {

@@ -24,7 +24,7 @@ internal static class NotificationCards
     {
         var l = models.Localization;
         yield return SystemCard(models);
-        // The email group (D19, retired by `36d6e748`, back by slice 24): Meeting notes
+        // The email group: Meeting notes
         // and Product updates.
         var toggles = new List<(WebSwitch, Func<Taltenor.Core.Preferences.Preferences, bool>)>();
         var email = new WebCard(l["settings.emailNotifications.title"],
@@ -42,8 +42,8 @@ internal static class NotificationCards
             (p, v) => p with { ProductUpdateEmails = v }, toggles));
         email.Body.Children.Add(emailRows);
         // Re-read the toggles when preferences change elsewhere — Settings can be open
-        // while the user signs in (33a53d3f), where the Swift's withObservationTracking does
-        // the same (a71810e2), unsubscribing once the view leaves the Page.
+        // while the user signs in, where the Swift's withObservationTracking does
+        // the same, unsubscribing once the view leaves the Page.
         email.Loaded += (_, _) =>
         {
             models.Preferences.PropertyChanged -= OnPreferences;
@@ -68,10 +68,10 @@ internal static class NotificationCards
         }
     }
 
-    /// <summary>The error line under a card (a71810e2) — red body text scaled with the
+    /// <summary>The error line under a card — red body text scaled with the
     /// window like the cards' own. Over-the-wire text is rendered raw, portal HTML,
-    /// newlines and all (618c2b1d), and a failure that changes the copy is announced
-    /// through a live region (7586efc0).</summary>
+    /// newlines and all, and a failure that changes the copy is announced
+    /// through a live region.</summary>
     [SuppressMessage("Globalization", "CA1303:Do not pass literals as localized parameters",
         Justification = "(618c2b1d) The user's over-the-wire words, not Swift copy")]
     public static TextBlock? ErrorLine(SettingsModels models)
@@ -107,8 +107,8 @@ internal static class NotificationCards
     }
 
     /// <summary>The system-notifications card: WindowsNotifications.swift's five states
-    /// with their two-line copy (62474256), kept fresh when the app comes back from System
-    /// Settings (1d57c3e4), and the Allow card until the user has been asked (7e933584).</summary>
+    /// with their two-line copy, kept fresh when the app comes back from System
+    /// Settings, and the Allow card until the user has been asked.</summary>
     [SuppressMessage("Globalization", "CA1303:Do not pass literals as localized parameters",
         Justification = "(618c2b1d) SystemNotificationsCard.Text renders the user's raw over-the-wire English text, not Swift copy")]
     private static WebCard SystemCard(SettingsModels models)
@@ -146,7 +146,7 @@ internal static class NotificationCards
         Repaint();
         // The activation MessageBus: Settings refreshes when the app returns to the
         // foreground (watcher.swift:251) — a user who has just decided must not be asked
-        // again (1d57c3e4), which the refresh keeps the card in step with.
+        // again, which the refresh keeps the card in step with.
         Action repaint = Repaint;
         card.Loaded += (_, _) =>
         {
@@ -159,7 +159,7 @@ internal static class NotificationCards
 }
 
 /// <summary>
-/// The Arm-build card on General (task 652): shown only when the x64 build is
+/// The Arm-build card on General: shown only when the x64 build is
 /// emulated on an Arm machine, with a button to its downloads page. The words
 /// here are the crate's wording, since phase one built the card.
 /// </summary>
@@ -172,13 +172,13 @@ internal static class ArmBuildCard
     public static readonly WindowsWords Download = new(
         "windowsApp.armBuild.download", "Download the Arm build");
 
-    /// <summary>The downloads page (D19 — the website's, the Arm file listed second,
+    /// <summary>The downloads page (the website's, the Arm file listed second,
     /// manual, no updater). The origin comes from the one resolved launch config
-    /// (6e24f27f, as Links does) rather than baking the tenant's .env into the client.</summary>
+    /// (as Links does) rather than baking the tenant's .env into the client.</summary>
     public static Uri DownloadsLink => new(Taltenor.Core.APIClient.AppEnvironment.WebBaseUrl, "downloads");
 
     /// <summary>
-    /// Opens the downloads page (task 652) — the x64 notice card and the Settings
+    /// Opens the downloads page — the x64 notice card and the Settings
     /// card share this one action.
     /// </summary>
     public static void OpenDownloads()

@@ -23,12 +23,12 @@ namespace Taltenor.App.Settings;
 internal sealed class SettingsWindowController
 {
     /// <summary>The content rectangle `Settings/SettingsView.cs` renders at: 112px rail,
-    /// 1px divider, 707px pane (`707539e3`, `b8b0d867`). The title bar is outside it, so
+    /// 1px divider, 707px pane. The title bar is outside it, so
     /// the window's outer height is this plus the 32px bar (572 at 100%).</summary>
     public const double ContentWidth = 820;
     public const double ContentHeight = 540;
 
-    /// <summary>The minimum content rectangle (`2e1c221b`); the title bar's 32px are
+    /// <summary>The minimum content rectangle; the title bar's 32px are
     /// added on top of it.</summary>
     public const double MinimumContentWidth = 720;
     public const double MinimumContentHeight = 520;
@@ -55,7 +55,7 @@ internal sealed class SettingsWindowController
         _window = new Window { Content = root };
         AppIcon.Apply(_window);
         // The pane carries no File menu, and Settings is a window, not the tray —
-        // Cmd+Win+W is its one command (7a122711; accelerators.swift).
+        // Cmd+Win+W is its one command (accelerators.swift).
         AppMenuKeyHandler.Attach(root, () => _window.AppWindow.Hide());
         TitleBar = WindowFrame.Apply(
             _window, l["macApp.settingsWindow"], CaptionButtons.All, false);
@@ -77,7 +77,7 @@ internal sealed class SettingsWindowController
             args.Cancel = true;
             _window.AppWindow.Hide();
         };
-        // The header title in the frame (927fb c7f2): repaint it on a language change.
+        // The header title in the frame: repaint it on a language change.
         LocalizationEnvironment.Follow(l, () =>
         {
             var title = l["macApp.settingsWindow"];
@@ -89,11 +89,11 @@ internal sealed class SettingsWindowController
     /// <summary>The hosted window, for the callers that host a dialog over it.</summary>
     public Window Window => _window;
 
-    /// <summary>The frame this window carries (the bar — 9c8a57b3).</summary>
+    /// <summary>The frame this window carries (the bar).</summary>
     public WindowTitleBar TitleBar { get; }
 
     /// <summary>
-    /// Whether the window is currently visible (task 625) — `false` while it is hidden in
+    /// Whether the window is currently visible — `false` while it is hidden in
     /// the tray (closing a window on Windows hides it rather than ending the app, the
     /// SettingsWindowController comment above). Reflects the <see cref="AppWindow"/> state,
     /// so the in-window <see cref="WebChat"/> can tell a live mirrored conversation from one
@@ -103,7 +103,7 @@ internal sealed class SettingsWindowController
     public bool IsVisible => _window.AppWindow.IsVisible;
 
     /// <summary>Open where told, and bring the window forward (watcher.swift:611, 1498).
-    /// Always on the pane the caller names (b0d1cdd7): the handle is reused across openings,
+    /// Always on the pane the caller names: the handle is reused across openings,
     /// where the Swift `@State` reset with the view, and the tray's handle carried one chosen
     /// once at build.</summary>
     public void Show(SettingsTab? tab = null)
@@ -182,7 +182,7 @@ internal static class WindowPlacement
         window.Activate();
         // The foreground can come from a window in another process (tray, global
         // hotkey) that holds it, where showing the window claims only the taskbar
-        // flash — so force activation (task 243).
+        // flash — so force activation.
         SetForegroundWindow(Microsoft.UI.Win32Interop.GetWindowFromWindowId(window.AppWindow.Id));
     }
 }

@@ -31,7 +31,7 @@ internal sealed class ReportButton : PlainButton
         Height = 44;
 
         var root = new Grid();
-        // 影の確定値は S8 コンストラクタ引数(plainShadowSpec family・design-v2 §3.8)。closed 0.4
+        // 影の確定値はコンストラクタ引数(plainShadowSpec family)。closed 0.4
         root.Children.Add(new CircleShape
         {
             ShapeShadow = new ShadowSpec(Web.Shadow(0.4), Radius: 12, X: 0, Y: 8),

@@ -1,5 +1,5 @@
-// FeedbackLimits.swift — input limits for the In-Room Report App dialog
-// (Taltenor-IOS-028). The description edge and the attachment edge are server
+// FeedbackLimits.swift — input limits for the In-Room Report App dialog.
+// The description edge and the attachment edge are server
 // rejections the sheet reports inline: 422 descriptionTooLong for a
 // description over FeedbackDescriptionMax, 422 attachmentTooLarge plus the
 // canonical reportAttachmentLimit message for an attachment over

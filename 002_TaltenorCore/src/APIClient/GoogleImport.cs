@@ -1,5 +1,5 @@
 // GoogleImport.swift — wire types for the Google-import shuttle
-// (`/api/v1/google-import/*`, Taltenor-IOS-040 §8).
+// (`/api/v1/google-import/*`).
 //
 // Whether a room may use the service is the owning workspace's call, and
 // every failure travels by status code. The document never rides the

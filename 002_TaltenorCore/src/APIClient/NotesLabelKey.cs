@@ -1,4 +1,4 @@
-// RoomNotesAI.cs — notes AI analysis and translation (Taltenor-IOS-025 §5).
+// RoomNotesAI.cs — notes AI analysis and translation.
 
 namespace Taltenor.Core.APIClient;
 

@@ -1,5 +1,5 @@
-// Transcripts.cs — wire types for the live transcription endpoints
-// (Taltenor-IOS-024 §5.1): POST .../recording/state, POST .../consent and
+// Transcripts.cs — wire types for the live transcription endpoints:
+// POST .../recording/state, POST .../consent and
 // POST .../rooms/:roomId/closing-transcript.
 
 namespace Taltenor.Core.APIClient;

@@ -1,7 +1,7 @@
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// Where a file drag entered the meeting window (Taltenor-IOS-026 §8).
+/// Where a file drag entered the meeting window.
 /// </summary>
 public enum DropRegion
 {

@@ -8,14 +8,14 @@ using Taltenor.Core.APIClient;
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// The upload tray (spec 13): chips for in-flight and failed outbound files. Drops and picked
+/// The upload tray: chips for in-flight and failed outbound files. Drops and picked
 /// files enqueue here and upload in order; the host's chip reads `Rows`.
-/// Concurrency policy lives wholly inside the coordinator — the host only renders (spec 13 E7).
+/// Concurrency policy lives wholly inside the coordinator — the host only renders.
 ///
 /// <para>Runs <b>strictly one at a time</b>: every upload step is appended to one chain and
 /// awaits its predecessor, so requests never overlap on the host's shared transport. Each
 /// upload's inputs are snapshotted onto its own <see cref="PendingUpload"/> record (prepared file,
-/// picture order, per-file gallery tag — spec 13 §8), so a later upload never reads state an
+/// picture order, per-file gallery tag), so a later upload never reads state an
 /// earlier one mutated; a gallery's caption commit is guarded by its own idempotence set rather
 /// than a lock (see `CommitWhenReady`).</para>
 /// </summary>
@@ -41,17 +41,17 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     public required DateTimeOffset CreatedAt { get; init; }
     public required UploadState State { get; init; }
 
-    /// The provider source of a Google import row (spec 33); null for every other row. A Drive
+    /// The provider source of a Google import row; null for every other row. A Drive
     /// row has `SizeKnown: false` until the live read settles the real size.
     public GoogleImportInfo? GoogleImport { get; init; }
 
-    /// Picture-gallery grouping (spec 13 S13) only: the single batch this picture belongs to.
+    /// Picture-gallery grouping only: the single batch this picture belongs to.
     public string? GalleryId { get; init; }
 
-    /// The picture's known pixel size for local layout (spec 13 S12); null for other uploads.
+    /// The picture's known pixel size for local layout; null for other uploads.
     public ChatImageSize? Image { get; init; }
 
-    /// The staged picture's returned id, set by the per-file upload step (spec 13 S13) so a
+    /// The staged picture's returned id, set by the per-file upload step so a
     /// caption commit can reference it. Null until staged.
     public string? StagedFileId { get; init; }
 
@@ -103,7 +103,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
   private ValueList<PendingUpload> _uploads = ValueList<PendingUpload>.Empty;
 
   /// Drops removed from the tray release their temporary copy via the host-injected boundary
-  /// (spec 13 §5.8; a no-op in Core); a copy another tray entry still names is kept.
+  /// (a no-op in Core); a copy another tray entry still names is kept.
   private static void ReleaseGone(ValueList<PendingUpload> before, ValueList<PendingUpload> after)
   {
     foreach (var removed in before)
@@ -114,38 +114,38 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     }
   }
 
-  /// The local participant's inbox identity (spec 13 Phase-4 idempotence); stamped on each
+  /// The local participant's inbox identity (Phase-4 idempotence); stamped on each
   /// caption proposal. Null in tests.
   public string? LocalIdentity { get; set; }
 
-  /// The host-owned upload network step (spec 13 S13 per-file 3/4) for files and pictures; null in
+  /// The host-owned upload network step for files and pictures; null in
   /// tests. Inbox ownership remains in ChatViewModel.
   public Func<PreparedFile, Action<long, long>, CancellationToken, Task<ChatMessage>>? Uploader { get; set; }
 
-  /// The host-owned import request (spec 33 §6); null where no importable documents exist (spec 14 §7.3).
+  /// The host-owned import request; null where no importable documents exist.
   public Func<string, Action<long, long?>, CancellationToken, Task<ChatMessage>>? Importer { get; set; }
 
-  /// The host-owned staging step (spec 13 S13 Phase 2/3/4): stages ONE picture WITHOUT creating
+  /// The host-owned staging step: stages ONE picture WITHOUT creating
   /// any message and returns the staged attachment (whose id is passed to the committer);
   /// null in tests. Set by host bootstrap to a bound `ChatService.StageAttachmentAsync`.
   public Func<PreparedFile, Action<long, long>, CancellationToken, Task<ChatAttachment>>? Stager { get; set; }
 
-  /// The host-owned Phase-4 caption commit (spec 13 S13): takes the staged ids of one gallery
+  /// The host-owned Phase-4 caption commit: takes the staged ids of one gallery
   /// and sends ONE message for them; null in tests. Set by host bootstrap.
   public Func<IReadOnlyList<string>, Task<ChatMessage>>? Committer { get; set; }
 
-  /// Notified once, on settle (spec 13 S5), for a message the committer or importer actually
+  /// Notified once, on settle, for a message the committer or importer actually
   /// sent. Neither produces an unsigned transient row — the committer sends a signed proposal
-  /// and the importer only stages (spec 33 §6). Rebound by host bootstrap to
+  /// and the importer only stages. Rebound by host bootstrap to
   /// `ChatViewModel.AcceptLocal`.
   public Func<ChatMessage, Task> OnSent { get; set; }
 
   /// Rows the tray still shows: queued, uploading, staged (awaiting its gallery commit), or
-  /// failed. Settled rows are not listed (spec 13 §5.6).
+  /// failed. Settled rows are not listed.
   public ValueList<PendingUpload> Rows =>
     Uploads.Where(upload => upload.State is not PendingUpload.UploadState.Settled).ToValueList();
 
-  /// The floating chip (spec 13 E8, normative): uploading beats failed, newest of each; null
+  /// The floating chip (normative): uploading beats failed, newest of each; null
   /// when there is nothing to show.
   public PendingUpload? FloatingChip =>
     Uploads.LastOrDefault(upload => upload.State is PendingUpload.UploadState.Uploading or
@@ -153,8 +153,8 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     ?? Uploads.LastOrDefault(upload => upload.State is PendingUpload.UploadState.Failed);
 
   /// Picture-eligible and file-eligible URLs mixed in one drop: pictures group as one gallery
-  /// batch, files upload as ordinary rows in the same drop order (spec 13 S13).
-  /// Enqueue — refusals become immediate Failed rows (E1/§5.5).
+  /// batch, files upload as ordinary rows in the same drop order.
+  /// Enqueue — refusals become immediate Failed rows.
   public void Enqueue(IReadOnlyList<string> paths, bool asImage = false) =>
     Enqueue(paths, asImage ? Routing.Pictures : Routing.Files);
 
@@ -176,7 +176,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
         EnqueuePictures(pictures);
         break;
       case Routing.PicturesInline:
-        // spec 13 S12: eligible pictures of a mixed drop upload inline (not refused); the rest
+        // Eligible pictures of a mixed drop upload inline (not refused); the rest
         // enqueue as ordinary files.
         var inlinePictures = new List<PreparedFile>();
         var files = new List<string>();
@@ -193,7 +193,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     }
   }
 
-  /// Google files picked for import (spec 33 §6): one row each, with no local file behind it. A
+  /// Google files picked for import: one row each, with no local file behind it. A
   /// pick whose size Drive did not report is shown without one until the import settles it.
   public void EnqueueImport(IReadOnlyList<GooglePick> picks, GoogleImportSource source)
   {
@@ -266,7 +266,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     }).ToValueList();
   }
 
-  /// Seam-stall window (spec 13 §5.4 item 1), independent of the whole-operation timeout:
+  /// Seam-stall window, independent of the whole-operation timeout:
   /// progress pings re-arm this quick timer; silence cancels the linked request and fails it
   /// as a stall rather than waiting out the whole timeout.
   public static readonly TimeSpan StallLimit = TimeSpan.FromSeconds(60);
@@ -279,7 +279,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     for (var index = 0; index < pictures.Count; index += UploadBatchSize)
     {
       var chunk = pictures.Skip(index).Take(UploadBatchSize).ToList();
-      // A lone picture is an ordinary captionless row per spec 12.2 item 9; only a genuine
+      // A lone picture is an ordinary captionless row; only a genuine
       // multi-picture batch becomes a gallery.
       if (chunk.Count == 1)
       {
@@ -313,7 +313,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     }
   }
 
-  /// Cancel a queued or in-flight row (spec 13 E6). Cancelling a gallery row re-checks
+  /// Cancel a queued or in-flight row. Cancelling a gallery row re-checks
   /// commit-readiness for the rest of its batch.
   public void Cancel(string id)
   {
@@ -327,7 +327,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
   /// one never posted — nothing to recall; removal is the whole of dismissing a failure.
   public void Dismiss(string id) => Cancel(id);
 
-  /// Retry a failed upload whose failure is retryable (spec 13 §5.6).
+  /// Retry a failed upload whose failure is retryable.
   public void Retry(string id)
   {
     var index = IndexOf(id);
@@ -389,9 +389,9 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     Replace(index, Uploads[index] with { State = new PendingUpload.UploadState.Settled() });
   }
 
-  /// Wipe all tray state at room change (spec 12 A18): cancel every in-flight task, empty
+  /// Wipe all tray state at room change: cancel every in-flight task, empty
   /// `Uploads`, and drop the identity. A late upload callback for a departed room must not
-  /// post to the new room under the old room's pill (spec 13 S13).
+  /// post to the new room under the old room's pill.
   public void Clear()
   {
     foreach (var task in _tasks.Values) task.Cancel();
@@ -420,8 +420,8 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     await step();
   }
 
-  /// spec 13 S13 Phase 4: reads the row set at call time — never a stored plan (S13.7
-  /// recompute-only). Commits only when every row of the gallery is Staged with a StagedFileId,
+  /// Phase 4: reads the row set at call time — never a stored plan
+  /// (recompute-only). Commits only when every row of the gallery is Staged with a StagedFileId,
   /// and never twice at once for one gallery. On success every row of the batch settles and is
   /// removed; on failure every row of the batch is Failed.
   private async Task CommitWhenReady(string galleryId)
@@ -478,7 +478,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
 
   private async Task RunUpload(string id, CancellationToken cancellation)
   {
-    // Snapshot this upload's own inputs onto its record (spec 13 §8, Impl Check 3) — the picture
+    // Snapshot this upload's own inputs onto its record — the picture
     // order, the per-file gallery tag, and the captured file itself are all read from the record,
     // never from shared mutable state a later upload could have changed this one's.
     var index = IndexOf(id);
@@ -487,7 +487,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     var file = upload.File;
     var googleImport = upload.GoogleImport;
     Replace(index, upload with { State = new PendingUpload.UploadState.Uploading(0) });
-    // spec 13 S13 Phase 2/3, per-file: a gallery picture stages WITHOUT creating any message
+    // Phase 2/3, per-file: a gallery picture stages WITHOUT creating any message
     // — the caption commit sends the message once every staged upload exists.
     if (upload.GalleryId is { } galleryId)
     {
@@ -509,7 +509,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
       {
       var uploader = Uploader;
       if (uploader is null) return;
-      // Only the network step runs under the stall watchdog (spec 13 §5.4 item 1).
+      // Only the network step runs under the stall watchdog.
       message = await Watched(id,
         (progress, token) => uploader(file, (sent, _) => progress(sent), token),
         cancellation);
@@ -538,8 +538,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
         var attachment = await Watched(id,
           (progress, token) => stager(file, (sent, _) => progress(sent), token),
           cancellation);
-        // Mark this row Staged with its staged id; the gallery commits once every row is staged
-        // (spec 13 S13.7).
+        // Mark this row Staged with its staged id; the gallery commits once every row is staged.
         var index = IndexOf(id);
         if (cancellation.IsCancellationRequested || index < 0) return;
         var current = Uploads[index];
@@ -564,17 +563,17 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
     }
   }
 
-  /// Idempotence guard for one gallery's Phase-4 commit (spec 13 S13.7's settled-set semantics,
+  /// Idempotence guard for one gallery's Phase-4 commit (settled-set semantics,
   /// shared across all upload slots). It does NOT provide upload-side mutual exclusion — see the
   /// class doc; uploads still never overlap at all. This only prevents a re-invocation from
   /// committing the same gallery twice, and stays sound even if uploads were ever allowed to
   /// overlap again.
   private readonly HashSet<string> _committing = new(StringComparer.Ordinal);
 
-  /// The stall watchdog around the network step alone (spec 13 §5.4 item 1): progress pings
+  /// The stall watchdog around the network step alone: progress pings
   /// re-arm a quick timer; silence past StallLimit cancels the LINKED token, and that
-  /// cancellation surfaces as UploadStalledException → a normal retryable Failed row
-  /// (spec 24 §8.4). A cancellation by the caller is passed through unchanged.
+  /// cancellation surfaces as UploadStalledException → a normal retryable Failed row.
+  /// A cancellation by the caller is passed through unchanged.
   private async Task<T> Watched<T>(string id, Func<Action<long>, CancellationToken, Task<T>> request,
     CancellationToken cancellation)
   {
@@ -592,7 +591,7 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
       return await request(sent =>
       {
         // The watchdog is re-armed here on the request context; only the tray update hops
-        // to the host UI context before mutating (spec 13 §5.4 item 7).
+        // to the host UI context before mutating.
         if (Volatile.Read(ref stalled) == 0) watch.Change(StallLimit, System.Threading.Timeout.InfiniteTimeSpan);
         OnUiThread(() => Progress(id, sent));
       }, linked.Token);
@@ -644,10 +643,10 @@ public sealed class FileUploadCoordinator : Observation.ObservableObject
   private void Replace(int index, PendingUpload upload) =>
     Uploads = Uploads.Select((existing, i) => i == index ? upload : existing).ToValueList();
 
-  /// The settle contract (spec 13 A17). Core owns settlement *truth*, not UI context — the host
+  /// The settle contract. Core owns settlement *truth*, not UI context — the host
   /// captures its dispatcher into this seam (read in the constructor) so the state transition
-  /// runs where its observers expect while the network wait stays off the host UI thread
-  /// (spec 13 §5.8). With no captured context the transition runs in place.
+  /// runs where its observers expect while the network wait stays off the host UI thread.
+  /// With no captured context the transition runs in place.
   private void OnUiThread(Action action)
   {
     if (_context is null || SynchronizationContext.Current == _context)

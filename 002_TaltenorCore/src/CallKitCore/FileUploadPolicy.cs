@@ -1,7 +1,7 @@
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// The authoritative upload size limits (Taltenor-IOS-027 §8): 25 megabytes
+/// The authoritative upload size limits: 25 megabytes
 /// is 26 214 400 bytes and 4 megabytes is 4 194 304 bytes.
 /// </summary>
 public static class FileUploadLimits

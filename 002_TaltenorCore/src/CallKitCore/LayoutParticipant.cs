@@ -3,8 +3,7 @@ using static Taltenor.Core.DesignSystem.Tokens;
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// The layout's view of a participant — its identity and fixed colors
-/// (Taltenor-IOS-022 §3-§4).
+/// The layout's view of a participant — its identity and fixed colors.
 /// </summary>
 public interface ILayoutParticipant
 {

@@ -1,4 +1,4 @@
-// LinkLayout.swift — the three link-viewing layouts (Taltenor-IOS-042 §5.1).
+// LinkLayout.swift — the three link-viewing layouts.
 // The layout set is closed; an unknown value is dropped by the tolerant
 // decode, so a newer build's fourth layout cannot take down an older one.
 

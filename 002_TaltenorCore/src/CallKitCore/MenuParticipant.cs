@@ -1,8 +1,7 @@
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// The callout menu's reading of one tile's current state
-/// (Taltenor-IOS-022 §7.9).
+/// The callout menu's reading of one tile's current state.
 /// </summary>
 public interface IMenuParticipant
 {

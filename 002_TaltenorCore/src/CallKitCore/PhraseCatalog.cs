@@ -1,7 +1,7 @@
 // PhraseCatalog.swift — the preset phrase catalog shared by the chat
-// Phrases tab and the keyboard shortcuts (Taltenor-IOS-041 §8). Unlike the
+// Phrases tab and the keyboard shortcuts. Unlike the
 // reactions catalog this is NOT bilingual — every label is an English
-// canonical constant (spec Domain Language, "Preset phrases"); the two
+// canonical constant; the two
 // surfaces render it identically.
 //
 // Strings must stay byte-identical to the web client's phrase catalog.

@@ -1,8 +1,7 @@
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// What happens when recording starts under the prompt preference
-/// (Taltenor-IOS-014 §9.2).
+/// What happens when recording starts under the prompt preference.
 /// </summary>
 public enum RecordingPrompt
 {

@@ -3,8 +3,8 @@ using Taltenor.Core.App;
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// The local cache of received sound clips, keyed by <c>soundId</c>
-/// (Taltenor-IOS-014 §7). The container supplies it, serving cache hits
+/// The local cache of received sound clips, keyed by <c>soundId</c>.
+/// The container supplies it, serving cache hits
 /// synchronously and fetching misses asynchronously.
 /// </summary>
 public interface IRemoteTracks
@@ -14,7 +14,7 @@ public interface IRemoteTracks
     bool IsCached(string name);
 
     /// <summary>The cached clip. Serves a bare clip through the library and a
-    /// pack member through the pack it was cut from (§7.2).</summary>
+    /// pack member through the pack it was cut from.</summary>
     ISoundClip? Load(string name);
 
     /// <summary>Fetch a resource into the cache, resuming a half-written
@@ -22,12 +22,12 @@ public interface IRemoteTracks
     Task<bool> FetchAsync(string name);
 
     /// <summary>Delete cached resources and pack members the live catalog no
-    /// longer names (§7.5). Also run once at launch for the offline case.</summary>
+    /// longer names. Also run once at launch for the offline case.</summary>
     void Prune(IReadOnlyCollection<string> names);
 }
 
 /// <summary>
-/// The download marking of saved meeting files (Taltenor-IOS-016 §10).
+/// The download marking of saved meeting files.
 /// </summary>
 public interface IDownloadMark
 {

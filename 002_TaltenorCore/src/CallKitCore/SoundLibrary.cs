@@ -1,7 +1,7 @@
 namespace Taltenor.Core.CallKitCore;
 
 /// <summary>
-/// The app's bundled sound clips (Taltenor-IOS-014 §7.1): sources resolve or
+/// The app's bundled sound clips: sources resolve or
 /// fail, and each clip plays on a chosen output device.
 /// </summary>
 public interface ISoundLibrary

@@ -1,6 +1,6 @@
 // RecordingModels.swift + EventModels.swift — the room-event contracts the
 // action layer needs: timer controls (`timer:*`), poll vote refusals, and
-// the timer and poll bounds (spec chapter 24; IOS-034).
+// the timer and poll bounds.
 
 using Taltenor.Core.APIClient;
 

@@ -2,7 +2,7 @@ namespace Taltenor.Core.Drawing;
 
 /// <summary>
 /// The LiveKit data-packet send a local annotation emission dispatches
-/// through (Taltenor-IOS-020 settings slice §9.4). The platform lane supplies
+/// through. The platform lane supplies
 /// the data publish on the Drawing topic.
 /// </summary>
 public interface IDrawingPublisher

@@ -1,5 +1,4 @@
-// CameraEffectsPipeline.swift — the live video processing chain
-// (Taltenor-IOS-007 §21.3).
+// CameraEffectsPipeline.swift — the live video processing chain.
 
 namespace Taltenor.Core.Effects;
 

@@ -1,11 +1,10 @@
 // TranscriptNotifications.swift — the core contract for visible notifications
-// about incoming live transcripts and incoming chat
-// (Taltenor-IOS-032 §7).
+// about incoming live transcripts and incoming chat.
 
 namespace Taltenor.Core.Notifications;
 
 /// <summary>
-/// What a notification opens when it is acted on (IOS-032 §7.2).
+/// What a notification opens when it is acted on.
 /// </summary>
 public enum NotificationAction
 {

@@ -1,5 +1,5 @@
-// Enums.swift — the closed value sets of the preferences vocabulary
-// (IOS-008). These are Preferences-schema vocabularies, deliberately
+// Enums.swift — the closed value sets of the preferences vocabulary.
+// These are Preferences-schema vocabularies, deliberately
 // separate from the CallKit casing/quality types.
 
 using System.Text.Json.Serialization;

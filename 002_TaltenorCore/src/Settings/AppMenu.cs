@@ -1,11 +1,11 @@
-// AppMenu.swift — the global application menu bodies (Taltenor-IOS-020 slice
-// §8). The menu commands route every modal window request through the
+// AppMenu.swift — the global application menu bodies.
+// The menu commands route every modal window request through the
 // window presenter.
 
 namespace Taltenor.Core.Settings;
 
 /// <summary>
-/// The app menu's commands (Taltenor-IOS-020 slice §8.1).
+/// The app menu's commands.
 /// </summary>
 public enum AppMenuCommand
 {

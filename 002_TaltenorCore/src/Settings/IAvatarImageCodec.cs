@@ -1,5 +1,5 @@
-// AvatarCropGeometry.swift + AvatarImageIO.swift — the avatar crop (§9.2)
-// and the square-JPEG encoding (§9.3).
+// AvatarCropGeometry.swift + AvatarImageIO.swift — the avatar crop
+// and the square-JPEG encoding.
 
 namespace Taltenor.Core.Settings;
 
@@ -15,6 +15,6 @@ public interface IAvatarImageCodec
 
     /// <summary>The crop rendered into a square JPEG below the upload cap,
     /// starting at <paramref name="quality"/> and lowering it in fixed
-    /// steps until the cap is met (§9.3); null when the source cannot be decoded or no step fits.</summary>
+    /// steps until the cap is met; null when the source cannot be decoded or no step fits.</summary>
     byte[]? SquareJpeg(byte[] data, AvatarPicker.Crop crop, int side, double quality);
 }

@@ -1,9 +1,9 @@
 // SettingsWindow.swift — the Settings window content and
-// behavior (§10.4).
+// behavior.
 
 namespace Taltenor.Core.Settings;
 
-/// <summary>The five settings panes in their fixed order (Taltenor-IOS-020 slice §10.4).</summary>
+/// <summary>The five settings panes in their fixed order.</summary>
 public enum SettingsTab
 {
     Personal,

@@ -1,5 +1,5 @@
 // ShareStageVocabulary.swift — the screen-share surface and picker
-// vocabulary (Taltenor-IOS-039 §3).
+// vocabulary.
 
 using System.Text.Json.Serialization;
 

@@ -1,5 +1,5 @@
-// AudioProcessingController.swift — the supervisor's audio-processing seams
-// (Taltenor-IOS-021 §7.7, §7.8): the co-location verdict and the LiveKit
+// AudioProcessingController.swift — the supervisor's audio-processing seams:
+// the co-location verdict and the LiveKit
 // capture-processing delegate the conference installs.
 
 using Taltenor.Core.CallKitCore.LiveKit;
@@ -7,8 +7,8 @@ using Taltenor.Core.CallKitCore.LiveKit;
 namespace Taltenor.Core.SmartRoomAudio;
 
 /// <summary>
-/// The three-state verdict the continuity service hands the supervisor
-/// (Taltenor-IOS-021 §7.8; §11.2.3). The supervisor needs the verdict, not
+/// The three-state verdict the continuity service hands the supervisor.
+/// The supervisor needs the verdict, not
 /// the mechanism behind it.
 /// </summary>
 public enum CoLocationVerdict
@@ -25,8 +25,8 @@ public enum CoLocationVerdict
 
 /// <summary>
 /// The LiveKit audio-processing delegate the conference installs on
-/// <c>RoomOptions.audioProcessingOptions.capturePostProcessingDelegate</c>
-/// (Taltenor-IOS-021 §7.7; §11.2.1). The samples are valid only during the
+/// <c>RoomOptions.audioProcessingOptions.capturePostProcessingDelegate</c>.
+/// The samples are valid only during the
 /// call, so a real delegate must copy them.
 /// </summary>
 public interface IAudioCustomProcessing

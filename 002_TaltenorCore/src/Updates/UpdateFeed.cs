@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 
 namespace Taltenor.Core.Updates;
-// F2/D15: x64/arm64 are separate installers; the channel is chosen from the
+// x64/arm64 are separate installers; the channel is chosen from the
 // actual OS architecture of the build, never from guessing the running machine.
 public static class UpdateFeed
 {

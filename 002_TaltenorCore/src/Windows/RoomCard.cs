@@ -60,7 +60,7 @@ public static class RoomCard
     /// The "N inside" string, falling back to the literal phrase when the catalogue cannot
     /// resolve the key. Unresolved keys leave the catalogue on another shell's page, so a
     /// language that does not yet carry this shell's strings would otherwise surface the raw
-    /// key as product text (spec 5.9.1).
+    /// key as product text.
     /// </summary>
     public static string Inside(int count, Localization l)
     {
