@@ -340,8 +340,8 @@ public sealed class TaltenorMenuWindow
             FloatingPanelNative.DwmSetWindowAttribute(Handle, 2 /* DWMWA_NCRENDERING_POLICY */, ref ncrp, Marshal.SizeOf(ncrp));
             int round = 1;
             FloatingPanelNative.DwmSetWindowAttribute(Handle, 33 /* DWMWA_WINDOW_CORNER_PREFERENCE */, ref round, Marshal.SizeOf(round));
-            uint nobody = 0xFFFFFFFE; // DWMWA_COLOR_NONE
-            FloatingPanelNative.DwmSetWindowAttribute(Handle, 34 /* DWMWA_BORDER_COLOR */, ref nobody, Marshal.SizeOf(nobody));
+            uint noBorderColor = 0xFFFFFFFE; // DWMWA_COLOR_NONE
+            FloatingPanelNative.DwmSetWindowAttribute(Handle, 34 /* DWMWA_BORDER_COLOR */, ref noBorderColor, Marshal.SizeOf(noBorderColor));
             int transitionsForceDisabled = 1;
             FloatingPanelNative.DwmSetWindowAttribute(
                 Handle,
@@ -426,13 +426,13 @@ public sealed class TaltenorMenuWindow
             var radius = BoardBlur * Scale;
             // Blurs add in squares: the host content already carries HostBlur,
             // the backdrop brings the rest up to the board's radius.
-            var solitary = Math.Sqrt(Math.Max(0, radius * radius - HostBlur * HostBlur));
+            var backdropBlur = Math.Sqrt(Math.Max(0, radius * radius - HostBlur * HostBlur));
             _material.Layer.Clear();
             _material.Layer.AddBlurredBackdrop(
                 new System.Numerics.Vector2(MarginPixels.Left, MarginPixels.Top),
                 new System.Numerics.Vector2((float)Math.Round(surface.Width * Scale), (float)Math.Round(surface.Height * Scale)),
                 (float)(8 * Scale),
-                (float)solitary
+                (float)backdropBlur
             );
         }
 

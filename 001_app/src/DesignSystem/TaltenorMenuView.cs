@@ -60,8 +60,8 @@ public sealed class TaltenorMenuView : Grid
         };
         Children.Add(_surface);
         AutomationProperties.SetAccessibilityView(this, AccessibilityView.Raw);
-        bool leading = items.Any(i => i is TaltenorMenuItem.Toggle);
-        bool trailing = items.Any(i => i.Icon is not null || i.Image is not null);
+        bool hasChecks = items.Any(i => i is TaltenorMenuItem.Toggle);
+        bool hasIcons = items.Any(i => i.Icon is not null || i.Image is not null);
         foreach (var item in items)
         {
             if (item is TaltenorMenuItem.Separator)
@@ -70,7 +70,7 @@ public sealed class TaltenorMenuView : Grid
                     Margin = new Thickness(0, 1, 0, 1) });
                 continue;
             }
-            var row = new MenuRow(this, item, leading, trailing);
+            var row = new MenuRow(this, item, hasChecks, hasIcons);
             _rowControls.Add(row);
             _rows.Children.Add(row);
         }

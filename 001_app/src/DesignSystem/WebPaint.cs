@@ -7,7 +7,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Windows.Foundation;
 using Windows.UI;
 using CoreColor = Taltenor.Core.DesignSystem.TaltenorColor;
-using CoreEditor = Taltenor.Core.DesignSystem;
+using CoreDesign = Taltenor.Core.DesignSystem;
 
 namespace Taltenor.App.DesignSystem;
 
@@ -111,7 +111,7 @@ public static class WebPaint
     /// CURRENTLY using.</summary>
     public static Color Color(CoreColor color)
     {
-        return Fixed(color.For(CoreEditor.ThemeController.Shared.IsLight));
+        return Fixed(color.For(CoreDesign.ThemeController.Shared.IsLight));
     }
 
     /// <summary>Resolve a palette colour to the DARK appearance explicitly.</summary>

@@ -114,8 +114,8 @@ public sealed class XamlShapePainter : IShapePainter
 		MacRendering rendering
 	)
 	{
-		if (shadow is { } caste)
-			Target.Children.Add(new ShadowElement(outline, caste, rendering));
+		if (shadow is { } shadowSpec)
+			Target.Children.Add(new ShadowElement(outline, shadowSpec, rendering));
 		Target.Children.Add(XamlShapes.Filled(outline, WebPaint.Brush(fill)));
 	}
 

@@ -11,7 +11,7 @@ using Taltenor.Core.App;
 using Taltenor.Core.Observation;
 using Taltenor.Core.Preferences;
 using Taltenor.Core.Settings;
-using OpaqueColor = Taltenor.Core.DesignSystem.Tokens.Colors;
+using Colors = Taltenor.Core.DesignSystem.Tokens.Colors;
 using WebColor = Taltenor.Core.DesignSystem.Web;
 using Taltenor.Core.APIClient;
 
@@ -38,7 +38,7 @@ internal sealed class SettingsView : Grid
         _models = models;
         _route = route;
         _l = models.Localization;
-        Background = WebPaint.Brush(OpaqueColor.Bg);
+        Background = WebPaint.Brush(Colors.Bg);
 
         _title = WebSurfaces.Text("", MacFace.Display, 24, WebColor.Ink, 600);
         AutomationProperties.SetHeadingLevel(_title, AutomationHeadingLevel.Level1);

@@ -141,11 +141,11 @@ internal sealed class CallRatingCard : GroupPanel
         _row.Label = l["feedback.rating.title"];
 
         var shown = _hover ?? _picked ?? 0;
-        var station = _picked ?? 1;
+        var tabStopStar = _picked ?? 1;
         foreach (var star in _stars)
         {
             star.Paint(filled: star.Number <= shown, picked: _picked == star.Number);
-            star.IsTabStop = star.Number == station || star.FocusState != FocusState.Unfocused;
+            star.IsTabStop = star.Number == tabStopStar || star.FocusState != FocusState.Unfocused;
             AutomationProperties.SetName(star, l.FormatCount("feedback.rating.star", star.Number));
         }
 

@@ -14,7 +14,6 @@ using Taltenor.Core.Windows;
 using Taltenor.App.DesignSystem;
 using MicrosoftUiMedia = Microsoft.UI.Xaml.Media;
 using TALTENOR = Taltenor.Core.DesignSystem;
-using Color = Microsoft.UI.Colors;
 
 namespace Taltenor.App.Windows;
 

@@ -11,9 +11,8 @@ using Taltenor.Core.App;
 using Taltenor.Core.CallKitCore;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Drawing;
+using Taltenor.Core.Sharing;
 using Size = Taltenor.Core.DesignSystem.CGSize;
-using Stop = Taltenor.App.Windows.StrokeClock;
-using Tray = Taltenor.Core.Sharing.ScreenShare;
 
 namespace Taltenor.App.Windows;
 
@@ -25,15 +24,15 @@ sealed class DrawingLayer : Grid
         new(Microsoft.UI.Colors.Transparent);
 
     readonly CallSession _session;
-    readonly Tray _share;
+    readonly ScreenShare _share;
     readonly StrokeLayer _strokes = new();
-    readonly Stop _clock;
+    readonly StrokeClock _clock;
     readonly Pen _pen = new();
 
     DispatcherQueueTimer? _prune;
     uint? _pointer;
 
-    public DrawingLayer(CallSession session, Tray share)
+    public DrawingLayer(CallSession session, ScreenShare share)
     {
         _session = session;
         _share = share;
@@ -59,7 +58,7 @@ sealed class DrawingLayer : Grid
     public string ShareId => _share.Id;
 
     // The share as the session holds it, which is what moves with the face.
-    Tray Share => _session.ScreenShares.FirstOrDefault(share => share.Id == _share.Id) ?? _share;
+    ScreenShare Share => _session.ScreenShares.FirstOrDefault(share => share.Id == _share.Id) ?? _share;
 
     CGRect Content => DrawingCanvas.ContentRect(new Size(ActualWidth, ActualHeight), Share.Dimensions);
 

@@ -14,8 +14,8 @@ using Taltenor.Core.Observation;
 using Taltenor.Core.DesignSystem;
 using Taltenor.Core.Preferences;
 using static Taltenor.App.DesignSystem.WebSurfaces;
-using WD = global::Windows.Foundation;
-using WUC = global::Windows.UI.Color;
+using WindowsFoundation = global::Windows.Foundation;
+using WinColor = global::Windows.UI.Color;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -49,9 +49,9 @@ internal sealed class DrawingToolsPopover : Grid
                 var from = Math.PI * 2 * i / wedges;
                 var to = Math.PI * 2 * (i + 1.02) / wedges;     // slight overlap against gaps
                 var fill = Blend(colours, (double)i / wedges);
-                var figure = new PathFigure { StartPoint = new WD.Point(12, 12), IsClosed = true };
-                figure.Segments.Add(new LineSegment { Point = new WD.Point(12 + 12 * Math.Cos(from), 12 + 12 * Math.Sin(from)) });
-                figure.Segments.Add(new LineSegment { Point = new WD.Point(12 + 12 * Math.Cos(to), 12 + 12 * Math.Sin(to)) });
+                var figure = new PathFigure { StartPoint = new WindowsFoundation.Point(12, 12), IsClosed = true };
+                figure.Segments.Add(new LineSegment { Point = new WindowsFoundation.Point(12 + 12 * Math.Cos(from), 12 + 12 * Math.Sin(from)) });
+                figure.Segments.Add(new LineSegment { Point = new WindowsFoundation.Point(12 + 12 * Math.Cos(to), 12 + 12 * Math.Sin(to)) });
                 var geometry = new PathGeometry();
                 geometry.Figures.Add(figure);
                 canvas.Children.Add(new Path { Data = geometry, Fill = new SolidColorBrush(fill) });
@@ -59,7 +59,7 @@ internal sealed class DrawingToolsPopover : Grid
             Children.Add(canvas);
         }
 
-        private static WUC Blend(IReadOnlyList<TaltenorColor> colours, double t)
+        private static WinColor Blend(IReadOnlyList<TaltenorColor> colours, double t)
         {
             var count = colours.Count;
             var position = t * count;
@@ -70,7 +70,7 @@ internal sealed class DrawingToolsPopover : Grid
             byte Mix(byte x, byte y) => (byte)Math.Round(x + ((y - x) * fraction));
             var a = WebPaint.Color(colours[first]);
             var b = WebPaint.Color(colours[second]);
-            return WUC.FromArgb(255, Mix(a.R, b.R), Mix(a.G, b.G), Mix(a.B, b.B));
+            return WinColor.FromArgb(255, Mix(a.R, b.R), Mix(a.G, b.G), Mix(a.B, b.B));
         }
     }
 

@@ -17,7 +17,7 @@ using Taltenor.Core.Preferences;
 using Taltenor.Core.Windows.Events;
 using Windows.Foundation;
 using Shared = Taltenor.Core.DesignSystem.Tokens.Colors;
-using Tokens = Taltenor.Core.DesignSystem.Tokens.Light;
+using LightTokens = Taltenor.Core.DesignSystem.Tokens.Light;
 using Web = Taltenor.Core.DesignSystem.Web;
 using WinRT;
 
@@ -183,11 +183,11 @@ internal sealed class TrayChip : PlainButton
         var tile = new Grid { Width = 28, Height = 28 };
         if (isAvailable) tile.Children.Add(new CircleShape
         {
-            Fill = WebPaint.Brush(Shared.AccentTint.Icon.OnLight(Tokens.Accent.WithAlpha(0.18)))
+            Fill = WebPaint.Brush(Shared.AccentTint.Icon.OnLight(LightTokens.Accent.WithAlpha(0.18)))
         });
         tile.Children.Add(new IconView(kind == SharedEventKind.Timer ? TaltenorIcon.EventsTimer : TaltenorIcon.EventsPoll, 15)
         {
-            Token = isAvailable ? Web.Accent200.OnLight(Tokens.Accent) : Shared.Text.Disabled,
+            Token = isAvailable ? Web.Accent200.OnLight(LightTokens.Accent) : Shared.Text.Disabled,
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
         });
         content.Children.Add(tile);
@@ -209,8 +209,8 @@ internal sealed class TrayChip : PlainButton
     protected override void OnStateChanged(bool animate)
     {
         _fill.SetFillColor(!_isAvailable ? Web.Clear
-            : IsHovered ? Shared.Island.Control.OnLight(Tokens.Elevated)
-            : Shared.Tray.Chip.OnLight(Tokens.SurfaceCardEmpty), 0);
+            : IsHovered ? Shared.Island.Control.OnLight(LightTokens.Elevated)
+            : Shared.Tray.Chip.OnLight(LightTokens.SurfaceCardEmpty), 0);
     }
 }
 
@@ -287,7 +287,7 @@ internal sealed class TrayStartButton : PlainButton
     protected override void OnStateChanged(bool animate)
     {
         _text.Foreground = WebPaint.Brush(_canStart ? Shared.White : Shared.Text.Disabled);
-        _fill.SetFillColor(!_canStart ? Shared.Island.ControlOff.OnLight(Tokens.Hover)
+        _fill.SetFillColor(!_canStart ? Shared.Island.ControlOff.OnLight(LightTokens.Hover)
             : IsHovered && !_isStarting ? Shared.DeepIndigo.Light
             : Shared.DeepIndigo.Base, 0);
     }

@@ -5,9 +5,9 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
-using R = Taltenor.Core.DesignSystem;
-using RT = Taltenor.Core.DesignSystem.Tokens;
-using RW = Taltenor.Core.DesignSystem.Web;
+using CoreDesign = Taltenor.Core.DesignSystem;
+using Tokens = Taltenor.Core.DesignSystem.Tokens;
+using Web = Taltenor.Core.DesignSystem.Web;
 using Taltenor.App.DesignSystem;
 using Taltenor.App.Preferences;
 using Taltenor.Core.APIClient;
@@ -43,11 +43,11 @@ public sealed class KnockCard : Grid
     Children.Add(new ContinuousRectangle
     {
       Radius = Radius,
-      ShapeShadow = new R.ShadowSpec(RW.Shadow(0.35, 0.12), 10, 0, 6),
+      ShapeShadow = new CoreDesign.ShadowSpec(Web.Shadow(0.35, 0.12), 10, 0, 6),
     });
     Children.Add(MaterialSurface.Themed(
-      () => R.MacMaterials.GlassPillLight, RT.Colors.Ivory, 0.945, R.SwatchShapeKind.Circle, Radius));
-    Children.Add(new ContinuousRectangle { Radius = Radius, Stroke = WebPaint.Brush(RW.Hairline(0.08)),
+      () => CoreDesign.MacMaterials.GlassPillLight, Tokens.Colors.Ivory, 0.945, CoreDesign.SwatchShapeKind.Circle, Radius));
+    Children.Add(new ContinuousRectangle { Radius = Radius, Stroke = WebPaint.Brush(Web.Hairline(0.08)),
       StrokeThickness = 0.5 });
     Children.Add(_body);
 
@@ -123,7 +123,7 @@ public sealed class KnockCard : Grid
   /// The knock sentence: name bold ink 600, rest ink-subtle — a TextBlock of Runs.
   private TextBlock Sentence(Request request)
   {
-    var block = WebSurfaces.Text("", MacFace.Ui, 14, RW.InkSubtle);
+    var block = WebSurfaces.Text("", MacFace.Ui, 14, Web.InkSubtle);
     block.VerticalAlignment = VerticalAlignment.Center;
     block.Text = null; // the sentence is all Runs
     foreach (var (text, isName) in KnockRequests.SentenceParts(
@@ -133,7 +133,7 @@ public sealed class KnockCard : Grid
       if (isName)
       {
         run.FontWeight = TaltenorFont.Weight(600);
-        run.Foreground = WebPaint.Brush(RW.Ink);
+        run.Foreground = WebPaint.Brush(Web.Ink);
       }
       block.Inlines.Add(run);
     }
@@ -146,7 +146,7 @@ public sealed class KnockCard : Grid
   {
     var stack = new StackPanel { Padding = new Thickness(IsCompact ? 12 : 16, 14, IsCompact ? 12 : 16, 14) };
     var header = WebSurfaces.Text(_l.FormatCount("room.knock.peopleWaiting", requests.Count),
-      MacFace.Ui, 13, RW.InkSubtle, 500);
+      MacFace.Ui, 13, Web.InkSubtle, 500);
     stack.Children.Add(header);
 
     var list = new StackPanel { Margin = new Thickness(0, 6, 0, 0) }; // .knock-card-list: u-xtight
@@ -162,7 +162,7 @@ public sealed class KnockCard : Grid
       }
       row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
       row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-      var name = WebSurfaces.Text(request.Name, MacFace.Ui, 14, RW.Ink, 600);
+      var name = WebSurfaces.Text(request.Name, MacFace.Ui, 14, Web.Ink, 600);
       name.VerticalAlignment = VerticalAlignment.Center;
       Grid.SetColumn(name, column);
       var buttonsCell = AnswerButtons(request);
@@ -204,7 +204,7 @@ public sealed class KnockCard : Grid
   {
     _session.Knocks.Photos.TryGetValue(request.UserId, out var photo); // nil → initials
     var avatar = new WebAvatar(request.Name, AppEnvironment.ResolveAvatarUrl(photo),
-      R.WebAvatarSize.Sm)
+      CoreDesign.WebAvatarSize.Sm)
     {
       VerticalAlignment = VerticalAlignment.Center, // .knock-card-avatar: align-self center
     };

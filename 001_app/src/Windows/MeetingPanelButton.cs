@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using ColorTokens = Taltenor.Core.DesignSystem.Tokens.Colors;
-using TaltenorApplication = Microsoft.UI.Xaml.Application;
 
 namespace Taltenor.App.Windows;
 

@@ -56,14 +56,14 @@ internal sealed class ReportButton : PlainButton
         Content = root;
 
         AutomationProperties.SetAutomationId(this, TaltenorIcons.Name(TaltenorIcon.Megaphone));
-        void ApplaceTexts()
+        void ApplyTexts()
         {
             var title = l["feedback.button.label"];
             AutomationProperties.SetName(this, title);
             ToolTipService.SetToolTip(this, title);
         }
-        ApplaceTexts();
-        LocalizationEnvironment.Follow(this, l, ApplaceTexts);
+        ApplyTexts();
+        LocalizationEnvironment.Follow(this, l, ApplyTexts);
         OnStateChanged(animate: false);
     }
 

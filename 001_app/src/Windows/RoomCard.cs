@@ -99,7 +99,7 @@ sealed class RoomCard : Grid
             Width = 24, Height = 24,
             Children = { _menuGround },
         };
-        _dots = IconView.Create(TaltenorIcon.Více, 16, Web.CreateCardTitle);
+        _dots = IconView.Create(TaltenorIcon.More, 16, Web.CreateCardTitle);
         _dots.HorizontalAlignment = HorizontalAlignment.Center;
         _dots.VerticalAlignment = VerticalAlignment.Center;
         dots.Children.Add(_dots);
@@ -114,7 +114,7 @@ sealed class RoomCard : Grid
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
         };
         AutomationProperties.SetName(menuButton, l["workspace.roomCard.optionsAria"]);
-        AutomationProperties.SetAutomationId(menuButton, TaltenorIcons.Name(TaltenorIcon.Více));
+        AutomationProperties.SetAutomationId(menuButton, TaltenorIcons.Name(TaltenorIcon.More));
         Children.Add(menuButton);
 
         PointerEntered += (_, _) => SetHovered(true);

@@ -155,15 +155,15 @@ internal sealed class RoomsHeader : Panel
 
     protected override Size ArrangeOverride(Size finalSize)
     {
-        var midline = finalSize.Height;
+        var height = finalSize.Height;
 
-        _title.Arrange(new Rect(0, (midline - TitleLine) / 2,
+        _title.Arrange(new Rect(0, (height - TitleLine) / 2,
             _title.DesiredSize.Width, TitleLine));
 
         foreach (var row in new[] { _labelled, _icons })
         {
             var size = row.DesiredSize;
-            row.Arrange(new Rect(finalSize.Width - size.Width, (midline - size.Height) / 2,
+            row.Arrange(new Rect(finalSize.Width - size.Width, (height - size.Height) / 2,
                 size.Width, size.Height));
         }
 

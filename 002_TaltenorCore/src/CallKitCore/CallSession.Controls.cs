@@ -293,12 +293,12 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
         Uploads.Enqueue(paths, true);
     }
 
-    private bool avo;
+    private bool _googlePickerAvailable;
 
     public bool GooglePickerAvailable
     {
-        get => avo;
-        private set { SetProperty(ref avo, value); }
+        get => _googlePickerAvailable;
+        private set { SetProperty(ref _googlePickerAvailable, value); }
     }
 
     /// Show the Picker for @a title with @a url, and return what was chosen.

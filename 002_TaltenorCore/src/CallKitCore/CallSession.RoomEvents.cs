@@ -7,19 +7,19 @@ namespace Taltenor.Core.CallKitCore;
 
 public sealed partial class CallSession : ObservableObject, IDrawingPublisher
 {
-    private bool avt;
-    private IReadOnlyDictionary<string, int> avu = new Dictionary<string, int>(StringComparer.Ordinal);
-    private bool avv, avw, avx;
-    private double avq;
-    private string? avs;
-    private IReadOnlyDictionary<string, IReadOnlyList<string>> avr = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
-    private RosterEvent? avy;
-    private DateTimeOffset? avz;
-    private double? awa;
+    private bool _hasReadRoomEvents;
+    private IReadOnlyDictionary<string, int> _myPollVotes = new Dictionary<string, int>(StringComparer.Ordinal);
+    private bool _isVoting, _isStartingPoll, _isStartingTimer;
+    private double _serverClockOffsetMs;
+    private string? _eventsNotice;
+    private IReadOnlyDictionary<string, IReadOnlyList<string>> _dismissedEvents = new Dictionary<string, IReadOnlyList<string>>(StringComparer.Ordinal);
+    private RosterEvent? _rosterEvent;
+    private DateTimeOffset? _meetingStartedAt;
+    private double? _rosterContinueFor;
     public bool HasReadRoomEvents
     {
-        get => avt;
-        set => SetProperty(ref avt, value);
+        get => _hasReadRoomEvents;
+        set => SetProperty(ref _hasReadRoomEvents, value);
     }
     /// <summary>
     /// My recorded answer per open poll, by poll id, in ONE observable unit so a vote updates the
@@ -27,23 +27,23 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// </summary>
     public IReadOnlyDictionary<string, int> MyPollVotes
     {
-        get => avu;
-        set { avu = value; OnPropertyChanged(); OnPropertyChanged(nameof(IslandPollVotes)); }
+        get => _myPollVotes;
+        set { _myPollVotes = value; OnPropertyChanged(); OnPropertyChanged(nameof(IslandPollVotes)); }
     }
     public bool IsVoting
     {
-        get => avv;
-        set => SetProperty(ref avv, value);
+        get => _isVoting;
+        set => SetProperty(ref _isVoting, value);
     }
     public bool IsStartingPoll
     {
-        get => avw;
-        set => SetProperty(ref avw, value);
+        get => _isStartingPoll;
+        set => SetProperty(ref _isStartingPoll, value);
     }
     public bool IsStartingTimer
     {
-        get => avx;
-        set => SetProperty(ref avx, value);
+        get => _isStartingTimer;
+        set => SetProperty(ref _isStartingTimer, value);
     }
     
     /// <summary>
@@ -123,8 +123,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// </summary>
     public double ServerClockOffsetMs
     {
-        get => avq;
-        set => SetProperty(ref avq, value);
+        get => _serverClockOffsetMs;
+        set => SetProperty(ref _serverClockOffsetMs, value);
     }
 
     /// <summary>
@@ -213,8 +213,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// </summary>
     public string? EventsNotice
     {
-        get => avs;
-        set => SetProperty(ref avs, value);
+        get => _eventsNotice;
+        set => SetProperty(ref _eventsNotice, value);
     }
     public void ShowEventsNotice(string text)
     {
@@ -367,8 +367,8 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     // By room for the room, never persisted, exactly like the events UI itself.
     public IReadOnlyDictionary<string, IReadOnlyList<string>> DismissedEvents
     {
-        get => avr;
-        set { avr = value; OnPropertyChanged(); OnPropertyChanged(nameof(IslandEvents)); }
+        get => _dismissedEvents;
+        set { _dismissedEvents = value; OnPropertyChanged(); OnPropertyChanged(nameof(IslandEvents)); }
     }
     public IReadOnlyList<RoomEvent> SharedRoomEvents
     {
@@ -448,11 +448,11 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// </summary>
     public RosterEvent? RosterEvent
     {
-        get => avy;
+        get => _rosterEvent;
         private set
         {
-            if (Equals(avy, value)) return;
-            avy = value;
+            if (Equals(_rosterEvent, value)) return;
+            _rosterEvent = value;
 
             // The pinned-tile list is IslandEvents' too.
             OnPropertyChanged();
@@ -466,10 +466,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// </summary>
     public DateTimeOffset? MeetingStartedAt
     {
-        get => avz;
+        get => _meetingStartedAt;
         private set
         {
-            if (SetProperty(ref avz, value))
+            if (SetProperty(ref _meetingStartedAt, value))
             {
                 OnPropertyChanged(nameof(RecordingClockStartedAt));
             }
@@ -505,10 +505,10 @@ public sealed partial class CallSession : ObservableObject, IDrawingPublisher
     /// </summary>
     public double? RosterContinueFor
     {
-        get => awa;
+        get => _rosterContinueFor;
         private set
         {
-            if (SetProperty(ref awa, value))
+            if (SetProperty(ref _rosterContinueFor, value))
             {
                 OnPropertyChanged(nameof(RosterContinueEvent));
             }

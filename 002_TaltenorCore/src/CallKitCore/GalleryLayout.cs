@@ -1,7 +1,6 @@
 namespace Taltenor.Core.CallKitCore;
 using CGPoint = DesignSystem.CGPoint;
 using CGRect = DesignSystem.CGRect;
-using Math = SmartRoomAudio.SwiftMath;
 using ChatImageView = Windows.ChatImageView;
 public static class GalleryLayout
 {
@@ -110,7 +109,7 @@ public static class GalleryLayout
         }
 
         double height2 = tiles.Count == 0 ? 0 : tiles.Max(tile => tile.MaxY);
-        return new(width, Math.Max(0, height2), tiles, more);
+        return new(width, SmartRoomAudio.SwiftMath.Max(0, height2), tiles, more);
     }
 
     private static bool IsUpright(ChatImageSize p) =>

@@ -68,8 +68,8 @@ namespace Taltenor.Core.DesignSystem
             }
             double width = Math.Abs(rect.Width);
             double height = Math.Abs(rect.Height);
-            double larger = height < width ? height : width;
-            double radius = larger * 0.5D;
+            double shorterSide = height < width ? height : width;
+            double radius = shorterSide * 0.5D;
             if (radius == 0D)
             {
                 return PlainRect(rect);
@@ -180,9 +180,9 @@ namespace Taltenor.Core.DesignSystem
         {
             double width = Math.Abs(rect.Width);
             double height = Math.Abs(rect.Height);
-            double larger = (height < width ? height : width) * 0.5D;
+            double halfShorterSide = (height < width ? height : width) * 0.5D;
             double r = cornerRadius < 0D ? 0D : cornerRadius;
-            r = larger < r ? larger : r;
+            r = halfShorterSide < r ? halfShorterSide : r;
             if (r == 0D)
             {
                 return SharpRect(rect);

@@ -176,7 +176,6 @@ public enum TaltenorIcon
     Video = Camera,
     VideoOffRegular = CameraOff,
     VideoRegular = Camera,
-    Více = More,
     X = Close,
     Xmark = Close,
 }

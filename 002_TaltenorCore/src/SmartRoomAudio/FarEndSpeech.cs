@@ -99,7 +99,7 @@ public sealed class FarEndSpeech
                 Deaf = true; // nothing heard here inside the window: fall back to the report
                 return new Verdict(listeningTo, Source.LiveKit, false);
             }
-            var heard = HeardAt is { } hh && SwiftMath.Seconds(at, hh) < Hangover;
+            var heard = HeardAt is { } heardAt && SwiftMath.Seconds(at, heardAt) < Hangover;
             if (!Verified) return new Verdict(heard || listeningTo, Source.LiveKit, false);
             return new Verdict(heard, Source.Measured, true);
         }

@@ -345,7 +345,7 @@ public static class ByteCount
             double value = Math.Round(bytes / 1e6, 1);
             return value.ToString("0.#", culture) + " " + mb;
         }
-        long khundreds = (long)Math.Round(bytes / 1000.0);
-        return Math.Max(0L, khundreds).ToString(culture) + " " + kb;
+        long kilobytes = (long)Math.Round(bytes / 1000.0);
+        return Math.Max(0L, kilobytes).ToString(culture) + " " + kb;
     }
 }

@@ -102,8 +102,8 @@ internal abstract class AudioStream : IDisposable
             var endpoints = AudioEndpoints.Shared;
             endpoint = endpoints.Open(Flow, Request.DeviceId);
             if (endpoint == 0)
-                throw new AudioDeviceException(Request.DeviceId is { } tuid
-                    ? $"The device {tuid} is not plugged in." : $"Windows has no {(Flow == DataFlow.Capture ? "microphone" : "speaker")}.", unchecked((int)0x80070490));
+                throw new AudioDeviceException(Request.DeviceId is { } deviceId
+                    ? $"The device {deviceId} is not plugged in." : $"Windows has no {(Flow == DataFlow.Capture ? "microphone" : "speaker")}.", unchecked((int)0x80070490));
             var id = Wasapi.Id(endpoint);
             var name = AudioEndpoints.Name(endpoint, id);
             bool rawSupported = Wasapi.BoolProperty(endpoint, Wasapi.RawProcessingSupported) == true;

@@ -84,7 +84,7 @@ internal sealed class PersonSegmenter : IDisposable
 
         if (allowDirectML)
         {
-            long graph = Stopwatch.GetTimestamp();
+            long started = Stopwatch.GetTimestamp();
             try
             {
                 var options = new SessionOptions
@@ -96,7 +96,7 @@ internal sealed class PersonSegmenter : IDisposable
                 // Device 0: the default adapter.
                 options.AppendExecutionProvider_DML(0);
                 var session = new InferenceSession(model, options);
-                log($"camera effects: segmenter on DirectML, ready in {Stopwatch.GetElapsedTime(graph).TotalMilliseconds:F0} ms");
+                log($"camera effects: segmenter on DirectML, ready in {Stopwatch.GetElapsedTime(started).TotalMilliseconds:F0} ms");
                 return new PersonSegmenter(session, "DirectML");
             }
             catch (Exception error)
@@ -107,14 +107,14 @@ internal sealed class PersonSegmenter : IDisposable
 
         try
         {
-            long graph = Stopwatch.GetTimestamp();
+            long started = Stopwatch.GetTimestamp();
             var options = new SessionOptions
             {
                 GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
                 IntraOpNumThreads = 2, InterOpNumThreads = 1,
             };
             var session = new InferenceSession(model, options);
-            log($"camera effects: segmenter on the processor, ready in {Stopwatch.GetElapsedTime(graph).TotalMilliseconds:F0} ms");
+            log($"camera effects: segmenter on the processor, ready in {Stopwatch.GetElapsedTime(started).TotalMilliseconds:F0} ms");
             return new PersonSegmenter(session, "CPU");
         }
         catch (Exception error)
