@@ -149,9 +149,7 @@ public sealed class FigmaLinkField : Grid
         bool bad = _invalid && FigmaPopoverRules.TextPending(_input.Text);
         _edge.Stroke = WebPaint.Brush(bad ? Web.DangerText : Web.TileEdge);
         _edge.StrokeThickness = bad ? 1.5 : 1;
-        bool focused = _input.FocusState != FocusState.Unfocused;
-        _ring.Stroke = WebPaint.Brush(focused ? Taltenor.Core.DesignSystem.Tokens.Colors.Accent
-            : new Taltenor.Core.DesignSystem.TaltenorColor(0, 0, 0, "#000000", 0, null));
+        ShowRing(_input.FocusState != FocusState.Unfocused);
     }
 
     /// <summary>Shows the accent ring while the input is focused.</summary>
