@@ -180,16 +180,8 @@ public sealed class ShareLinkBubble : PlainButton
 
 	private async void Copy()
 	{
-		var package = new global::Windows.ApplicationModel.DataTransfer.DataPackage();
-		package.SetText(_url.AbsoluteUri);
-		try
-		{
-			global::Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(package);
-		}
-		catch (Exception)
-		{
+		if (!Taltenor.App.Windows.TextClipboard.TrySet(_url.AbsoluteUri))
 			return;
-		}
 
 		_isCopied = true;
 		var copy = ++_copies;
