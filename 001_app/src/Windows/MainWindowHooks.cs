@@ -215,12 +215,12 @@ internal static class MainWindowHooks
     // ---- Report -------------------------------------------------------
 
     // The report form over every workspace the user has, with the selected
-    // one preselected.
-    public static WebModal ReportModal(MainWindowModels models, Action close)
+    // one preselected; none while the API client is not there.
+    public static WebModal? ReportModal(MainWindowModels models, Action close)
     {
         WebModal? modal = null;
         BuildReportModal(models, close, ref modal);
-        return modal!;
+        return modal;
     }
 
     private static void BuildReportModal(MainWindowModels models, Action close, ref WebModal? modal)

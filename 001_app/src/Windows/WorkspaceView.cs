@@ -607,7 +607,7 @@ internal sealed class WorkspaceView : Grid
     /// <summary>
     /// Shows one of this shell's web modals through the modal presenter.
     /// </summary>
-    private void Present(string kind, Func<Action, WebModal> make, Action? onClosed = null) =>
+    private void Present(string kind, Func<Action, WebModal?> make, Action? onClosed = null) =>
         _modals.Present(kind, make, onClosed);
 
     /// <summary>Presents a modal a screen made itself, closing the meetings panel
